@@ -1,0 +1,14 @@
+namespace ValroVio.Protocol;
+
+public enum FileFlowDecisionKind
+{
+    Continue,
+    DeferBackpressure,
+    DeferRetryAfter,
+    FailRejected
+}
+
+/// <summary>
+/// DelaySeconds holds the wait that goes with a deferral; Continue and FailRejected carry no wait.
+/// </summary>
+public readonly record struct FileFlowDecision(FileFlowDecisionKind Kind, double DelaySeconds);

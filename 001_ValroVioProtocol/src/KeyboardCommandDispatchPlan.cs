@@ -1,0 +1,14 @@
+namespace ValroVio.Protocol;
+
+public enum KeyboardDispatchActionKind
+{
+    None,
+    KeyCode,
+    NonAsciiText,
+}
+
+public readonly record struct KeyboardDispatchAction(
+    KeyboardDispatchActionKind Kind,
+    uint KeyCode = 0,
+    ulong Flags = 0,
+    string? Text = null);
