@@ -242,10 +242,10 @@ namespace ValroVio.Protocol
                 return new ResolvedRelayTarget(
                     effective.Endpoint.Trim(),
                     effective.Secret,
-                    UsedBuiltInEndpoint: true,
+                    IsBuiltIn: true,
                     RelayTlsOptions.BuiltInPinned(effective.SpkiPins),
                     effective,
-                    WasEndpointSchemeUpgradedToSecure: false);
+                    WasUpgradedFromPlaintext: false);
             }
 
             var url = configuredUrl.Trim();
@@ -265,10 +265,10 @@ namespace ValroVio.Protocol
                 return new ResolvedRelayTarget(
                     normalizedUrl,
                     secret,
-                    UsedBuiltInEndpoint: true,
+                    IsBuiltIn: true,
                     RelayTlsOptions.BuiltInPinned(matchedNode.SpkiPins),
                     matchedNode,
-                    WasEndpointSchemeUpgradedToSecure: weakened);
+                    WasUpgradedFromPlaintext: weakened);
             }
 
             // Addresses that aren't official nodes keep the configured URL and use self-hosted TLS
@@ -276,7 +276,7 @@ namespace ValroVio.Protocol
             return new ResolvedRelayTarget(
                 url,
                 (configuredSecret ?? string.Empty).Trim(),
-                UsedBuiltInEndpoint: false,
+                IsBuiltIn: false,
                 RelayTlsOptions.SelfHosted,
                 null,
                 false);

@@ -343,6 +343,33 @@ public sealed class CryptoSession : IDisposable
     }
 
     // Control frame: [8-byte BE counter || ciphertext][16-byte GCM tag], AAD = dirByte || counter.
+    public byte[] EncryptControl(ReadOnlySpan<byte> plaintext)
+    {
+        lock (_sendLock)
+        {
+            if (_sendControl is null)
+                throw new InvalidOperationException("Control key not established");
+
+            // Taken and incremented under the send lock, so no two frames share a counter.
+            ulong counter = _sendControlCounter++;
+            byte dirByte = _role == "controlled" ? (byte)0x01 : (byte)0x02;
+            Span<byte> nonce = stackalloc byte[12];
+            WriteControlNonce(nonce, dirByte, counter);
+            Span<byte> aad = stackalloc byte[8 + 1];
+            aad[0] = dirByte;
+            BinaryPrimitives.WriteUInt64BigEndian(aad.Slice(1, 8), counter);
+
+            var output = new byte[8 + plaintext.Length + 16];
+            BinaryPrimitives.WriteUInt64BigEndian(output.AsSpan(0, 8), counter);
+            _sendControl.Encrypt(nonce,
+                plaintext,
+                output.AsSpan(8, plaintext.Length),
+                output.AsSpan(8 + plaintext.Length, 16),
+                aad);
+            return output;
+        }
+    }
+
     public byte[] DecryptControl(ReadOnlySpan<byte> framedCiphertext)
     {
         lock (_recvLock)
@@ -550,6 +577,65 @@ public sealed class CryptoSession : IDisposable
 
             _sendMedia.Encrypt(nonce, plaintext, ctSpan, tagSpan, aad);
             return output;
+        }
+    }
+
+    /// <summary>
+    /// Decrypts a datagram built by the peer's <see cref="EncryptFastDatagram"/> and returns the
+    /// plaintext with its counter. Counters more than 64 below the highest accepted one, and
+    /// counters already accepted, are refused as replays.
+    /// </summary>
+    public (byte[] plaintext, ulong seq) DecryptFastDatagram(ReadOnlySpan<byte> datagram)
+    {
+        lock (_recvLock)
+        {
+            if (_recvMedia is null)
+                throw new InvalidOperationException("Fast datagram key not established");
+            if (datagram.Length < 14 + 16 || datagram[0] != (byte)'S' || datagram[1] != (byte)'C')
+                throw new CryptographicException("Invalid encrypted fast datagram");
+
+            ulong counter = BinaryPrimitives.ReadUInt64BigEndian(datagram.Slice(6, 8));
+            // Senders start at 1, so counter 0 is never valid. The window check runs before the
+            // AEAD work, like the control channel's replay check.
+            if (counter == 0)
+                throw new CryptographicException("Invalid fast datagram counter 0");
+            if (counter <= _recvFastHighest)
+            {
+                // Bit (age - 1) stands for counter highest - age; the highest itself is always taken.
+                ulong age = _recvFastHighest - counter;
+                if (age == 0 || age > 64 || (_recvFastBitmap & (1UL << (int)(age - 1))) != 0)
+                    throw new CryptographicException($"Replayed or stale fast datagram counter {counter}");
+            }
+
+            // The receive direction byte is the peer's send direction.
+            byte dirByte = _role == "controlled" ? (byte)0x22 : (byte)0x21;
+            Span<byte> nonce = stackalloc byte[12];
+            WriteFastNonce(nonce, dirByte, counter);
+
+            int ctLen = datagram.Length - 14 - 16;
+            var plaintext = new byte[ctLen];
+            _recvMedia.Decrypt(nonce,
+                datagram.Slice(14, ctLen),
+                datagram.Slice(14 + ctLen, 16),
+                plaintext,
+                datagram.Slice(0, 14));
+
+            // The window moves only after the tag verified. On a new highest, the old highest
+            // (if any) becomes the bit at its age below the new one.
+            if (counter > _recvFastHighest)
+            {
+                ulong shift = counter - _recvFastHighest;
+                ulong moved = shift >= 64 ? 0 : _recvFastBitmap << (int)shift;
+                if (_recvFastHighest != 0 && shift <= 64)
+                    moved |= 1UL << (int)(shift - 1);
+                _recvFastBitmap = moved;
+                _recvFastHighest = counter;
+            }
+            else
+            {
+                _recvFastBitmap |= 1UL << (int)(_recvFastHighest - counter - 1);
+            }
+            return (plaintext, counter);
         }
     }
 

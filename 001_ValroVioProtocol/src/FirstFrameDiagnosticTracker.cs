@@ -366,16 +366,16 @@ public sealed class FirstFrameDiagnosticTracker
             {
                 stats = new PeriodicVideoStatsSnapshot(
                     Math.Max(0L, nowMs - _sessionStartMs),
-                    deltaRxVideoPackets: _rxVideoPackets - _lastStatsRxPackets,
-                    deltaAssembledFrames: _assembledVideoFrames - _lastStatsAssembledFrames,
-                    deltaDecodedFrames: _decodedVideoFrames - _lastStatsDecodedFrames,
-                    deltaDecodeFailures: _decodeFailures - _lastStatsDecodeFailures,
-                    totalRxVideoPackets: _rxVideoPackets,
-                    totalAssembledFrames: _assembledVideoFrames,
-                    totalDecodedFrames: _decodedVideoFrames,
-                    totalDecodeFailures: _decodeFailures,
-                    firstFrameReceived: _firstFrameMs >= 0,
-                    activeCodec: string.IsNullOrEmpty(_lastVideoConfigCodec) ? "none" : _lastVideoConfigCodec);
+                    IntervalRxPackets: _rxVideoPackets - _lastStatsRxPackets,
+                    IntervalAssembledFrames: _assembledVideoFrames - _lastStatsAssembledFrames,
+                    IntervalDecodedFrames: _decodedVideoFrames - _lastStatsDecodedFrames,
+                    IntervalDecodeFailures: _decodeFailures - _lastStatsDecodeFailures,
+                    TotalRxPackets: _rxVideoPackets,
+                    TotalAssembledFrames: _assembledVideoFrames,
+                    TotalDecodedFrames: _decodedVideoFrames,
+                    TotalDecodeFailures: _decodeFailures,
+                    FirstFrameReceived: _firstFrameMs >= 0,
+                    ActiveCodec: string.IsNullOrEmpty(_lastVideoConfigCodec) ? "none" : _lastVideoConfigCodec);
                 _lastStatsTickMs = nowMs;
                 _lastStatsRxPackets = _rxVideoPackets;
                 _lastStatsAssembledFrames = _assembledVideoFrames;

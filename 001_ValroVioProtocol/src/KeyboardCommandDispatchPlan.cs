@@ -6,9 +6,3 @@ public enum KeyboardDispatchActionKind
     KeyCode,
     NonAsciiText,
 }
-
-public readonly record struct KeyboardDispatchAction(
-    KeyboardDispatchActionKind Kind,
-    uint KeyCode = 0,
-    ulong Flags = 0,
-    string? Text = null);

@@ -92,6 +92,107 @@ public static class MinimalPngEncoder
         return sawIhdr && sawIdat && sawIend && off == png.Length && width > 0 && height > 0;
     }
 
+    /// <summary>
+    /// Encodes straight RGBA8 pixels (top row first) as a non-interlaced 8-bit PNG. A fully opaque
+    /// image is written as RGB (colour type 2), anything else as RGBA (colour type 6). Each row
+    /// takes the filter whose output has the smallest sum of absolute byte values.
+    /// </summary>
+    public static byte[] EncodeRgba(ReadOnlySpan<byte> rgba, int width, int height, CompressionLevel level = CompressionLevel.Optimal)
+    {
+        if (width <= 0 || height <= 0 || rgba.Length < (long)width * height * 4)
+            throw new ArgumentException("RGBA buffer does not match the image size");
+
+        bool opaque = true;
+        for (int i = 3; i < width * height * 4; i += 4)
+        {
+            if (rgba[i] != 0xFF) { opaque = false; break; }
+        }
+        int bpp = opaque ? 3 : 4;
+        int rowLen = width * bpp;
+
+        var prev = new byte[rowLen];
+        var cur = new byte[rowLen];
+        var candidates = new byte[5][];
+        for (int f = 0; f < 5; f++) candidates[f] = new byte[rowLen];
+
+        var idat = new MemoryStream();
+        using (var z = new ZLibStream(idat, level, leaveOpen: true))
+        {
+            for (int y = 0; y < height; y++)
+            {
+                var src = rgba.Slice(y * width * 4, width * 4);
+                if (opaque)
+                {
+                    for (int x = 0; x < width; x++)
+                    {
+                        cur[x * 3] = src[x * 4];
+                        cur[x * 3 + 1] = src[x * 4 + 1];
+                        cur[x * 3 + 2] = src[x * 4 + 2];
+                    }
+                }
+                else
+                {
+                    src.CopyTo(cur);
+                }
+
+                int best = 0;
+                long bestScore = long.MaxValue;
+                for (int f = 0; f < 5; f++)
+                {
+                    var outRow = candidates[f];
+                    long score = 0;
+                    for (int i = 0; i < rowLen; i++)
+                    {
+                        int a = i >= bpp ? cur[i - bpp] : 0;
+                        int b = prev[i];
+                        int c = i >= bpp ? prev[i - bpp] : 0;
+                        int predictor = f switch
+                        {
+                            1 => a,
+                            2 => b,
+                            3 => (a + b) >> 1,
+                            4 => Paeth(a, b, c),
+                            _ => 0,
+                        };
+                        byte v = (byte)(cur[i] - predictor);
+                        outRow[i] = v;
+                        score += v < 128 ? v : 256 - v;
+                    }
+                    if (score < bestScore) { bestScore = score; best = f; }
+                }
+
+                z.WriteByte((byte)best);
+                z.Write(candidates[best], 0, rowLen);
+                (prev, cur) = (cur, prev);
+            }
+        }
+
+        var ihdr = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(0, 4), width);
+        BinaryPrimitives.WriteInt32BigEndian(ihdr.AsSpan(4, 4), height);
+        ihdr[8] = 8;                          // bit depth
+        ihdr[9] = (byte)(opaque ? 2 : 6);     // colour type
+        // Compression, filter method and interlace stay 0.
+
+        var idatBytes = idat.GetBuffer().AsSpan(0, (int)idat.Length);
+        var output = new byte[PngSignature.Length + (12 + 13) + (12 + idatBytes.Length) + 12];
+        PngSignature.CopyTo(output, 0);
+        int offset = PngSignature.Length;
+        WriteChunk(output, ref offset, "IHDR"u8, ihdr);
+        WriteChunk(output, ref offset, "IDAT"u8, idatBytes);
+        WriteChunk(output, ref offset, "IEND"u8, ReadOnlySpan<byte>.Empty);
+        return output;
+    }
+
+    /// <summary>The PNG Paeth predictor: whichever of left, up and upper-left is closest to left + up - upper-left.</summary>
+    internal static int Paeth(int a, int b, int c)
+    {
+        int p = a + b - c;
+        int pa = Math.Abs(p - a), pb = Math.Abs(p - b), pc = Math.Abs(p - c);
+        if (pa <= pb && pa <= pc) return a;
+        return pb <= pc ? b : c;
+    }
+
     private static void WriteChunk(byte[] output, ref int offset, ReadOnlySpan<byte> type4, ReadOnlySpan<byte> data)
     {
         BinaryPrimitives.WriteUInt32BigEndian(output.AsSpan(offset, 4), (uint)data.Length);

@@ -140,10 +140,10 @@ public static class P2PAuthV3
         if (expectedContextId16.Length != ContextIdLength) return false;
 
         var ptRaw = datagram[5];
-        // Type must lie in the range Hello..Cancel, which assumes the enum values in between are
+        // Type must lie in the range Punch..LanHelloAck, which assumes the enum values in between are
         // contiguous.
-        if (ptRaw < (byte)P2PAuthPacketType.Hello ||
-            ptRaw > (byte)P2PAuthPacketType.Cancel)
+        if (ptRaw < (byte)P2PAuthPacketType.Punch ||
+            ptRaw > (byte)P2PAuthPacketType.LanHelloAck)
             return false;
 
         var roleRaw = datagram[6];

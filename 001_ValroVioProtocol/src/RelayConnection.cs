@@ -152,7 +152,7 @@ public sealed class RelayConnection : IDisposable
         var framed = ValroVioConstants.FramePayload(payload);
         var priority = isBulk
             ? ControlSendPriority.Bulk
-            : ControlSendPriority.Control;
+            : ControlSendPriority.High;
         // Envelopes pass through the priority queue, so Control messages can go ahead of Bulk
         // ones. The state is checked again when the item runs, because the connection may have
         // closed or been cancelled while it waited.

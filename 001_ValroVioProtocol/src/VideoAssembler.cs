@@ -40,8 +40,8 @@ public sealed class VideoAssembler
                 FrameID: header.FrameID,
                 Keyframe: false,
                 TimestampMicros: header.TimestampMicros,
-                Data: payload,
-                FecRecovered: false,
+                Payload: payload,
+                RecoveredByFEC: false,
                 IsMicAudio: true
             );
         }
@@ -53,8 +53,8 @@ public sealed class VideoAssembler
                 FrameID: header.FrameID,
                 Keyframe: false,
                 TimestampMicros: header.TimestampMicros,
-                Data: payload,
-                FecRecovered: false,
+                Payload: payload,
+                RecoveredByFEC: false,
                 IsMicAudio: false
             );
         }
@@ -211,8 +211,8 @@ public sealed class VideoAssembler
             FrameID: slot.FrameID,
             Keyframe: slot.Keyframe,
             TimestampMicros: slot.TimestampMicros,
-            Data: data,
-            FecRecovered: fec,
+            Payload: data,
+            RecoveredByFEC: fec,
             IsMicAudio: false
         );
     }

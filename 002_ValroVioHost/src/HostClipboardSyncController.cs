@@ -47,7 +47,7 @@ internal static class HostClipboardSyncController
             // One failed file cancels the whole incoming batch and removes its partial staging
             // folder.
             var (_, staging) = peer.State.Batches.CancelBatch(batchId);
-            peer.FileTransfer.CancelClipboardBatchAsync(batchId, removeStagingDir: true);
+            peer.FileTransfer.CancelClipboardBatchAsync(batchId, deleteStagingDirectory: true);
             if (!string.IsNullOrEmpty(staging)) TryDeleteDirectorySafe(staging);
         };
     }
@@ -88,7 +88,7 @@ internal static class HostClipboardSyncController
             HostLog.Warn($"[Clipboard] Dropped invalid or oversized inbound clipboard payload from peer={peer.PeerId}");
             return;
         }
-        if (clip.Kind == ClipboardPayloadKind.BinaryExpired) return;
+        if (clip.Kind == ClipboardPayloadKind.Unknown) return;
 
         // Payloads tagged "controlled" come from this host's own outbound sync. Applying one would
         // loop it back onto the clipboard.
@@ -132,7 +132,7 @@ internal static class HostClipboardSyncController
                 UpdateLastSequence();
                 break;
 
-            case ClipboardPayloadKind.Image:
+            case ClipboardPayloadKind.PngImage:
                 if (clip.BinaryData is null or []) return;
                 SetLastHash(clip.Sha256Hex);
                 UserSessionClipboardBridge.WritePngImage(clip.BinaryData);
@@ -175,7 +175,7 @@ internal static class HostClipboardSyncController
             && !string.Equals(previousBatchId, batchId, StringComparison.Ordinal))
         {
             var (_, staging) = peer.State.Batches.CancelBatch(previousBatchId);
-            await peer.FileTransfer.CancelClipboardBatchAsync(previousBatchId, removeStagingDir: true).ConfigureAwait(false);
+            await peer.FileTransfer.CancelClipboardBatchAsync(previousBatchId, deleteStagingDirectory: true).ConfigureAwait(false);
             if (!string.IsNullOrEmpty(staging)) TryDeleteDirectorySafe(staging);
         }
 
@@ -335,7 +335,7 @@ internal static class HostClipboardSyncController
                 break;
             }
 
-            case ClipboardPayloadKind.Image:
+            case ClipboardPayloadKind.PngImage:
             {
                 if (snapshot.BinaryData is null or []) return;
                 const int maxImageBytes = 1024 * 1024;
@@ -346,7 +346,7 @@ internal static class HostClipboardSyncController
                 }
                 var pngHash = CryptoSession.Sha256Hex(snapshot.BinaryData);
                 if (!TryClaimOutboundHash(pngHash)) return;
-                var payload = new ClipboardPayloadModel(ClipboardPayloadKind.Image, string.Empty, snapshot.BinaryData, pngHash, "controlled", ValroVioConstants.NowMicros());
+                var payload = new ClipboardPayloadModel(ClipboardPayloadKind.PngImage, string.Empty, snapshot.BinaryData, pngHash, "controlled", ValroVioConstants.NowMicros());
                 var body = payload.ToJsonObject();
                 foreach (var viewer in viewers)
                 {
@@ -514,7 +514,7 @@ internal static class HostClipboardSyncController
                             flow.DegradeToLegacyIfStalled(now);
                             decision = flow.NextSendDecision(read, now);
                         }
-                        if (decision.Kind == FileFlowDecisionKind.Send) break;
+                        if (decision.Kind == FileFlowDecisionKind.SendNow) break;
                         // Turn the delay into whole milliseconds and clamp it to 5–250 ms. For
                         // example, 0.0012 s becomes 2 ms and is raised to 5, and 3 s is cut to
                         // 250, so the loop polls again soon even if the estimate is off.

@@ -18,8 +18,8 @@ public static partial class Program
         List<WinDisplayInfo> displays,
         Action<int>? onMediaPort,
         Action? onFallbackTcp,
-        AccessCodeOptions opts,
-        UInt32 mac)
+        HostOptions opts,
+        string mac)
     {
         peer.LastSeenMs = Environment.TickCount64;
 
@@ -41,7 +41,7 @@ public static partial class Program
             await SendDisplayListIfNeededAsync(peer, displays);
             if (peer.SupportsWallpaper)
             {
-                _ = PushWallpaperToPeerAsync(peer);
+                PushWallpaperToPeerAsync(peer);
             }
         }
 
@@ -88,7 +88,7 @@ public static partial class Program
                 var authVer = authObj["authVersion"]?.GetValue<int>() ?? 2;
                 if (authVer == 3)
                 {
-                    await HandleAuthResponseV3Async(peer, authObj, throttleKey, opts, mac);
+                    await TryHandleAuthResponseV3Async(peer, authObj, opts, throttleKey, mac);
                     break;
                 }
 
@@ -119,7 +119,7 @@ public static partial class Program
                 HostLog.Warn($"[Auth] Accepting legacy v2 authResponse from peer={peer.PeerId} device=\"{peer.DeviceName}\" remote={peer.RemoteDescription} key={throttleKey}");
 
                 // Throttle pre-check before any expensive crypto work.
-                var throttleRemaining = SharedAuthThrottle.RetryAfterSeconds(throttleKey, AuthThrottleBucket.Session);
+                var throttleRemaining = SharedAuthThrottle.RetryAfterSeconds(throttleKey, AuthThrottleBucket.AccessCode);
                 if (throttleRemaining is int retryRemaining)
                 {
                     var throttleReason = AuthThrottle.FormatThrottleReason(retryRemaining);
@@ -160,7 +160,7 @@ public static partial class Program
 
                 if (!proofOk)
                 {
-                    SharedAuthThrottle.RecordFailure(throttleKey, AuthThrottleBucket.Session, isRelayPeer: peer.IsRelay);
+                    SharedAuthThrottle.RecordFailure(throttleKey, AuthThrottleBucket.AccessCode, isRelayPeer: peer.IsRelay);
                     HostLog.Warn($"[Auth] Rejected v2 peer={peer.PeerId} device=\"{peer.DeviceName}\" key={throttleKey} relay={peer.IsRelay}: invalid access code; closing in 300ms");
                     await peer.SendControlAsync(
                         "authResult",
@@ -177,7 +177,7 @@ public static partial class Program
                     break;
                 }
 
-                SharedAuthThrottle.RecordSuccess(throttleKey, AuthThrottleBucket.Session);
+                SharedAuthThrottle.RecordSuccess(throttleKey, AuthThrottleBucket.AccessCode);
 
                 var sessionId = BinaryPrimitives.ReadUInt32BigEndian(RandomNumberGenerator.GetBytes(4));
                 if (sessionId == 0u) sessionId = 1u;
@@ -201,7 +201,7 @@ public static partial class Program
                 }
                 catch (CryptographicException cryptoEx)
                 {
-                    SharedAuthThrottle.RecordFailure(throttleKey, AuthThrottleBucket.Crypto, isRelayPeer: peer.IsRelay);
+                    SharedAuthThrottle.RecordFailure(throttleKey, AuthThrottleBucket.ProtocolError, isRelayPeer: peer.IsRelay);
                     HostLog.Warn($"[Auth] Rejected v2 peer={peer.PeerId}: X25519 crypto error ({cryptoEx.Message})");
                     try { peer.ForceClose?.Invoke("cryptoError"); } catch { }
                 }
@@ -302,7 +302,7 @@ public static partial class Program
 
                 // 强制下一帧为 IDR：保证新客户端能立即拿到完整参考帧，
                 // 无需等待下一个自然 GOP 关键帧（最长 5 秒的画面冻结）。
-                SharedEncoder.RequestKeyframe(forceIDR: true);
+                SharedEncoder.RequestKeyframe(force: true);
                 CaptureWakeEvent.Set();
                 UpdateAdaptiveGopForActiveViewers();
 
@@ -477,7 +477,7 @@ public static partial class Program
                 peer.ActiveDisplayID = payload?["displayID"]?.GetValue<uint>() ?? displays[0].DisplayID;
                 _activeCaptureDisplayId = peer.ActiveDisplayID;
                 peer.SentVideoConfig = false;
-                SharedEncoder.RequestKeyframe(forceIDR: false);
+                SharedEncoder.RequestKeyframe(force: false);
                 break;
             }
             case "privacyScreen":
@@ -665,7 +665,7 @@ public static partial class Program
             case "sessionClosed":
             {
                 var reconnect = payload?["reconnect"]?.GetValue<bool>() ?? false;
-                peer.LeavingKind = reconnect ? ViewerLeavingKind.Reconnecting : ViewerLeavingKind.Closed;
+                peer.LeavingKind = reconnect ? ViewerLeavingKind.Background : ViewerLeavingKind.Explicit;
                 peer.DisconnectReason = "sessionClosed";
                 HostLog.Info($"[Session] Viewer {peer.PeerId} closed session cleanly (reconnect={reconnect}, leaving={peer.LeavingKind})");
                 peer.ForceClose?.Invoke("sessionClosed");

@@ -57,7 +57,7 @@ public static partial class Program
                     var client = await listener.AcceptTcpClientAsync(ct);
                     // Each viewer is handled on its own task so that a slow handshake never blocks
                     // later accepts.
-                    _ = Task.Run(() => HandleClientAsync(client, displays, opts, mac, ct), ct);
+                    _ = Task.Run(() => HandleClientAsync(client, lanUdpServer, displays, opts, mac, ct), ct);
                 }
                 catch (OperationCanceledException) { break; }
             }
@@ -138,7 +138,7 @@ public static partial class Program
 
                     switch (action.Kind)
                     {
-                        case P2PIncomingActionKind.LanHello:
+                        case P2PIncomingActionKind.LanHelloReceived:
                             if (action.ReplyAck != null)
                             {
                                 try
@@ -184,7 +184,7 @@ public static partial class Program
                                 HostLog.Info($"[LAN] Authenticated LAN_HELLO (v3) from different IP {srcEp} (tcp={peer.LanTcpRemoteIp}) for peer={peer.PeerId}; sent reverse PUNCH challenge");
                             }
                             break;
-                        case P2PIncomingActionKind.PunchAck:
+                        case P2PIncomingActionKind.PunchAckValidated:
                             // A PUNCH_ACK reaches this branch only after the tracker accepts it,
                             // which binds the reply address to the earlier reverse challenge.
                             peer.ValidatedLanUdpEndPoint = srcEp;
@@ -194,7 +194,7 @@ public static partial class Program
                             peer.DirectUdpLinkLabel = "LAN";
                             HostLog.Info($"[LAN] Validated reverse PUNCH_ACK from {srcEp} for peer={peer.PeerId} sid={sid}; UDP media latched");
                             break;
-                        case P2PIncomingActionKind.PunchChallenge:
+                        case P2PIncomingActionKind.PunchReceived:
                             if (action.ReplyAck != null)
                             {
                                 try
@@ -216,7 +216,7 @@ public static partial class Program
                                 }
                             }
                             break;
-                        case P2PIncomingActionKind.KeepAlive:
+                        case P2PIncomingActionKind.KeepaliveReceived:
                             if (action.ReplyAck != null)
                             {
                                 try
@@ -282,20 +282,7 @@ public static partial class Program
                 {
                     try
                     {
-                        await using var client = connectedPipe;
-                        // leaveOpen is true on reader and writer so that disposing either does not
-                        // close the pipe before the response is written; the pipe is disposed by
-                        // the await using above.
-                        using var reader = new StreamReader(client, Encoding.UTF8, false, 1024, true);
-                        var reqJson = await reader.ReadLineAsync();
-                        // A blank or missing request line closes the connection without a
-                        // response.
-                        if (string.IsNullOrWhiteSpace(reqJson)) return;
-
-                        var response = LocalHandlers.DispatchLocalCommand(reqJson, opts);
-
-                        await using var writer = new StreamWriter(client, Encoding.UTF8, 1024, true) { AutoFlush = true };
-                        await writer.WriteLineAsync(response);
+                        await HandleLocalStatusPipeClientAsync(connectedPipe, opts, ct);
                     }
                     catch (Exception ex)
                     {

@@ -246,8 +246,8 @@ public static partial class Program
                         else if (Win32DesktopInterop.IsInputDesktopNonDefault(out var lostDesk, out var lostErr))
                         {
                             HandleNonServiceLockStateChanged(
-                                isLocked: true,
-                                reason: $"DxgiLost(desk={lostDesk},err={lostErr})");
+                                locked: true,
+                                source: $"DxgiLost(desk={lostDesk},err={lostErr})");
                         }
                     }
                     else if (nv12 != null && SharedDxgi.Width > 0 && SharedDxgi.Height > 0)
@@ -314,8 +314,8 @@ public static partial class Program
                         && Win32DesktopInterop.IsInputDesktopNonDefault(out var gdiDesk, out var gdiErr))
                     {
                         HandleNonServiceLockStateChanged(
-                            isLocked: true,
-                            reason: $"GdiFailed(desk={gdiDesk},err={gdiErr})");
+                            locked: true,
+                            source: $"GdiFailed(desk={gdiDesk},err={gdiErr})");
                     }
                 }
 

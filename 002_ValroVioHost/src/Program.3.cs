@@ -123,7 +123,7 @@ public static partial class Program
 
                 var webrtcPackets = v.WebRtcPacketizer.PacketizeFrame(
                     frameId, encoded.AvccPayload, encoded.TimestampMicros, encoded.IsKeyframe,
-                    senderSendTimeMicros: 0, fecShardsOverride: 0);
+                    sessionID: 0, rsParityCount: 0);
                 var sentAll = true;
                 foreach (var p in webrtcPackets)
                 {
@@ -159,7 +159,7 @@ public static partial class Program
             if (tcpViewers.Count > 0)
             {
                 var tcpPackets = Packetizer.PacketizeFrame(
-                    frameId, encoded.AvccPayload, encoded.TimestampMicros, encoded.IsKeyframe, senderSendTimeMicros: 0, fecShardsOverride: 0);
+                    frameId, encoded.AvccPayload, encoded.TimestampMicros, encoded.IsKeyframe, sessionID: 0, rsParityCount: 0);
                 // The NACK cache holds one packetization per frame. When UDP viewers exist, the
                 // UDP packets (which include FEC) replace these in the cache below.
                 if (udpViewers.Count == 0)
@@ -244,7 +244,7 @@ public static partial class Program
                 }
 
                 var packets = Packetizer.PacketizeFrame(
-                    frameId, encoded.AvccPayload, encoded.TimestampMicros, encoded.IsKeyframe, senderSendTimeMicros: 0, fecShardsOverride: fecShards);
+                    frameId, encoded.AvccPayload, encoded.TimestampMicros, encoded.IsKeyframe, sessionID: 0, rsParityCount: fecShards);
 
                 // Track for NACK
                 NackCache[frameId] = packets;
@@ -523,7 +523,7 @@ public static partial class Program
         // viewer set without it.
         RecomputeStreamingParametersForActiveViewers();
         RestoreHostStateIfNoViewers(removedPeer: peer, disconnectReason: peer.DisconnectReason);
-        PublishRuntimeStatus(forceViewerUpdate: true);
+        PublishRuntimeStatus(true);
 
         if (notifyRelay && relay.IsOpen)
         {
@@ -536,7 +536,7 @@ public static partial class Program
                         ["type"] = "peerDisconnected",
                         ["sessionToken"] = token,
                         ["reason"] = reason
-                    }, ct, groupMedia: false);
+                    }, ct, isBulk: false);
                     HostLog.Info($"[Relay] Sent peerDisconnected peer={peer.PeerId} token={ShortToken(token)} reason={reason}");
                 }
                 catch (Exception ex)
@@ -567,7 +567,7 @@ public static partial class Program
             }
         }
         RestoreHostStateIfNoViewers(authenticatedPeer, "relayDisconnected");
-        PublishRuntimeStatus(forceViewerUpdate: true);
+        PublishRuntimeStatus(true);
     }
 
     /// <summary>Caches the latest wallpaper snapshot.</summary>

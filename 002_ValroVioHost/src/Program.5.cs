@@ -609,16 +609,16 @@ public static partial class Program
                 {
                     switch (action.Kind)
                     {
-                        case ValroVio.Protocol.KeyboardDispatchActionKind.KeyDown:
+                        case ValroVio.Protocol.KeyboardDispatchActionKind.SendKeyDown:
                             Win32Native.SendKey(action.KeyCode, true, preferScanCode);
                             break;
-                        case ValroVio.Protocol.KeyboardDispatchActionKind.KeyUp:
+                        case ValroVio.Protocol.KeyboardDispatchActionKind.SendKeyUp:
                             Win32Native.SendKey(action.KeyCode, false, preferScanCode);
                             break;
-                        case ValroVio.Protocol.KeyboardDispatchActionKind.ApplyModifierChange:
+                        case ValroVio.Protocol.KeyboardDispatchActionKind.ApplyModifierFlags:
                             Win32Native.ApplyModifierFlags(action.KeyCode, action.Flags, preferScanCode);
                             break;
-                        case ValroVio.Protocol.KeyboardDispatchActionKind.Unicode:
+                        case ValroVio.Protocol.KeyboardDispatchActionKind.SendUnicodeText:
                             // Empty Unicode text is skipped.
                             if (!string.IsNullOrEmpty(action.Text))
                                 Win32Native.SendUnicodeText(action.Text, preferScanCode);

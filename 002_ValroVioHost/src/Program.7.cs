@@ -292,36 +292,36 @@ public static partial class Program
                     RemoteDescription = relayLabel + "#" + tokenPrefix,
                     IsRelay = true,
                     RelaySessionToken = token,
+                    Crypto = new CryptoSession("controlled"),
+                    Nonce = RandomNumberGenerator.GetBytes(32),
+                    SendRawControlAsync = raw => Relay.SendEnvelopeAsync(new JsonObject
+                    {
+                        ["type"] = "controlData",
+                        ["sessionToken"] = token,
+                        ["payload"] = Convert.ToBase64String(raw),
+                    }, Ct, false),
+                    SendMediaDatagramAsync = dg =>
+                    {
+                        // The direct P2P path is tried first for every datagram. The relay envelope is
+                        // only the fallback when TrySendDirectDatagram returns false.
+                        if (ActiveP2p.TrySendDirectDatagram(token, dg))
+                        {
+                            return Task.CompletedTask;
+                        }
+                        return Relay.SendEnvelopeAsync(new JsonObject
+                        {
+                            ["type"] = "mediaData",
+                            ["sessionToken"] = token,
+                            ["payload"] = Convert.ToBase64String(dg),
+                        }, Ct, false);
+                    },
                 };
                 // Every relay peer starts on TCP media. OnTransportPathChanged flips this only
                 // when a direct UDP path comes up.
                 peer.IsTcpMedia = true;
                 peer.DeviceName = peerName;
-                peer.Crypto = new CryptoSession("controlled");
-                peer.Nonce = RandomNumberGenerator.GetBytes(32);
                 // Assumes at least one display exists; Displays[0] throws on an empty list.
                 peer.ActiveDisplayID = Displays[0].DisplayID;
-                peer.SendRawControlAsync = raw => Relay.SendEnvelopeAsync(new JsonObject
-                {
-                    ["type"] = "controlData",
-                    ["sessionToken"] = token,
-                    ["payload"] = Convert.ToBase64String(raw),
-                }, Ct, false);
-                peer.SendMediaDatagramAsync = dg =>
-                {
-                    // The direct P2P path is tried first for every datagram. The relay envelope is
-                    // only the fallback when TrySendDirectDatagram returns false.
-                    if (ActiveP2p.TrySendDirectDatagram(token, dg))
-                    {
-                        return Task.CompletedTask;
-                    }
-                    return Relay.SendEnvelopeAsync(new JsonObject
-                    {
-                        ["type"] = "mediaData",
-                        ["sessionToken"] = token,
-                        ["payload"] = Convert.ToBase64String(dg),
-                    }, Ct, false);
-                };
                 peer.SendMediaBatchAsync = batch => Relay.SendMediaBatchAsync(token, batch, Ct);
                 peer.TrySendFastControl = scDatagram => ActiveP2p.TrySendDirectDatagram(token, scDatagram);
                 peer.ForceClose = reason => CloseRelayPeer(Relay, ActiveP2p, RelayPeers, token, reason, true, Ct);
@@ -375,7 +375,7 @@ public static partial class Program
                     }
                     // Base64 is decoded before queuing, so a malformed payload drops only that
                     // frame. Processing itself runs in order on the peer's inbound worker.
-                    peer.EnqueueInbound(() => ProcessPeerControlFrameAsync(peer, rawFrame, Opts, Displays, Mac, null, null));
+                    peer.EnqueueInbound(() => HandleViewerSecureFrameAsync(peer, rawFrame, Displays, null, null, Opts, Mac));
                 }
                 else if (token != null)
                 {

@@ -13,9 +13,6 @@ using System.Linq;
 using SIPSorcery.Net;
 using ValroVio.Protocol;
 using System.Text.Encodings.Web;
-using Windows.Win32;
-using Windows.Win32.Foundation;
-using Windows.Win32.UI.WindowsAndMessaging;
 using IOPath = System.IO.Path;
 
 namespace ValroVio.Host;
@@ -92,9 +89,9 @@ public static partial class Program
                 // with an empty body, so anything shorter cannot be a sealed message.
                 if (clientPub == null || clientPub.Length != 32 || encryptedAuth == null || encryptedAuth.Length < 16)
                 {
-                    // Failures before decryption go to the Anonymous bucket, because no credential
+                    // Failures before decryption go to the ProtocolError bucket, because no credential
                     // has been tried yet.
-                    SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.Anonymous, peer.IsRelay);
+                    SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.ProtocolError, peer.IsRelay);
                     HostLog.Warn($"[AuthV3] Malformed outer authResponse from peer={peer.PeerId} key={addressKey}; closing");
                     try
                     {
@@ -106,7 +103,7 @@ public static partial class Program
                 }
                 else if (!X25519.TryComputeSharedSecret(peer.Crypto.PrivateKey, clientPub, out byte[] shared) || shared == null)
                 {
-                    SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.Anonymous, peer.IsRelay);
+                    SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.ProtocolError, peer.IsRelay);
                     HostLog.Warn($"[AuthV3] Rejected low-order X25519 clientPublicKey from peer={peer.PeerId} key={addressKey}");
                     try
                     {
@@ -143,7 +140,7 @@ public static partial class Program
                         }
                         if (obj == null)
                         {
-                            SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.Anonymous, peer.IsRelay);
+                            SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.ProtocolError, peer.IsRelay);
                             HostLog.Warn($"[AuthV3] Failed to decrypt/parse encryptedAuth from peer={peer.PeerId} key={addressKey}");
                             // From here on kAuth exists, so rejects are sent encrypted and the
                             // viewer can show the reason. Before this point the connection could
@@ -189,7 +186,7 @@ public static partial class Program
                             // rejected here as a format error.
                             if (proof == null || proof.Length != 32)
                             {
-                                SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.Anonymous, peer.IsRelay);
+                                SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.ProtocolError, peer.IsRelay);
                                 HostLog.Warn($"[AuthV3] Missing/invalid proof length from peer={peer.PeerId} method={method}");
                                 await SendV3RejectAsync(peer, kAuth, aad, "cryptoError", "认证凭证格式无效", mac);
                             }
@@ -205,7 +202,7 @@ public static partial class Program
                                     {
                                         if (!(method == "none"))
                                         {
-                                            SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.Anonymous, peer.IsRelay);
+                                            SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.ProtocolError, peer.IsRelay);
                                             await SendV3RejectAsync(peer, kAuth, aad, "cryptoError", "不支持的认证方式", mac);
                                         }
                                         else if (peer.ChallengeRequiresAccessCode || _hostSettings.TrustedDevicesOnly)
@@ -235,14 +232,14 @@ public static partial class Program
                                                 ["hostCapabilities"] = BuildHostCapabilities(mac),
                                                 ["hostInfo"] = WindowsHostInfoCollector.GetCached().ToJsonObject()
                                             }, shared, Array.Empty<byte>(), aad, grantSessionId).ConfigureAwait(continueOnCapturedContext: false);
-                                            if (authV3GrantEstablishResult.Status != AuthV3GrantEstablishStatus.Success)
+                                            if (authV3GrantEstablishResult.Status != AuthV3GrantEstablishStatus.Succeeded)
                                             {
                                                 HostLog.Warn($"[AuthV3] method=none establish/send aborted peer={peer.PeerId} status={authV3GrantEstablishResult.Status}: {authV3GrantEstablishResult.Exception?.Message ?? "disposed"}");
-                                                // Only CryptoFailure still has a usable channel for
+                                                // Only EstablishFailed still has a usable channel for
                                                 // an encrypted reject. Any other non-success status
                                                 // means the send failed or the peer was disposed, so
                                                 // the peer is closed instead.
-                                                if (authV3GrantEstablishResult.Status == AuthV3GrantEstablishStatus.CryptoFailure)
+                                                if (authV3GrantEstablishResult.Status == AuthV3GrantEstablishStatus.EstablishFailed)
                                                 {
                                                     await SendV3RejectAsync(peer, kAuth, aad, "cryptoError", "会话密钥协商失败", mac);
                                                 }
@@ -254,7 +251,7 @@ public static partial class Program
                                             else
                                             {
                                                 SharedAuthThrottle.RecordSuccess(addressKey, AuthThrottleBucket.AccessCode);
-                                                PublishRuntimeStatus(clientsChanged: true);
+                                                PublishRuntimeStatus(true);
                                             }
                                         }
                                     }
@@ -315,20 +312,20 @@ public static partial class Program
                                                         ["hostInfo"] = WindowsHostInfoCollector.GetCached().ToJsonObject()
                                                     }, shared, inner, aad, sessionId, _trustedDeviceStore, peer.ChallengeRequiresAccessCode && _trustedDeviceStore != null, replacesId, delegate(TrustedDeviceGrant g)
                                                     {
-                                                        peer.AuthenticatedTrustedDeviceId = g.TrustedDeviceId;
+                                                        peer.AuthenticatedTrustedDeviceId = g.TrustedDeviceID;
                                                     }).ConfigureAwait(continueOnCapturedContext: false);
                                                     // A precheck failure, such as the store being full,
                                                     // is reported before any grant is saved. The
                                                     // fallback message gives the limit as 64 devices.
-                                                    if (sendResult.Status == AuthV3GrantEstablishStatus.TrustedDevicePrecheckFailed)
+                                                    if (sendResult.Status == AuthV3GrantEstablishStatus.GrantLimitReached)
                                                     {
                                                         HostLog.Warn("[AuthV3] Rejected pairing for peer=" + peer.PeerId + ": " + sendResult.ErrorCode);
                                                         await SendV3RejectAsync(peer, kAuth, aad, sendResult.ErrorCode ?? "trustedDeviceLimitReached", sendResult.ErrorReason ?? "主机已信任设备已达上限（64 台），请在主机设置中撤销不再使用的设备后再试", mac);
                                                     }
-                                                    else if (sendResult.Status != AuthV3GrantEstablishStatus.Success)
+                                                    else if (sendResult.Status != AuthV3GrantEstablishStatus.Succeeded)
                                                     {
                                                         HostLog.Warn($"[AuthV3] accessCode establish/send aborted peer={peer.PeerId} status={sendResult.Status} (no orphan grant persisted): {sendResult.Exception?.Message ?? "disposed"}");
-                                                        if (sendResult.Status == AuthV3GrantEstablishStatus.CryptoFailure)
+                                                        if (sendResult.Status == AuthV3GrantEstablishStatus.EstablishFailed)
                                                         {
                                                             await SendV3RejectAsync(peer, kAuth, aad, "cryptoError", "会话密钥协商失败", mac);
                                                         }
@@ -341,7 +338,7 @@ public static partial class Program
                                                     {
                                                         SharedAuthThrottle.RecordSuccess(addressKey, AuthThrottleBucket.AccessCode);
                                                         HostLog.Info($"[AuthV3] Accepted accessCode peer={peer.PeerId} sessionID={sessionId} grantedAccess={peer.AccessMode}");
-                                                        PublishRuntimeStatus(clientsChanged: true);
+                                                        PublishRuntimeStatus(true);
                                                     }
                                                 }
                                             }
@@ -396,11 +393,11 @@ public static partial class Program
                                             ["hostCapabilities"] = BuildHostCapabilities(mac),
                                             ["hostInfo"] = WindowsHostInfoCollector.GetCached().ToJsonObject()
                                         }, shared, storedSecret, aad, sessionId).ConfigureAwait(continueOnCapturedContext: false);
-                                        if (sendResult.Status != AuthV3GrantEstablishStatus.Success)
+                                        if (sendResult.Status != AuthV3GrantEstablishStatus.Succeeded)
                                         {
                                             peer.AuthenticatedTrustedDeviceId = null;
                                             HostLog.Warn($"[AuthV3] trustedDevice establish/send aborted peer={peer.PeerId} status={sendResult.Status}: {sendResult.Exception?.Message ?? "disposed"}");
-                                            if (sendResult.Status == AuthV3GrantEstablishStatus.CryptoFailure)
+                                            if (sendResult.Status == AuthV3GrantEstablishStatus.EstablishFailed)
                                             {
                                                 await SendV3RejectAsync(peer, kAuth, aad, "cryptoError", "会话密钥协商失败", mac);
                                             }
@@ -413,7 +410,7 @@ public static partial class Program
                                         {
                                             SharedAuthThrottle.RecordSuccess(addressKey, AuthThrottleBucket.TrustedDevice);
                                             HostLog.Info($"[AuthV3] Accepted trustedDevice peer={peer.PeerId} device=\"{matchedRecord?.DeviceName ?? peer.DeviceName}\" sessionID={sessionId}");
-                                            PublishRuntimeStatus(clientsChanged: true);
+                                            PublishRuntimeStatus(true);
                                         }
                                     }
                                     finally

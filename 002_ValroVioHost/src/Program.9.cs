@@ -14,7 +14,7 @@ public static partial class Program
     /// </summary>
     private static async Task HandleLanViewerAsync(
         CancellationToken ct,
-        UdpClient lanUdpServer,
+        UdpClient? lanUdpServer,
         TcpClient client,
         List<WinDisplayInfo> displays,
         HostOptions opts,
@@ -31,9 +31,9 @@ public static partial class Program
         var useTcpTunnel = false;
         using var legacyUdpSender = new UdpClient();
 
-        // The lambdas read peerRef, not peer, because peer is still being built when they are
-        // created; peerRef is assigned right after construction.
-        ViewerPeer? peerRef = null;
+        // The session's media send reads peerRef, not peer, because peer is still being built when
+        // it is handed over; peerRef is assigned right after construction.
+        var session = new LanPeerSession(client, lanUdpServer, legacyUdpSender, remoteIp, peerMediaPort, useTcpTunnel);
         var remoteDescription = client.Client.RemoteEndPoint?.ToString() ?? "lan";
         var peer = new ViewerPeer
         {
@@ -45,16 +45,14 @@ public static partial class Program
             Nonce = RandomNumberGenerator.GetBytes(32),
             ActiveDisplayID = displays[0].DisplayID,
             SendRawControlAsync = frame => SendLanControlFrameAsync(stream, sendLock, frame, ct),
-            SendMediaDatagramAsync = datagram => SendLanMediaDatagramAsync(
-                peerRef, datagram, lanUdpServer, legacyUdpSender, remoteIp, peerMediaPort, useTcpTunnel, stream, sendLock, ct),
+            SendMediaDatagramAsync = session.SendMediaDatagramAsync,
         };
-        peerRef = peer;
-        // The callback writes peerMediaPort and useTcpTunnel by ref, and the media send lambda
-        // captured those same locals, so later datagrams use the port and tunnel choice agreed
-        // during auth.
-        peer.OnAuthEstablished = (mediaPort, tunnelKey) =>
-            ApplyLanAuthEstablished(peerRef, mediaPort, tunnelKey, ref peerMediaPort, ref useTcpTunnel);
-        peer.ForceClose = reason => ForceCloseLanViewer(peerRef, client, reason);
+        session.peer = session.peerRef = peer;
+        // The session holds peerMediaPort and useTcpTunnel; the hello and fallback callbacks below
+        // write them and the media send reads them, so later datagrams use the port and tunnel
+        // choice agreed during the handshake.
+        peer.OnAuthEstablished = session.OnAuthEstablished;
+        peer.ForceClose = session.ForceClose;
         ActiveViewers[peer.PeerId] = peer;
         HostLog.Info($"[LAN] Viewer {peer.PeerId} connected from {client.Client.RemoteEndPoint}");
 
@@ -86,14 +84,14 @@ public static partial class Program
                         break;
                     }
 
-                    await ProcessPeerControlFrameAsync(
+                    await HandleViewerSecureFrameAsync(
                         peer,
                         frame,
-                        opts,
                         displays,
-                        mac,
-                        shards => ApplyLanFecParityShards(peerRef, shards),
-                        () => OnLanDisplayTopologyChanged(peerRef));
+                        session.SetPeerMediaPort,
+                        session.SwitchToTcpTunnel,
+                        opts,
+                        mac);
                 }
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)

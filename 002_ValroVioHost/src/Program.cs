@@ -324,10 +324,10 @@ public static partial class Program
 
             byte[] wire = Packetizer.PacketizeAudioFrame(
                 frameID: audioId,
-                pcm16Data: pcm16,
-                timestampMicros: ts,
+                payload: pcm16,
+                tsMicros: ts,
                 sessionID: v.SessionID,
-                micAudio: false);
+                isMic: false);
             try
             {
                 // The WebRTC path is tried first; the encrypted datagram path is used only when it
@@ -526,22 +526,22 @@ public static partial class Program
         // The event is deep-cloned because it is executed later on the input thread while the
         // caller may still hold or change the original JsonObject.
         var clone = ev.DeepClone().AsObject();
-        EnqueueInputWork(new InputWorkItem(InputWorkKind.InputEvent, clone, activeDisplayId));
+        EnqueueInputWork(new InputWorkItem(InputWorkKind.InputEvent, clone, activeDisplayId, null!, null!, null!));
     }
 
     private static void EnqueueSystemCommand(string action, string path, string allowedRoot)
     {
-        EnqueueInputWork(new InputWorkItem(InputWorkKind.SystemCommand, path: path, action: action, allowedRoot: allowedRoot));
+        EnqueueInputWork(new InputWorkItem(InputWorkKind.SystemCommand, null!, 0, action, path, allowedRoot));
     }
 
     private static void EnqueueReleaseAllInputs()
     {
-        EnqueueInputWork(new InputWorkItem(InputWorkKind.ReleaseAllInputs));
+        EnqueueInputWork(new InputWorkItem(InputWorkKind.ReleaseAllInputs, null!, 0, null!, null!, null!));
     }
 
     private static void EnqueueCheckStuckMouseButtons()
     {
-        EnqueueInputWork(new InputWorkItem(InputWorkKind.CheckStuckMouseButtons));
+        EnqueueInputWork(new InputWorkItem(InputWorkKind.CheckStuckMouseButtons, null!, 0, null!, null!, null!));
     }
 
     // Synchronously request the input thread to rebind to the current input
@@ -549,7 +549,7 @@ public static partial class Program
     private static void RequestInputThreadRebindAndWait(int timeoutMs = 80)
     {
         using var done = new ManualResetEventSlim(false);
-        EnqueueInputWork(new InputWorkItem(InputWorkKind.RebindDesktop, doneSignal: done));
+        EnqueueInputWork(new InputWorkItem(InputWorkKind.RebindDesktop, null!, 0, null!, null!, null!, done));
         // The wait result is ignored: after the timeout the caller carries on whether or not the
         // rebind ran. The event is disposed on return, so a late Set from the input thread may
         // reach a disposed object, which the input thread's catch absorbs.

@@ -260,22 +260,22 @@ public static class UserSessionClipboardBridge
 
     public static bool WriteText(string text)
     {
-        return WriteClipboard(new ClipboardSnapshot(ClipboardPayloadKind.Text, text ?? string.Empty));
+        return WriteClipboard(new ClipboardSnapshot(ClipboardPayloadKind.Text, text ?? string.Empty, null, null, 0));
     }
 
     public static bool WriteRtf(byte[] rtfBytes, string plainFallback)
     {
-        return WriteClipboard(new ClipboardSnapshot(ClipboardPayloadKind.Rtf, plainFallback ?? string.Empty, binaryData: rtfBytes));
+        return WriteClipboard(new ClipboardSnapshot(ClipboardPayloadKind.Rtf, plainFallback ?? string.Empty, rtfBytes, null, 0));
     }
 
     public static bool WritePngImage(byte[] pngBytes)
     {
-        return WriteClipboard(new ClipboardSnapshot(ClipboardPayloadKind.ImagePng, string.Empty, binaryData: pngBytes));
+        return WriteClipboard(new ClipboardSnapshot(ClipboardPayloadKind.PngImage, string.Empty, pngBytes, null, 0));
     }
 
     public static bool WriteFiles(IReadOnlyList<string> filePaths)
     {
-        return WriteClipboard(new ClipboardSnapshot(ClipboardPayloadKind.Files, string.Empty, filePaths: filePaths));
+        return WriteClipboard(new ClipboardSnapshot(ClipboardPayloadKind.Files, string.Empty, null, filePaths, 0));
     }
 
     /// <summary>
@@ -343,7 +343,7 @@ public static class UserSessionClipboardBridge
                             files.Add(p!);
                     }
                 }
-                var ok = WriteClipboardDirect(new ClipboardSnapshot(kind, plain, binary, files));
+                var ok = WriteClipboardDirect(new ClipboardSnapshot(kind, plain, binary, files, 0));
                 File.WriteAllText(ipcFilePath + ".res", ok ? "1" : "0", Encoding.ASCII);
                 return ok ? 0 : 1;
             }
@@ -408,7 +408,7 @@ public static class UserSessionClipboardBridge
                     var paths = Win32DropFilesCodec.ParseDropFilesBlob(blob);
                     if (paths.Count > 0)
                     {
-                        return new ClipboardSnapshot(ClipboardPayloadKind.Files, string.Empty, filePaths: paths, sequenceNumber: seq);
+                        return new ClipboardSnapshot(ClipboardPayloadKind.Files, string.Empty, null, paths, seq);
                     }
                 }
             }
@@ -423,7 +423,7 @@ public static class UserSessionClipboardBridge
                     // Images are re-encoded so the PNG stays within 1 MiB (1048576 bytes).
                     var capped = ClipboardImageCodec.FitToPngCap(png, pngInput: true, 1048576);
                     if (capped is { Length: > 0 })
-                        return new ClipboardSnapshot(ClipboardPayloadKind.ImagePng, string.Empty, binaryData: capped, sequenceNumber: seq);
+                        return new ClipboardSnapshot(ClipboardPayloadKind.PngImage, string.Empty, capped, null, seq);
                 }
             }
 
@@ -436,7 +436,7 @@ public static class UserSessionClipboardBridge
                 {
                     var capped = ClipboardImageCodec.FitToPngCap(dib, pngInput: false, 1048576);
                     if (capped is { Length: > 0 })
-                        return new ClipboardSnapshot(ClipboardPayloadKind.ImagePng, string.Empty, binaryData: capped, sequenceNumber: seq);
+                        return new ClipboardSnapshot(ClipboardPayloadKind.PngImage, string.Empty, capped, null, seq);
                 }
             }
 
@@ -447,7 +447,7 @@ public static class UserSessionClipboardBridge
                 {
                     var capped = ClipboardImageCodec.FitToPngCap(dib, pngInput: false, 1048576);
                     if (capped is { Length: > 0 })
-                        return new ClipboardSnapshot(ClipboardPayloadKind.ImagePng, string.Empty, binaryData: capped, sequenceNumber: seq);
+                        return new ClipboardSnapshot(ClipboardPayloadKind.PngImage, string.Empty, capped, null, seq);
                 }
             }
 
@@ -469,9 +469,9 @@ public static class UserSessionClipboardBridge
                             : string.Empty;
                         // The plain text sent along with RTF is limited to 256 KiB (262144 bytes)
                         // of UTF-8.
-                        if (!ClipboardPayloadGuard.IsTextWithinLimit(plain, ref textByteCount, 262144))
+                        if (!ClipboardPayloadGuard.IsTextWithinLimit(plain, out textByteCount, 262144))
                             plain = TruncateUtf8(plain, 262144);
-                        return new ClipboardSnapshot(ClipboardPayloadKind.Rtf, plain, binaryData: trimmed, sequenceNumber: seq);
+                        return new ClipboardSnapshot(ClipboardPayloadKind.Rtf, plain, trimmed, null, seq);
                     }
                 }
             }
@@ -480,7 +480,7 @@ public static class UserSessionClipboardBridge
             {
                 var t = ReadUnicodeTextCore();
                 if (!string.IsNullOrEmpty(t))
-                    return new ClipboardSnapshot(ClipboardPayloadKind.Text, t, sequenceNumber: seq);
+                    return new ClipboardSnapshot(ClipboardPayloadKind.Text, t, null, null, seq);
             }
 
             return null;
@@ -527,7 +527,7 @@ public static class UserSessionClipboardBridge
                         ok |= SetUnicodeTextCore(snapshot.Text!);
                     return ok;
                 }
-                case ClipboardPayloadKind.ImagePng:
+                case ClipboardPayloadKind.PngImage:
                 {
                     if (snapshot.BinaryData is null or { Length: 0 })
                         return false;
@@ -675,7 +675,7 @@ public static class UserSessionClipboardBridge
                 return null;
             var kind = ClipboardPayloadModel.ParseKind(doc["kind"]?.GetValue<string?>());
             // An unknown or missing kind is treated as an empty clipboard.
-            if (kind == ClipboardPayloadKind.None)
+            if (kind == ClipboardPayloadKind.Unknown)
                 return null;
             var txt = doc["text"]?.GetValue<string?>() ?? string.Empty;
             var seq = (uint)(doc["seq"]?.GetValue<uint>() ?? 0u);

@@ -23,7 +23,7 @@ public sealed partial class MainWindow : Window
     {
         // Builds one card per saved host; everything the card's buttons and menu touch is this
         // same entry object, so edits persist through _settings.Save().
-        Border card = BrandTheme.CreateCard(cornerRadius: 18, padding: new Thickness(12));
+        Border card = BrandTheme.CreateCard(radius: 18, padding: new Thickness(12));
         card.Width = 248;
         card.Margin = new Thickness(0, 0, 14, 14);
 
@@ -226,7 +226,7 @@ public sealed partial class MainWindow : Window
             // through this refresh.
             RefreshDevicesGrid();
             ShowToast("已移除设备记录");
-        }, isDestructive: true));
+        }, danger: true));
         card.ContextMenu = deviceMenu;
         return card;
     }
@@ -236,12 +236,13 @@ public sealed partial class MainWindow : Window
     {
         // The field starts with the nickname, else the host name, else empty, so the user edits
         // what is currently shown.
-        ShowInputModal(
+        ShowModal(
             title: "设置设备备注",
             subtitle: $"为 {entry.DisplaySubtitle} 设置更容易辨认的名称（留空则恢复真实主机名）",
-            initialValue: entry.CustomNickname ?? entry.HostName ?? "",
-            allowTypePicker: false,
-            confirmTitle: "保存",
+            message: "",
+            placeholder: "",
+            getText: () => ModalInputBox?.Text ?? "",
+            confirmText: "保存",
             onConfirm: name =>
             {
                 // Whitespace-only input clears the nickname to null, which brings the real host
@@ -251,6 +252,11 @@ public sealed partial class MainWindow : Window
                 RefreshDevicesGrid();
                 ShowToast("已更新设备备注");
             });
+        if (ModalInputBox is { } box)
+        {
+            box.Text = entry.CustomNickname ?? entry.HostName ?? "";
+            box.SelectAll();
+        }
     }
 
     // -------- 会话阶段：视频显示区与悬浮层 --------
@@ -443,7 +449,7 @@ public sealed partial class MainWindow : Window
             Foreground = BrandTheme.Lime,
             BorderThickness = new Thickness(0)
         };
-        Button clipCancelButton = BrandTheme.CreateQuietButton("取消", 24, 11.5, isAccent: false);
+        Button clipCancelButton = BrandTheme.CreateQuietButton("取消", 24, 11.5);
         clipCancelButton.Padding = new Thickness(10, 0, 10, 0);
         clipCancelButton.Click += (_, _) =>
         {

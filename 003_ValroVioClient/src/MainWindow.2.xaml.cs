@@ -32,7 +32,7 @@ public sealed partial class MainWindow : Window
         foreach (var item in list)
         {
             var row = BrandTheme.CreateCard(radius: 12,
-                padding: new Thickness(12), fill: BrandTheme.Raised);
+                padding: new Thickness(12), bg: BrandTheme.Raised);
             row.Margin = new Thickness(0, 0, 0, 8);
 
             var stack = new StackPanel();
@@ -362,7 +362,7 @@ public sealed partial class MainWindow : Window
                 // On connect, the diagnosis is reset to a waiting state until the first frame
                 // arrives.
                 ApplyFirstFrameDiagnosis(new FirstFrameDiagnosis(
-                    FirstFrameDiagnosisKind.None,
+                    FirstFrameDiagnosisKind.Waiting,
                     "正在等待远端首帧画面…",
                     string.Empty,
                     Array.Empty<string>(),
@@ -411,7 +411,7 @@ public sealed partial class MainWindow : Window
         });
 
         _session.HostIdentityChanged += ev => Dispatcher.Invoke(() =>
-            ShowIdentityChangedModal(ev));
+            ShowHostIdentityMismatchModal(ev));
 
         _session.AuthRejected += (errorCode, reason) => Dispatcher.Invoke(() =>
         {
@@ -603,4 +603,287 @@ public sealed partial class MainWindow : Window
 
     private async void Stage_StylusUp(object sender, System.Windows.Input.StylusEventArgs e)
         => await SendStylusAsync("penUp", e);
+
+    /// <summary>
+    /// Fills the stage hint from the first-frame tracker: title, detail, suggestions and the
+    /// buttons the diagnosis allows. A rendered first frame hides the hint.
+    /// </summary>
+    private void ApplyFirstFrameDiagnosis(FirstFrameDiagnosis diag)
+    {
+        if (diag.Kind == FirstFrameDiagnosisKind.FirstFrameRendered)
+        {
+            _stageHintPanel.Visibility = Visibility.Collapsed;
+            return;
+        }
+
+        _stageHintText.Text = diag.Title;
+        _stageHintText.Foreground = diag.Kind == FirstFrameDiagnosisKind.Waiting ? BrandTheme.Muted : BrandTheme.Amber;
+        _stageHintDetail.Text = diag.Detail;
+        _stageHintDetail.Visibility = string.IsNullOrWhiteSpace(diag.Detail) ? Visibility.Collapsed : Visibility.Visible;
+
+        _stageHintSuggestions.Children.Clear();
+        foreach (string suggestion in diag.Suggestions)
+        {
+            _stageHintSuggestions.Children.Add(new TextBlock
+            {
+                Text = "· " + suggestion,
+                FontSize = 12.5,
+                Foreground = BrandTheme.Soft,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 2, 0, 2)
+            });
+        }
+        _stageHintSuggestions.Visibility = diag.Suggestions.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
+
+        _stageBtnDisableHdr.Visibility = diag.CanDisableHdrAndRetry ? Visibility.Visible : Visibility.Collapsed;
+        _stageBtnKeyframe.Visibility = diag.CanRequestKeyframe ? Visibility.Visible : Visibility.Collapsed;
+        _stageBtnExportLog.Visibility = diag.CanExportLog ? Visibility.Visible : Visibility.Collapsed;
+        bool hasActions = diag.CanDisableHdrAndRetry || diag.CanRequestKeyframe || diag.CanExportLog;
+        _stageHintActionsRow.Visibility = hasActions ? Visibility.Visible : Visibility.Collapsed;
+        // As plain text the hint lets input through to the video; with buttons it must take clicks.
+        _stageHintPanel.IsHitTestVisible = hasActions;
+        _stageHintPanel.Visibility = Visibility.Visible;
+    }
+
+    // ---------- 键盘：F11 本地全屏，其余按键转发到远端 ----------
+
+    /// <summary>macOS caps-lock flag, beside KeyboardInputDispatcher's modifier flags (same layout).</summary>
+    private const ulong CapsLockFlag = 0x0001_0000;
+
+    /// <summary>Keys go to the remote only on the stage of a live session with no modal open.</summary>
+    private bool IsRemoteKeyboardActive =>
+        _session.IsConnected && _stageRoot.Visibility == Visibility.Visible &&
+        _modalOverlay.Visibility != Visibility.Visible;
+
+    private async void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
+    {
+        if (!IsRemoteKeyboardActive) return;
+        // Alt combinations and F10 arrive as Key.System with the real key in SystemKey.
+        Key key = e.Key == Key.System ? e.SystemKey : e.Key;
+        // Handled, so Tab, Alt and the arrows act on the remote instead of moving local focus.
+        e.Handled = true;
+        if (key == Key.F11)
+        {
+            if (!e.IsRepeat) ToggleFullscreen();
+            return;
+        }
+        await SendKeyInputAsync(key, isDown: true);
+    }
+
+    private async void MainWindow_PreviewKeyUp(object sender, KeyEventArgs e)
+    {
+        if (!IsRemoteKeyboardActive) return;
+        Key key = e.Key == Key.System ? e.SystemKey : e.Key;
+        e.Handled = true;
+        if (key == Key.F11) return;
+        await SendKeyInputAsync(key, isDown: false);
+    }
+
+    /// <summary>
+    /// Mapped keys go as keyDown/keyUp with macOS key codes and the current modifier flags;
+    /// modifiers go as flagsChanged (Caps Lock only on its press, as it toggles); number-pad
+    /// characters, which have no mapping, go as text.
+    /// </summary>
+    private async Task SendKeyInputAsync(Key key, bool isDown)
+    {
+        ulong flags = CurrentModifierFlags();
+        if (WpfKeyToMacKeyCode.TryGetValue(key, out uint keyCode))
+        {
+            if (key == Key.CapsLock && !isDown) return;
+            if (_mapCtrlToCmd) (keyCode, flags) = SwapCtrlAndCmd(keyCode, flags);
+            string kind = ModifierKeySet.Contains(key) ? "flagsChanged" : (isDown ? "keyDown" : "keyUp");
+            await _session.SendControlAsync("input", new JsonObject
+            {
+                ["kind"] = kind, ["keyCode"] = keyCode, ["flags"] = flags,
+            });
+        }
+        else if (isDown && NumPadText(key) is { } text)
+        {
+            await _session.SendControlAsync("input", new JsonObject
+            {
+                ["kind"] = "text", ["text"] = text, ["flags"] = flags,
+            });
+        }
+    }
+
+    private static ulong CurrentModifierFlags()
+    {
+        ulong flags = 0;
+        if (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift)) flags |= KeyboardInputDispatcher.FlagShift;
+        if (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl)) flags |= KeyboardInputDispatcher.FlagControl;
+        if (Keyboard.IsKeyDown(Key.LeftAlt) || Keyboard.IsKeyDown(Key.RightAlt)) flags |= KeyboardInputDispatcher.FlagAlt;
+        if (Keyboard.IsKeyDown(Key.LWin) || Keyboard.IsKeyDown(Key.RWin)) flags |= KeyboardInputDispatcher.FlagCommandWin;
+        if (Keyboard.IsKeyToggled(Key.CapsLock)) flags |= CapsLockFlag;
+        return flags;
+    }
+
+    /// <summary>Ctrl ↔ Cmd for a Mac remote: Ctrl keys become Command and Win keys Control, the flags likewise.</summary>
+    private static (uint KeyCode, ulong Flags) SwapCtrlAndCmd(uint keyCode, ulong flags)
+    {
+        keyCode = keyCode switch
+        {
+            KeyboardInputDispatcher.KeyCodeLeftCtrl => KeyboardInputDispatcher.KeyCodeLeftWin,
+            KeyboardInputDispatcher.KeyCodeRightCtrl => KeyboardInputDispatcher.KeyCodeRightWin,
+            KeyboardInputDispatcher.KeyCodeLeftWin => KeyboardInputDispatcher.KeyCodeLeftCtrl,
+            KeyboardInputDispatcher.KeyCodeRightWin => KeyboardInputDispatcher.KeyCodeRightCtrl,
+            _ => keyCode,
+        };
+        bool ctrl = (flags & KeyboardInputDispatcher.FlagControl) != 0;
+        bool cmd = (flags & KeyboardInputDispatcher.FlagCommandWin) != 0;
+        flags &= ~(KeyboardInputDispatcher.FlagControl | KeyboardInputDispatcher.FlagCommandWin);
+        if (ctrl) flags |= KeyboardInputDispatcher.FlagCommandWin;
+        if (cmd) flags |= KeyboardInputDispatcher.FlagControl;
+        return (keyCode, flags);
+    }
+
+    private static string? NumPadText(Key key) => key switch
+    {
+        >= Key.NumPad0 and <= Key.NumPad9 => ((char)('0' + (key - Key.NumPad0))).ToString(),
+        Key.Multiply => "*",
+        Key.Add => "+",
+        Key.Subtract => "-",
+        Key.Divide => "/",
+        Key.Decimal => ".",
+        _ => null,
+    };
+
+    // ---------- 拖放上传文件 / 文件夹 ----------
+
+    private void MainWindow_DragOver(object sender, DragEventArgs e)
+    {
+        bool canDrop = _session.IsConnected && _stageRoot.Visibility == Visibility.Visible &&
+            e.Data.GetDataPresent(DataFormats.FileDrop);
+        e.Effects = canDrop ? DragDropEffects.Copy : DragDropEffects.None;
+        _dropHintOverlay.Visibility = canDrop ? Visibility.Visible : Visibility.Hidden;
+        e.Handled = true;
+    }
+
+    /// <summary>
+    /// Uploads dropped files one by one; a dropped folder is sent file by file with its folder
+    /// name and sub-folders as the relative path, so the remote rebuilds the tree.
+    /// </summary>
+    private async void MainWindow_Drop(object sender, DragEventArgs e)
+    {
+        _dropHintOverlay.Visibility = Visibility.Hidden;
+        if (!_session.IsConnected || e.Data.GetData(DataFormats.FileDrop) is not string[] { Length: > 0 } paths)
+            return;
+        e.Handled = true;
+
+        _fileDrawer.Visibility = Visibility.Visible;
+        UpdateHudButtonStates();
+        RefreshFileTransferList();
+        try
+        {
+            // The folder walk runs off the UI thread; links are skipped so nothing outside the
+            // dropped folder is pulled in.
+            var uploads = await Task.Run(() =>
+            {
+                var list = new List<(string Path, string? RelativePath)>();
+                var walk = new EnumerationOptions { RecurseSubdirectories = true, AttributesToSkip = FileAttributes.ReparsePoint };
+                foreach (string path in paths)
+                {
+                    if (File.Exists(path))
+                    {
+                        list.Add((path, null));
+                    }
+                    else if (Directory.Exists(path))
+                    {
+                        string root = path.TrimEnd(System.IO.Path.DirectorySeparatorChar, System.IO.Path.AltDirectorySeparatorChar);
+                        string folderName = System.IO.Path.GetFileName(root);
+                        foreach (string file in Directory.EnumerateFiles(root, "*", walk))
+                        {
+                            string sub = System.IO.Path.GetRelativePath(root, System.IO.Path.GetDirectoryName(file)!);
+                            list.Add((file, sub == "." ? folderName : System.IO.Path.Combine(folderName, sub)));
+                        }
+                    }
+                }
+                return list;
+            });
+            if (uploads.Count == 0)
+            {
+                ShowToast("拖入的文件夹中没有可发送的文件");
+                return;
+            }
+            ShowToast($"正在加密发送 {uploads.Count} 个文件…");
+            foreach (var (path, relativePath) in uploads)
+            {
+                if (!_session.IsConnected) break;
+                await _session.UploadFileAsync(path, relativePath);
+            }
+        }
+        catch (Exception ex)
+        {
+            ShowToast("发送拖入的文件失败：" + ex.Message);
+        }
+    }
+
+    // ---------- 主控端剪贴板 → 远端 ----------
+
+    private void ClipboardTimer_Tick(object? sender, EventArgs e)
+    {
+        // Same conditions as applying the remote clipboard: auto sync on, this window active and
+        // the stage shown; Activated polls once when the window comes back to the front.
+        if (_session.IsConnected && _settings.ClipboardAutoSync && IsActive &&
+            _stageRoot.Visibility == Visibility.Visible)
+            _ = PollLocalClipboardAsync(false);
+    }
+
+    /// <summary>
+    /// Pushes the local clipboard to the host when its sequence number moved since the last read
+    /// (or always when <paramref name="force"/>, the menu's "send now"); text, RTF, PNG and files
+    /// each go through their own push.
+    /// </summary>
+    private async Task PollLocalClipboardAsync(bool force)
+    {
+        if (!_session.IsConnected || _clipboardPollBusy) return;
+        uint seq = WpfClipboardHelper.GetSequenceNumber();
+        if (!force && seq == _lastLocalClipSeq) return;
+
+        _clipboardPollBusy = true;
+        try
+        {
+            ClientClipboardSnapshot? snapshot = WpfClipboardHelper.ReadClipboard();
+            _lastLocalClipSeq = snapshot?.SequenceNumber ?? seq;
+            if (snapshot is null)
+            {
+                if (force) ShowToast("本机剪贴板为空或暂时无法读取");
+                return;
+            }
+
+            string? note = force ? "已发送本机剪贴板" : null;
+            switch (snapshot.Kind)
+            {
+                case ClipboardPayloadKind.Text:
+                    await _session.PushClipboardTextAsync(snapshot.Text);
+                    break;
+                case ClipboardPayloadKind.Rtf:
+                    await _session.PushClipboardRtfAsync(snapshot.BinaryData, snapshot.Text);
+                    break;
+                case ClipboardPayloadKind.PngImage:
+                    await _session.PushClipboardPngAsync(snapshot.BinaryData);
+                    break;
+                case ClipboardPayloadKind.Files:
+                    var (status, totalBytes) = await _session.PushClipboardFilesAsync(snapshot.FilePaths ?? Array.Empty<string>());
+                    note = status switch
+                    {
+                        ClipboardFilesPushStatus.Started => null,
+                        ClipboardFilesPushStatus.ExceedsSizeLimit =>
+                            $"剪贴板文件共 {totalBytes / (1024 * 1024)} MB，超过 100 MB 上限，未同步",
+                        ClipboardFilesPushStatus.PeerUnsupported => force ? "远端版本不支持剪贴板文件同步" : null,
+                        ClipboardFilesPushStatus.Disabled => force ? "剪贴板文件同步未开启" : null,
+                        _ => note,
+                    };
+                    break;
+            }
+            if (note != null) ShowToast(note);
+        }
+        catch
+        {
+            // 剪贴板被其他程序占用或会话刚断开时本轮跳过，下一次轮询重试
+        }
+        finally
+        {
+            _clipboardPollBusy = false;
+        }
+    }
 }

@@ -471,5 +471,35 @@ public sealed partial class MainWindow : Window
         // Alpha 180 of 255 gives roughly 70% black behind modal content.
         _modalOverlay.Background = new SolidColorBrush(Color.FromArgb(180, 0, 0, 0));
         _modalOverlay.Visibility = Visibility.Collapsed;
+
+        // The modals (ShowModal and the two dialogs) look these styles up by key on their light card.
+        var fieldStyle = new Style(typeof(TextBox));
+        fieldStyle.Setters.Add(new Setter(TextBox.BackgroundProperty, UiBrush("#FAF9F5")));
+        fieldStyle.Setters.Add(new Setter(TextBox.ForegroundProperty, UiBrush("#2F332F")));
+        fieldStyle.Setters.Add(new Setter(TextBox.BorderBrushProperty, UiBrush("#C9C5B9")));
+        fieldStyle.Setters.Add(new Setter(TextBox.BorderThicknessProperty, new Thickness(1)));
+        fieldStyle.Setters.Add(new Setter(TextBox.PaddingProperty, new Thickness(8, 6, 8, 6)));
+        fieldStyle.Setters.Add(new Setter(TextBox.FontSizeProperty, 14.0));
+        fieldStyle.Setters.Add(new Setter(TextBox.CaretBrushProperty, UiBrush("#5C6B2E")));
+        Resources["CompactFieldTextBoxStyle"] = fieldStyle;
+
+        var oliveStyle = new Style(typeof(Button));
+        oliveStyle.Setters.Add(new Setter(Button.ForegroundProperty, UiBrush("#F5F6F2")));
+        oliveStyle.Setters.Add(new Setter(Button.FontWeightProperty, FontWeights.SemiBold));
+        oliveStyle.Setters.Add(new Setter(Button.BorderThicknessProperty, new Thickness(0)));
+        oliveStyle.Setters.Add(new Setter(Button.PaddingProperty, new Thickness(12, 0, 12, 0)));
+        oliveStyle.Setters.Add(new Setter(Button.CursorProperty, Cursors.Hand));
+        oliveStyle.Setters.Add(new Setter(Button.TemplateProperty,
+            BrandTheme.BuildRoundedButtonTemplate(8, UiBrush("#5C6B2E"), UiBrush("#6E7F39"), UiBrush("#4C5926"), 0.45)));
+        Resources["OliveButtonStyle"] = oliveStyle;
+    }
+
+    /// <summary>Shows a message in the bottom toast; each call restarts the 2.6 s hide timer.</summary>
+    private void ShowToast(string message)
+    {
+        _toastText.Text = message;
+        _toastBanner.Visibility = Visibility.Visible;
+        _toastTimer.Stop();
+        _toastTimer.Start();
     }
 }

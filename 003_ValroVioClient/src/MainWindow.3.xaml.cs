@@ -410,7 +410,7 @@ public sealed partial class MainWindow : Window
         _modalOverlay.Visibility = Visibility.Visible;
 
         // 居中，整体稍上提
-        _modalOverlay.VerticalAlignment = VerticalAlignment.Center;
+        _modalOverlay.VerticalAlignment = VerticalAlignment.Stretch;
 
         // 事件
         void CloseModal()
@@ -588,7 +588,7 @@ public sealed partial class MainWindow : Window
         modal.Child = stack;
         _modalOverlay.Children.Add(modal);
         _modalOverlay.Visibility = Visibility.Visible;
-        _modalOverlay.VerticalAlignment = VerticalAlignment.Center;
+        _modalOverlay.VerticalAlignment = VerticalAlignment.Stretch;
 
         void CloseModal()
         {
@@ -625,7 +625,7 @@ public sealed partial class MainWindow : Window
             Padding = new Thickness(24),
             BorderThickness = new Thickness(0),
             VerticalAlignment = VerticalAlignment.Center,
-            HorizontalAlignment = HorizontalAlignment.Left
+            HorizontalAlignment = HorizontalAlignment.Center
         };
 
         modal.Effect = new System.Windows.Media.Effects.DropShadowEffect
@@ -663,8 +663,8 @@ public sealed partial class MainWindow : Window
             "· 远端清空或转移了 ScreenSignalData/trust.v3.json（问题会自动区分「服务已重装 /「目录被清空」）\n" +
             "· 备份了旧 trust.v3.json 后重启服务，导致格式不兼容\n\n" +
             "但更可能的原因是，您正在连接一台「由其他人完全接管或伪装的 Host」：攻击者无法伪造设备指纹，因此指纹异常应视为潜在中间人攻击风险。\n\n" +
-            $"当前 Host 公钥 SHA256 指纹：\n{ev.HostPublicKeySha256Hex}\n\n" +
-            $"本机保存的信任指纹：\n{(ev.StoredFingerprint.HasValue ? FingerprintCodec.FormatHex(ev.StoredFingerprint.Value) : "(空)")}\n\n" +
+            $"当前 Host 公钥 SHA256 指纹：\n{ev.PresentedFingerprint}\n\n" +
+            $"本机保存的信任指纹：\n{(!string.IsNullOrEmpty(ev.PreviousFingerprint) ? ev.PreviousFingerprint : "(空)")}\n\n" +
             "推荐核查方式：\n" +
             "① 直接在远端重新核对系统面板属性里显示的「系统标识」，和这里的「当前 Host 指纹」做比对（同类设备两侧编号必须一致才可能是真机）；\n" +
             "② 远端重新打开 ValroVio 服务或重启电脑，让 ScreenSignal Host 重新生成 trust.v3.json（这次不要让 trust.v3.json 在本机前后连接之间被手动删除或移动，否则会被识别为「目录被清空」）；\n" +
@@ -712,7 +712,7 @@ public sealed partial class MainWindow : Window
         modal.Child = stack;
         _modalOverlay.Children.Add(modal);
         _modalOverlay.Visibility = Visibility.Visible;
-        _modalOverlay.VerticalAlignment = VerticalAlignment.Center;
+        _modalOverlay.VerticalAlignment = VerticalAlignment.Stretch;
 
         void CloseModal()
         {
@@ -747,6 +747,38 @@ public sealed partial class MainWindow : Window
                 ConnectToEntry(_activeConnectEntry, true, true);
             }
         };
+    }
+
+    /// <summary>Frozen brush from a #RRGGBB / #AARRGGBB string, for the modals' light palette.</summary>
+    private static SolidColorBrush UiBrush(string hex)
+    {
+        var brush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hex));
+        brush.Freeze();
+        return brush;
+    }
+
+    /// <summary>The input field of the open ShowModal (kept as the modal's DataContext); null when none is open.</summary>
+    private TextBox? ModalInputBox =>
+        _modalOverlay.Children.OfType<FrameworkElement>().FirstOrDefault()?.DataContext as TextBox;
+
+    private void CompactFieldTextBox_GotFocus(object sender, RoutedEventArgs e)
+    {
+        // Focusing a field selects its text, so typing replaces a prefilled value.
+        if (sender is TextBox tb) tb.SelectAll();
+    }
+
+    private void ConnectCodeTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
+    {
+        // Access codes are digits only (the host generates six), so any other typed character is dropped.
+        e.Handled = !e.Text.All(char.IsAsciiDigit);
+    }
+
+    private void FieldTextBox_KeyboardNav(object sender, KeyEventArgs e)
+    {
+        // Up/Down move to the previous/next control; a multi-line field keeps them for its own lines.
+        if (sender is not TextBox { AcceptsReturn: false } tb || (e.Key != Key.Up && e.Key != Key.Down)) return;
+        tb.MoveFocus(new TraversalRequest(e.Key == Key.Down ? FocusNavigationDirection.Next : FocusNavigationDirection.Previous));
+        e.Handled = true;
     }
 
     #endregion

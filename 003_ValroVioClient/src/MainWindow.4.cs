@@ -36,15 +36,15 @@ namespace ValroVio.Client
                 menu.Items.Add(BrandTheme.CreateMenuSectionHeader("远端显示器"));
                 foreach (var disp in _displays)
                 {
-                    menu.Items.Add(BrandTheme.CreateMenuItem($"{disp.Name} ({disp.Width}×{disp.Height})", async () =>
+                    menu.Items.Add(BrandTheme.CreateMenuItem($"{disp.Label} ({disp.Width}×{disp.Height})", async () =>
                     {
                         // The active display is recorded before the request is sent, so the menu's
                         // check mark reflects the selection even if the send has not yet finished.
-                        _activeDisplayId = disp.DisplayID;
+                        _activeDisplayId = disp.Id;
                         // The display ID is cast to uint so the JSON carries an unsigned number.
-                        await _session.SendControlAsync("switchDisplay", new JsonObject { ["displayID"] = (uint)disp.DisplayID });
-                        ShowToast("已切换到显示器 " + disp.Name);
-                    }, disp.DisplayID == _activeDisplayId));
+                        await _session.SendControlAsync("switchDisplay", new JsonObject { ["displayID"] = (uint)disp.Id });
+                        ShowToast("已切换到显示器 " + disp.Label);
+                    }, disp.Id == _activeDisplayId));
                 }
             }
 
@@ -107,19 +107,19 @@ namespace ValroVio.Client
                 // This item is a toggle: a target above 60 drops back to 60, and anything else
                 // goes to 120.
                 var nextFps = _session.CurrentTargetFps > 60 ? 60 : 120;
-                await _session.ReconfigureStreamAsync(targetFps: nextFps);
+                await _session.ReconfigureStreamAsync(fps: nextFps);
                 ShowToast($"已切换到 {nextFps} FPS");
             }, _session.CurrentTargetFps > 60));
             menu.Items.Add(BrandTheme.CreateMenuItem("10-bit HDR10", async () =>
             {
                 var next = !_session.CurrentHdr10;
-                await _session.ReconfigureStreamAsync(useHdr10: next);
+                await _session.ReconfigureStreamAsync(hdr10: next);
                 ShowToast(next ? "已开启 HDR10" : "已切回 SDR");
             }, _session.CurrentHdr10));
             menu.Items.Add(BrandTheme.CreateMenuItem("本地 0ms 硬件光标", async () =>
             {
                 var next = !_session.CurrentLocalCursor;
-                await _session.ReconfigureStreamAsync(useLocalCursor: next);
+                await _session.ReconfigureStreamAsync(localCursor: next);
                 ShowToast(next ? "已开启本地硬件光标" : "已关闭本地硬件光标");
             }, _session.CurrentLocalCursor));
 
@@ -289,7 +289,7 @@ namespace ValroVio.Client
         {
             // Sleep, reboot and shutdown are sent only from the confirm callback, so cancelling
             // the modal sends nothing.
-            ShowConfirmModal(title, message, "确认执行", danger: true, () =>
+            ShowConfirmDialog(title, message, "确认执行", () =>
             {
                 SendSystemCommand(action, "已发送「" + title + "」指令");
             });
@@ -530,6 +530,33 @@ namespace ValroVio.Client
             {
                 _pullTabTag!.Visibility = System.Windows.Visibility.Collapsed;
             }
+        }
+
+        /// <summary>切换全屏（F11 / HUD「全屏」）：无边框最大化，退出时还原之前的窗口样式与状态</summary>
+        private void ToggleFullscreen()
+        {
+            if (!_isFullscreen)
+            {
+                _savedWindowStyle = WindowStyle;
+                _savedWindowState = WindowState;
+                _savedResizeMode = ResizeMode;
+                WindowStyle = WindowStyle.None;
+                ResizeMode = ResizeMode.NoResize;
+                // A window that is already maximized keeps the taskbar uncovered after losing its
+                // border, so it passes through Normal to be maximized again without it.
+                if (WindowState == WindowState.Maximized) WindowState = WindowState.Normal;
+                WindowState = WindowState.Maximized;
+                _isFullscreen = true;
+            }
+            else
+            {
+                WindowStyle = _savedWindowStyle;
+                ResizeMode = _savedResizeMode;
+                WindowState = _savedWindowState;
+                _isFullscreen = false;
+            }
+            UpdateHudButtonStates();
+            PositionHudElements();
         }
 
         /// <summary>切换 HUD 实时诊断条</summary>

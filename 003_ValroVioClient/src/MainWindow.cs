@@ -166,13 +166,15 @@ public sealed partial class MainWindow : Window
         }
 
         // 需要访问码 → 弹输入框
-        ShowInputModal(
+        ShowModal(
             title: "连接到 " + entry.DisplayTitle,
+            subtitle: "",
             message: "请输入远端电脑显示的访问码（" + entry.DisplaySubtitle + "）",
-            initialValue: "",
-            masked: true,
-            actionLabel: "连接",
-            onSubmit: (string code) =>
+            placeholder: "",
+            getText: () => ModalInputBox?.Text ?? "",
+            isPassword: true,
+            confirmText: "连接",
+            onConfirm: (string code) =>
             {
                 _ = LaunchConnectionAsync(entry, code.Trim(),
                     forceAccessCodePairing: forceAccessCodePairing);
@@ -219,7 +221,7 @@ public sealed partial class MainWindow : Window
 
         // 记录到最近连接
         _activeConnectEntry = entry;
-        _settings.RecordHost(entry, nowConnected: true);
+        _settings.RecordHost(entry);
         RefreshDevicesGrid();
 
         // 质量预设映射
@@ -242,22 +244,22 @@ public sealed partial class MainWindow : Window
             DeviceID: entry.DeviceID,
             RelaySecret: entry.RelaySecret,
             DirectHost: entry.Host,
-            DirectControlPort: entry.ControlPort,
+            DirectPort: entry.ControlPort,
             DirectMediaPort: entry.MediaPort,
             AccessCode: accessCode,
-            Preset: _settings.QualityPreset,
+            QualityPreset: _settings.QualityPreset,
             TargetFps: _settings.TargetFps,
-            Bitrate: bitrate,
+            MaxBitrate: bitrate,
             MaxWidth: maxWidth,
             MaxHeight: maxHeight,
-            PixelFormat: _settings.EnableHdr10 ? "yuv420" : pixelFormat,
+            ColorMode: _settings.EnableHdr10 ? "yuv420" : pixelFormat,
             EnableHdr10: _settings.EnableHdr10,
             EnableAudio: _settings.EnableAudio,
-            EnableLocalCursor: _settings.LocalCursor,
-            EnableViewOnly: _settings.ViewOnly,
+            LocalCursor: _settings.LocalCursor,
+            ViewOnly: _settings.ViewOnly,
             ForceAccessCodePairing: forceAccessCodePairing,
-            RelayTlsOptions: relayTlsOptions,
-            OnRelayConnectFailure: onRelayConnectFailure);
+            RelayTls: relayTlsOptions,
+            OnBuiltInRelayConnectFailed: onRelayConnectFailure);
 
         _launcherStatusText!.Foreground = BrandTheme.Lime;
         _launcherStatusText.Text = "正在连接 " + entry.DisplayTitle + "…";

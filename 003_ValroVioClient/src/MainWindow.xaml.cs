@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
         _builtInRelay = BuiltInRelayConfig.Load();
         if (_builtInRelay != null)
         {
-            _relayManifestClient = RelayManifestClient.CreateDefault(_builtInRelay);
+            _relayManifestClient = RelayManifestClient.CreateDefault(_builtInRelay, useServiceStorage: false);
             _relayManifestClient.StartBackgroundRefresh();
         }
 
@@ -285,7 +285,7 @@ public sealed partial class MainWindow : Window
             RefreshAccessCodeFromTray,
             enabled => ToggleAutoStartFromTray(enabled),
             () => TriggerUpdateActionFromTray(),
-            () => _ = UpdateWindowsServiceFromUiAsync(),
+            () => _ = UpdateServiceAsync(),
             () => RequestExplicitExit(),
             () => OnTrayBalloonClicked());
     }
@@ -311,10 +311,10 @@ public sealed partial class MainWindow : Window
             Dispatcher,
             _settings.AutoUpdate,
             hasActiveRemoteSession: HasActiveRemoteSession,
-            isForeground: IsMainWindowUserOperating,
-            notifyBalloon: (title, msg) => _trayService?.ShowBalloon(title, msg),
-            uiStateChanged: ApplyUpdateUiState,
-            afterUpdateCheck: () => _ = CheckServiceBinarySyncAsync(notifyTrayIfOutdated: true));
+            isMainWindowBusy: IsMainWindowUserOperating,
+            showTrayBalloon: (title, msg) => _trayService?.ShowBalloon(title, msg),
+            onStateChanged: ApplyUpdateUiState,
+            onPostUpdateSyncCheck: () => _ = CheckServiceBinarySyncAsync(notifyTrayIfOutdated: true));
         ApplyUpdateUiState(_updater.State);
         _updater.Start();
     }
@@ -339,11 +339,11 @@ public sealed partial class MainWindow : Window
         if (_updater is null) return;
         if (_updater.State.UpdateAvailable)
         {
-            _ = _updater.InstallOrDownloadNow();
+            _updater.InstallOrDownloadNow();
         }
         else
         {
-            _ = _updater.CheckNow();
+            _updater.CheckNow();
         }
     }
 

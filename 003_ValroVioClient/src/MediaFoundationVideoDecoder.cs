@@ -184,14 +184,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
             if (DecoderConfigureResult.ShouldForceFail(forceFail, _codec))
             {
                 var fail = new DecoderConfigureResult(
-                    success: false,
-                    codec: _codec,
-                    mftClsid: clsid,
-                    step: "SimulatedForceFail",
-                    hResult: unchecked((int)0x80040154),
-                    message: $"Simulated MF failure (VALROVIO_FORCE_MF_FAIL={forceFail})",
-                    usedMftProvidesSamples: false,
-                    isSimulated: true);
+                    Success: false,
+                    Codec: _codec,
+                    Clsid: clsid,
+                    Step: "SimulatedForceFail",
+                    HResult: unchecked((int)0x80040154),
+                    ErrorMessage: $"Simulated MF failure (VALROVIO_FORCE_MF_FAIL={forceFail})",
+                    UsedDxgi: false,
+                    SimulatedFailure: true);
                 LastConfigureResult = fail;
                 return fail;
             }
@@ -208,14 +208,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                     if (hrStart != 0)
                     {
                         var fail = new DecoderConfigureResult(
-                            success: false,
-                            codec: _codec,
-                            mftClsid: clsid,
-                            step: "MFStartup",
-                            hResult: hrStart,
-                            message: "MFStartup failed",
-                            usedMftProvidesSamples: false,
-                            isSimulated: false);
+                            Success: false,
+                            Codec: _codec,
+                            Clsid: clsid,
+                            Step: "MFStartup",
+                            HResult: hrStart,
+                            ErrorMessage: "MFStartup failed",
+                            UsedDxgi: false,
+                            SimulatedFailure: false);
                         LastConfigureResult = fail;
                         return fail;
                     }
@@ -226,14 +226,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 if (mftType == null)
                 {
                     var fail = new DecoderConfigureResult(
-                        success: false,
-                        codec: _codec,
-                        mftClsid: clsid,
-                        step: "GetTypeFromCLSID",
-                        hResult: unchecked((int)0x80040154),
-                        message: "COM CLSID not registered",
-                        usedMftProvidesSamples: false,
-                        isSimulated: false);
+                        Success: false,
+                        Codec: _codec,
+                        Clsid: clsid,
+                        Step: "GetTypeFromCLSID",
+                        HResult: unchecked((int)0x80040154),
+                        ErrorMessage: "COM CLSID not registered",
+                        UsedDxgi: false,
+                        SimulatedFailure: false);
                     LastConfigureResult = fail;
                     return fail;
                 }
@@ -242,14 +242,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 if (_mft == null)
                 {
                     var fail = new DecoderConfigureResult(
-                        success: false,
-                        codec: _codec,
-                        mftClsid: clsid,
-                        step: "CreateInstance",
-                        hResult: unchecked((int)0x80040154),
-                        message: "MFT COM activation returned null",
-                        usedMftProvidesSamples: false,
-                        isSimulated: false);
+                        Success: false,
+                        Codec: _codec,
+                        Clsid: clsid,
+                        Step: "CreateInstance",
+                        HResult: unchecked((int)0x80040154),
+                        ErrorMessage: "MFT COM activation returned null",
+                        UsedDxgi: false,
+                        SimulatedFailure: false);
                     LastConfigureResult = fail;
                     return fail;
                 }
@@ -278,14 +278,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 {
                     DisposeMft();
                     var fail = new DecoderConfigureResult(
-                        success: false,
-                        codec: _codec,
-                        mftClsid: clsid,
-                        step: "MFCreateMediaType(In)",
-                        hResult: hrCreateType,
-                        message: "MFCreateMediaType failed",
-                        usedMftProvidesSamples: false,
-                        isSimulated: false);
+                        Success: false,
+                        Codec: _codec,
+                        Clsid: clsid,
+                        Step: "MFCreateMediaType(In)",
+                        HResult: hrCreateType,
+                        ErrorMessage: "MFCreateMediaType failed",
+                        UsedDxgi: false,
+                        SimulatedFailure: false);
                     LastConfigureResult = fail;
                     return fail;
                 }
@@ -310,14 +310,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 {
                     DisposeMft();
                     var fail = new DecoderConfigureResult(
-                        success: false,
-                        codec: _codec,
-                        mftClsid: clsid,
-                        step: "SetInputTypeAttributes",
-                        hResult: hrIn,
-                        message: "Setting input media type attributes failed",
-                        usedMftProvidesSamples: false,
-                        isSimulated: false);
+                        Success: false,
+                        Codec: _codec,
+                        Clsid: clsid,
+                        Step: "SetInputTypeAttributes",
+                        HResult: hrIn,
+                        ErrorMessage: "Setting input media type attributes failed",
+                        UsedDxgi: false,
+                        SimulatedFailure: false);
                     LastConfigureResult = fail;
                     return fail;
                 }
@@ -327,14 +327,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 {
                     DisposeMft();
                     var fail = new DecoderConfigureResult(
-                        success: false,
-                        codec: _codec,
-                        mftClsid: clsid,
-                        step: "SetInputType",
-                        hResult: hrInType,
-                        message: "MFT SetInputType rejected codec/size",
-                        usedMftProvidesSamples: false,
-                        isSimulated: false);
+                        Success: false,
+                        Codec: _codec,
+                        Clsid: clsid,
+                        Step: "SetInputType",
+                        HResult: hrInType,
+                        ErrorMessage: "MFT SetInputType rejected codec/size",
+                        UsedDxgi: false,
+                        SimulatedFailure: false);
                     LastConfigureResult = fail;
                     return fail;
                 }
@@ -346,14 +346,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 {
                     DisposeMft();
                     var fail = new DecoderConfigureResult(
-                        success: false,
-                        codec: _codec,
-                        mftClsid: clsid,
-                        step: negotiate.Step,
-                        hResult: negotiate.HResult,
-                        message: negotiate.Detail,
-                        usedMftProvidesSamples: false,
-                        isSimulated: false);
+                        Success: false,
+                        Codec: _codec,
+                        Clsid: clsid,
+                        Step: negotiate.Step,
+                        HResult: negotiate.HResult,
+                        ErrorMessage: negotiate.Detail,
+                        UsedDxgi: false,
+                        SimulatedFailure: false);
                     LastConfigureResult = fail;
                     return fail;
                 }
@@ -369,14 +369,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                     _log.Warn($"[MF] ProcessMessage(NOTIFY_START_OF_STREAM) returned hr={MfConstants.FormatHResult(hrStartStream)}");
 
                 var ok = new DecoderConfigureResult(
-                    success: true,
-                    codec: _codec,
-                    mftClsid: clsid,
-                    step: "Ready",
-                    hResult: 0,
-                    message: $"softwareMFT {_layout.FormatLogSummary()}",
-                    usedMftProvidesSamples: false,
-                    isSimulated: false);
+                    Success: true,
+                    Codec: _codec,
+                    Clsid: clsid,
+                    Step: "Ready",
+                    HResult: 0,
+                    ErrorMessage: $"softwareMFT {_layout.FormatLogSummary()}",
+                    UsedDxgi: false,
+                    SimulatedFailure: false);
                 LastConfigureResult = ok;
                 return ok;
             }
@@ -384,14 +384,14 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
             {
                 DisposeMft();
                 var fail = new DecoderConfigureResult(
-                    success: false,
-                    codec: _codec,
-                    mftClsid: clsid,
-                    step: ex.GetType().Name,
-                    hResult: ex.HResult,
-                    message: ex.Message,
-                    usedMftProvidesSamples: false,
-                    isSimulated: false);
+                    Success: false,
+                    Codec: _codec,
+                    Clsid: clsid,
+                    Step: ex.GetType().Name,
+                    HResult: ex.HResult,
+                    ErrorMessage: ex.Message,
+                    UsedDxgi: false,
+                    SimulatedFailure: false);
                 LastConfigureResult = fail;
                 return fail;
             }
@@ -413,8 +413,8 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
     {
         if (_mft == null)
         {
-            return new MfNegotiationOutcome(success: false, hr: unchecked((int)0x80070057),
-                step: "Negotiate(NullMft)", layout: null, default, detail: "MFT is null");
+            return new MfNegotiationOutcome(Success: false, HResult: unchecked((int)0x80070057),
+                Step: "Negotiate(NullMft)", Layout: null, default, Detail: "MFT is null");
         }
 
         IMFMediaType? nv12 = null;
@@ -459,8 +459,8 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
             if (nv12 == null)
             {
                 _log.Warn($"[MF] {reason}: no NV12 output media type offered (lastHr={MfConstants.FormatHResult(lastEnumHr)})");
-                return new MfNegotiationOutcome(success: false, hr: lastEnumHr,
-                    step: "GetOutputAvailableType(NV12)", layout: null, default, detail: "MFT did not offer NV12 output type");
+                return new MfNegotiationOutcome(Success: false, HResult: lastEnumHr,
+                    Step: "GetOutputAvailableType(NV12)", Layout: null, default, Detail: "MFT did not offer NV12 output type");
             }
 
             // Apply NV12 as the output type so the MFT actually uses it for subsequent ProcessOutput.
@@ -468,8 +468,8 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
             if (hrSetOut != 0)
             {
                 _log.Warn($"[MF] {reason}: SetOutputType(NV12) failed hr={MfConstants.FormatHResult(hrSetOut)}");
-                return new MfNegotiationOutcome(success: false, hr: hrSetOut,
-                    step: "SetOutputType(NV12)", layout: null, default, detail: $"SetOutputType(NV12) failed hr={MfConstants.FormatHResult(hrSetOut)}");
+                return new MfNegotiationOutcome(Success: false, HResult: hrSetOut,
+                    Step: "SetOutputType(NV12)", Layout: null, default, Detail: $"SetOutputType(NV12) failed hr={MfConstants.FormatHResult(hrSetOut)}");
             }
 
             // The current type is preferred because the MFT may fill in stride and aperture only
@@ -493,8 +493,8 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
             if (hrStream != 0)
             {
                 _log.Warn($"[MF] {reason}: GetOutputStreamInfo failed hr={MfConstants.FormatHResult(hrStream)}");
-                return new MfNegotiationOutcome(success: false, hr: hrStream,
-                    step: "GetOutputStreamInfo", layout: _layout, default, detail: $"GetOutputStreamInfo failed hr={MfConstants.FormatHResult(hrStream)}");
+                return new MfNegotiationOutcome(Success: false, HResult: hrStream,
+                    Step: "GetOutputStreamInfo", Layout: _layout, default, Detail: $"GetOutputStreamInfo failed hr={MfConstants.FormatHResult(hrStream)}");
             }
             _outputStreamInfo = streamInfo;
 
@@ -507,8 +507,8 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                       $"streamFlags=0x{_outputStreamInfo.dwFlags:X8} providesSamples={MfConstants.MftProvidesSamples(_outputStreamInfo.dwFlags)} " +
                       $"cbSize={_outputStreamInfo.cbSize}");
 
-            return new MfNegotiationOutcome(success: true, hr: 0, step: "Ready",
-                layout: _layout, streamInfo: snapshot, detail: null);
+            return new MfNegotiationOutcome(Success: true, HResult: 0, Step: "Ready",
+                Layout: _layout, StreamInfo: snapshot, Detail: null);
         }
         finally
         {
@@ -561,11 +561,11 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
         return Nv12FrameLayout.Compute(
             codedWidth: codedW,
             codedHeight: codedH,
-            strideFromAttributes: strideHint,
-            minimumDisplayAperture: mdaTry,
+            defaultStride: strideHint,
+            minDisplayAperture: mdaTry,
             geometricAperture: gaTry,
-            displayWidthFallback: fallbackDisplayWidth,
-            displayHeightFallback: fallbackDisplayHeight,
+            fallbackDisplayWidth: fallbackDisplayWidth,
+            fallbackDisplayHeight: fallbackDisplayHeight,
             yuvMatrix: yuvMat,
             nominalRange: nomRange);
     }
@@ -905,7 +905,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                     {
                         // bytesAvailable is -1 because Lock2D reports no length, so the converter
                         // has only the pitch to go on.
-                        if (Nv12ToBgraConverter.Convert((byte*)dataPtr, bytesAvailable: -1, stride: pitch, _layout, dest, out var err))
+                        if (Nv12ToBgraConverter.Convert((byte*)dataPtr, bufferLength: -1, pitch: pitch, _layout, dest, out var err))
                         {
                             if (!_loggedFirstDecodedFrame)
                             {
@@ -952,7 +952,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 // A DefaultStride of 0 or below means no usable stride was reported, so the coded
                 // width is used as the pitch.
                 var pitch = _layout.DefaultStride > 0 ? _layout.DefaultStride : _layout.CodedWidth;
-                if (Nv12ToBgraConverter.Convert((byte*)nptr, bytesAvailable: (int)curLen, stride: pitch, _layout, dest, out var cErr))
+                if (Nv12ToBgraConverter.Convert((byte*)nptr, bufferLength: (int)curLen, pitch: pitch, _layout, dest, out var cErr))
                 {
                     if (!_loggedFirstDecodedFrame)
                     {
@@ -1205,6 +1205,40 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
         [PreserveSig] int SetUINT64(ref Guid guidKey, ulong unValue);
         void SetDouble();
         [PreserveSig] int SetGUID(ref Guid guidKey, ref Guid guidValue);
+    }
+
+    /// <summary>
+    /// IMFMediaType inherits IMFAttributes: the attribute slots are declared again with new so
+    /// they sit at the same vtable offsets, and a media type can be passed where IMFAttributes is
+    /// expected.
+    /// </summary>
+    [ComImport]
+    [Guid("44ae0fa8-ea31-4109-8d2e-4cae4997c555")]
+    [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface IMFMediaType : IMFAttributes
+    {
+        new void GetItem();
+        new void GetItemType();
+        new void CompareItem();
+        new void Compare();
+        [PreserveSig] new int GetUINT32(ref Guid guidKey, out uint punValue);
+        [PreserveSig] new int GetUINT64(ref Guid guidKey, out ulong punValue);
+        new void GetDouble();
+        [PreserveSig] new int GetGUID(ref Guid guidKey, out Guid pguidValue);
+        new void GetStringLength();
+        new void GetString();
+        new void GetAllocatedString();
+        [PreserveSig] new int GetBlobSize(ref Guid guidKey, out uint pcbBlobSize);
+        [PreserveSig] new int GetBlob(ref Guid guidKey, [Out, MarshalAs(UnmanagedType.LPArray)] byte[] pBuf, uint cbBufSize, out uint pcbBlobSize);
+        new void GetAllocatedBlob();
+        new void GetUnknown();
+        new void SetItem();
+        new void DeleteItem();
+        new void DeleteAllItems();
+        [PreserveSig] new int SetUINT32(ref Guid guidKey, uint unValue);
+        [PreserveSig] new int SetUINT64(ref Guid guidKey, ulong unValue);
+        new void SetDouble();
+        [PreserveSig] new int SetGUID(ref Guid guidKey, ref Guid guidValue);
     }
 
     [ComImport]

@@ -252,13 +252,13 @@ internal sealed class RelayP2PClientManager : IDisposable
 
         // Candidates that arrive before K_p2p_auth are held by the state machine and launched by
         // BindV3Auth.
-        if (result.Kind == P2PCandidateEnqueueKind.Deferred)
+        if (result.Kind == P2PCandidateEnqueueKind.DeferredUntilAuth)
         {
             _log.Info($"[P2P] Deferred candidate {cleanHost}:{port} (tier={tier}) until K_p2p_auth is established");
             return;
         }
 
-        if (result.Kind != P2PCandidateEnqueueKind.Launch) return;
+        if (result.Kind != P2PCandidateEnqueueKind.ReadyToPunch) return;
 
         LaunchPunchForCandidate(result.Candidate, gen, ct);
     }
@@ -1427,7 +1427,7 @@ internal sealed class RelayP2PClientManager : IDisposable
 
             switch (outcome.AuthAction.Kind)
             {
-                case P2PIncomingActionKind.ReplyAuthResponse:
+                case P2PIncomingActionKind.PunchReceived:
                     if (outcome.AuthAction.ReplyAck != null)
                     {
                         TrySendRaw(sock, outcome.AuthAction.ReplyAck, srcEp);
@@ -1450,7 +1450,7 @@ internal sealed class RelayP2PClientManager : IDisposable
                     }
                     return;
 
-                case P2PIncomingActionKind.PromoteChannel:
+                case P2PIncomingActionKind.PunchAckValidated:
                     if (outcome.Promoted)
                     {
                         string triggerAck = tier == 1 && overlayRttEwmaMs.HasValue
@@ -1460,16 +1460,16 @@ internal sealed class RelayP2PClientManager : IDisposable
                     }
                     return;
 
-                case P2PIncomingActionKind.SendSfpReply:
+                case P2PIncomingActionKind.KeepaliveReceived:
                     if (outcome.AuthAction.ReplyAck != null)
                     {
                         TrySendRaw(sock, outcome.AuthAction.ReplyAck, srcEp);
                     }
                     return;
 
-                case P2PIncomingActionKind.SendSfpRetry:
-                case P2PIncomingActionKind.SendNonceChallenge:
-                case P2PIncomingActionKind.SendIceSfp:
+                case P2PIncomingActionKind.KeepaliveAckReceived:
+                case P2PIncomingActionKind.LanHelloReceived:
+                case P2PIncomingActionKind.LanHelloAckValidated:
                     return;
             }
             return;

@@ -94,16 +94,16 @@ public sealed class RemoteSessionClient : IDisposable
     private readonly object _mediaIngestLock = new();
     private readonly object _assemblerLock = new();
     private readonly ClientMediaRecoveryQueue _mediaRecovery = new(
-        defaultBitrate: 28_000_000,
-        defaultFrameRate: 60,
-        queueLimit: 4,
-        stallThresholdMs: 1000,
-        statsIntervalMs: 10000,
-        keyframeRequestIntervalMs: 3,
-        keyframeRequestCooldownMs: 5000,
-        frameSkipMinimumAgeMs: 20000);
+        baseMaxBitrate: 28_000_000,
+        baseTargetFrameRate: 60,
+        maxQueuedFrames: 4,
+        keyframeRequestMinIntervalMs: 1000,
+        overloadWindowMs: 10000,
+        overloadEpisodeThreshold: 3,
+        overloadStepCooldownMs: 5000,
+        recoveryStableMs: 20000);
     private int _activeRelayUdpPort = 9503;
-    private RelayTransportMode _activeRelayMode = RelayTransportMode.WebSocket;
+    private RelayTransportMode _activeRelayMode = RelayTransportMode.Ws;
     private readonly ClientTrustStore _trustStore = new(null, null);
     private readonly ClientRollingLog _log = ClientRollingLog.Default;
     private readonly FirstFrameDiagnosticTracker _firstFrameTracker = new(8000, 2000, 10000);
@@ -382,7 +382,7 @@ public sealed class RemoteSessionClient : IDisposable
         {
             _log.Warn($"[Clipboard] Incoming clipboard file failed/cancelled batch={batchId} tid={tid}: {reason}");
             var (_, paths) = _clipboardBatches.CancelBatch(batchId);
-            _ = _fileManager.CancelClipboardBatchAsync(batchId, sendCancelToPeer: true);
+            _ = _fileManager.CancelClipboardBatchAsync(batchId);
             if (!string.IsNullOrEmpty(paths))
             { try { if (Directory.Exists(paths)) Directory.Delete(paths, true); } catch { } }
         };
@@ -404,7 +404,7 @@ public sealed class RemoteSessionClient : IDisposable
         if (!string.IsNullOrEmpty(activeBatchId))
         {
             var (_, paths) = _clipboardBatches.CancelBatch(activeBatchId);
-            _ = _fileManager.CancelClipboardBatchAsync(activeBatchId, sendCancelToPeer: true);
+            _ = _fileManager.CancelClipboardBatchAsync(activeBatchId);
             if (!string.IsNullOrEmpty(paths))
             { try { if (Directory.Exists(paths)) Directory.Delete(paths, true); } catch { } }
         }
@@ -627,7 +627,7 @@ public sealed class RemoteSessionClient : IDisposable
         // control tunnel. Frames are dropped before the session is encrypted.
         if (!IsConnected || !_crypto.IsEstablished) return;
         var seq = Interlocked.Increment(ref _micFrameSeq);
-        var packets = _micPacketizer.PacketizeAudioFrame(seq, pcm16, ValroVioConstants.NowMicros(), _sessionId, isMicAudio: true);
+        var packets = _micPacketizer.PacketizeAudioFrame(seq, pcm16, ValroVioConstants.NowMicros(), _sessionId, isMic: true);
         var encrypted = _crypto.EncryptMedia(packets);
         try
         {
@@ -780,7 +780,7 @@ public sealed class RemoteSessionClient : IDisposable
         }
 
         var isBulk = PriorityControlSendQueue.IsBulkControlType(type);
-        var priority = isBulk ? ControlSendPriority.Bulk : ControlSendPriority.HighFrequency;
+        var priority = isBulk ? ControlSendPriority.Bulk : ControlSendPriority.High;
 
         return _prioritySendQueue.EnqueueAsync(priority, async () =>
         {
@@ -847,7 +847,7 @@ public sealed class RemoteSessionClient : IDisposable
         if (string.Equals(hash, _lastClipboardHash, StringComparison.OrdinalIgnoreCase))
             return;
         _lastClipboardHash = hash;
-        var model = new ClipboardPayloadModel(ClipboardPayloadKind.RichText, plain, rtfBytes, hash, "controller",
+        var model = new ClipboardPayloadModel(ClipboardPayloadKind.Rtf, plain, rtfBytes, hash, "controller",
             ValroVioConstants.NowMicros());
         await SendControlAsync("clipboard", model.ToJsonObject());
     }
@@ -859,7 +859,7 @@ public sealed class RemoteSessionClient : IDisposable
         if (string.Equals(hash, _lastClipboardHash, StringComparison.OrdinalIgnoreCase))
             return;
         _lastClipboardHash = hash;
-        var model = new ClipboardPayloadModel(ClipboardPayloadKind.Image, string.Empty, pngBytes, hash, "controller",
+        var model = new ClipboardPayloadModel(ClipboardPayloadKind.PngImage, string.Empty, pngBytes, hash, "controller",
             ValroVioConstants.NowMicros());
         await SendControlAsync("clipboard", model.ToJsonObject());
     }
@@ -968,7 +968,7 @@ public sealed class RemoteSessionClient : IDisposable
             }
         }
 
-        await _fileManager.CancelClipboardBatchAsync(target, sendCancelToPeer: true).ConfigureAwait(false);
+        await _fileManager.CancelClipboardBatchAsync(target).ConfigureAwait(false);
         if (!string.IsNullOrEmpty(tempPaths))
         { try { if (Directory.Exists(tempPaths)) Directory.Delete(tempPaths, true); } catch { } }
     }
@@ -1472,7 +1472,7 @@ public sealed class RemoteSessionClient : IDisposable
                 if (payload is JsonObject cl)
                 {
                     var model = ClipboardPayloadModel.FromJsonObject(cl);
-                    if (model is null || model.Kind == ClipboardPayloadKind.RawSnapshot)
+                    if (model is null || model.Kind == ClipboardPayloadKind.Unknown)
                         break;
                     // Echoes of this controller's own clipboard pushes are ignored, as are
                     // payloads whose hash matches the last one seen, to stop ping-pong between
@@ -2055,10 +2055,10 @@ public sealed class RemoteSessionClient : IDisposable
 
                 switch (decision.Kind)
                 {
-                    case FileFlowDecisionKind.WaitPace:
+                    case FileFlowDecisionKind.WaitForPace:
                         await Task.Delay(Math.Max(1, (int)Math.Ceiling(decision.DelaySeconds * 1000)), ct).ConfigureAwait(false);
                         continue;
-                    case FileFlowDecisionKind.WaitWindow:
+                    case FileFlowDecisionKind.WaitForAck:
                         // Window waits last at least 50 ms. A timeout without an ack may drop the
                         // controller into legacy pacing, so a peer that never sends fileProgress
                         // cannot stall the upload.
@@ -2237,12 +2237,12 @@ public sealed class RemoteSessionClient : IDisposable
 
         var verify = _trustStore.VerifyAuthChallenge(
             isRelay: _useRelay,
-            serverID: _useRelay ? _config?.DeviceID : null,
-            normalizedLanAddress: lanAddressKey,
-            authVersion: authVersion,
+            dialedDeviceId: _useRelay ? _config?.DeviceID : null,
+            lanAddressKey: lanAddressKey,
+            challengeAuthVersion: authVersion,
             nonce: nonce,
-            hostX25519PublicSpki: hostPub,
-            hostDeviceId: hostDeviceId,
+            hostEphemeralPublicKey: hostPub,
+            challengeHostDeviceId: hostDeviceId,
             hostIdentityKey: hostIdPub,
             identitySignature: idSig);
 
@@ -2251,17 +2251,17 @@ public sealed class RemoteSessionClient : IDisposable
             switch (verify.Decision)
             {
                 // 3a. 主机身份或认证方式校验失败：拒绝连接
-                case ClientChallengeDecisionKind.HostKeyFingerprintMismatch:
-                case ClientChallengeDecisionKind.MethodNotInChallenge:
-                case ClientChallengeDecisionKind.MethodRejectedByOperator:
-                case ClientChallengeDecisionKind.HostTooOldForKdf:
-                case ClientChallengeDecisionKind.PinKdfFloorViolation:
+                case ClientChallengeDecisionKind.AbortStorageError:
+                case ClientChallengeDecisionKind.AbortTargetMismatch:
+                case ClientChallengeDecisionKind.AbortInvalidSignature:
+                case ClientChallengeDecisionKind.AbortAntiDowngrade:
+                case ClientChallengeDecisionKind.AbortUnsupportedVersion:
                     AbortConnection(verify.ErrorMessage ?? "主机身份校验失败，已拒绝连接");
                     return;
 
                 // The saved identity is left untouched. Disconnect runs first so that no further
                 // frames are processed before the UI is notified.
-                case ClientChallengeDecisionKind.HostIdentityMismatch:
+                case ClientChallengeDecisionKind.AbortIdentityChanged:
                     // 主机身份与已保存的不一致：断开并通知，不覆盖已保存的身份
                     var mismatchKey = verify.PinKey ?? string.Empty;
                     var mismatchDeviceName = !string.IsNullOrWhiteSpace(HostName)
@@ -2278,7 +2278,7 @@ public sealed class RemoteSessionClient : IDisposable
                     return;
 
                 // 3b. 旧版握手：直接发送访问码证明
-                case ClientChallengeDecisionKind.AccessCode:
+                case ClientChallengeDecisionKind.ProceedLegacyV2:
                     var accessCodeProof = CryptoSession.ComputeAccessCodeProof(
                         _config?.AccessCode ?? "", nonce, _crypto.PublicKey, hostPub);
                     await SendControlAsync("authResponse", new JsonObject
@@ -2293,8 +2293,8 @@ public sealed class RemoteSessionClient : IDisposable
                     return;
 
                 // 3c. v3 握手：加密发送认证请求
-                case ClientChallengeDecisionKind.TrustedDevice:
-                case ClientChallengeDecisionKind.FirstTimeTofuPending:
+                case ClientChallengeDecisionKind.ProceedV3Pinned:
+                case ClientChallengeDecisionKind.ProceedV3Tofu:
                 default:
                     // X25519 rejects low-order host points here. Failing that check aborts the
                     // handshake before any key material is derived.
@@ -2578,7 +2578,7 @@ public sealed class RemoteSessionClient : IDisposable
                 return;
             _lanP2pTracker?.Dispose();
             _lanP2pTracker = new P2PReturnRoutabilityTracker(
-                P2PSenderRole.Client,
+                P2PSenderRole.Controller,
                 P2PAuthV3.ComputeLanContextId(_sessionId),
                 lanKey);
         }

@@ -237,7 +237,7 @@ internal sealed class WindowsAutoUpdater : IDisposable
             // Keep a previously staged installer unless the newest manifest carries a newer build.
             if (_manifest != null && _stagedInstallerPath != null && File.Exists(_stagedInstallerPath))
             {
-                if (decision != WindowsUpdateDecision.UpdateAvailable
+                if (decision != WindowsUpdateDecision.Available
                     || !WindowsUpdatePolicy.IsNewerBuild(manifest.Build, _manifest.Build))
                 {
                     _busy = false;
@@ -281,7 +281,7 @@ internal sealed class WindowsAutoUpdater : IDisposable
                 ? manifest.PortableUrl
                 : DownloadWebsiteUrl;
 
-            if (decision == WindowsUpdateDecision.IncompatibleOs)
+            if (decision == WindowsUpdateDecision.UnsupportedSystem)
             {
                 _busy = false;
                 PublishState(State with
@@ -800,10 +800,10 @@ internal sealed class WindowsAutoUpdater : IDisposable
                 case WindowsUpdateDecision.UpToDate:
                     Console.WriteLine("已是最新（当前构建 " + currentBuild + "）");
                     break;
-                case WindowsUpdateDecision.IncompatibleOs:
+                case WindowsUpdateDecision.UnsupportedSystem:
                     Console.WriteLine($"有新版本 v{manifest.Version} ({manifest.Build})，需要 Windows {manifest.MinimumSystemVersion}");
                     break;
-                case WindowsUpdateDecision.UpdateAvailable:
+                case WindowsUpdateDecision.Available:
                     Console.WriteLine($"有新版本 v{manifest.Version} ({manifest.Build}，当前构建 {currentBuild}，仅检查，不安装)");
                     break;
             }

@@ -138,7 +138,7 @@ internal static class WpfClipboardHelper
                     if (fitted is not null && fitted.Length > 0)
                     {
                         return new ClientClipboardSnapshot(
-                            ClipboardPayloadKind.Image,
+                            ClipboardPayloadKind.PngImage,
                             string.Empty,
                             fitted,
                             null,
@@ -158,7 +158,7 @@ internal static class WpfClipboardHelper
                     if (fitted is not null && fitted.Length > 0)
                     {
                         return new ClientClipboardSnapshot(
-                            ClipboardPayloadKind.Image,
+                            ClipboardPayloadKind.PngImage,
                             string.Empty,
                             fitted,
                             null,
@@ -176,7 +176,7 @@ internal static class WpfClipboardHelper
                     if (fitted is not null && fitted.Length > 0)
                     {
                         return new ClientClipboardSnapshot(
-                            ClipboardPayloadKind.Image,
+                            ClipboardPayloadKind.PngImage,
                             string.Empty,
                             fitted,
                             null,
@@ -213,7 +213,7 @@ internal static class WpfClipboardHelper
                         int utf8ByteCount = 0;
                         if (!ClipboardPayloadGuard.IsTextWithinLimit(
                                 plain,
-                                ref utf8ByteCount,
+                                out utf8ByteCount,
                                 262144))
                         {
                             // The fallback text is cut to 262144 UTF-8 bytes (256 KiB) instead of
@@ -263,7 +263,7 @@ internal static class WpfClipboardHelper
             ClipboardPayloadKind.Rtf when payload.BinaryData is { Length: > 0 } =>
                 WriteRtf(hwnd, payload.BinaryData!, payload.Text),
             ClipboardPayloadKind.Rtf => !string.IsNullOrEmpty(payload.Text) && WriteText(hwnd, payload.Text),
-            ClipboardPayloadKind.Image when payload.BinaryData is { Length: > 0 } =>
+            ClipboardPayloadKind.PngImage when payload.BinaryData is { Length: > 0 } =>
                 WritePngImage(hwnd, payload.BinaryData!),
             _ => false,
         };
