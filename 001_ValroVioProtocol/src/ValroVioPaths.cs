@@ -29,7 +29,7 @@ public static class ValroVioPaths
     public static string UpdatesDir => EnsureDir(Path.Combine(LocalAppDataDir, "updates"));
 
     /// <summary>
-    /// Formats a 9-digit device code for display as 123.456.789; blank input gives an empty
+    /// Formats a 9-digit device code for display as 123·456·789 (the middle dot the connect bar accepts); blank input gives an empty
     /// string, anything that is not 9 digits is returned trimmed.
     /// </summary>
     public static string FormatDottedDeviceID(string? deviceId)
@@ -38,7 +38,7 @@ public static class ValroVioPaths
             return string.Empty;
         var digits = new string(deviceId.Where(char.IsDigit).ToArray());
         return digits.Length == 9
-            ? $"{digits[..3]}.{digits[3..6]}.{digits[6..]}"
+            ? $"{digits[..3]}·{digits[3..6]}·{digits[6..]}"
             : deviceId.Trim();
     }
 

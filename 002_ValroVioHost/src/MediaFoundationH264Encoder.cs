@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
@@ -1715,6 +1716,108 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
                     Marshal.Release(outData.pSample);
             }
         }
+    }
+
+    /// <summary>
+    /// Splits one encoder output sample from Annex-B start-code framing into the wire form: the
+    /// VCL and SEI NAL units as 4-byte big-endian length-prefixed AVCC, parameter sets (VPS/SPS/PPS)
+    /// taken out and cached, access unit delimiters dropped. Keyframes (H.264 IDR, HEVC IRAP) carry
+    /// the latest parameter sets, since some encoders emit them only with the first IDR. AV1
+    /// output is an OBU stream and passes through unchanged, a keyframe being a temporal unit that
+    /// carries a sequence header. Returns null for a sample that holds no picture.
+    /// </summary>
+    internal EncodedWinFrame? ConvertAnnexBToAvcc(byte[] annexB, int length, ulong timestampMicros)
+    {
+        string codec = _activeCodec;
+        length = Math.Min(length, annexB.Length);
+        if (length <= 0) return null;
+
+        if (codec == "av1")
+        {
+            bool hasSequenceHeader = false;
+            int p = 0;
+            while (p < length)
+            {
+                byte header = annexB[p];
+                int obuType = (header >> 3) & 0x0F;
+                bool hasExtension = (header & 0x04) != 0;
+                bool hasSize = (header & 0x02) != 0;
+                if (obuType == 1) hasSequenceHeader = true;
+                int q = p + 1 + (hasExtension ? 1 : 0);
+                // Without obu_has_size_field the OBU runs to the end of the sample.
+                if (!hasSize) break;
+                ulong obuSize = 0;
+                int shift = 0;
+                while (q < length && shift < 56)
+                {
+                    byte b = annexB[q++];
+                    obuSize |= (ulong)(b & 0x7F) << shift;
+                    shift += 7;
+                    if ((b & 0x80) == 0) break;
+                }
+                if (obuSize > (ulong)(length - q)) break;
+                p = q + (int)obuSize;
+            }
+            return new EncodedWinFrame(annexB.AsSpan(0, length).ToArray(), hasSequenceHeader, timestampMicros, null, null, null, codec);
+        }
+
+        bool hevc = codec == "h265";
+        bool keyframe = false;
+        _avccScratch.SetLength(0);
+        Span<byte> lengthPrefix = stackalloc byte[4];
+        int pos = FindStartCode(annexB, 0, length, out int prefixLen);
+        while (pos >= 0)
+        {
+            int nalStart = pos + prefixLen;
+            int next = FindStartCode(annexB, nalStart, length, out int nextPrefixLen);
+            int nalEnd = next >= 0 ? next : length;
+            // trailing_zero_8bits before the next start code belong to no NAL unit.
+            while (nalEnd > nalStart && annexB[nalEnd - 1] == 0) nalEnd--;
+            if (nalEnd > nalStart)
+            {
+                byte[]? copy = null;
+                int nalType = hevc ? (annexB[nalStart] >> 1) & 0x3F : annexB[nalStart] & 0x1F;
+                if (hevc)
+                {
+                    switch (nalType)
+                    {
+                        case 32: _lastVps = copy = annexB[nalStart..nalEnd]; break;
+                        case 33: _lastSps = copy = annexB[nalStart..nalEnd]; break;
+                        case 34: _lastPps = copy = annexB[nalStart..nalEnd]; break;
+                        case 35: copy = Array.Empty<byte>(); break; // AUD
+                        case >= 16 and <= 21: keyframe = true; break; // BLA/IDR/CRA
+                    }
+                }
+                else
+                {
+                    switch (nalType)
+                    {
+                        case 7: _lastSps = copy = annexB[nalStart..nalEnd]; break;
+                        case 8: _lastPps = copy = annexB[nalStart..nalEnd]; break;
+                        case 9: copy = Array.Empty<byte>(); break; // AUD
+                        case 5: keyframe = true; break;
+                    }
+                }
+                if (copy == null)
+                {
+                    BinaryPrimitives.WriteInt32BigEndian(lengthPrefix, nalEnd - nalStart);
+                    _avccScratch.Write(lengthPrefix);
+                    _avccScratch.Write(annexB, nalStart, nalEnd - nalStart);
+                }
+            }
+            pos = next;
+            prefixLen = nextPrefixLen;
+        }
+
+        if (_avccScratch.Length == 0) return null;
+        return new EncodedWinFrame(
+            _avccScratch.ToArray(),
+            keyframe,
+            timestampMicros,
+            keyframe ? _lastSps : null,
+            keyframe ? _lastPps : null,
+            keyframe && hevc ? _lastVps : null,
+            codec);
     }
 
     private bool TryRenegotiateOutputTypeLocked()

@@ -72,7 +72,8 @@ public sealed class WasapiLoopbackCapturer
             {
                 stopped.DataAvailable -= OnDataAvailable;
                 stopped.RecordingStopped -= OnRecordingStopped;
-                stopped.Dispose();
+                // Disposed off the capture thread that raised this event, which Dispose may join.
+                _ = Task.Run(stopped.Dispose);
             }
             if (!ReferenceEquals(sender, _capture)) return;
             _capture = null;

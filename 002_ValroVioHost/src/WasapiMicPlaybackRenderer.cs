@@ -86,7 +86,11 @@ public sealed class WasapiMicPlaybackRenderer
             if (!ReferenceEquals(sender, _output)) return;
             // Device lost or switched: the next block reopens on the current default device.
             HostLog.Warn($"[MicReturn] Playback stopped: {e.Exception?.Message ?? "no error"}");
-            CloseLocked();
+            // Released off the playback thread that raised this event, which Dispose may join.
+            var output = _output;
+            _output = null;
+            output!.PlaybackStopped -= OnPlaybackStopped;
+            _ = Task.Run(output.Dispose);
         }
     }
 

@@ -131,7 +131,8 @@ internal sealed class HostProcessManager : IDisposable
             _settings.Save();
             if (IsOwnProcessRunningLocked())
             {
-                StopHostLockedForRestart();
+                // Monitor locks are re-entrant, so StopHost may run under _lock here.
+                StopHost();
                 StartLocked();
             }
             return code;
@@ -232,20 +233,6 @@ internal sealed class HostProcessManager : IDisposable
         psi.ArgumentList.Add(value);
     }
 
-    private void StopHostLockedForRestart()
-    {
-        var proc = _process;
-        _process = null;
-        if (proc is null) return;
-        try
-        {
-            proc.Kill(entireProcessTree: true);
-            proc.WaitForExit(3000);
-        }
-        catch { }
-        proc.Dispose();
-    }
-
     private bool IsOwnProcessRunningLocked()
     {
         try
@@ -288,8 +275,7 @@ internal sealed class HostProcessManager : IDisposable
             if (_disposed) return;
             _disposed = true;
         }
-        // The host stays up only while the client does: MainWindow stops it on exit first, and a
-        // handle left here is just released.
+        // Only the process handle is released: MainWindow calls StopHost before this on exit.
         _process?.Dispose();
         _process = null;
     }

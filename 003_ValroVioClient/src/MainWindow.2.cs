@@ -252,11 +252,7 @@ public sealed partial class MainWindow : Window
                 RefreshDevicesGrid();
                 ShowToast("已更新设备备注");
             });
-        if (ModalInputBox is { } box)
-        {
-            box.Text = entry.CustomNickname ?? entry.HostName ?? "";
-            box.SelectAll();
-        }
+        if (ModalInputBox is { } box) box.Text = entry.CustomNickname ?? entry.HostName ?? "";
     }
 
     // -------- 会话阶段：视频显示区与悬浮层 --------

@@ -155,7 +155,7 @@ public sealed partial class MainWindow
             CaretBrush = BrandTheme.Lime,
             BorderBrush = BrandTheme.Line,
             BorderThickness = new Thickness(1),
-            ToolTip = "9 位设备码（如 123-456-789），或局域网 IP（可带端口，如 192.168.1.20:9500）"
+            ToolTip = "9 位设备码（如 123-456-789），或局域网 IP 地址（可带 :端口，默认 9500）"
         };
         _connectBtn = BrandTheme.CreateLimeButton("连接", 44, 14);
         _connectBtn.Margin = new Thickness(10, 0, 0, 0);
@@ -252,11 +252,7 @@ public sealed partial class MainWindow
         _localAccessCodeText = new TextBlock { Text = "••••••", FontFamily = BrandTheme.MonoFont, FontSize = 24, FontWeight = FontWeights.SemiBold, Foreground = BrandTheme.Lime, VerticalAlignment = VerticalAlignment.Center };
         _toggleCodeVisBtn = BrandTheme.CreateQuietButton("显示", 28, 12);
         _toggleCodeVisBtn.Margin = new Thickness(12, 0, 0, 0);
-        _toggleCodeVisBtn.Click += (_, _) =>
-        {
-            _revealLocalCode = !_revealLocalCode;
-            RefreshLocalHostPanel();
-        };
+        _toggleCodeVisBtn.Click += (_, _) => ToggleRevealAccessCodeFromTray();
         Button copyAccessBtn = BrandTheme.CreateQuietButton("复制", 28, 12);
         copyAccessBtn.Margin = new Thickness(6, 0, 0, 0);
         copyAccessBtn.Click += (_, _) => CopyLocalAccessCodeFromTray();
@@ -287,13 +283,15 @@ public sealed partial class MainWindow
         _devicesGrid = new WrapPanel();
         page.Children.Add(_devicesGrid);
         _emptyDevicesCard = BrandTheme.CreateCard(padding: new Thickness(24));
-        var emptyStack = new StackPanel { Orientation = Orientation.Horizontal };
+        // A DockPanel rather than a horizontal StackPanel, so the text gets a width to wrap in.
+        var emptyStack = new DockPanel();
         UIElement emptyMark = BrandTheme.CreateSLinkMark(34, BrandTheme.Lime, BrandTheme.Soft);
         emptyMark.Opacity = 0.85;
+        DockPanel.SetDock(emptyMark, Dock.Left);
         emptyStack.Children.Add(emptyMark);
         var emptyText = new StackPanel { Margin = new Thickness(16, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
         emptyText.Children.Add(new TextBlock { Text = "还没有连接过的设备", FontSize = 14, FontWeight = FontWeights.SemiBold, Foreground = BrandTheme.Paper });
-        emptyText.Children.Add(new TextBlock { Text = "在上方输入设备码或 IP 地址连接成功后，设备会保存在这里，下次一键连接。", FontSize = 12.5, Foreground = BrandTheme.Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
+        emptyText.Children.Add(new TextBlock { Text = "在上方输入设备码或 IP 地址发起连接，连接过的设备会保存在这里，下次一键连接。", FontSize = 12.5, Foreground = BrandTheme.Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 4, 0, 0) });
         emptyStack.Children.Add(emptyText);
         _emptyDevicesCard.Child = emptyStack;
         page.Children.Add(_emptyDevicesCard);
@@ -341,7 +339,8 @@ public sealed partial class MainWindow
         _autoStartCheckBox = BrandTheme.CreateDarkCheckBox("开机时自动启动（启动后最小化到托盘）", WindowsAutoStartHelper.IsEnabled());
         _autoStartCheckBox.Click += (_, _) => ToggleAutoStartFromTray(_autoStartCheckBox.IsChecked == true);
         startup.Children.Add(_autoStartCheckBox);
-        _windowsServiceCheckBox = BrandTheme.CreateDarkCheckBox("以 Windows 服务方式运行被控端（锁屏、UAC 提示与未登录时也可远程，需要管理员授权）", WindowsServiceHelper.IsServiceInstalled());
+        _windowsServiceCheckBox = BrandTheme.CreateDarkCheckBox("以 Windows 服务运行被控端（锁屏、UAC 与未登录时也可远程）", WindowsServiceHelper.IsServiceInstalled());
+        _windowsServiceCheckBox.ToolTip = "安装或卸载 Windows 服务需要管理员授权（UAC）";
         _windowsServiceCheckBox.Click += (_, _) => _ = SetWindowsServiceInstalledAsync(_windowsServiceCheckBox.IsChecked == true);
         startup.Children.Add(_windowsServiceCheckBox);
         _settingsServiceSyncRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(22, 2, 0, 4), Visibility = Visibility.Collapsed };

@@ -219,7 +219,7 @@ public sealed partial class MainWindow : Window
         Activated += (_, _) =>
         {
             if (_session.IsConnected && _settings.ClipboardAutoSync && _stageRoot.Visibility == Visibility.Visible)
-                PollLocalClipboardAsync(false);
+                _ = PollLocalClipboardAsync(false);
         };
 
         // 主机状态按 2s 轮询

@@ -123,7 +123,7 @@ public class AuthTests
             "nonce" => H(n: b[5]),
             "hostPub" => H(hp: b[5]),
             "requiresCode" => H(rc: false),
-            "name" => H(name: "Other PC"),
+            "name" => H(name: "Office PD"), // same length: the bytes, not just the size, are bound
             "deviceId" => H(id: "987-654-321"),
             "identity" => H(ik: b[5]),
             "signature" => H(sig: b[5]),

@@ -105,15 +105,20 @@ public class ClipboardTests
         var batches = new ClipboardFileBatchCoordinator();
         var entries = new[] { new ClipboardFileEntry("a.txt", 1, new string('1', 64)), new ClipboardFileEntry("b.txt", 1, new string('2', 64)) };
         var payload = new ClipboardPayloadModel(ClipboardPayloadKind.Files, null, null, null, null, 1, entries, "b1");
-        Assert.True(batches.TryRegisterIncomingManifest(payload, dir.Path, out _, out var staging, out _));
+        Assert.True(batches.TryRegisterIncomingManifest(payload, dir.Path, out _, out _, out _));
 
+        // A file whose hash differs from the manifest does not count as received.
         Assert.False(batches.RecordIncomingFileCompleted("b1", "t1", "a.txt", null, null, new string('9', 64)));
         Assert.False(batches.RecordIncomingFileCompleted("other", "t1", "a.txt", null, null, new string('1', 64)));
-        Assert.False(batches.RecordIncomingFileCompleted("b1", "t1", "a.txt", null, null, new string('1', 64))); // b.txt still missing
-        var (ids, erase) = batches.CancelBatch("b1");
-        Assert.Empty(ids);
-        Assert.Equal(staging, erase);
         Assert.False(batches.RecordIncomingFileCompleted("b1", "t2", "b.txt", null, null, new string('2', 64)));
+        Assert.True(batches.RecordIncomingFileCompleted("b1", "t1", "a.txt", null, null, new string('1', 64)));
+
+        Assert.True(batches.TryRegisterIncomingManifest(payload with { TransferID = "b3" }, dir.Path, out _, out var staging3, out _));
+        var (ids, erase) = batches.CancelBatch("b3");
+        Assert.Empty(ids);
+        Assert.Equal(staging3, erase);
+        Assert.False(batches.RecordIncomingFileCompleted("b3", "t1", "a.txt", null, null, new string('1', 64)));
+        Assert.False(batches.RecordIncomingFileCompleted("b3", "t2", "b.txt", null, null, new string('2', 64)));
 
         var huge = payload with { TransferID = "b2", TotalFileBytes = 100UL * 1024 * 1024 + 1 };
         Assert.False(batches.TryRegisterIncomingManifest(huge, dir.Path, out _, out _, out _));

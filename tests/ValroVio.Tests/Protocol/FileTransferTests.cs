@@ -85,7 +85,7 @@ public class FileTransferTests
     }
 
     [Fact]
-    public void Cancel_with_preserve_keeps_the_partial_for_resume_and_plain_cancel_discards_it()
+    public async Task Cancel_with_preserve_keeps_the_partial_for_resume_and_plain_cancel_discards_it()
     {
         using var dir = new TempDir();
         using var m = new FileTransferManager(dir.Path);
@@ -93,11 +93,11 @@ public class FileTransferTests
         m.HandleOffer(Offer("a", "x.bin", content));
         m.HandleChunk(Chunk("a", content, 0, 4000, false));
         m.EnqueueCancel("a", preservePartialForResume: true);
-        m.PauseAllForReconnectAsync().Wait(TimeSpan.FromSeconds(5));
+        await m.PauseAllForReconnectAsync().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Equal(4000, m.HandleOffer(Offer("b", "x.bin", content))["resumeOffset"]!.GetValue<long>());
 
         m.EnqueueCancel("b");
-        m.PauseAllForReconnectAsync().Wait(TimeSpan.FromSeconds(5));
+        await m.PauseAllForReconnectAsync().WaitAsync(TimeSpan.FromSeconds(5));
         Assert.Empty(Directory.GetFiles(dir.Path, "*", SearchOption.AllDirectories));
         Assert.Equal(0, m.HandleOffer(Offer("c", "x.bin", content))["resumeOffset"]!.GetValue<long>());
     }

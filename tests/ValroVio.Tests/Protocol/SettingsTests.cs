@@ -26,7 +26,7 @@ public class SettingsTests
         Assert.Equal((120, "wss://mine.test/ws"), (loaded.TargetFps, loaded.CustomRelayUrl));
         Assert.Equal(new[] { "host.lan:9600", "123456789" }, loaded.RecentHosts.Select(h => h.Id));
         Assert.Equal("482913", loaded.RecentHosts[1].SavedAccessCode);
-        Assert.Equal(("NAS", "123.456.789"), (loaded.RecentHosts[0].DisplayTitle, loaded.RecentHosts[1].DisplayTitle));
+        Assert.Equal(("NAS", "123·456·789"), (loaded.RecentHosts[0].DisplayTitle, loaded.RecentHosts[1].DisplayTitle));
 
         // Saving again without a change keeps the same ciphertext; changing the code re-protects it.
         var before = loaded.RecentHosts[1].SavedAccessCodeEncrypted;
