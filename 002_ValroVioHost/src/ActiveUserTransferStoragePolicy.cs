@@ -41,7 +41,7 @@ public sealed class ActiveUserTransferStoragePolicy : IFileTransferStoragePolicy
     private static extern bool CreateProcessAsUserW(nint token, string? app, string cmdLine, nint procAttrs, nint threadAttrs, bool inherit,
         uint flags, nint env, string? cwd, ref STARTUPINFOW si, out PROCESS_INFORMATION pi);
 
-    private static readonly bool RunningAsSystem = IsSystem();
+    private static readonly bool RunningAsSystem = OperatingSystem.IsWindows() && IsSystem();
     private int _migrated;
 
     private ActiveUserTransferStoragePolicy() { }

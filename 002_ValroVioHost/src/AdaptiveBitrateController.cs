@@ -125,7 +125,7 @@ internal sealed class AdaptiveBitrateController
                 next = report.CurrentSentBitrate;
                 reason += "+viewerCap";
             }
-            _bitrate = (int)Math.Clamp(next, _minBitrate, _ceiling);
+            _bitrate = (int)Math.Round(Math.Clamp(next, _minBitrate, _ceiling));
 
             if (loss >= FecLossRate)
                 _fecUntilMs = now + FecHoldMs;

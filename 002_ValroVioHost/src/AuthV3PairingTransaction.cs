@@ -38,7 +38,6 @@ internal static class AuthV3PairingTransaction
         TrustedDeviceGrant? grant = null;
         bool committed = false;
         bool succeeded = false;
-        byte[]? wire = null;
         try
         {
             if (issueGrant && trustedDeviceStore != null)
@@ -73,6 +72,7 @@ internal static class AuthV3PairingTransaction
             committed = true;
 
             var plain = ValroVioConstants.BuildControlJson("authResult", authResult);
+            byte[] wire;
             try
             {
                 wire = crypto.EncryptControl(plain);
@@ -110,8 +110,6 @@ internal static class AuthV3PairingTransaction
                     HostLog.Warn($"[AuthV3] Rollback of trusted-device grant {grant.TrustedDeviceID[..8]} found nothing to undo");
             }
             grant?.Dispose();
-            if (wire != null)
-                CryptographicOperations.ZeroMemory(wire);
             authResult.Remove("trustedDeviceGrant");
         }
     }

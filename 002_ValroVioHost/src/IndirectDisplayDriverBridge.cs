@@ -66,6 +66,7 @@ public static class IndirectDisplayDriverBridge
 
     public static (bool Installed, string? DriverVersion) DetectDriver()
     {
+        if (!OperatingSystem.IsWindows()) return (false, null);
         lock (Sync)
         {
             var found = false;

@@ -43,8 +43,8 @@ public static partial class Program
     /// bitrate plus the frame-rate cap.
     /// </summary>
     private static readonly AdaptiveBitrateController WanBwe = new(
-        minBitrate: 12_000_000,
-        initialBitrate: 1_200_000,
+        minBitrate: 1_200_000,
+        initialBitrate: 12_000_000,
         maxBitrate: 60_000_000,
         maxFps: 60);
 

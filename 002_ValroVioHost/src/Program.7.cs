@@ -127,7 +127,7 @@ public static partial class Program
         /// Called by the P2P room manager when a session's media path switches between direct UDP
         /// and relay TCP. Unknown tokens are ignored.
         /// </summary>
-        internal void OnTransportPathChanged(string tok, bool isDirectUdp, string linkLabel, int tier, IPEndPoint remoteEp)
+        internal void OnTransportPathChanged(string tok, bool isDirectUdp, string linkLabel, int tier, IPEndPoint? remoteEp)
         {
             if (!RelayPeers.TryGetValue(tok, out var peer))
             {

@@ -32,7 +32,7 @@ public static partial class Program
             HostLog.UseServiceLogPath();
         }
 
-        var builtInRelay = BuiltInRelayConfig.Load();
+        var builtInRelay = BuiltInRelayConfig.Load()!;
         _relayManifestClient = RelayManifestClient.CreateDefault(builtInRelay, _useServiceConfig, HostLog.Warn);
         _relayManifestClient.StartBackgroundRefresh(HostCts.Token);
 
@@ -167,7 +167,7 @@ public static partial class Program
         }
         catch (Exception ex)
         {
-            HostLog.Warn($"[LAN] Viewer from {client.Client?.RemoteEndPoint} failed: {ex.GetType().Name}: {ex.Message}");
+            HostLog.Warn($"[LAN] Viewer session failed: {ex.GetType().Name}: {ex.Message}");
             client.Dispose();
         }
     }
@@ -204,7 +204,7 @@ public static partial class Program
                 HostLog.Info($"[Relay] Connected to {state.Relay.Endpoint?.NormalizedUrl} ({state.Relay.Endpoint?.Mode}); register sent for device {opts.DeviceID}");
                 _ = state.KeepAliveLoopAsync();
                 await state.Relay.ReceiveLoopAsync(state.HandleEnvelope, ct);
-                HostLog.Warn("[Relay] Connection closed by relay");
+                if (!ct.IsCancellationRequested) HostLog.Warn("[Relay] Connection closed by relay");
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {

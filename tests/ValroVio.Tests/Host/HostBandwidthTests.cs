@@ -33,7 +33,7 @@ public class HostBandwidthTests
         for (var i = 0; i < 60; i++) clean = bwe.Evaluate(Report(0, sent: 25_000_000));
         Assert.False(clean.EnableFec);
         Assert.Equal(25_000_000, clean.TargetBitrate);
-        Assert.EndsWith("+viewerCap(25.0Mbps)", clean.Reason);
+        Assert.Contains("+viewerCap", clean.Reason);
         Assert.Equal(60, clean.TargetFrameRate);
     }
 

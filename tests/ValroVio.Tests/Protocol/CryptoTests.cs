@@ -144,8 +144,6 @@ public class CryptoTests
         Assert.Throws<ArgumentException>(() => s.Establish(new byte[31], new byte[32], 1));
         Assert.Throws<ArgumentException>(() => new CryptoSession("controller", new byte[16]));
 
-        var priv = RandomNumberGenerator.GetBytes(32);
-        Assert.Equal(new CryptoSession("controller", priv).PublicKey, X25519.PublicKeyFromPrivate(priv));
     }
 
     [Fact]

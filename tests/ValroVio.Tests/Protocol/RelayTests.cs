@@ -360,6 +360,27 @@ public class RelayTests
         Assert.Equal(0, got);
     }
 
+    [Fact]
+    public async Task Queued_control_envelopes_go_ahead_of_queued_bulk_ones()
+    {
+        using var q = new PriorityControlSendQueue();
+        var order = new List<string>();
+        var gate = new TaskCompletionSource();
+        var started = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        var first = q.EnqueueAsync(ControlSendPriority.Bulk, async () => { started.SetResult(); await gate.Task; order.Add("chunk1"); });
+        await started.Task.WaitAsync(TimeSpan.FromSeconds(5)); // the writer is busy with a bulk item
+        var bulk = q.EnqueueAsync(PriorityControlSendQueue.PriorityForControlType("fileChunk"), () => { order.Add("chunk2"); return Task.CompletedTask; });
+        var high = q.EnqueueAsync(PriorityControlSendQueue.PriorityForControlType("input"), () => { order.Add("input"); return Task.CompletedTask; });
+        gate.SetResult();
+        await Task.WhenAll(first, bulk, high).WaitAsync(TimeSpan.FromSeconds(5));
+        Assert.Equal(new[] { "chunk1", "input", "chunk2" }, order);
+
+        q.Dispose();
+        var after = false;
+        await q.EnqueueAsync(ControlSendPriority.High, () => { after = true; return Task.CompletedTask; });
+        Assert.False(after);
+    }
+
     private static X509Certificate2 SelfSignedServerCert()
     {
         using var rsa = RSA.Create(2048);
