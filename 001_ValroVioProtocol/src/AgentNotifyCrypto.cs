@@ -9,11 +9,11 @@ namespace ValroVio.Protocol;
 /// </summary>
 public static class AgentNotifyCrypto
 {
-    public const int KeyLength = 32;
-    public const int RouteIdLength = 16;
-    public const int RequestIdLength = 16;
-    public const int RequestDigestLength = 32;
-    public const int MacLength = 32;
+    private const int KeyLength = 32;
+    private const int RouteIdLength = 16;
+    private const int RequestIdLength = 16;
+    private const int RequestDigestLength = 32;
+    private const int MacLength = 32;
 
     private static readonly byte[] DecisionMacDomain = Encoding.ASCII.GetBytes("valrovio-agent-notify-decision-v1");
 

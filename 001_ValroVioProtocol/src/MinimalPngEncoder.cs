@@ -97,7 +97,7 @@ public static class MinimalPngEncoder
     /// image is written as RGB (colour type 2), anything else as RGBA (colour type 6). Each row
     /// takes the filter whose output has the smallest sum of absolute byte values.
     /// </summary>
-    public static byte[] EncodeRgba(ReadOnlySpan<byte> rgba, int width, int height, CompressionLevel level = CompressionLevel.Optimal)
+    public static byte[] EncodeRgba(ReadOnlySpan<byte> rgba, int width, int height)
     {
         if (width <= 0 || height <= 0 || rgba.Length < (long)width * height * 4)
             throw new ArgumentException("RGBA buffer does not match the image size");
@@ -116,7 +116,7 @@ public static class MinimalPngEncoder
         for (int f = 0; f < 5; f++) candidates[f] = new byte[rowLen];
 
         var idat = new MemoryStream();
-        using (var z = new ZLibStream(idat, level, leaveOpen: true))
+        using (var z = new ZLibStream(idat, CompressionLevel.Optimal, leaveOpen: true))
         {
             for (int y = 0; y < height; y++)
             {

@@ -20,6 +20,8 @@ public static class SoftwareSasPolicy
     public const string PolicySubKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Policies\System";
     public const string ValueName = "SoftwareSASGeneration";
     public const int ServicesAllowedValue = 1;
+    /// <summary>HKLM key holding the recorded backup: DWORDs Recorded, Existed and Value.</summary>
+    public const string BackupSubKey = @"SOFTWARE\ValroVio\SoftwareSASBackup";
 
     public static SoftwareSasInstallPlan PlanInstall(
         bool backupAlreadyRecorded,

@@ -10,7 +10,7 @@ namespace ValroVio.Protocol;
 /// </summary>
 public static class X25519
 {
-    public const int KeyLength = 32;
+    private const int KeyLength = 32;
 
     /// <summary>Creates a fresh clamped private scalar and its public key.</summary>
     public static (byte[] privateKey, byte[] publicKey) GenerateKeyPair()

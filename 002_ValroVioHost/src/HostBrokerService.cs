@@ -5,6 +5,7 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
+using Microsoft.Win32;
 using Microsoft.Win32.SafeHandles;
 using ValroVio.Protocol;
 
@@ -279,6 +280,7 @@ internal sealed class HostBrokerService : ServiceBase
         {
             try
             {
+                EnsureServicesMayGenerateSas();
                 SendSAS(false);
                 HostLog.Info("[SAS] Broker executed SendSAS(FALSE)");
                 response = new HostLocalIpcResponse { Ok = true };
@@ -296,5 +298,27 @@ internal sealed class HostBrokerService : ServiceBase
 
         await pipe.WriteAsync(HostLocalStatusChannel.SerializeResponse(response), readCts.Token);
         await pipe.FlushAsync(readCts.Token);
+    }
+
+    /// <summary>
+    /// Sets SoftwareSASGeneration so that services may call SendSAS, recording the earlier value
+    /// once (SoftwareSasPolicy); the client's service removal puts it back.
+    /// </summary>
+    private static void EnsureServicesMayGenerateSas()
+    {
+        using var backup = Registry.LocalMachine.CreateSubKey(SoftwareSasPolicy.BackupSubKey);
+        using var policy = Registry.LocalMachine.CreateSubKey(SoftwareSasPolicy.PolicySubKey);
+        var current = policy.GetValue(SoftwareSasPolicy.ValueName);
+        var plan = SoftwareSasPolicy.PlanInstall(
+            backupAlreadyRecorded: backup.GetValue("Recorded") is int recorded && recorded != 0,
+            currentExists: current is int,
+            currentValue: current is int value ? value : 0);
+        if (plan.ShouldRecordBackup)
+        {
+            backup.SetValue("Existed", plan.BackupPreviouslyExisted ? 1 : 0, RegistryValueKind.DWord);
+            backup.SetValue("Value", plan.BackupPreviousValue, RegistryValueKind.DWord);
+            backup.SetValue("Recorded", 1, RegistryValueKind.DWord);
+        }
+        policy.SetValue(SoftwareSasPolicy.ValueName, plan.TargetValue, RegistryValueKind.DWord);
     }
 }

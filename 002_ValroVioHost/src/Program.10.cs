@@ -704,11 +704,11 @@ public static partial class Program
                         ["sdpMid"] = sdpMid,
                         ["sdpMLineIndex"] = sdpMLineIndex
                     });
-                rtc.OnMediaOpenChanged += open => HostLog.Info($"[WebRTC] Media channel open={open} for {peer.PeerId}");
+                rtc.OnMediaOpenChanged += open => OnWebRtcMediaStateChanged(peer, open);
                 rtc.OnMediaData += data => HandleIncomingReverseMedia(peer, data);
                 rtc.OnControlData += data =>
                 {
-                    if (ReferenceEquals(peer.WebRtcPeer, rtc)) peer.LastSeenMs = Environment.TickCount64;
+                    if (ReferenceEquals(peer.WebRtcPeer, rtc)) OnWebRtcControlData(peer, rtc, data, displays);
                 };
                 peer.WebRtcPeer = rtc;
                 if (!rtc.HandleOffer(sdp))

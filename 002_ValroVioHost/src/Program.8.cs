@@ -313,6 +313,7 @@ public static partial class Program
                                                     }, shared, inner, aad, sessionId, _trustedDeviceStore, peer.ChallengeRequiresAccessCode && _trustedDeviceStore != null, replacesId, delegate(TrustedDeviceGrant g)
                                                     {
                                                         peer.AuthenticatedTrustedDeviceId = g.TrustedDeviceID;
+                                                        OnTrustedDeviceGrantCommitted(peer, g);
                                                     }).ConfigureAwait(continueOnCapturedContext: false);
                                                     // A precheck failure, such as the store being full,
                                                     // is reported before any grant is saved. The

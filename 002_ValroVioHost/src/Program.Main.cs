@@ -103,7 +103,9 @@ public static partial class Program
 
         _sessionDisplayWatcher = new Win32SessionAndDisplayWatcher();
         SharedAudioCapturer.Start(pcm16 => _ = BroadcastSystemAudioAsync(pcm16));
-        if (Environment.GetEnvironmentVariable("VALROVIO_DESKTOP_DIAG") == "1")
+        // Service-config hosts move their capture and input threads between desktops (lock screen,
+        // UAC); their bindings are logged each second.
+        if (_useServiceConfig)
         {
             _ = RunDesktopDiagnosticsLoopAsync(HostProcessIdentityInfo.GetCurrent(), ct);
         }

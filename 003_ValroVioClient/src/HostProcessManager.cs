@@ -9,8 +9,8 @@ namespace ValroVio.Client;
 /// is installed, which then runs the host itself. Status comes from the file a user-mode host
 /// writes every 4 s or, for the service (which writes none), from the local status pipe; the
 /// access code, trusted devices and security settings go through the pipe.
-/// Whether the user paused the host is remembered in a flag file beside the host settings, since
-/// neither HostSettings nor ClientSettings has a field for it.
+/// Neither HostSettings nor ClientSettings has a field for a paused host, so a pause lasts until
+/// the host is started again or the client restarts.
 /// </summary>
 internal sealed class HostProcessManager : IDisposable
 {
@@ -21,11 +21,10 @@ internal sealed class HostProcessManager : IDisposable
 
     public static string BundledHostPath => Path.Combine(AppContext.BaseDirectory, "bin", "valrovio-win-host.exe");
 
-    private static string PausedFlagPath => Path.Combine(ValroVioPaths.AppDataDir, "host-paused.flag");
-
     private readonly object _lock = new();
     private HostSettings _settings;
     private Process? _process;
+    private bool _paused;
     private bool _disposed;
 
     public HostProcessManager()
@@ -57,15 +56,20 @@ internal sealed class HostProcessManager : IDisposable
     /// <summary>Starts the host at launch unless the user paused it or the service runs it.</summary>
     public void EnsureStartedIfEnabled()
     {
-        if (File.Exists(PausedFlagPath)) return;
-        lock (_lock) StartLocked();
+        lock (_lock)
+        {
+            if (!_paused) StartLocked();
+        }
     }
 
     /// <summary>Starts (resumes) the host and remembers that it is enabled.</summary>
     public bool StartHost()
     {
-        try { File.Delete(PausedFlagPath); } catch { }
-        lock (_lock) return StartLocked();
+        lock (_lock)
+        {
+            _paused = false;
+            return StartLocked();
+        }
     }
 
     /// <summary>
@@ -74,7 +78,7 @@ internal sealed class HostProcessManager : IDisposable
     /// </summary>
     public void PauseHost()
     {
-        try { File.WriteAllText(PausedFlagPath, DateTimeOffset.UtcNow.ToString("O")); } catch { }
+        lock (_lock) _paused = true;
         StopHost();
     }
 
@@ -212,8 +216,14 @@ internal sealed class HostProcessManager : IDisposable
         AddArg(psi, "--device-id", _settings.DeviceID);
         AddArg(psi, "--access-code", _settings.AccessCode);
         AddArg(psi, "--name", _settings.DeviceName);
-        AddArg(psi, "--relay", _settings.CustomRelayUrl);
-        AddArg(psi, "--relay-secret", _settings.CustomRelaySecret);
+        // The custom relay of the settings page (ClientSettings) comes first, as in
+        // MainWindow.ResolveRelayEndpoint; without one the host settings' own relay stays.
+        var client = ClientSettings.Load();
+        var (relayUrl, relaySecret) = string.IsNullOrWhiteSpace(client.CustomRelayUrl)
+            ? (_settings.CustomRelayUrl, _settings.CustomRelaySecret)
+            : (client.CustomRelayUrl, client.CustomRelaySecret);
+        AddArg(psi, "--relay", relayUrl);
+        AddArg(psi, "--relay-secret", relaySecret);
         try
         {
             _process = Process.Start(psi);

@@ -415,7 +415,7 @@ public sealed partial class MainWindow
 
         // 自定义中继服务器
         StackPanel relay = AddSettingsCard(page, "自定义中继服务器");
-        relay.Children.Add(new TextBlock { Text = "留空则使用内置中继。保存后对之后发起的连接生效。", FontSize = 12, Foreground = BrandTheme.Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) });
+        relay.Children.Add(new TextBlock { Text = "留空则使用内置中继。保存后对之后发起的连接与本机被控端生效。", FontSize = 12, Foreground = BrandTheme.Muted, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 6) });
         TextBox relayUrlInput = CreateLabeledInput(relay, "中继服务器地址", _settings.CustomRelayUrl, "自建中继服务器的地址（wss://…），留空使用内置中继");
         TextBox relaySecretInput = CreateLabeledInput(relay, "中继密钥（可选）", _settings.CustomRelaySecret, "自建中继服务器配置的连接密钥");
         Button saveRelayBtn = BrandTheme.CreateLimeButton("保存中继设置", 34, 12.5);
@@ -425,6 +425,8 @@ public sealed partial class MainWindow
             _settings.CustomRelayUrl = relayUrlInput.Text.Trim();
             _settings.CustomRelaySecret = relaySecretInput.Text.Trim();
             _settings.Save();
+            // The bundled host takes its relay at start (HostProcessManager), so a running one restarts on it.
+            if (_hostManager.GetSnapshot().IsRunning) { _hostManager.StopHost(); _hostManager.StartHost(); }
             ShowToast(_settings.CustomRelayUrl.Length == 0 ? "已恢复使用内置中继" : "已保存自定义中继服务器");
         };
         relay.Children.Add(saveRelayBtn);

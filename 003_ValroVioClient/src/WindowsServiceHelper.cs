@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using Microsoft.Win32;
 using ValroVio.Protocol;
 
 namespace ValroVio.Client;
@@ -382,6 +383,24 @@ internal static class WindowsServiceHelper
             CloseServiceHandle(scm);
         }
         try { if (Directory.Exists(ServiceHostDir)) Directory.Delete(ServiceHostDir, recursive: true); } catch { }
+        RestoreSoftwareSasGeneration();
+    }
+
+    /// <summary>Puts SoftwareSASGeneration back as the service found it (SoftwareSasPolicy backup).</summary>
+    private static void RestoreSoftwareSasGeneration()
+    {
+        using var backup = Registry.LocalMachine.OpenSubKey(SoftwareSasPolicy.BackupSubKey);
+        var plan = SoftwareSasPolicy.PlanRestore(
+            backupRecorded: backup?.GetValue("Recorded") is int recorded && recorded != 0,
+            previouslyExisted: backup?.GetValue("Existed") is int existed && existed != 0,
+            previousValue: backup?.GetValue("Value") is int value ? value : 0);
+        if (!plan.ShouldModifyRegistry) return;
+        using (var policy = Registry.LocalMachine.CreateSubKey(SoftwareSasPolicy.PolicySubKey))
+        {
+            if (plan.ShouldDeleteValue) policy.DeleteValue(SoftwareSasPolicy.ValueName, throwOnMissingValue: false);
+            else policy.SetValue(SoftwareSasPolicy.ValueName, plan.RestoreValue, RegistryValueKind.DWord);
+        }
+        Registry.LocalMachine.DeleteSubKey(SoftwareSasPolicy.BackupSubKey, throwOnMissingSubKey: false);
     }
 
     private static int RunGuarded(Func<int> action)

@@ -19,8 +19,10 @@ public class HostProcessManagerTests
     [InlineData(Staleness.NotRunning, false)]
     public void Snapshot_reports_a_host_whose_status_file_is_fresh_and_whose_process_lives(Staleness s, bool running)
     {
-        var path = HostRuntimeStatus.StatusFilePath;
-        var saved = File.Exists(path) ? File.ReadAllBytes(path) : null;
+        // No path redirect exists: the status file and the host settings the manager loads (and may
+        // create) are the real per-user ones, so both are put back afterwards.
+        var paths = new[] { HostRuntimeStatus.StatusFilePath, Path.Combine(ValroVioPaths.AppDataDir, "host-settings.json") };
+        var saved = paths.Select(p => File.Exists(p) ? File.ReadAllBytes(p) : null).ToArray();
         try
         {
             new HostRuntimeStatus
@@ -51,7 +53,8 @@ public class HostProcessManagerTests
         }
         finally
         {
-            if (saved is null) File.Delete(path); else File.WriteAllBytes(path, saved);
+            for (int i = 0; i < paths.Length; i++)
+                if (saved[i] is null) File.Delete(paths[i]); else File.WriteAllBytes(paths[i], saved[i]!);
         }
     }
 

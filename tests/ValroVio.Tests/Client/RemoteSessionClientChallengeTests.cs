@@ -64,8 +64,9 @@ public class RemoteSessionClientChallengeTests
             }
 
             using var client = new RemoteSessionClient();
-            typeof(RemoteSessionClient).GetField("_trustStore", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .SetValue(client, store);
+            // The trust store and the log go to the temp dir instead of the user profile.
+            foreach (var (field, value) in new (string, object)[] { ("_trustStore", store), ("_log", new ClientRollingLog(dir.File("client.log"))) })
+                typeof(RemoteSessionClient).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, value);
             var closed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             client.ConnectionStateChanged += (up, reason) => { if (!up) closed.TrySetResult(reason); };
 

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Collections;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -92,6 +93,47 @@ public class ProgramStartTests
         await loop.WaitAsync(TimeSpan.FromSeconds(10));
     }
 
+    [Fact]
+    public async Task LanViewer_GetsHelloAndChallengeThenLeavesOnDisconnect()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var viewer = new TcpClient();
+        await viewer.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
+        var accepted = await listener.AcceptTcpClientAsync();
+        var displays = new List<WinDisplayInfo> { new(1, "Test", 1920, 1080, 0, 0, true) };
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var session = (Task)Call("HandleClientAsync", accepted, null, displays, ParseArgs("--relay", "", "--name", "LanHost"), "", cts.Token)!;
+
+        Assert.Equal("hello", (await ReadEnvelopeAsync(viewer.GetStream(), cts.Token))["type"]?.GetValue<string>());
+        var challenge = await ReadEnvelopeAsync(viewer.GetStream(), cts.Token);
+        Assert.Equal("authChallenge", challenge["type"]?.GetValue<string>());
+        Assert.Equal("LanHost", challenge["payload"]?["hostDeviceName"]?.GetValue<string>());
+        Assert.Single(ActiveViewers());
+
+        viewer.Close();
+        await session.WaitAsync(cts.Token);
+        Assert.Empty(ActiveViewers());
+    }
+
+    [Fact]
+    public async Task StatusPipe_AnswersGetStatusInStatusChannelFormat()
+    {
+        var name = "vv-status-" + Guid.NewGuid().ToString("N");
+        var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        using var client = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await Task.WhenAll(server.WaitForConnectionAsync(), client.ConnectAsync(5000));
+        await client.WriteAsync(HostLocalStatusChannel.SerializeRequest(new HostLocalIpcRequest { Command = "getStatus" }));
+
+        await ((Task)Call("HandleLocalStatusPipeClientAsync", server, ParseArgs("--relay", ""), CancellationToken.None)!).WaitAsync(TimeSpan.FromSeconds(5));
+
+        using var reader = new StreamReader(client);
+        var reply = HostLocalStatusChannel.DeserializeResponse((await reader.ReadLineAsync())!);
+        Assert.True(reply?.Ok);
+        Assert.True(reply!.Status!.Running);
+        Assert.Equal(Environment.ProcessId, reply.Status.Pid);
+    }
+
     private static async Task<JsonObject> ReadEnvelopeAsync(NetworkStream s, CancellationToken ct)
     {
         var header = new byte[4];
@@ -125,7 +167,7 @@ public class ProgramStartTests
         {
             // sas.dll exists only on Windows; elsewhere the failure comes back as the reply's error.
             Assert.Equal(OperatingSystem.IsWindows(), reply.Ok);
-            Assert.Equal(OperatingSystem.IsWindows(), reply.Error is null);
+            if (!reply.Ok) Assert.StartsWith("SendSAS failed", reply.Error);
         }
         else
         {

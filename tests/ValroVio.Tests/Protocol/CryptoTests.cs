@@ -32,7 +32,7 @@ public class CryptoTests
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
-    public void Control_round_trips_both_ways_and_refuses_replay_tamper_and_reflection(bool v3)
+    public void Control_round_trips_both_ways_and_refuses_replay_tamper_reflection_and_other_sessions(bool v3)
     {
         var (host, client) = EstablishPair(v3);
         using var _h = host; using var _c = client;
@@ -56,14 +56,8 @@ public class CryptoTests
         Assert.Equal("second"u8.ToArray(), host.DecryptControl(next));
 
         Assert.ThrowsAny<CryptographicException>(() => host.DecryptControl(new byte[23]));
-    }
-
-    [Fact]
-    public void Control_frames_from_another_session_are_refused()
-    {
-        var (host, _) = EstablishPair(v3: false);
-        var (_, otherClient) = EstablishPair(v3: false);
-        Assert.ThrowsAny<CryptographicException>(() => host.DecryptControl(otherClient.EncryptControl("x"u8)));
+        // A frame from another session's client.
+        Assert.ThrowsAny<CryptographicException>(() => host.DecryptControl(EstablishPair(v3).Client.EncryptControl("x"u8)));
     }
 
     [Theory]
@@ -143,7 +137,6 @@ public class CryptoTests
         Assert.Throws<InvalidOperationException>(() => s.EncryptFastDatagram("x"u8));
         Assert.Throws<ArgumentException>(() => s.Establish(new byte[31], new byte[32], 1));
         Assert.Throws<ArgumentException>(() => new CryptoSession("controller", new byte[16]));
-
     }
 
     [Fact]

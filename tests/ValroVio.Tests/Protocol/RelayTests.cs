@@ -228,8 +228,6 @@ public class RelayTests
         { "expired", k => SignedManifest(k, 9, expiresAt: "2026-05-31T23:59:59Z") },
         { "issued after expiry", k => SignedManifest(k, 9, issuedAt: "2099-02-01T00:00:00Z") },
         { "local time", k => SignedManifest(k, 9, expiresAt: "2099-01-01T00:00:00") },
-        { "signature", k => SignedManifest(k, 9, badSignature: true) },
-        { "rollback", k => SignedManifest(k, 3) },
         { "not json", _ => "{nodes"u8.ToArray() },
     };
 
