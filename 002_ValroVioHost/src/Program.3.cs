@@ -447,7 +447,7 @@ public static partial class Program
     }
 
     /// <summary>Log-safe prefix of a wire token.</summary>
-    private static string ShortToken(string? token) =>
+    internal static string ShortToken(string? token) =>
         string.IsNullOrEmpty(token) ? "(null)"
         : token.Substring(0, Math.Min(8, token.Length));
 

@@ -122,6 +122,7 @@ public static partial class Program
         public HostOptions Opts = null!;
         public CancellationToken Ct;
         public string Mac = "";
+        public bool RelayRegistered;
 
         /// <summary>
         /// Called by the P2P room manager when a session's media path switches between direct UDP
@@ -236,6 +237,7 @@ public static partial class Program
                 // 9503 is used when the relay's registration omits udpRelayPort.
                 int udpRelayPort = env["udpRelayPort"]?.GetValue<int>() ?? 9503;
                 ActiveP2p.SetRelayUdpPort(udpRelayPort);
+                RelayRegistered = true;
 
                 bool settingsChanged = false;
                 // A blank deviceID leaves the current ID in place. The settings file is written

@@ -202,7 +202,6 @@ public static partial class Program
                 await state.Relay.SendEnvelopeAsync(BuildRelayRegisterEnvelope(opts), ct);
                 registered = true;
                 _relayConnected = true;
-                backoffMs = 1000;
                 HostLog.Info($"[Relay] Connected to {state.Relay.Endpoint?.NormalizedUrl} ({state.Relay.Endpoint?.Mode}); register sent for device {opts.DeviceID}");
                 _ = state.KeepAliveLoopAsync();
                 await state.Relay.ReceiveLoopAsync(state.HandleEnvelope, ct);
@@ -229,6 +228,8 @@ public static partial class Program
             }
 
             if (ct.IsCancellationRequested) break;
+            // Only a relay that answered "registered" resets the back-off; one that refuses is retried ever more slowly.
+            if (state.RelayRegistered) backoffMs = 1000;
             try
             {
                 if (_relayManifestClient is { } manifest) await manifest.TryRefreshAfterConnectFailureAsync(ct);

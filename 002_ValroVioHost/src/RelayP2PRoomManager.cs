@@ -4,6 +4,7 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using ValroVio.Protocol;
+using static ValroVio.Host.Program;
 
 namespace ValroVio.Host;
 
@@ -808,8 +809,6 @@ internal sealed class RelayP2PRoomManager : IDisposable
         host is "127.0.0.1" or "::1" || host.Equals("localhost", StringComparison.OrdinalIgnoreCase);
 
     private static int PortOf(Socket? sock) => (sock?.LocalEndPoint as IPEndPoint)?.Port ?? 0;
-
-    private static string ShortToken(string token) => token[..Math.Min(8, token.Length)];
 
     /// <summary>State of one relay session's direct-UDP attempt. Guarded by <see cref="Sync"/>.</summary>
     private sealed class Room

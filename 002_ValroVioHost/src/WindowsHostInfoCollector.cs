@@ -22,13 +22,15 @@ public static class WindowsHostInfoCollector
 
     private static HostInfoPayload Collect()
     {
-        var smbios = ReadSmbios();
-        using var bios = Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
+        // Off Windows (the tests) there is no firmware table or registry, so every field is unknown.
+        var windows = OperatingSystem.IsWindows();
+        var smbios = windows ? ReadSmbios() : default;
+        using var bios = !windows ? null : Registry.LocalMachine.OpenSubKey(@"HARDWARE\DESCRIPTION\System\BIOS");
         var manufacturer = PreferReal(smbios.SystemManufacturer, bios?.GetValue("SystemManufacturer") as string);
         var product = PreferReal(smbios.SystemProductName, bios?.GetValue("SystemProductName") as string);
         var biosVendor = PreferReal(smbios.BiosVendor, bios?.GetValue("BIOSVendor") as string);
 
-        using var cv = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+        using var cv = !windows ? null : Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
         int.TryParse(cv?.GetValue("CurrentBuildNumber") as string, out var build);
         var os = WindowsHostInfoParser.FormatOsVersion(
             cv?.GetValue("ProductName") as string,

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using ValroVio.Protocol;
 
 namespace ValroVio.Client;
 
@@ -425,8 +426,15 @@ public sealed partial class MainWindow
             _settings.CustomRelayUrl = relayUrlInput.Text.Trim();
             _settings.CustomRelaySecret = relaySecretInput.Text.Trim();
             _settings.Save();
+            // The host's own settings carry the relay too, so every way the host runs takes it.
+            HostSettings hostSettings = HostSettings.LoadOrCreate(_builtInRelay, _relayManifestClient);
+            hostSettings.CustomRelayUrl = _settings.CustomRelayUrl;
+            hostSettings.CustomRelaySecret = _settings.CustomRelaySecret;
+            hostSettings.Save();
             // The bundled host takes its relay at start (HostProcessManager), so a running one restarts on it.
             if (_hostManager.GetSnapshot().IsRunning) { _hostManager.StopHost(); _hostManager.StartHost(); }
+            // An installed service reads its own copy, which the elevated update refreshes before it restarts the service.
+            if (WindowsServiceHelper.IsServiceInstalled()) _ = UpdateServiceAsync();
             ShowToast(_settings.CustomRelayUrl.Length == 0 ? "已恢复使用内置中继" : "已保存自定义中继服务器");
         };
         relay.Children.Add(saveRelayBtn);

@@ -288,7 +288,8 @@ internal static class WindowsServiceHelper
         return ExitOk;
     });
 
-    /// <summary>--service-update: stop the service, copy the bundled host over its binary, re-point and start it.</summary>
+    /// <summary>--service-update: stop the service, copy the bundled host over its binary, carry the
+    /// relay from this user's host settings to the service's, re-point and start it.</summary>
     public static int RunElevatedServiceUpdate(string[] args) => RunGuarded(() =>
     {
         if (!File.Exists(HostProcessManager.BundledHostPath)) return ExitHostMissing;
@@ -305,6 +306,12 @@ internal static class WindowsServiceHelper
             {
                 StopAndWait(svc);
                 CopyBundledHost();
+                // Read once the service has stopped, so nothing it saves is overwritten.
+                var userSettings = HostSettings.LoadOrCreate(BuiltInRelayConfig.Load(), null);
+                var serviceSettings = HostSettings.LoadOrCreateService(BuiltInRelayConfig.Load(), null);
+                serviceSettings.CustomRelayUrl = userSettings.CustomRelayUrl;
+                serviceSettings.CustomRelaySecret = userSettings.CustomRelaySecret;
+                serviceSettings.SaveService();
                 if (!ChangeServiceConfig(svc, ServiceWin32OwnProcess, ServiceAutoStart, ServiceErrorNormal,
                         ServiceCommandLine, null, 0, null, null, null, null))
                     throw new Win32Exception();

@@ -6,8 +6,9 @@ namespace ValroVio.Tests.Client;
 
 /// <summary>
 /// Off Windows there is no status pipe and no service, so HostProcessManager sees a user-mode host
-/// only through the status file such a host writes every 4 s.
+/// only through the status file such a host writes every 4 s. The host's tests write that file too.
 /// </summary>
+[Collection("Host program")]
 public class HostProcessManagerTests
 {
     public enum Staleness { Fresh, Old, DeadProcess, NotRunning }

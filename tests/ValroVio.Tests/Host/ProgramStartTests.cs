@@ -1,13 +1,11 @@
-using System.Buffers.Binary;
 using System.Collections;
 using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
-using System.Text.Json.Nodes;
 using ValroVio.Host;
 using ValroVio.Protocol;
+using ValroVio.Tests.Protocol;
 
 namespace ValroVio.Tests.Host;
 
@@ -15,18 +13,18 @@ namespace ValroVio.Tests.Host;
 /// The host's start as Main joins it, for the parts that run off Windows. Program keeps these
 /// members private, so the tests reach them by name.
 /// </summary>
+[Collection("Host program")]
 public class ProgramStartTests
 {
-    private static object? Call(string name, params object?[] args) =>
+    internal static object? Call(string name, params object?[] args) =>
         typeof(Program).GetMethod(name, BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, args);
 
     private static object? Field(object target, string name) => target.GetType().GetField(name)!.GetValue(target);
 
-    private static object ParseArgs(params string[] args) =>
+    internal static object ParseArgs(params string[] args) =>
         Call("ParseArgs", args, new HostSettings(), BuiltInRelayConfig.Load(), null)!;
 
-    private static IDictionary ActiveViewers() =>
-        (IDictionary)typeof(Program).GetField("ActiveViewers", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+    internal static FieldInfo StaticField(string name) => typeof(Program).GetField(name, BindingFlags.NonPublic | BindingFlags.Static)!;
 
     [Theory]
     [InlineData("--relay", "")]
@@ -55,96 +53,90 @@ public class ProgramStartTests
     }
 
     [Fact]
-    public async Task RelaySession_RegistersThenServesAndDropsRelayViewer()
-    {
-        using var relay = new TcpListener(IPAddress.Loopback, 0);
-        relay.Start();
-        var port = ((IPEndPoint)relay.LocalEndpoint).Port;
-        var opts = ParseArgs("--relay", $"tcp://127.0.0.1:{port}", "--device-id", "123456789", "--name", "TestHost");
-        var displays = new List<WinDisplayInfo> { new(1, "Test", 1920, 1080, 0, 0, true) };
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var loop = (Task)Call("RelayLoopAsync", displays, opts, "", cts.Token)!;
-
-        using var host = await relay.AcceptTcpClientAsync(cts.Token);
-        var stream = host.GetStream();
-        var register = await ReadEnvelopeAsync(stream, cts.Token);
-        Assert.Equal("register", register["type"]?.GetValue<string>());
-        Assert.Equal("123-456-789", register["deviceID"]?.GetValue<string>());
-        Assert.Equal("TestHost", register["deviceName"]?.GetValue<string>());
-
-        await WriteEnvelopeAsync(stream, new JsonObject { ["type"] = "peerJoined", ["sessionToken"] = "tok-0123456789", ["peerName"] = "Viewer" }, cts.Token);
-        JsonObject? challenge = null;
-        while (challenge is null)
-        {
-            var env = await ReadEnvelopeAsync(stream, cts.Token);
-            if (env["type"]?.GetValue<string>() != "controlData") continue;
-            Assert.Equal("tok-0123456789", env["sessionToken"]?.GetValue<string>());
-            var control = JsonNode.Parse(Convert.FromBase64String(env["payload"]!.GetValue<string>()))!.AsObject();
-            if (control["type"]?.GetValue<string>() == "authChallenge") challenge = control["payload"]!.AsObject();
-        }
-        Assert.Equal(32, Convert.FromBase64String(challenge["nonce"]!.GetValue<string>()).Length);
-        Assert.Equal("123-456-789", challenge["hostDeviceID"]?.GetValue<string>());
-        Assert.Single(ActiveViewers());
-
-        await WriteEnvelopeAsync(stream, new JsonObject { ["type"] = "peerDisconnected", ["sessionToken"] = "tok-0123456789" }, cts.Token);
-        while (ActiveViewers().Count > 0) await Task.Delay(20, cts.Token);
-
-        cts.Cancel();
-        await loop.WaitAsync(TimeSpan.FromSeconds(10));
-    }
-
-    [Fact]
-    public async Task LanViewer_GetsHelloAndChallengeThenLeavesOnDisconnect()
-    {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        using var viewer = new TcpClient();
-        await viewer.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-        var accepted = await listener.AcceptTcpClientAsync();
-        var displays = new List<WinDisplayInfo> { new(1, "Test", 1920, 1080, 0, 0, true) };
-        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        var session = (Task)Call("HandleClientAsync", accepted, null, displays, ParseArgs("--relay", "", "--name", "LanHost"), "", cts.Token)!;
-
-        Assert.Equal("hello", (await ReadEnvelopeAsync(viewer.GetStream(), cts.Token))["type"]?.GetValue<string>());
-        var challenge = await ReadEnvelopeAsync(viewer.GetStream(), cts.Token);
-        Assert.Equal("authChallenge", challenge["type"]?.GetValue<string>());
-        Assert.Equal("LanHost", challenge["payload"]?["hostDeviceName"]?.GetValue<string>());
-        Assert.Single(ActiveViewers());
-
-        viewer.Close();
-        await session.WaitAsync(cts.Token);
-        Assert.Empty(ActiveViewers());
-    }
-
-    [Fact]
     public async Task StatusPipe_AnswersGetStatusInStatusChannelFormat()
+    {
+        var reply = await StatusPipeAsync(new HostLocalIpcRequest { Command = "getStatus" });
+
+        Assert.True(reply.Ok);
+        Assert.True(reply.Status!.Running);
+        Assert.Equal(Environment.ProcessId, reply.Status.Pid);
+    }
+
+    [Fact]
+    public async Task StatusPipe_RotatesCodeRevokesTrustedDeviceAndSavesSecuritySettings()
+    {
+        using var dir = new TempDir();
+        var store = new HostTrustedDeviceStore(dir.File("td"), false, false, new TestSecretProtector());
+        Assert.True(store.TryIssueGrant("Laptop", "Windows", null, out var grant, out _, out _));
+        var settings = new HostSettings { AccessCode = "old", RejectLegacyClients = true };
+        // Service config: off Windows its strict ACL fails, so settings and status reach no file.
+        var fields = new[] { "_useServiceConfig", "_hostSettings", "_trustedDeviceStore", "_activeAccessCode" }.Select(StaticField).ToArray();
+        var saved = fields.Select(f => f.GetValue(null)).ToArray();
+        object?[] test = [true, settings, store, "old"];
+        for (var i = 0; i < fields.Length; i++) fields[i].SetValue(null, test[i]);
+        try
+        {
+            var opts = ParseArgs("--relay", "");
+            var rotated = await StatusPipeAsync(new HostLocalIpcRequest { Command = "regenerateAccessCode" }, opts);
+            Assert.True(rotated.Ok);
+            Assert.Matches("^[0-9]{6}$", rotated.AccessCode);
+            Assert.Equal(rotated.AccessCode, StaticField("_activeAccessCode").GetValue(null));
+            Assert.Equal(rotated.AccessCode, settings.AccessCode);
+            Assert.Equal(rotated.AccessCode, Field(opts, "AccessCode"));
+
+            var listed = await StatusPipeAsync(new HostLocalIpcRequest { Command = "listTrustedDevices" });
+            Assert.Equal(grant!.TrustedDeviceID, Assert.Single(listed.TrustedDevices!).TrustedDeviceID);
+            var revoke = new HostLocalIpcRequest { Command = "revokeTrustedDevice", TrustedDeviceID = grant.TrustedDeviceID };
+            var revoked = await StatusPipeAsync(revoke);
+            Assert.True(revoked.Ok);
+            Assert.Empty(revoked.TrustedDevices!);
+            Assert.False((await StatusPipeAsync(revoke)).Ok);
+
+            var updated = await StatusPipeAsync(new HostLocalIpcRequest { Command = "updateSecuritySettings", TrustedDevicesOnly = true });
+            Assert.True(updated.Ok);
+            Assert.True(settings.TrustedDevicesOnly);
+            Assert.True(settings.RejectLegacyClients);
+        }
+        finally
+        {
+            for (var i = 0; i < fields.Length; i++) fields[i].SetValue(null, saved[i]);
+        }
+    }
+
+    [Theory]
+    [InlineData("fullControl", true, true)]
+    [InlineData("viewOnly", true, false)]
+    [InlineData("fullControl", false, false)]
+    public void LastViewerLeaving_QueuesLockOnlyForFullControlViewerThatAskedForIt(string accessMode, bool lockOnDisconnect, bool locks)
+    {
+        using var peer = (IDisposable)Activator.CreateInstance(typeof(Program).GetNestedType("ViewerPeer", BindingFlags.NonPublic)!, true)!;
+        (string, object)[] values = [("Authenticated", true), ("AccessMode", accessMode), ("LockOnDisconnect", lockOnDisconnect), ("LeavingKind", ViewerLeavingKind.Explicit)];
+        foreach (var (name, value) in values) peer.GetType().GetField(name)!.SetValue(peer, value);
+        var queue = (IEnumerable)StaticField("InputWorkQueue").GetValue(null)!;
+        var before = queue.Cast<object>().ToArray();
+
+        Call("RestoreHostStateIfNoViewers", peer, "disconnected");
+
+        var actions = queue.Cast<object>().Skip(before.Length).Select(i => i.GetType().GetProperty("CommandAction")!.GetValue(i));
+        Assert.Equal(locks, actions.Contains("lockScreen"));
+        // Nothing drains the input queue in tests; put back what was there.
+        queue.GetType().GetMethod("Clear")!.Invoke(queue, null);
+        foreach (var item in before) queue.GetType().GetMethod("Enqueue")!.Invoke(queue, [item]);
+    }
+
+    private static async Task<HostLocalIpcResponse> StatusPipeAsync(HostLocalIpcRequest request, object? opts = null)
     {
         var name = "vv-status-" + Guid.NewGuid().ToString("N");
         var server = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         using var client = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
         await Task.WhenAll(server.WaitForConnectionAsync(), client.ConnectAsync(5000));
-        await client.WriteAsync(HostLocalStatusChannel.SerializeRequest(new HostLocalIpcRequest { Command = "getStatus" }));
+        await client.WriteAsync(HostLocalStatusChannel.SerializeRequest(request));
 
-        await ((Task)Call("HandleLocalStatusPipeClientAsync", server, ParseArgs("--relay", ""), CancellationToken.None)!).WaitAsync(TimeSpan.FromSeconds(5));
+        await ((Task)Call("HandleLocalStatusPipeClientAsync", server, opts ?? ParseArgs("--relay", ""), CancellationToken.None)!).WaitAsync(TimeSpan.FromSeconds(5));
 
         using var reader = new StreamReader(client);
-        var reply = HostLocalStatusChannel.DeserializeResponse((await reader.ReadLineAsync())!);
-        Assert.True(reply?.Ok);
-        Assert.True(reply!.Status!.Running);
-        Assert.Equal(Environment.ProcessId, reply.Status.Pid);
+        return HostLocalStatusChannel.DeserializeResponse((await reader.ReadLineAsync())!)!;
     }
-
-    private static async Task<JsonObject> ReadEnvelopeAsync(NetworkStream s, CancellationToken ct)
-    {
-        var header = new byte[4];
-        await s.ReadExactlyAsync(header, ct);
-        var body = new byte[BinaryPrimitives.ReadUInt32BigEndian(header)];
-        await s.ReadExactlyAsync(body, ct);
-        return JsonNode.Parse(body)!.AsObject();
-    }
-
-    private static Task WriteEnvelopeAsync(NetworkStream s, JsonObject env, CancellationToken ct) =>
-        s.WriteAsync(ValroVioConstants.FramePayload(Encoding.UTF8.GetBytes(env.ToJsonString())), ct).AsTask();
 
     [Theory]
     [InlineData("sendSAS")]
