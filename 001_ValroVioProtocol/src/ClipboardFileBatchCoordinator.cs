@@ -85,9 +85,10 @@ public sealed class ClipboardFileBatchCoordinator
         {
             return false;
         }
-        // The declared payload total wins over the per-entry sizes; for example, entries of 40 MB
-        // and 70 MB sum to 110 MB and the batch is refused.
-        var totalBytes = payload.TotalFileBytes ?? payload.Files.Aggregate(0UL, (acc, e) => acc + e.Size);
+        // The larger of the declared payload total and the per-entry sum is used; for example,
+        // entries of 40 MB and 70 MB sum to 110 MB and the batch is refused.
+        var entryBytes = payload.Files.Aggregate(0UL, (acc, e) => acc + e.Size);
+        var totalBytes = Math.Max(payload.TotalFileBytes ?? 0UL, entryBytes);
         // The limit is 104,857,600 bytes (100 × 1024 × 1024); a total exactly at the limit is
         // still accepted.
         if (totalBytes > 100UL * 1024 * 1024)

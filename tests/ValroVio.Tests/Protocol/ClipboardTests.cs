@@ -122,6 +122,9 @@ public class ClipboardTests
 
         var huge = payload with { TransferID = "b2", TotalFileBytes = 100UL * 1024 * 1024 + 1 };
         Assert.False(batches.TryRegisterIncomingManifest(huge, dir.Path, out _, out _, out _));
+        // Entries of 40 MB and 70 MB are refused even under a small declared total.
+        var summed = payload with { TransferID = "b4", TotalFileBytes = 2, Files = new[] { entries[0] with { Size = 40UL << 20 }, entries[1] with { Size = 70UL << 20 } } };
+        Assert.False(batches.TryRegisterIncomingManifest(summed, dir.Path, out _, out _, out _));
         Assert.False(batches.TryRegisterIncomingManifest(payload with { TransferID = null }, dir.Path, out _, out _, out _));
         Assert.False(batches.TryRegisterIncomingManifest(payload with { Kind = ClipboardPayloadKind.Text }, dir.Path, out _, out _, out _));
     }
