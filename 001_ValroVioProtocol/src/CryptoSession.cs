@@ -445,11 +445,16 @@ public sealed class CryptoSession : IDisposable
         var payload = datagram.Slice(28);
         var ct = new byte[28 + payload.Length + 16];
         Buffer.BlockCopy(hdr, 0, ct, 0, 28);
-        _sendMedia.Encrypt(nonce,
-            payload,
-            ct.AsSpan(28, payload.Length),
-            ct.AsSpan(28 + payload.Length, 16),
-            hdr); // AAD = modified 28-byte header (with IsEncrypted flag)
+        lock (_sendLock)
+        {
+            if (_sendMedia is null)
+                throw new InvalidOperationException("Media key not established");
+            _sendMedia.Encrypt(nonce,
+                payload,
+                ct.AsSpan(28, payload.Length),
+                ct.AsSpan(28 + payload.Length, 16),
+                hdr); // AAD = modified 28-byte header (with IsEncrypted flag)
+        }
         return ct;
     }
 
@@ -491,11 +496,16 @@ public sealed class CryptoSession : IDisposable
         // header with the flag set.
         plainHeader[3] = (byte)(plainHeader[3] & ~0x20); // clear IsEncrypted so callers see normal v1/v2 framing
 
-        _recvMedia.Decrypt(nonce,
-            datagram.Slice(headerLen, ctLen),
-            datagram.Slice(headerLen + ctLen, 16),
-            plainHeader.AsSpan(headerLen, ctLen),
-            headerSlice);
+        lock (_recvLock)
+        {
+            if (_recvMedia is null)
+                throw new InvalidOperationException("Media key not established");
+            _recvMedia.Decrypt(nonce,
+                datagram.Slice(headerLen, ctLen),
+                datagram.Slice(headerLen + ctLen, 16),
+                plainHeader.AsSpan(headerLen, ctLen),
+                headerSlice);
+        }
         return plainHeader;
     }
 
