@@ -106,7 +106,7 @@ public sealed class FileTransferManager : IDisposable {
     /// <summary>取消并清理属于指定剪贴板批次的所有接收中传输。</summary>
     public void CancelClipboardBatch(string batchId, bool deleteStagingDirectory = true) {
         if (string.IsNullOrWhiteSpace(batchId)) return;
-        CancelClipboardBatchCore(batchId, deleteStagingDirectory);
+        _ = CancelClipboardBatchAsync(batchId, deleteStagingDirectory);
     }
 
     public Task CancelClipboardBatchAsync(string batchId, bool deleteStagingDirectory = true) {
