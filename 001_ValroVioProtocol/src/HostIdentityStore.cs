@@ -183,7 +183,7 @@ public static class HostIdentityStore
                 return false;
             }
         }
-        catch
+        catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
         {
             return false;
         }
