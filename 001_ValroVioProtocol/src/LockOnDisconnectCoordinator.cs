@@ -198,7 +198,10 @@ public sealed class LockOnDisconnectCoordinator : IDisposable
 
         // Any earlier pending lock or curtain lift is cancelled first, so at most one timer of
         // each kind is live per coordinator.
-        CancelPendingTimersLocked();
+        lock (_sync)
+        {
+            CancelPendingTimersLocked();
+        }
 
         if (!decision.ShouldLock)
         {
@@ -379,7 +382,7 @@ public sealed class LockOnDisconnectCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Caller must hold _sync; HandleLastViewerDisconnected calls it without the lock.
+    /// Caller must hold _sync.
     /// </summary>
     private void CancelPendingTimersLocked()
     {
