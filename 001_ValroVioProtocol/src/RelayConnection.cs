@@ -28,6 +28,7 @@ public sealed class RelayConnection : IDisposable
     private readonly PriorityControlSendQueue _envelopeQueue = new();
     private string? _cachedPrefixToken;
     private byte[]? _cachedPrefixBytes;
+    private readonly object _prefixCacheLock = new();
     private TcpClient? _tcp;
     private Stream? _stream;
     private ClientWebSocket? _ws;
@@ -201,6 +202,7 @@ public sealed class RelayConnection : IDisposable
         byte[] prefix;
         // The cache holds a single token, so alternating between two session tokens rebuilds the
         // prefix on every call.
+        lock (_prefixCacheLock)
         if (string.Equals(_cachedPrefixToken, sessionToken, StringComparison.Ordinal)
             && _cachedPrefixBytes is not null)
         {
