@@ -14,6 +14,16 @@ public static class STUNClient
         // Port 0 lets the OS choose a local port; the reflexive endpoint describes that socket
         // only.
         using var udp = new UdpClient(0);
+        return await QueryBindingAsync(udp, stunHost, stunPort, timeoutMs, usernameSessionToken);
+    }
+
+    private static async Task<IPEndPoint?> QueryBindingAsync(
+        UdpClient udp,
+        string stunHost,
+        int stunPort,
+        int timeoutMs,
+        string? usernameSessionToken)
+    {
         byte[] request = StunCodec.BuildBindingRequest(out byte[] txId, usernameSessionToken);
 
         await udp.SendAsync(request, request.Length, stunHost, stunPort);
@@ -42,7 +52,7 @@ public static class STUNClient
     }
 
     /// <summary>
-    /// Labels the NAT by comparing mapped ports seen by two servers from separate sockets; any
+    /// Labels the NAT by comparing mapped ports seen by two servers from one socket; any
     /// failure is reported as UDP restricted.
     /// </summary>
     public static async Task<(string Type, IPEndPoint? Ep)> ClassifyNATAsync(
@@ -54,7 +64,9 @@ public static class STUNClient
     {
         try
         {
-            var ep1 = await DiscoverReflexiveEndpointAsync(
+            using var udp = new UdpClient(0);
+            var ep1 = await QueryBindingAsync(
+                udp,
                 primaryHost,
                 primaryPort,
                 1500,
@@ -67,7 +79,7 @@ public static class STUNClient
 
             // Without a second answer there is nothing to compare, so the network is assumed
             // cone-like.
-            var ep2 = await DiscoverReflexiveEndpointAsync(secondaryHost!, secondaryPort, 1500, null);
+            var ep2 = await QueryBindingAsync(udp, secondaryHost!, secondaryPort, 1500, null);
             if (ep2 is null)
                 return ("Cone NAT (P2P 友好)", ep1);
             return ep1.Port == ep2.Port ? ("Cone NAT (P2P 友好)", ep1) : ("Symmetric NAT (需中继)", ep1);

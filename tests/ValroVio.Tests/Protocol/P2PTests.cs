@@ -30,28 +30,36 @@ public class P2PTests
         return msg;
     }
 
+    /// <summary>Answers one binding request with the sender's own endpoint and returns that request.</summary>
+    private static async Task<UdpReceiveResult> AnswerOneBindingAsync(UdpClient server)
+    {
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        var req = await server.ReceiveAsync(cts.Token);
+        await server.SendAsync(BindingResponse(req.Buffer.AsSpan(8, 12).ToArray(), req.RemoteEndPoint), req.RemoteEndPoint, cts.Token);
+        return req;
+    }
+
     [Fact]
     public async Task Stun_discovery_over_loopback_returns_the_mapped_endpoint_and_carries_the_session_token()
     {
         using var server = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         var port = ((IPEndPoint)server.Client.LocalEndPoint!).Port;
-        string? seenUser = null;
-        IPEndPoint? seenFrom = null;
-        var serve = Task.Run(async () =>
-        {
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            var req = await server.ReceiveAsync(cts.Token);
-            StunCodec.TryExtractUsername(req.Buffer, out var user);
-            seenUser = user;
-            seenFrom = req.RemoteEndPoint;
-            var resp = BindingResponse(req.Buffer.AsSpan(8, 12).ToArray(), req.RemoteEndPoint);
-            await server.SendAsync(resp, req.RemoteEndPoint, cts.Token);
-        });
+        var serve = AnswerOneBindingAsync(server);
 
         var ep = await STUNClient.DiscoverReflexiveEndpointAsync("127.0.0.1", port, 3000, "sess-token-1");
-        await serve;
-        Assert.Equal("sess-token-1", seenUser);
-        Assert.Equal(seenFrom, ep);
+        var req = await serve;
+        StunCodec.TryExtractUsername(req.Buffer, out var user);
+        Assert.Equal("sess-token-1", user);
+        Assert.Equal(req.RemoteEndPoint, ep);
+
+        // Loopback maps each socket to its own port, so both servers must be asked from one socket
+        // for the NAT to be labelled cone.
+        using var second = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        var serveBoth = Task.WhenAll(AnswerOneBindingAsync(server), AnswerOneBindingAsync(second));
+        var (type, mapped) = await STUNClient.ClassifyNATAsync("127.0.0.1", port, "127.0.0.1", ((IPEndPoint)second.Client.LocalEndPoint!).Port);
+        await serveBoth;
+        Assert.StartsWith("Cone NAT", type);
+        Assert.NotNull(mapped);
     }
 
     [Fact]
