@@ -98,7 +98,7 @@ public sealed class VideoAssembler
         {
             slot.XorParity = payload;
         }
-        else if (header.ChunkIndex < header.ChunkCount)
+        else if (header.ChunkIndex < slot.ChunkCount)
         {
             // Duplicate chunks are ignored so ReceivedCount never counts an index twice.
             if (slot.Chunks[header.ChunkIndex] is null)
