@@ -48,7 +48,7 @@ public sealed class FirstFrameDiagnosticTracker
     /// Placeholder edition so diagnoses can be built even before StartSession supplies the real
     /// one.
     /// </summary>
-    private WindowsEditionInfo _edition = WindowsEditionClassifier.Classify("Windows", "", null, "Unknown", 0);
+    private WindowsEditionInfo _edition = WindowsEditionClassifier.Classify("Windows", "", null, null, 0);
 
     private bool _videoConfigReceived;
     private string _lastVideoConfigCodec = string.Empty;

@@ -62,9 +62,9 @@ public static class WindowsEditionClassifier
         // If FormatOsVersion returns null, the display falls back to the trimmed product name.
         var normalized = WindowsHostInfoParser.FormatOsVersion(product, version, releaseId, buildNumber)
             ?? product;
-        // A missing EditionID arrives here as "Unknown". That never matches the suffix test, so
-        // the product name alone decides.
-        var isNOrKn = IsNOrKnEdition(edition, product);
+        // A missing EditionID is passed on as-is rather than as "Unknown", so it skips the suffix
+        // test and the product name alone decides.
+        var isNOrKn = IsNOrKnEdition(editionId, product);
 
         return new WindowsEditionInfo(normalized, product, version, edition, buildNumber, isNOrKn);
     }

@@ -829,13 +829,13 @@ public static class WindowsSystemInfoProbe
         catch
         {
             // On any registry failure, classification still runs with the runtime version string
-            // as product name and "Unknown" as the edition id, so the method always returns a
-            // non-null result.
+            // as product name and no edition id, which shows as "Unknown", so the method always
+            // returns a non-null result.
             _cached = ValroVio.Protocol.WindowsEditionClassifier.Classify(
                 Environment.OSVersion.VersionString,
                 null,
                 null,
-                "Unknown",
+                null,
                 Environment.OSVersion.Version.Build);
         }
 
