@@ -1013,7 +1013,7 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
                     // If max QP cannot be set, the bitrate is boosted for this frame: double, at
                     // least +2 Mbps, at most 12 Mbps. For example, 4 Mbps becomes 8 Mbps.
                     uint refinementBitrate = (uint)Math.Clamp((long)_configuredBitrate * 2,
-                        _configuredBitrate + 2_000_000L, 12_000_000L);
+                        Math.Min(_configuredBitrate + 2_000_000L, 12_000_000L), 12_000_000L);
                     Guid bitrateKey = CODECAPI_AVEncCommonMeanBitRate;
                     var refinementBitrateValue = NativeVariant.FromUInt32(refinementBitrate);
                     if (codecApi.SetValue(ref bitrateKey, ref refinementBitrateValue) == 0)
@@ -1289,7 +1289,8 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
         // while waiting, because some MFTs will not request input until pending output is pulled.
         while (_asyncInputCredits <= 0)
         {
-            if (_asyncOutputCredits > 0)
+            // Only one frame is held at a time; further output credits stay pending for a later call.
+            if (_asyncOutputCredits > 0 && output == null)
             {
                 _asyncOutputCredits--;
                 EncodedWinFrame? drainedOutput = DrainSingleProcessOutputLocked(timestampMicros, out int drainHr, out bool drainStreamChanged);
