@@ -422,7 +422,7 @@ public static partial class Program
                         || !string.Equals(liveCursorHash, lastCheckCursorHash, StringComparison.Ordinal);
                     // On a static screen, cursor movement or a shape change alone re-encodes the
                     // last captured frame, so the composited cursor keeps moving.
-                    if (positionOrShapeChanged && !hasFrameToEncode)
+                    if (positionOrShapeChanged && !hasFrameToEncode && _activeSharedWindowHwnd == IntPtr.Zero)
                     {
                         captureTimestampMicros = ValroVioConstants.NowMicros();
                         hasFrameToEncode = true;
