@@ -520,6 +520,12 @@ internal sealed class WindowsAutoUpdater : IDisposable
                                 Log($"Silent installer exited with non-zero code {code}");
                                 PublishState(State with { IsBusy = false, StatusText = $"自动安装未能完成（退出码 {code}）" });
                             }
+                            else
+                            {
+                                DiscardStagedInstaller();
+                                _manifest = null;
+                                PublishState(State with { IsBusy = false, StatusText = "新版本安装完成，重启后生效" });
+                            }
                             // Runs after every exit, including a non-zero one, so the service
                             // binary sync check always follows an install attempt.
                             _onPostUpdateSyncCheck?.Invoke();
