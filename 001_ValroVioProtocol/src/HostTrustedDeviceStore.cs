@@ -465,7 +465,7 @@ public sealed class HostTrustedDeviceStore
                 _devices.Add(d);
             }
         }
-        catch
+        catch (Exception ex) when (ex is not IOException and not UnauthorizedAccessException)
         {
             // An undecryptable or corrupt file loads as an empty store, and the next save
             // overwrites it.
