@@ -86,11 +86,14 @@ public sealed class ConnectJobTests : IDisposable
             await Task.Delay(20, _cts.Token);
         Assert.Matches("^[0-9]{3}-[0-9]{3}-[0-9]{3}$", deviceId);
 
-        using var viewer = NewViewer();
-        var unknown = await ConnectAsync(viewer, Target(relayUrl, "000-000-001", 0, "482913"));
+        // A viewer that was refused disconnects only after reporting it, so the next connect uses
+        // a viewer of its own.
+        using var refused = NewViewer("refused-trust");
+        var unknown = await ConnectAsync(refused, Target(relayUrl, "000-000-001", 0, "482913"));
         Assert.False(unknown.Up);
         Assert.Contains("not online", unknown.Reason);
 
+        using var viewer = NewViewer();
         var (up, why) = await ConnectAsync(viewer, Target(relayUrl, deviceId, 0, "482913"));
         Assert.True(up, why);
         Assert.Equal("RelayHost", viewer.HostName);
