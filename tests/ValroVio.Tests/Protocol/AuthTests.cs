@@ -10,7 +10,7 @@ public class AuthTests
     private const string HostName = "Office PC";
     private const string HostId = "123-456-789";
 
-    /// <summary>The host's challenge state (Program.4 SendAuthChallengeAsync).</summary>
+    /// <summary>The host's challenge state (SendAuthChallengeAsync).</summary>
     private sealed class HostSide : IDisposable
     {
         public readonly CryptoSession Crypto = new("controlled");
@@ -67,7 +67,7 @@ public class AuthTests
         var (client, sealedAuth, clientTh) = ClientRespond(host, accessCode, "accessCode");
         using var _c = client;
 
-        // Host side (Program.8): same transcript from its own state, open, verify proof, establish.
+        // Host side (TryHandleAuthResponseV3Async): same transcript from its own state, open, verify proof, establish.
         Assert.True(X25519.TryComputeSharedSecret(host.Crypto.PrivateKey, client.PublicKey, out var shared));
         var aad = host.Transcript(client.PublicKey);
         Assert.Equal(clientTh, aad);

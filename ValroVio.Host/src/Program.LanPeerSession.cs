@@ -8,7 +8,7 @@ public static partial class Program
 {
     /// <summary>
     /// Per-connection state of one LAN viewer: the sockets and the media route agreed during the
-    /// handshake. Its methods (Program.7.cs) are the viewer's media, auth and close callbacks.
+    /// handshake. Its methods (Program.PeerSessions.cs) are the viewer's media, auth and close callbacks.
     /// </summary>
     private sealed partial class LanPeerSession
     {

@@ -17,7 +17,7 @@ using ValroVio.Protocol;
 namespace ValroVio.Host;
 
 // Older copy of the control dispatch and the v3 auth handler, superseded by
-// HandleViewerSecureFrameAsync (Program.10.cs) and TryHandleAuthResponseV3Async (Program.8.cs).
+// HandleViewerSecureFrameAsync (Program.SecureFrameDispatch.cs) and TryHandleAuthResponseV3Async (Program.AuthV3.cs).
 // Kept out of the build (see ValroVio.Host.csproj): it calls types that exist nowhere.
 public static partial class Program
 {
