@@ -265,7 +265,7 @@ public sealed partial class MainWindow : Window
     private void ShowModal(string title, string subtitle, string message,
                            string placeholder, Func<string> getText,
                            Action<string> onConfirm, string confirmText,
-                           bool multiline = false, bool isPassword = false,
+                           bool multiline = false, bool isAccessCode = false,
                            object? sender = null)
     {
         // 清理残留
@@ -345,7 +345,7 @@ public sealed partial class MainWindow : Window
             tb.GotFocus += CompactFieldTextBox_GotFocus;
             inputCtrl = tb;
         }
-        else if (isPassword)
+        else if (isAccessCode)
         {
             // 中文备注：连接页「连接码」改为明文，与 6 位码格式一致（允许无码连接）
             var tb = new TextBox
@@ -492,9 +492,9 @@ public sealed partial class MainWindow : Window
                 finalLeft = Math.Round((overlayActualWidth - modal.ActualWidth) / 2);
                 // Centered, then raised by 8% of the overlay height. With an 800 px overlay and a
                 // 300 px modal that gives 250 − 64 = 186.
-                var desiredTop2 = Math.Round((overlayActualHeight - modal.ActualHeight) / 2
+                var centeredTop = Math.Round((overlayActualHeight - modal.ActualHeight) / 2
                     - overlayActualHeight * 0.08);
-                finalTop = Math.Max(screenMargin, Math.Min(desiredTop2, overlayActualHeight - modal.ActualHeight - screenMargin));
+                finalTop = Math.Max(screenMargin, Math.Min(centeredTop, overlayActualHeight - modal.ActualHeight - screenMargin));
             }
 
             // Positioning is done by margin, which only works with top and left alignment, so

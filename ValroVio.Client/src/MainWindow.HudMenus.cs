@@ -41,8 +41,7 @@ namespace ValroVio.Client
                         // The active display is recorded before the request is sent, so the menu's
                         // check mark reflects the selection even if the send has not yet finished.
                         _activeDisplayId = disp.Id;
-                        // The display ID is cast to uint so the JSON carries an unsigned number.
-                        await _session.SendControlAsync("switchDisplay", new JsonObject { ["displayID"] = (uint)disp.Id });
+                        await _session.SendControlAsync("switchDisplay", new JsonObject { ["displayID"] = disp.Id });
                         ShowToast("已切换到显示器 " + disp.Label);
                     }, disp.Id == _activeDisplayId));
                 }
@@ -88,16 +87,14 @@ namespace ValroVio.Client
             // Only the first 10 shareable windows are listed to keep the menu a manageable length.
             foreach (var win in _shareableWindows.Take(10))
             {
-                // Each menu item's closure captures its own copy of the window.
-                var winCache = win;
                 // Titles longer than 24 characters are cut to 24 characters plus an ellipsis. The
                 // app name is always shown in full.
-                string title = winCache.AppName + " — " + (winCache.Title.Length > 24 ? winCache.Title.Substring(0, 24) + "…" : winCache.Title);
+                string title = win.AppName + " — " + (win.Title.Length > 24 ? win.Title.Substring(0, 24) + "…" : win.Title);
                 menu.Items.Add(BrandTheme.CreateMenuItem(title, async () =>
                 {
-                    await _session.SelectShareWindowAsync(winCache.WindowID);
-                    ShowToast("仅共享窗口：" + winCache.AppName);
-                }, _activeSharedWindowId == winCache.WindowID));
+                    await _session.SelectShareWindowAsync(win.WindowID);
+                    ShowToast("仅共享窗口：" + win.AppName);
+                }, _activeSharedWindowId == win.WindowID));
             }
 
             menu.Items.Add(BrandTheme.CreateMenuSeparator());

@@ -172,7 +172,7 @@ public sealed partial class MainWindow : Window
             message: "请输入远端电脑显示的访问码（" + entry.DisplaySubtitle + "）",
             placeholder: "",
             getText: () => ModalInputBox?.Text ?? "",
-            isPassword: true,
+            isAccessCode: true,
             confirmText: "连接",
             onConfirm: (string code) =>
             {
@@ -283,24 +283,24 @@ public sealed partial class MainWindow : Window
 
     private void RefreshLocalHostPanel()
     {
-        var (settings, status, hostBinaryPresent) = _hostManager.GetSnapshot();
+        var (settings, status, isRunning) = _hostManager.GetSnapshot();
 
         // The device code the host reports is preferred over the saved one. Before registration
         // both may be empty, and the panel then shows a placeholder instead of a code.
-        string localize = status?.DeviceID ?? settings.DeviceID;
-        string localizedCode = ValroVioPaths.FormatDottedDeviceID(localize);
+        string deviceId = status?.DeviceID ?? settings.DeviceID;
+        string dottedDeviceCode = ValroVioPaths.FormatDottedDeviceID(deviceId);
 
-        // Viewers count as zero while the host binary is absent, whatever the last status says.
-        int viewers = hostBinaryPresent ? (status?.ActiveViewers?.Count ?? 0) : 0;
+        // Viewers count as zero while the host is not running, whatever the last status says.
+        int viewers = isRunning ? (status?.ActiveViewers?.Count ?? 0) : 0;
         // 控制端观看结束（人数由 >0 降为 0）时通知更新器可能空闲
         if (_lastActiveHostViewers > 0 && viewers == 0) _updater?.NotifyPossiblyIdle();
         _lastActiveHostViewers = viewers;
 
-        TrayHostState trayState = ComputeTrayState(hostBinaryPresent, status?.RelayConnected ?? false, viewers);
+        TrayHostState trayState = ComputeTrayState(isRunning, status?.RelayConnected ?? false, viewers);
 
-        string tip = trayState == TrayHostState.Idle ? (string.IsNullOrWhiteSpace(localize) ? "ValroVio · 空闲待命" : "ValroVio · 空闲 (" + localizedCode + ")") :
+        string tip = trayState == TrayHostState.Idle ? (string.IsNullOrWhiteSpace(deviceId) ? "ValroVio · 空闲待命" : "ValroVio · 空闲 (" + dottedDeviceCode + ")") :
                      (trayState == TrayHostState.Connected ? $"ValroVio · 正在被远程控制 ({viewers} 台)" :
-                     (hostBinaryPresent ? "ValroVio · 离线（正在重连中继）" : "ValroVio · 离线（被控服务已暂停）"));
+                     (isRunning ? "ValroVio · 离线（正在重连中继）" : "ValroVio · 离线（被控服务已暂停）"));
 
         // 后台服务版本过旧时在托盘提示中标明
         if (_serviceOutdated) tip += " · 后台服务版本过旧";
@@ -309,15 +309,15 @@ public sealed partial class MainWindow : Window
         _trayService?.UpdateState(trayState, tip);
 
         // Update sidebar status pill
-        _sidebarHostDot!.Fill = hostBinaryPresent ? BrandTheme.Lime : BrandTheme.Dim;
-        _localHostDot!.Fill = hostBinaryPresent ? BrandTheme.Lime : BrandTheme.Dim;
+        _sidebarHostDot!.Fill = isRunning ? BrandTheme.Lime : BrandTheme.Dim;
+        _localHostDot!.Fill = isRunning ? BrandTheme.Lime : BrandTheme.Dim;
 
-        _sidebarHostLabel!.Text = hostBinaryPresent ? (status?.RelayConnected == true ? "这台电脑可被连接" : "局域网待命中") : "这台电脑未开放";
-        _sidebarHostLabel.Foreground = hostBinaryPresent ? BrandTheme.Lime : BrandTheme.Muted;
-        _sidebarHostCode!.Text = localizedCode;
+        _sidebarHostLabel!.Text = isRunning ? (status?.RelayConnected == true ? "这台电脑可被连接" : "局域网待命中") : "这台电脑未开放";
+        _sidebarHostLabel.Foreground = isRunning ? BrandTheme.Lime : BrandTheme.Muted;
+        _sidebarHostCode!.Text = dottedDeviceCode;
 
         // Update Home page local host details
-        _localCodeText!.Text = !string.IsNullOrWhiteSpace(localize) ? localizedCode : (hostBinaryPresent ? "正在注册设备码…" : "服务未开启");
+        _localCodeText!.Text = !string.IsNullOrWhiteSpace(deviceId) ? dottedDeviceCode : (isRunning ? "正在注册设备码…" : "服务未开启");
 
         string activeAccess = !string.IsNullOrWhiteSpace(status?.AccessCode) ? status!.AccessCode : settings.AccessCode;
         // The masked form is at least six dots long, so an empty or short code does not reveal its
@@ -325,7 +325,7 @@ public sealed partial class MainWindow : Window
         _localAccessCodeText!.Text = _revealLocalCode ? activeAccess : new string('•', Math.Max(6, activeAccess.Length));
         _toggleCodeVisBtn!.Content = _revealLocalCode ? "隐藏" : "显示";
 
-        if (hostBinaryPresent)
+        if (isRunning)
         {
             int activeCount = status?.ActiveViewers?.Count ?? 0;
             _localHostDescText!.Text = activeCount > 0

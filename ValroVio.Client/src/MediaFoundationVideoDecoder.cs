@@ -188,7 +188,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                     Codec: _codec,
                     Clsid: clsid,
                     Step: "SimulatedForceFail",
-                    HResult: unchecked((int)0x80040154),
+                    HResult: MfConstants.REGDB_E_CLASSNOTREG,
                     ErrorMessage: $"Simulated MF failure (VALROVIO_FORCE_MF_FAIL={forceFail})",
                     UsedDxgi: false,
                     SimulatedFailure: true);
@@ -230,7 +230,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                         Codec: _codec,
                         Clsid: clsid,
                         Step: "GetTypeFromCLSID",
-                        HResult: unchecked((int)0x80040154),
+                        HResult: MfConstants.REGDB_E_CLASSNOTREG,
                         ErrorMessage: "COM CLSID not registered",
                         UsedDxgi: false,
                         SimulatedFailure: false);
@@ -246,7 +246,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                         Codec: _codec,
                         Clsid: clsid,
                         Step: "CreateInstance",
-                        HResult: unchecked((int)0x80040154),
+                        HResult: MfConstants.REGDB_E_CLASSNOTREG,
                         ErrorMessage: "MFT COM activation returned null",
                         UsedDxgi: false,
                         SimulatedFailure: false);
@@ -255,14 +255,13 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 }
 
                 // Optional low-latency hint: prefer prompt output over larger DPB buildup.
-                const int LOW_LATENCY_HRESULT_OK = 0;
                 // The low-latency flag is only a hint. Failure to read or set it is logged and
                 // configuration continues.
                 var hrAttrs = _mft.GetAttributes(out mftAttrs);
-                if (hrAttrs == LOW_LATENCY_HRESULT_OK && mftAttrs != null)
+                if (hrAttrs == MfConstants.S_OK && mftAttrs != null)
                 {
-                    var eab = MF_LOW_LATENCY;
-                    var hrLowLat = mftAttrs.SetUINT32(ref eab, 1);
+                    var lowLatencyKey = MF_LOW_LATENCY;
+                    var hrLowLat = mftAttrs.SetUINT32(ref lowLatencyKey, 1);
                     if (hrLowLat != 0)
                         _log.Info($"[MF] SetUINT32(MF_LOW_LATENCY) returned hr={MfConstants.FormatHResult(hrLowLat)} (non-fatal)");
                 }
@@ -290,7 +289,6 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                     return fail;
                 }
 
-                var it = inputType;
                 var majGuid = MF_MT_MAJOR_TYPE;
                 var major = MFMediaType_Video;
                 var subGuid = MF_MT_SUBTYPE;
@@ -300,12 +298,12 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 // The attributes are set in order, and the chain stops at the first failure. The
                 // subtype has to be present before SetInputType for the MFT to recognise the
                 // codec.
-                var hrIn = it.SetGUID(ref majGuid, ref major);
-                if (hrIn == 0) hrIn = it.SetGUID(ref subGuid, ref subVal);
-                if (hrIn == 0) hrIn = it.SetUINT32(ref ilGuid, MFVideoInterlaceMode_Progressive);
+                var hrIn = inputType.SetGUID(ref majGuid, ref major);
+                if (hrIn == 0) hrIn = inputType.SetGUID(ref subGuid, ref subVal);
+                if (hrIn == 0) hrIn = inputType.SetUINT32(ref ilGuid, MFVideoInterlaceMode_Progressive);
                 // The frame size is packed into a single 64-bit value, with width and height each
                 // in its own half.
-                if (hrIn == 0) hrIn = it.SetUINT64(ref fsGuid, MfVideoArea.PackFrameSize(_requestedWidth, _requestedHeight));
+                if (hrIn == 0) hrIn = inputType.SetUINT64(ref fsGuid, MfVideoArea.PackFrameSize(_requestedWidth, _requestedHeight));
                 if (hrIn != 0)
                 {
                     DisposeMft();
@@ -413,7 +411,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
     {
         if (_mft == null)
         {
-            return new MfNegotiationOutcome(Success: false, HResult: unchecked((int)0x80070057),
+            return new MfNegotiationOutcome(Success: false, HResult: MfConstants.E_INVALIDARG,
                 Step: "Negotiate(NullMft)", Layout: null, default, Detail: "MFT is null");
         }
 
@@ -441,9 +439,8 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                     break;
                 }
 
-                var candSub = candidate;
                 var subKey = MF_MT_SUBTYPE;
-                var hrSub = candSub.GetGUID(ref subKey, out var subPick);
+                var hrSub = candidate.GetGUID(ref subKey, out var subPick);
                 if (hrSub == 0 && subPick == MFVideoFormat_NV12)
                 {
                     // Ownership of the matching candidate moves to nv12, which the finally block
@@ -604,7 +601,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
             if (_mft == null)
             {
                 LastDecodeStep = "DecoderNotConfigured";
-                LastDecodeHResult = unchecked((int)0x80070057);
+                LastDecodeHResult = MfConstants.E_INVALIDARG;
                 return null;
             }
 
@@ -627,7 +624,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
             var annexB = _codec == "av1" ? avccPayload : ConvertAvccToAnnexB(avccPayload, isKeyframe);
             if (annexB.Length == 0)
             {
-                RecordDecodeErrorLocked("EmptyAnnexB", unchecked((int)0x80070057),
+                RecordDecodeErrorLocked("EmptyAnnexB", MfConstants.E_INVALIDARG,
                     $"avccLen={avccPayload.Length} key={isKeyframe}");
                 return null;
             }
@@ -761,8 +758,8 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                     var wantBytes = _layout.MinimumContiguousBytes();
                     var cap = (uint)Math.Max((ulong)_outputStreamInfo.cbSize, (ulong)wantBytes);
 
-                    var hrEnsure = EnsureReusableOutputLocked(cap, out var failHr, out var failStep);
-                    if (!hrEnsure)
+                    var outputReady = EnsureReusableOutputLocked(cap, out var failHr, out var failStep);
+                    if (!outputReady)
                     {
                         RecordDecodeErrorLocked(failStep, failHr, $"neededBytes={cap}");
                         return lastFrame;
@@ -842,7 +839,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                 if (producedSample == null)
                 {
                     RecordDecodeErrorLocked("ProcessOutput(NullSample)",
-                        unchecked((int)0x80070057), $"providesSamples={providesSamples}");
+                        MfConstants.E_INVALIDARG, $"providesSamples={providesSamples}");
                     return lastFrame;
                 }
 
@@ -914,7 +911,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                             }
                             return dest;
                         }
-                        RecordDecodeErrorLocked("ConvertNv12ToBgra(Lock2D)", unchecked((int)0x80070057), err);
+                        RecordDecodeErrorLocked("ConvertNv12ToBgra(Lock2D)", MfConstants.E_INVALIDARG, err);
                         return null;
                     }
                     finally
@@ -961,7 +958,7 @@ public sealed partial class MediaFoundationVideoDecoder : IDisposable
                     }
                     return dest;
                 }
-                RecordDecodeErrorLocked("ConvertNv12ToBgra(Contiguous)", unchecked((int)0x80070057), $"{cErr} (curLen={curLen})");
+                RecordDecodeErrorLocked("ConvertNv12ToBgra(Contiguous)", MfConstants.E_INVALIDARG, $"{cErr} (curLen={curLen})");
                 return null;
             }
             finally

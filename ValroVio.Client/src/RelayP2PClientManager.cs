@@ -157,7 +157,7 @@ internal sealed class RelayP2PClientManager : IDisposable
         _relayHost = relayHost;
         // Ports outside 1..65535 fall back to the relay's default UDP port 9503.
         _relayUdpPort = relayUdpPort > 0 && relayUdpPort <= 65535 ? relayUdpPort : 9503;
-        _stateMachine = new ClientP2PTransportStateMachine(sessionToken, relayMode, 3500L, 150.0);
+        _stateMachine = new ClientP2PTransportStateMachine(sessionToken, relayMode, ClientP2PTransportStateMachine.DefaultSilenceTimeoutMs, ClientP2PTransportStateMachine.DefaultOverlayMaxRttMs);
         _sendPeerCandidateAsync = sendPeerCandidateAsync;
         _onTransportPathChanged = onTransportPathChanged;
         _onFastControlDatagram = onFastControlDatagram;
@@ -894,13 +894,13 @@ internal sealed class RelayP2PClientManager : IDisposable
             if (!forceRetry) _birthdaySprayTriggered = true;
             _birthdayRoundActive = true;
 
-            if (!_peerReflexivePortsByIp.TryGetValue(peerHost, out var sVals))
+            if (!_peerReflexivePortsByIp.TryGetValue(peerHost, out var knownPorts))
             {
                 reflexivePortsCopy = new List<int>();
             }
             else
             {
-                reflexivePortsCopy = sVals.ToList();
+                reflexivePortsCopy = knownPorts.ToList();
             }
             portDeltaCopy = _localPortDelta;
             natType = _localNatType;
@@ -924,9 +924,9 @@ internal sealed class RelayP2PClientManager : IDisposable
             _log.Info($"[P2P] Birthday-Paradox IPv4 punch started -> {peerHost}:{targetPort} ({predicted.Count} seq + {randomPortsList.Count} random pinholes, {BirthdaySocketWaves}x{BirthdaySocketsPerWave} socket waves){tag} nat={natType} delta={deltaStr}");
 
             // Phase A: predicted sequence, then random spray from the primary socket in parallel with Phase B socket waves.
-            foreach (var ep in predicted)
+            foreach (var port in predicted)
             {
-                var targetEp = new IPEndPoint(peerAddr.Address, ep);
+                var targetEp = new IPEndPoint(peerAddr.Address, port);
                 byte[]? punchA = _stateMachine.TryBuildPunchPacket(P2PReturnRoutabilityTracker.NormalizeEndpointKey(targetEp));
                 if (punchA is null) break;
 
@@ -1396,7 +1396,7 @@ internal sealed class RelayP2PClientManager : IDisposable
             int tier = P2PAddressClassifier.ClassifyPeerTier(srcEp.Address, false);
             if (tier <= 0) return;
 
-            double? overlayRttEwmaMs = null;
+            double? overlayRttMs = null;
             if (tier == 1)
             {
                 lock (_sync)
@@ -1406,18 +1406,16 @@ internal sealed class RelayP2PClientManager : IDisposable
                     // understate it.
                     if (_overlayProbeSentMicros.TryGetValue(key, out ulong probeSent))
                     {
-                        overlayRttEwmaMs = (ValroVioConstants.NowMicros() - probeSent) / 1000.0;
+                        overlayRttMs = (ValroVioConstants.NowMicros() - probeSent) / 1000.0;
                     }
                 }
             }
 
-            var outcome = _stateMachine.HandleIncomingAuthPacket(key, tier, span, Environment.TickCount64, overlayRttEwmaMs);
+            var outcome = _stateMachine.HandleIncomingAuthPacket(key, tier, span, Environment.TickCount64, overlayRttMs);
 
             if (outcome.RejectedSlowOverlay)
             {
-                // The 150 ms shown here mirrors the value passed to the state machine in the
-                // constructor; change both together.
-                _log.Warn($"[P2P] Rejected Tier 1 Overlay/ULA {srcEp} rtt={overlayRttEwmaMs?.ToString("F1") ?? "unknown"}ms >= {150.0:F0}ms");
+                _log.Warn($"[P2P] Rejected Tier 1 Overlay/ULA {srcEp} rtt={overlayRttMs?.ToString("F1") ?? "unknown"}ms >= {ClientP2PTransportStateMachine.DefaultOverlayMaxRttMs:F0}ms");
                 return;
             }
 
@@ -1453,8 +1451,8 @@ internal sealed class RelayP2PClientManager : IDisposable
                 case P2PIncomingActionKind.PunchAckValidated:
                     if (outcome.Promoted)
                     {
-                        string triggerAck = tier == 1 && overlayRttEwmaMs.HasValue
-                            ? $"SSPV-PUNCH_ACK(overlayRtt={overlayRttEwmaMs.Value:F1}ms)"
+                        string triggerAck = tier == 1 && overlayRttMs.HasValue
+                            ? $"SSPV-PUNCH_ACK(overlayRtt={overlayRttMs.Value:F1}ms)"
                             : "SSPV-PUNCH_ACK";
                         CompletePromotion(sock, gen, srcEp, tier, outcome.ChannelLabel, triggerAck, birthdayProbe);
                     }
@@ -1546,7 +1544,7 @@ internal sealed class RelayP2PClientManager : IDisposable
 
         List<BirthdayProbeSocket> cleanup = new();
         bool promotedBirthday = false;
-        int bufRecvKb = 0, bufSendKb = 0;
+        int recvBufBytes = 0, sendBufBytes = 0;
 
         lock (_sync)
         {
@@ -1576,7 +1574,7 @@ internal sealed class RelayP2PClientManager : IDisposable
                 }
                 _promotedBirthdaySocket = birthdayProbe;
 
-                ConfigureSocketBuffers(birthdayProbe.Socket, out bufRecvKb, out bufSendKb);
+                ConfigureSocketBuffers(birthdayProbe.Socket, out recvBufBytes, out sendBufBytes);
             }
             else
             {
@@ -1612,9 +1610,8 @@ internal sealed class RelayP2PClientManager : IDisposable
 
         DisposeCollectedBirthdayProbes(cleanup);
 
-        // bufRecvKb holds bytes as returned by ConfigureSocketBuffers, so dividing by 1024 gives
-        // KiB despite the name.
-        string bufStr = promotedBirthday ? $" via=birthdaySocket buf={bufRecvKb / 1024}K/{bufSendKb / 1024}K" : string.Empty;
+        // The buffer sizes are in bytes, so dividing by 1024 gives KiB.
+        string bufStr = promotedBirthday ? $" via=birthdaySocket buf={recvBufBytes / 1024}K/{sendBufBytes / 1024}K" : string.Empty;
         _log.Info($"[P2P] Upgraded transport to directUDP ({channelLabel}) remote={srcEp} localPort={localPortLog} tier={newTier} trigger={trigger}{bufStr} " +
                   $"sentPunches={Interlocked.Read(ref _sentPunchCount)} totalInboundUdp={Interlocked.Read(ref _totalInboundUdpPackets)}");
 
@@ -1675,9 +1672,7 @@ internal sealed class RelayP2PClientManager : IDisposable
 
             if (tickResult.TimedOutToRelay)
             {
-                // The 3500 ms shown here mirrors the silence timeout passed to the state machine
-                // in the constructor.
-                _log.Warn($"[P2P] Silence timeout ({tickResult.SilentMs}ms > {3500}ms) on directUDP remote={activePeerEp}; falling back to {tickResult.ChannelLabel} and restarting discovery");
+                _log.Warn($"[P2P] Silence timeout ({tickResult.SilentMs}ms > {ClientP2PTransportStateMachine.DefaultSilenceTimeoutMs}ms) on directUDP remote={activePeerEp}; falling back to {tickResult.ChannelLabel} and restarting discovery");
                 try
                 {
                     _onTransportPathChanged(false, tickResult.ChannelLabel, 0, null);
@@ -1774,14 +1769,14 @@ internal sealed class RelayP2PClientManager : IDisposable
 
     private NetworkSnapshot DiscoverNetworkSnapshot(string relayHost)
     {
-        var phy4 = new List<(string Name, int Index, bool IsUp, bool IsWireless, List<string> LanIPs)>();
-        var phy6 = new List<(string Name, int Index, bool IsUp, bool IsWireless, List<string> GwIPs)>();
-        var ov4 = new List<(string Name, int Index, bool IsUp, bool IsWireless, List<string> LanIPs)>();
-        var ov6 = new List<(string Name, int Index, bool IsUp, bool IsWireless, List<string> GwIPs)>();
-        var lanIpsGlobal = new List<string>();
-        var gwIpsGlobal = new List<string>();
-        var seenLan = new HashSet<string>(StringComparer.Ordinal);
-        var seenGw = new HashSet<string>(StringComparer.Ordinal);
+        var phy4 = new List<(string Name, int Index, bool HasGateway, bool IsNotWireless, List<string> LanIPs)>();
+        var phy6 = new List<(string Name, int Index, bool HasGateway, bool IsNotWireless, List<string> GlobalIPs)>();
+        var ov4 = new List<(string Name, int Index, bool HasGateway, bool IsNotWireless, List<string> LanIPs)>();
+        var ov6 = new List<(string Name, int Index, bool HasGateway, bool IsNotWireless, List<string> GlobalIPs)>();
+        var overlayIPv4s = new List<string>();
+        var overlayIPv6s = new List<string>();
+        var seenOverlay4 = new HashSet<string>(StringComparer.Ordinal);
+        var seenOverlay6 = new HashSet<string>(StringComparer.Ordinal);
         Span<byte> ipv4Bytes = stackalloc byte[4];
 
         try
@@ -1801,15 +1796,15 @@ internal sealed class RelayP2PClientManager : IDisposable
                 foreach (var entry in props.UnicastAddresses)
                 {
                     var addr = entry.Address;
-                    if (P2PAddressClassifier.IsOverlayOrCgnatIPv4(addr) && lanIpsGlobal.Count < 4)
+                    if (P2PAddressClassifier.IsOverlayOrCgnatIPv4(addr) && overlayIPv4s.Count < 4)
                     {
                         string txt = P2PAddressClassifier.FormatCleanAddress(addr);
-                        if (seenLan.Add(txt)) lanIpsGlobal.Add(txt);
+                        if (seenOverlay4.Add(txt)) overlayIPv4s.Add(txt);
                     }
-                    else if (P2PAddressClassifier.IsUniqueLocalIPv6(addr) && gwIpsGlobal.Count < 4)
+                    else if (P2PAddressClassifier.IsUniqueLocalIPv6(addr) && overlayIPv6s.Count < 4)
                     {
                         string txt = P2PAddressClassifier.FormatCleanAddress(addr);
-                        if (seenGw.Add(txt)) gwIpsGlobal.Add(txt);
+                        if (seenOverlay6.Add(txt)) overlayIPv6s.Add(txt);
                     }
                 }
 
@@ -1820,7 +1815,7 @@ internal sealed class RelayP2PClientManager : IDisposable
                     if (IsTunnelOnlyAdapterName(iface.Name, iface.Description)) continue;
 
                     bool isVirtual = P2PAddressClassifier.IsVirtualOrTunnelAdapterName(iface.Name, iface.Description);
-                    bool isNotWirelessOnly = iface.NetworkInterfaceType != NetworkInterfaceType.Wireless80211;
+                    bool isNotWireless = iface.NetworkInterfaceType != NetworkInterfaceType.Wireless80211;
 
                     int v4Idx = 0;
                     try { v4Idx = props.GetIPv4Properties()?.Index ?? 0; } catch { }
@@ -1829,7 +1824,7 @@ internal sealed class RelayP2PClientManager : IDisposable
                     try { v6Idx = props.GetIPv6Properties()?.Index ?? 0; } catch { }
 
                     var lan4 = new List<string>();
-                    var gw6 = new List<string>();
+                    var global6 = new List<string>();
                     bool hasFake = false;
 
                     foreach (var entry in props.UnicastAddresses)
@@ -1852,7 +1847,7 @@ internal sealed class RelayP2PClientManager : IDisposable
                         }
                         else if (P2PAddressClassifier.IsGlobalUnicastIPv6(addr))
                         {
-                            gw6.Add(P2PAddressClassifier.FormatCleanAddress(addr));
+                            global6.Add(P2PAddressClassifier.FormatCleanAddress(addr));
                         }
                     }
 
@@ -1864,17 +1859,17 @@ internal sealed class RelayP2PClientManager : IDisposable
                         if (lan4.Count > 0 || (hasIpv4Gw && v4Idx > 0))
                         {
                             if (isVirtual)
-                                ov4.Add((iface.Name, v4Idx, hasIpv4Gw, isNotWirelessOnly, lan4));
+                                ov4.Add((iface.Name, v4Idx, hasIpv4Gw, isNotWireless, lan4));
                             else
-                                phy4.Add((iface.Name, v4Idx, hasIpv4Gw, isNotWirelessOnly, lan4));
+                                phy4.Add((iface.Name, v4Idx, hasIpv4Gw, isNotWireless, lan4));
                         }
 
-                        if (gw6.Count > 0)
+                        if (global6.Count > 0)
                         {
                             if (isVirtual)
-                                ov6.Add((iface.Name, v6Idx, hasIpv6Gw, isNotWirelessOnly, gw6));
+                                ov6.Add((iface.Name, v6Idx, hasIpv6Gw, isNotWireless, global6));
                             else
-                                phy6.Add((iface.Name, v6Idx, hasIpv6Gw, isNotWirelessOnly, gw6));
+                                phy6.Add((iface.Name, v6Idx, hasIpv6Gw, isNotWireless, global6));
                         }
                     }
                 }
@@ -1889,22 +1884,22 @@ internal sealed class RelayP2PClientManager : IDisposable
         if (phy4.Count == 0 && ov4.Count > 0) phy4.AddRange(ov4);
         if (phy6.Count == 0 && ov6.Count > 0) phy6.AddRange(ov6);
 
-        // Order: adapters with a gateway first, then non-Wi-Fi (IsWireless actually holds "not
-        // wireless"), then lowest interface index; the first entry becomes the primary interface.
+        // Order: adapters with a gateway first, then non-Wi-Fi, then lowest interface index; the
+        // first entry becomes the primary interface.
         phy4.Sort(static (a, b) =>
         {
-            int up = b.IsUp.CompareTo(a.IsUp);
-            if (up != 0) return up;
-            int cmp = b.IsWireless.CompareTo(a.IsWireless);
+            int byGateway = b.HasGateway.CompareTo(a.HasGateway);
+            if (byGateway != 0) return byGateway;
+            int cmp = b.IsNotWireless.CompareTo(a.IsNotWireless);
             if (cmp != 0) return cmp;
             return a.Index.CompareTo(b.Index);
         });
 
         phy6.Sort(static (a, b) =>
         {
-            int up = b.IsUp.CompareTo(a.IsUp);
-            if (up != 0) return up;
-            int cmp = b.IsWireless.CompareTo(a.IsWireless);
+            int byGateway = b.HasGateway.CompareTo(a.HasGateway);
+            if (byGateway != 0) return byGateway;
+            int cmp = b.IsNotWireless.CompareTo(a.IsNotWireless);
             if (cmp != 0) return cmp;
             return a.Index.CompareTo(b.Index);
         });
@@ -1919,14 +1914,14 @@ internal sealed class RelayP2PClientManager : IDisposable
             }
         }
 
-        var orderedGw6 = new List<string>();
-        var orderedSeenGw = new HashSet<string>(StringComparer.Ordinal);
+        var orderedGlobal6 = new List<string>();
+        var orderedSeenGlobal6 = new HashSet<string>(StringComparer.Ordinal);
         foreach (var p in phy6)
         {
-            foreach (var ip in p.GwIPs)
+            foreach (var ip in p.GlobalIPs)
             {
                 // Global IPv6 candidates are capped at 6 so the advertising burst stays small.
-                if (orderedGw6.Count < 6 && orderedSeenGw.Add(ip)) orderedGw6.Add(ip);
+                if (orderedGlobal6.Count < 6 && orderedSeenGlobal6.Add(ip)) orderedGlobal6.Add(ip);
             }
         }
 
@@ -1935,7 +1930,7 @@ internal sealed class RelayP2PClientManager : IDisposable
         if (IsLoopbackHost(relayHost))
         {
             if (orderedSeenLan.Add("127.0.0.1")) orderedLan4.Add("127.0.0.1");
-            if (orderedSeenGw.Add("::1")) orderedGw6.Add("::1");
+            if (orderedSeenGlobal6.Add("::1")) orderedGlobal6.Add("::1");
         }
 
         string? primAdapter4 = phy4.Count > 0 ? phy4[0].Name : null;
@@ -1944,7 +1939,7 @@ internal sealed class RelayP2PClientManager : IDisposable
         string? primAdapter6 = phy6.Count > 0 ? phy6[0].Name : null;
         int? primIdx6 = phy6.Count > 0 && phy6[0].Index > 0 ? phy6[0].Index : null;
 
-        return new NetworkSnapshot(primAdapter4, primIdx4, primAdapter6, primIdx6, orderedLan4, orderedGw6, lanIpsGlobal, gwIpsGlobal);
+        return new NetworkSnapshot(primAdapter4, primIdx4, primAdapter6, primIdx6, orderedLan4, orderedGlobal6, overlayIPv4s, overlayIPv6s);
     }
 
     private Socket? CreateUdpSocket4(int? primaryIfIndex, out bool unicastBound, out int recvBuf, out int sendBuf, bool lightweight = false)
@@ -2152,7 +2147,7 @@ internal sealed class RelayP2PClientManager : IDisposable
         Socket? sock4, overlaySock4, sock6, overlaySock6;
         CancellationTokenSource? oldCts;
         var cleanup = new List<BirthdayProbeSocket>();
-        int createdPulses, reclaimedPulses;
+        int birthdaySocketsCreated, birthdaySocketsReclaimed;
 
         lock (_sync)
         {
@@ -2178,8 +2173,8 @@ internal sealed class RelayP2PClientManager : IDisposable
             _genCts = null;
 
             CollectAllBirthdayProbesLocked(true, cleanup);
-            createdPulses = _birthdaySocketsCreated;
-            reclaimedPulses = _birthdaySocketsReclaimed;
+            birthdaySocketsCreated = _birthdaySocketsCreated;
+            birthdaySocketsReclaimed = _birthdaySocketsReclaimed;
         }
 
         try
@@ -2213,6 +2208,6 @@ internal sealed class RelayP2PClientManager : IDisposable
         // call into it once it is gone.
         _stateMachine.Dispose();
 
-        _log.Info($"[P2P] Client room closed token={ShortToken(_sessionToken)} wasDirect={wasDirect} sentPunches={Interlocked.Read(ref _sentPunchCount)} stunReplies={Interlocked.Read(ref _inboundStunCount)} totalInboundUdp={Interlocked.Read(ref _totalInboundUdpPackets)} inboundSc={Interlocked.Read(ref _inboundScCount)} inboundMedia={Interlocked.Read(ref _inboundMediaCount)} birthdayReclaimed={reclaimedPulses}/{createdPulses}");
+        _log.Info($"[P2P] Client room closed token={ShortToken(_sessionToken)} wasDirect={wasDirect} sentPunches={Interlocked.Read(ref _sentPunchCount)} stunReplies={Interlocked.Read(ref _inboundStunCount)} totalInboundUdp={Interlocked.Read(ref _totalInboundUdpPackets)} inboundSc={Interlocked.Read(ref _inboundScCount)} inboundMedia={Interlocked.Read(ref _inboundMediaCount)} birthdayReclaimed={birthdaySocketsReclaimed}/{birthdaySocketsCreated}");
     }
 }
