@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
         // containing nine digits does not.
         if (digitsOnly.Length == 9 && trimmed.All(c => char.IsDigit(c) || c == ' ' || c == '-' || c == '·'))
         {
-            return (true, ValroVioConstants.NormalizeDeviceID(digitsOnly), 9502);
+            return (true, ValroVioConstants.NormalizeDeviceID(digitsOnly), ValroVioConstants.DefaultRelayPort);
         }
 
         // 2. IP 或 IP:端口 (局域网直连模式)
@@ -78,7 +78,7 @@ public sealed partial class MainWindow : Window
         {
             if (parts[0].Length >= 3 && parts[0].Contains('.'))
             {
-                return (false, parts[0], 9500);
+                return (false, parts[0], ValroVioConstants.DefaultControlPort);
             }
         }
         else if (parts.Length == 2)
@@ -124,7 +124,7 @@ public sealed partial class MainWindow : Window
                 Mode = "direct",
                 Host = parsed.Value.target,
                 ControlPort = parsed.Value.port,
-                MediaPort = parsed.Value.port == 9500 ? 9501 : parsed.Value.port + 1
+                MediaPort = parsed.Value.port == ValroVioConstants.DefaultControlPort ? ValroVioConstants.DefaultMediaPort : parsed.Value.port + 1
             };
         }
 
@@ -411,8 +411,7 @@ public sealed partial class MainWindow : Window
                 _homeIdentityFpText.Text = "指纹：" + fingerprint[..Math.Min(19, fingerprint.Length)] + "…";
         }
 
-        // The count is shown against a fixed limit of 64.
-        _trustedDevicesCountText.Text = $"已信任设备（{trusted.Count} / {64}）";
+        _trustedDevicesCountText.Text = $"已信任设备（{trusted.Count} / {HostTrustedDeviceStore.MaxTrustedDevices}）";
         _trustedDevicesListPanel.Children.Clear();
 
         if (trusted.Count == 0)

@@ -43,7 +43,7 @@ internal static class RelayNodeSelectorWin
         var sw = Stopwatch.StartNew();
         try
         {
-            var spec = RelayEndpointSpec.Parse(candidate, 9502);
+            var spec = RelayEndpointSpec.Parse(candidate, ValroVioConstants.DefaultRelayPort);
             // A candidate the trust policy forbids (e.g. plaintext under pinning) is never chosen.
             RelayTlsValidator.EnsureTransportAllowed(spec, tls);
             using var tcp = new TcpClient { NoDelay = true };

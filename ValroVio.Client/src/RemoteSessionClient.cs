@@ -85,7 +85,7 @@ public sealed class RemoteSessionClient : IDisposable
     private readonly MediaFoundationVideoDecoder _videoDecoder = new(null);
     private readonly WasapiAudioPlayer _audioPlayer = new();
     private readonly WasapiMicCapturer _micCapturer = new();
-    private readonly VideoPacketizer _micPacketizer = new(1340);
+    private readonly VideoPacketizer _micPacketizer = new(ValroVioConstants.MaxDatagramPayload);
     private readonly SemaphoreSlim _sendLock = new(1, 1);
     private readonly PriorityControlSendQueue _prioritySendQueue = new();
     private readonly ConcurrentDictionary<string, OutgoingUploadState> _activeUploads = new();
@@ -96,17 +96,20 @@ public sealed class RemoteSessionClient : IDisposable
     private readonly ClientMediaRecoveryQueue _mediaRecovery = new(
         baseMaxBitrate: 28_000_000,
         baseTargetFrameRate: 60,
-        maxQueuedFrames: 4,
-        keyframeRequestMinIntervalMs: 1000,
-        overloadWindowMs: 10000,
-        overloadEpisodeThreshold: 3,
-        overloadStepCooldownMs: 5000,
-        recoveryStableMs: 20000);
+        maxQueuedFrames: ClientMediaRecoveryQueue.DefaultMaxQueuedFrames,
+        keyframeRequestMinIntervalMs: ClientMediaRecoveryQueue.DefaultKeyframeRequestMinIntervalMs,
+        overloadWindowMs: ClientMediaRecoveryQueue.DefaultOverloadWindowMs,
+        overloadEpisodeThreshold: ClientMediaRecoveryQueue.DefaultOverloadEpisodeThreshold,
+        overloadStepCooldownMs: ClientMediaRecoveryQueue.DefaultOverloadStepCooldownMs,
+        recoveryStableMs: ClientMediaRecoveryQueue.DefaultRecoveryStableMs);
     private int _activeRelayUdpPort = 9503;
     private RelayTransportMode _activeRelayMode = RelayTransportMode.Ws;
     private readonly ClientTrustStore _trustStore = new(null, null);
     private readonly ClientRollingLog _log = ClientRollingLog.Default;
-    private readonly FirstFrameDiagnosticTracker _firstFrameTracker = new(8000, 2000, 10000);
+    private readonly FirstFrameDiagnosticTracker _firstFrameTracker = new(
+        FirstFrameDiagnosticTracker.DefaultFirstFrameTimeoutMs,
+        FirstFrameDiagnosticTracker.KeyframeRetryIntervalMs,
+        FirstFrameDiagnosticTracker.PeriodicStatsIntervalMs);
     private readonly WindowsEditionInfo _windowsEdition = WindowsSystemInfoProbe.ReadCurrentEdition();
 
     private RelayConnection? _relay;
@@ -274,7 +277,7 @@ public sealed class RemoteSessionClient : IDisposable
                 // 先解析 WebSocket 端点，UDP 端点由 RelayP2PClientManager 根据主机与端口构造
                 var wsEp = RelayEndpointSpec.Parse(
                     hostUrl,
-                    9502);
+                    ValroVioConstants.DefaultRelayPort);
 
                 _activeRelayHost = wsEp.Host;
                 _activeRelayUdpPort = 9503;
@@ -381,10 +384,10 @@ public sealed class RemoteSessionClient : IDisposable
         _fileManager.OnClipboardFileFailed = (batchId, tid, reason) =>
         {
             _log.Warn($"[Clipboard] Incoming clipboard file failed/cancelled batch={batchId} tid={tid}: {reason}");
-            var (_, paths) = _clipboardBatches.CancelBatch(batchId);
+            var (_, stagingDir) = _clipboardBatches.CancelBatch(batchId);
             _ = _fileManager.CancelClipboardBatchAsync(batchId);
-            if (!string.IsNullOrEmpty(paths))
-            { try { if (Directory.Exists(paths)) Directory.Delete(paths, true); } catch { } }
+            if (!string.IsNullOrEmpty(stagingDir))
+            { try { if (Directory.Exists(stagingDir)) Directory.Delete(stagingDir, true); } catch { } }
         };
     }
 
@@ -403,10 +406,10 @@ public sealed class RemoteSessionClient : IDisposable
         var activeBatchId = _clipboardBatches.ActiveBatchID;
         if (!string.IsNullOrEmpty(activeBatchId))
         {
-            var (_, paths) = _clipboardBatches.CancelBatch(activeBatchId);
+            var (_, stagingDir) = _clipboardBatches.CancelBatch(activeBatchId);
             _ = _fileManager.CancelClipboardBatchAsync(activeBatchId);
-            if (!string.IsNullOrEmpty(paths))
-            { try { if (Directory.Exists(paths)) Directory.Delete(paths, true); } catch { } }
+            if (!string.IsNullOrEmpty(stagingDir))
+            { try { if (Directory.Exists(stagingDir)) Directory.Delete(stagingDir, true); } catch { } }
         }
 
         _activeOutgoingClipboardBatchId = null;
@@ -828,7 +831,7 @@ public sealed class RemoteSessionClient : IDisposable
         if (!IsConnected || string.IsNullOrEmpty(text)) return;
         // Text is capped at 262144, RTF at 512 KiB and PNG at 1 MiB. Hashes of the accepted
         // payload are recorded to suppress resending the same content.
-        if (!ClipboardPayloadGuard.IsTextWithinLimit(text, out _, 262144)) return;
+        if (!ClipboardPayloadGuard.IsTextWithinLimit(text, out _, ClipboardPayloadModel.MaxTextBytes)) return;
         var hash = CryptoSession.Sha256Hex(Encoding.UTF8.GetBytes(text));
         if (string.Equals(hash, _lastClipboardHash, StringComparison.OrdinalIgnoreCase))
             return;
@@ -840,9 +843,9 @@ public sealed class RemoteSessionClient : IDisposable
 
     public async Task PushClipboardRtfAsync(byte[] rtfBytes, string? plainFallback)
     {
-        if (!IsConnected || rtfBytes is null || rtfBytes.Length == 0 || rtfBytes.Length > 512 * 1024) return;
+        if (!IsConnected || rtfBytes is null || rtfBytes.Length == 0 || rtfBytes.Length > ClipboardPayloadModel.MaxRtfBytes) return;
         var plain = plainFallback ?? string.Empty;
-        if (!ClipboardPayloadGuard.IsTextWithinLimit(plain, out _, 262144)) plain = string.Empty;
+        if (!ClipboardPayloadGuard.IsTextWithinLimit(plain, out _, ClipboardPayloadModel.MaxTextBytes)) plain = string.Empty;
         var hash = CryptoSession.Sha256Hex(rtfBytes);
         if (string.Equals(hash, _lastClipboardHash, StringComparison.OrdinalIgnoreCase))
             return;
@@ -854,7 +857,7 @@ public sealed class RemoteSessionClient : IDisposable
 
     public async Task PushClipboardPngAsync(byte[] pngBytes)
     {
-        if (!IsConnected || pngBytes is null || pngBytes.Length == 0 || pngBytes.Length > 1048576) return;
+        if (!IsConnected || pngBytes is null || pngBytes.Length == 0 || pngBytes.Length > ClipboardPayloadModel.MaxImageBytes) return;
         var hash = CryptoSession.Sha256Hex(pngBytes);
         if (string.Equals(hash, _lastClipboardHash, StringComparison.OrdinalIgnoreCase))
             return;
@@ -873,9 +876,8 @@ public sealed class RemoteSessionClient : IDisposable
         if (!RemoteSupportsClipboardFiles)
             return (ClipboardFilesPushStatus.PeerUnsupported, 0);
 
-        const long NativeMaxFileBytes = 100L * 1024 * 1024;
         var (prepared, totalBytes, overLimit) = await Task
-            .Run(() => ClipboardPayloadModel.CollectFileEntries(paths, NativeMaxFileBytes))
+            .Run(() => ClipboardPayloadModel.CollectFileEntries(paths, ClipboardPayloadModel.MaxAutoSyncFileBytes))
             .ConfigureAwait(false);
         if (overLimit)
             return (ClipboardFilesPushStatus.ExceedsSizeLimit, totalBytes);
@@ -945,7 +947,7 @@ public sealed class RemoteSessionClient : IDisposable
             return;
         Interlocked.CompareExchange(ref _activeOutgoingClipboardBatchId, null, target);
 
-        var (tids, tempPaths) = _clipboardBatches.CancelBatch(target);
+        var (tids, stagingDir) = _clipboardBatches.CancelBatch(target);
         foreach (var tid in tids)
         {
             if (_activeUploads.TryRemove(tid, out var state))
@@ -969,8 +971,8 @@ public sealed class RemoteSessionClient : IDisposable
         }
 
         await _fileManager.CancelClipboardBatchAsync(target).ConfigureAwait(false);
-        if (!string.IsNullOrEmpty(tempPaths))
-        { try { if (Directory.Exists(tempPaths)) Directory.Delete(tempPaths, true); } catch { } }
+        if (!string.IsNullOrEmpty(stagingDir))
+        { try { if (Directory.Exists(stagingDir)) Directory.Delete(stagingDir, true); } catch { } }
     }
 
     private Task SendHelloAsync()
@@ -1122,7 +1124,7 @@ public sealed class RemoteSessionClient : IDisposable
                 // Frames are a 4-byte big-endian length followed by the body. Zero, or any length
                 // above 16 MiB (including values that wrap negative as int), ends the loop.
                 var len = (int)BinaryPrimitives.ReadUInt32BigEndian(lenBuf);
-                if (len <= 0 || len > 16 * 1024 * 1024) break;
+                if (len <= 0 || len > ValroVioConstants.MaxFrameBytes) break;
                 var body = new byte[len];
                 if (!await ReadExactAsync(_tcpStream, body, ct)) break;
                 await HandleControlFrameAsync(body);
@@ -1156,11 +1158,11 @@ public sealed class RemoteSessionClient : IDisposable
                 // promote decision switches outbound mic audio to this LAN peer.
                 if (P2PAuthV3.IsSspvPacket(datagram))
                 {
-                    var lanTs = _lanP2pTracker;
-                    if (lanTs is not null)
+                    var lanTracker = _lanP2pTracker;
+                    if (lanTracker is not null)
                     {
                         var epKey = P2PReturnRoutabilityTracker.NormalizeEndpointKey(result.RemoteEndPoint);
-                        if (lanTs.HandleIncomingPacket(epKey, datagram, out var lanDecision))
+                        if (lanTracker.HandleIncomingPacket(epKey, datagram, out var lanDecision))
                         {
                             if (lanDecision.ReplyAck is not null)
                             {
@@ -1429,7 +1431,7 @@ public sealed class RemoteSessionClient : IDisposable
                 if (payload?["windows"] is JsonArray wins)
                 {
                     // A missing or null activeWindowID becomes null instead of throwing.
-                    var active = (ulong?)(JsonNode?)payload["activeWindowID"];
+                    var active = (ulong?)payload["activeWindowID"];
                     var items = wins.Select(w => new ShareableWindowItem(
                         w!["windowID"]!.GetValue<ulong>(),
                         w["title"]?.GetValue<string>() ?? "Untitled",
@@ -1705,10 +1707,10 @@ public sealed class RemoteSessionClient : IDisposable
     /// </summary>
     private void EnqueueIncomingMediaDatagram(byte[] datagram)
     {
-        var writer = _rawPacketChannel;
-        if (writer is not null)
+        var channel = _rawPacketChannel;
+        if (channel is not null)
         {
-            if (!writer.Writer.TryWrite(datagram))
+            if (!channel.Writer.TryWrite(datagram))
             {
                 var queueDropAction = _mediaRecovery.RecordRawQueueDrop(Environment.TickCount64);
                 ApplyMediaRecoveryAction(queueDropAction);
@@ -1747,7 +1749,7 @@ public sealed class RemoteSessionClient : IDisposable
         // diagnosis. Packets shorter than 4 bytes are never counted.
         if (packet.Length >= 4 &&
             packet[0] == 0x53 && packet[1] == 0x53 &&
-            (packet[3] & 0x08) == 0)
+            (packet[3] & ValroVioConstants.FlagAudio) == 0)
             _firstFrameTracker.RecordVideoPacketReceived(Environment.TickCount64);
 
         AssembledFrame? frame;
@@ -1827,7 +1829,7 @@ public sealed class RemoteSessionClient : IDisposable
                 renderedW = _videoDecoder.Width;
                 renderedH = _videoDecoder.Height;
             }
-            else if (_videoDecoder.LastDecodeHResult != unchecked((int)0xC00D6D72) &&
+            else if (_videoDecoder.LastDecodeHResult != MfConstants.MF_E_TRANSFORM_NEED_MORE_INPUT &&
                      !string.Equals(_videoDecoder.LastDecodeStep, "AwaitingKeyframe", StringComparison.Ordinal))
             {
                 _firstFrameTracker.RecordDecodeFailure();
@@ -1892,17 +1894,17 @@ public sealed class RemoteSessionClient : IDisposable
             drops = _assembler.DroppedFrames;
             fec = _assembler.FecRecoveredFrames;
         }
-        var cf = (long)Math.Min(frames, (ulong)long.MaxValue);
-        var dr = (long)Math.Min(drops, (ulong)long.MaxValue);
-        var prevCf = Interlocked.Exchange(ref _qosLastAssemblerCompleted, cf);
-        var prevDr = Interlocked.Exchange(ref _qosLastAssemblerDrops, dr);
-        long deltaCf = Math.Max(0, cf - prevCf);
-        long deltaDr = Math.Max(0, dr - prevDr);
-        long deltaAssembler = deltaCf + deltaDr;
+        var completed = (long)Math.Min(frames, (ulong)long.MaxValue);
+        var dropped = (long)Math.Min(drops, (ulong)long.MaxValue);
+        var prevCompleted = Interlocked.Exchange(ref _qosLastAssemblerCompleted, completed);
+        var prevDropped = Interlocked.Exchange(ref _qosLastAssemblerDrops, dropped);
+        long deltaCompleted = Math.Max(0, completed - prevCompleted);
+        long deltaDropped = Math.Max(0, dropped - prevDropped);
+        long deltaAssembler = deltaCompleted + deltaDropped;
         // Loss is the dropped share of frames the assembler finished this interval. Example: 95
         // completed and 5 dropped gives 0.05. Zero frames give 0.
         double rawLoss = deltaAssembler > 0
-            ? Math.Clamp(deltaDr / (double)deltaAssembler, 0.0, 1.0)
+            ? Math.Clamp(deltaDropped / (double)deltaAssembler, 0.0, 1.0)
             : 0.0;
         double avgDecode = Volatile.Read(ref _emaDecodeMs);
 
@@ -1930,7 +1932,7 @@ public sealed class RemoteSessionClient : IDisposable
         if (!IsConnected || !File.Exists(filePath))
             return;
         var fi = new FileInfo(filePath);
-        if (fi.Length > 2L * 1024 * 1024 * 1024)
+        if (fi.Length > FileTransferManager.MaxFileSize)
             return; // 2GB limit
 
         // 流式计算 SHA256，不把整个文件载入内存。
@@ -2029,7 +2031,7 @@ public sealed class RemoteSessionClient : IDisposable
         // negative nor run past the end.
         var offset = Math.Clamp(startOffset, 0L, state.FileSize);
         var nowSec = Environment.TickCount64 / 1000.0;
-        var fc = new FileTransferFlowController(offset, _useRelay, peerSupportsFlowControl, nowSec, 2_097_152, 524_288);
+        var fc = new FileTransferFlowController(offset, _useRelay, peerSupportsFlowControl, nowSec, FileTransferFlowController.DefaultRelayMaxBytesPerSecond, FileTransferFlowController.LegacyRelayMaxBytesPerSecond);
         state.FlowController = fc;
 
         // Linked to the session token, so Disconnect also cancels the upload; the state keeps this
@@ -2410,7 +2412,7 @@ public sealed class RemoteSessionClient : IDisposable
         // transcript hash; anything else aborts the connection.
         if (raw[0] == (byte)'{')
         {
-            byte[]? sealedResult = null;
+            byte[]? openedResult = null;
             try
             {
                 var rejectEnv = JsonNode.Parse(raw)?.AsObject();
@@ -2426,8 +2428,8 @@ public sealed class RemoteSessionClient : IDisposable
                     return;
                 }
                 var enc = Convert.FromBase64String(encB64);
-                sealedResult = AuthV3Crypto.OpenAuthRejected(_pendingV3KAuth, enc, _pendingV3TranscriptHash);
-                var resultEnv = JsonNode.Parse(sealedResult)?.AsObject();
+                openedResult = AuthV3Crypto.OpenAuthRejected(_pendingV3KAuth, enc, _pendingV3TranscriptHash);
+                var resultEnv = JsonNode.Parse(openedResult)?.AsObject();
                 var rejCode = resultEnv?["errorCode"]?.GetValue<string>() ?? "invalidAccessCode";
                 var rejReason = resultEnv?["reason"]?.GetValue<string>() ?? "认证失败";
 
@@ -2449,7 +2451,7 @@ public sealed class RemoteSessionClient : IDisposable
             }
             finally
             {
-                if (sealedResult is not null) CryptographicOperations.ZeroMemory(sealedResult);
+                if (openedResult is not null) CryptographicOperations.ZeroMemory(openedResult);
             }
             return;
         }
@@ -2458,7 +2460,7 @@ public sealed class RemoteSessionClient : IDisposable
         // means the proof key (access code or trusted-device secret) did not match what the host
         // derived.
         byte[]? plain = null;
-        byte[]? recvAuthV3LocalOnly = null;
+        byte[]? grantedDeviceSecret = null;
         try
         {
             plain = _crypto.DecryptControl(raw);
@@ -2492,7 +2494,7 @@ public sealed class RemoteSessionClient : IDisposable
                 trustedDeviceID = grant["trustedDeviceID"]?.GetValue<string>();
                 deviceSecretB64 = grant["deviceSecret"]?.GetValue<string>();
                 if (!string.IsNullOrEmpty(deviceSecretB64))
-                    recvAuthV3LocalOnly = Convert.FromBase64String(deviceSecretB64);
+                    grantedDeviceSecret = Convert.FromBase64String(deviceSecretB64);
             }
 
             // 仅在有 PIN 且身份密钥完整时保存信任
@@ -2507,7 +2509,7 @@ public sealed class RemoteSessionClient : IDisposable
                     _pendingV3NormalizedHostDeviceId,
                     hostIdKey,
                     trustedDeviceID,
-                    recvAuthV3LocalOnly is not null ? (ReadOnlySpan<byte>)recvAuthV3LocalOnly : ReadOnlySpan<byte>.Empty
+                    grantedDeviceSecret is not null ? (ReadOnlySpan<byte>)grantedDeviceSecret : ReadOnlySpan<byte>.Empty
                 );
             }
 
@@ -2523,15 +2525,15 @@ public sealed class RemoteSessionClient : IDisposable
             {
                 // Scratch copy of the P2P auth key; it is zeroed in finally whether or not the
                 // bind succeeds.
-                var trustedMediaKey = new byte[32];
+                var p2pAuthKey = new byte[32];
                 try
                 {
-                    if (_crypto.TryCopyP2PAuthKey(trustedMediaKey))
-                        _relayP2p.BindV3Auth(_sessionToken, trustedMediaKey);
+                    if (_crypto.TryCopyP2PAuthKey(p2pAuthKey))
+                        _relayP2p.BindV3Auth(_sessionToken, p2pAuthKey);
                 }
                 finally
                 {
-                    CryptographicOperations.ZeroMemory(trustedMediaKey);
+                    CryptographicOperations.ZeroMemory(p2pAuthKey);
                 }
             }
 
@@ -2540,7 +2542,7 @@ public sealed class RemoteSessionClient : IDisposable
                 if (_tcp?.Client.RemoteEndPoint is IPEndPoint hostEndPoint && _cts is not null)
                 {
                     StartLanHelloHandshake(hostEndPoint.Address,
-                        _config?.DirectMediaPort ?? 9501, _cts.Token);
+                        _config?.DirectMediaPort ?? ValroVioConstants.DefaultMediaPort, _cts.Token);
                 }
             }
 
@@ -2561,7 +2563,7 @@ public sealed class RemoteSessionClient : IDisposable
         finally
         {
             if (plain is not null) CryptographicOperations.ZeroMemory(plain);
-            if (recvAuthV3LocalOnly is not null) CryptographicOperations.ZeroMemory(recvAuthV3LocalOnly);
+            if (grantedDeviceSecret is not null) CryptographicOperations.ZeroMemory(grantedDeviceSecret);
         }
     }
 

@@ -385,8 +385,7 @@ internal sealed class WindowsAutoUpdater : IDisposable
 
         try
         {
-            string installerPath = await DownloadAndVerifyInstallerAsync(targetManifest);
-            _stagedInstallerPath = installerPath;
+            _stagedInstallerPath = await DownloadAndVerifyInstallerAsync(targetManifest);
             _stagedBuild = targetManifest.Build;
             _busy = false;
             PublishState(State with { IsBusy = false });
@@ -589,7 +588,7 @@ internal sealed class WindowsAutoUpdater : IDisposable
             byte[] local = await File.ReadAllBytesAsync(manifestUrl);
             // Local and remote manifests share a 1 MiB (1,048,576 byte) cap, checked before
             // signature verification sees the bytes.
-            if (local.Length > 1_048_576)
+            if (local.Length > WindowsUpdateManifest.MaxManifestBytes)
             {
                 throw new InvalidOperationException("更新清单过大");
             }
@@ -627,7 +626,7 @@ internal sealed class WindowsAutoUpdater : IDisposable
             // The running total is checked before each write, so at most one 16 KiB buffer past
             // the 1 MiB cap is read before the fetch is aborted.
             total += read;
-            if (total > 1_048_576)
+            if (total > WindowsUpdateManifest.MaxManifestBytes)
             {
                 throw new InvalidOperationException("更新清单超过大小限制");
             }
@@ -739,7 +738,7 @@ internal sealed class WindowsAutoUpdater : IDisposable
         // still fails to delete, e.g. an installer that has not fully exited yet.
         for (int attempt = 0; attempt < 10; attempt++)
         {
-            bool missingLocked = false;
+            bool anyDeleteFailed = false;
             try
             {
                 foreach (string file in Directory.EnumerateFiles(updatesDir))
@@ -756,7 +755,7 @@ internal sealed class WindowsAutoUpdater : IDisposable
                         }
                         catch
                         {
-                            missingLocked = true;
+                            anyDeleteFailed = true;
                         }
                     }
                 }
@@ -766,7 +765,7 @@ internal sealed class WindowsAutoUpdater : IDisposable
                 return deletedAny;
             }
 
-            if (!missingLocked)
+            if (!anyDeleteFailed)
             {
                 return deletedAny;
             }

@@ -134,7 +134,7 @@ internal static class WpfClipboardHelper
                 {
                     // Images are capped at 1048576 bytes (1 MiB) of PNG; a null or empty result
                     // falls through to the next format.
-                    byte[]? fitted = ClipboardImageCodec.FitToPngCap(pngRaw, true, 1048576);
+                    byte[]? fitted = ClipboardImageCodec.FitToPngCap(pngRaw, true, ClipboardPayloadModel.MaxImageBytes);
                     if (fitted is not null && fitted.Length > 0)
                     {
                         return new ClientClipboardSnapshot(
@@ -154,7 +154,7 @@ internal static class WpfClipboardHelper
                 // bitmap header.
                 if (dibv5 is not null && dibv5.Length >= 40)
                 {
-                    byte[]? fitted = ClipboardImageCodec.FitToPngCap(dibv5, false, 1048576);
+                    byte[]? fitted = ClipboardImageCodec.FitToPngCap(dibv5, false, ClipboardPayloadModel.MaxImageBytes);
                     if (fitted is not null && fitted.Length > 0)
                     {
                         return new ClientClipboardSnapshot(
@@ -172,7 +172,7 @@ internal static class WpfClipboardHelper
                 byte[]? dib = ReadClipboardFormatBytes(CF_DIB);
                 if (dib is not null && dib.Length >= 40)
                 {
-                    byte[]? fitted = ClipboardImageCodec.FitToPngCap(dib, false, 1048576);
+                    byte[]? fitted = ClipboardImageCodec.FitToPngCap(dib, false, ClipboardPayloadModel.MaxImageBytes);
                     if (fitted is not null && fitted.Length > 0)
                     {
                         return new ClientClipboardSnapshot(
@@ -200,7 +200,7 @@ internal static class WpfClipboardHelper
 
                     // RTF over 524288 bytes (512 KiB) is skipped and the clipboard falls through
                     // to plain text.
-                    if (end > 0 && end <= 524288)
+                    if (end > 0 && end <= ClipboardPayloadModel.MaxRtfBytes)
                     {
                         byte[] rtfBytes = end == rtfRaw.Length
                             ? rtfRaw
@@ -210,15 +210,14 @@ internal static class WpfClipboardHelper
                         string plain = IsClipboardFormatAvailable(CF_UNICODETEXT)
                             ? ReadUnicodeTextCore() ?? string.Empty
                             : string.Empty;
-                        int utf8ByteCount = 0;
                         if (!ClipboardPayloadGuard.IsTextWithinLimit(
                                 plain,
-                                out utf8ByteCount,
-                                262144))
+                                out _,
+                                ClipboardPayloadModel.MaxTextBytes))
                         {
                             // The fallback text is cut to 262144 UTF-8 bytes (256 KiB) instead of
                             // dropping the RTF payload.
-                            plain = TruncateUtf8(plain, 262144);
+                            plain = TruncateUtf8(plain, ClipboardPayloadModel.MaxTextBytes);
                         }
 
                         return new ClientClipboardSnapshot(

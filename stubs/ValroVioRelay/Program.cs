@@ -2,6 +2,7 @@
 //   dotnet run --project stubs/ValroVioRelay -- [--port 9502] [--secret S]
 // it serves tcp:// relay connections on the port and STUN Binding on UDP port+1 (see RelayStandIn).
 using System.Net;
+using ValroVio.Protocol;
 
 namespace ValroVio.Relay;
 
@@ -9,7 +10,7 @@ public static class Program
 {
     public static async Task<int> Main(string[] args)
     {
-        var port = 9502;
+        var port = ValroVioConstants.DefaultRelayPort;
         string? secret = null;
         for (var i = 0; i + 1 < args.Length; i += 2)
         {
