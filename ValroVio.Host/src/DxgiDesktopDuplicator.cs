@@ -939,7 +939,7 @@ uint contentColorSpace = 0x20;
 uint outputColorSpace = 0x14;
 // Only the even srcW x srcH region is read, so the odd edge column or row, when present, is
 // excluded just as on the CPU path.
-var targetRect = new RECT { Left = 0, Top = 0, Right = srcW, Bottom = srcH };
+var sourceRect = new RECT { Left = 0, Top = 0, Right = srcW, Bottom = srcH };
 var dstTargetRect = new RECT { Left = 0, Top = 0, Right = dstW, Bottom = dstH };
 // Wire up VP context state: source/dest rects and color spaces.
 // Stream 0 is the only stream we ever push.
@@ -956,7 +956,7 @@ setStreamFrameFormat(_videoContext, _vp, 0, 0); // progressive
 setStreamAutoProcessingMode(_videoContext, _vp, 0, 0);
 setStreamColorSpace(_videoContext, _vp, 0, ref contentColorSpace);
 setOutputColorSpace(_videoContext, _vp, ref outputColorSpace);
-setStreamSourceRect(_videoContext, _vp, 0, 1, ref targetRect);
+setStreamSourceRect(_videoContext, _vp, 0, 1, ref sourceRect);
 setStreamDestRect(_videoContext, _vp, 0, 1, ref dstTargetRect);
 setOutputTargetRect(_videoContext, _vp, 1, ref dstTargetRect);
 // The cache keys are written only after every step succeeded, so a partial build can never match
@@ -1099,33 +1099,30 @@ for (int x = 0; x < w; x += 2)
 {
 int p0 = x * 4;
 int p1 = p0 + 4;
-// The byte at offset rOff is stored in the b variables and the byte at bOff in the r variables.
-// The 16 and 47 weights below are applied to those stored values, so a change to the offsets or
-// the weights must keep both in step.
-int b00 = row0[p0 + rOff], g00 = row0[p0 + 1], r00 = row0[p0 + bOff];
-int b01 = row0[p1 + rOff], g01 = row0[p1 + 1], r01 = row0[p1 + bOff];
-int b10 = row1[p0 + rOff], g10 = row1[p0 + 1], r10 = row1[p0 + bOff];
-int b11 = row1[p1 + rOff], g11 = row1[p1 + 1], r11 = row1[p1 + bOff];
+int r00 = row0[p0 + rOff], g00 = row0[p0 + 1], b00 = row0[p0 + bOff];
+int r01 = row0[p1 + rOff], g01 = row0[p1 + 1], b01 = row0[p1 + bOff];
+int r10 = row1[p0 + rOff], g10 = row1[p0 + 1], b10 = row1[p0 + bOff];
+int r11 = row1[p1 + rOff], g11 = row1[p1 + 1], b11 = row1[p1 + bOff];
 // Integer BT.709 narrow-range luma: the weights sum to 220. For a white pixel, (220*255+128)>>8 =
 // 219, plus 16 gives 235. For black the result is 16. The result always fits in a byte.
-int y00 = ((47 * b00 + 157 * g00 + 16 * r00 + 128) >> 8) + 16;
-int y01 = ((47 * b01 + 157 * g01 + 16 * r01 + 128) >> 8) + 16;
-int y10 = ((47 * b10 + 157 * g10 + 16 * r10 + 128) >> 8) + 16;
-int y11 = ((47 * b11 + 157 * g11 + 16 * r11 + 128) >> 8) + 16;
+int y00 = ((47 * r00 + 157 * g00 + 16 * b00 + 128) >> 8) + 16;
+int y01 = ((47 * r01 + 157 * g01 + 16 * b01 + 128) >> 8) + 16;
+int y10 = ((47 * r10 + 157 * g10 + 16 * b10 + 128) >> 8) + 16;
+int y11 = ((47 * r11 + 157 * g11 + 16 * b11 + 128) >> 8) + 16;
 yOut0[x] = (byte)y00;
 yOut0[x + 1] = (byte)y01;
 yOut1[x] = (byte)y10;
 yOut1[x + 1] = (byte)y11;
 // The +2 rounds the 4-sample average to the nearest value instead of truncating it.
-int bAvg = (b00 + b01 + b10 + b11 + 2) >> 2;
-int gAvg = (g00 + g01 + g10 + g11 + 2) >> 2;
 int rAvg = (r00 + r01 + r10 + r11 + 2) >> 2;
+int gAvg = (g00 + g01 + g10 + g11 + 2) >> 2;
+int bAvg = (b00 + b01 + b10 + b11 + 2) >> 2;
 // Each chroma weight set sums to zero, so any grey (equal channels) yields U = V = 128.
-int u = ((-26 * bAvg - 86 * gAvg + 112 * rAvg + 128) >> 8) + 128;
-int v = ((112 * bAvg - 102 * gAvg - 10 * rAvg + 128) >> 8) + 128;
-int uvI = x; // UV plane is interleaved U,V - x is already the offset.
-uvOut[uvI] = (byte)u;
-uvOut[uvI + 1] = (byte)v;
+int u = ((-26 * rAvg - 86 * gAvg + 112 * bAvg + 128) >> 8) + 128;
+int v = ((112 * rAvg - 102 * gAvg - 10 * bAvg + 128) >> 8) + 128;
+// The UV plane interleaves U and V, so x is already the offset.
+uvOut[x] = (byte)u;
+uvOut[x + 1] = (byte)v;
 }
 }
 }

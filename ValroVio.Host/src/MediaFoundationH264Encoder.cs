@@ -220,7 +220,7 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
     {
         RequestedCodec = preferredCodec;
         // The previous MFT is torn down first. DisposeMftLocked clears the pending keyframe flag,
-        // and line 250 sets it again for the new encoder.
+        // and the Volatile.Write below sets it again for the new encoder.
         DisposeMftLocked();
 
         // Dimensions are rounded down to even values for NV12 4:2:0 chroma, with a minimum of 2.
@@ -305,7 +305,7 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
             Guid outputSubtype = candidate.outputSubtype;
             string friendlyName = candidate.friendlyName;
             // HDR10 colorimetry is applied only to HEVC and AV1. H.264 always gets the SDR path.
-            bool builtInHdr = hdr10 && codecName != "h264";
+            bool useHdr10 = hdr10 && codecName != "h264";
 
             // 1) Try matching hardware MFT.
             if (!AllowHardwareEncoder)
@@ -316,14 +316,14 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
             {
                 HostLog.Info($"[MF] {codecName}: hardware MFT disabled after earlier runtime failure; using software MFT");
             }
-            else if (TryConfigureHardwareMftLocked(codecName, outputSubtype, width, height, bitrate, builtInHdr, constrainKeyframes))
+            else if (TryConfigureHardwareMftLocked(codecName, outputSubtype, width, height, bitrate, useHdr10, constrainKeyframes))
             {
                 _activeCodec = codecName;
                 _isReady = true;
                 // The generation increases only on success, so a changed value tells consumers
                 // that parameter sets and the stream state were reset.
                 Interlocked.Increment(ref _generation);
-                HostLog.Info($"[MF] Encoder ready: mode=HARDWARE({(_isAsyncMft ? "async" : "sync")}) codec={codecName} name=\"{_encoderName}\" vendor={_encoderVendor} {width}x{height}@{_fps}fps bitrate={bitrate} gop={_keyframeIntervalSeconds}s relayCap={constrainKeyframes} hdr10={builtInHdr}");
+                HostLog.Info($"[MF] Encoder ready: mode=HARDWARE({(_isAsyncMft ? "async" : "sync")}) codec={codecName} name=\"{_encoderName}\" vendor={_encoderVendor} {width}x{height}@{_fps}fps bitrate={bitrate} gop={_keyframeIntervalSeconds}s relayCap={constrainKeyframes} hdr10={useHdr10}");
                 return true;
             }
             else
@@ -332,12 +332,12 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
             }
 
             // 2) Fallback to Microsoft Software MFT.
-            if (TryConfigureSoftwareMftLocked(codecName, clsid, outputSubtype, friendlyName, width, height, bitrate, builtInHdr, constrainKeyframes))
+            if (TryConfigureSoftwareMftLocked(codecName, clsid, outputSubtype, friendlyName, width, height, bitrate, useHdr10, constrainKeyframes))
             {
                 _activeCodec = codecName;
                 _isReady = true;
                 Interlocked.Increment(ref _generation);
-                HostLog.Info($"[MF] Encoder ready: mode=SOFTWARE({(_isAsyncMft ? "async" : "sync")}) codec={codecName} name=\"{_encoderName}\" vendor={_encoderVendor} {width}x{height}@{_fps}fps bitrate={bitrate} gop={_keyframeIntervalSeconds}s relayCap={constrainKeyframes} hdr10={builtInHdr}");
+                HostLog.Info($"[MF] Encoder ready: mode=SOFTWARE({(_isAsyncMft ? "async" : "sync")}) codec={codecName} name=\"{_encoderName}\" vendor={_encoderVendor} {width}x{height}@{_fps}fps bitrate={bitrate} gop={_keyframeIntervalSeconds}s relayCap={constrainKeyframes} hdr10={useHdr10}");
                 return true;
             }
         }
@@ -870,7 +870,7 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
 
     private static string? ReadAttributeString(IMFAttributes attrs, Guid key)
     {
-        if (attrs.GetStringLength(ref key, out uint cchLength) != 0 || cchLength == 0 || cchLength > MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)
+        if (attrs.GetStringLength(ref key, out uint cchLength) != 0 || cchLength == 0 || cchLength > 512)
             return null;
 
         IntPtr buf = Marshal.AllocHGlobal(((int)cchLength + 1) * sizeof(char));
@@ -1282,9 +1282,8 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
 
         // The first frames get a longer wait for METransformNeedInput while the encoder
         // warms up; later frames give up after 150 ms.
-        int credentialTimeoutMs = _frameIndex <= 2 ? 400 : 150;
-        long credentialWaitStarted = Environment.TickCount64;
-        long credentialWaitDeadline = credentialWaitStarted + credentialTimeoutMs;
+        int inputCreditTimeoutMs = _frameIndex <= 2 ? 400 : 150;
+        long inputCreditWaitDeadline = Environment.TickCount64 + inputCreditTimeoutMs;
         // Input credits come only from METransformNeedInput events. Output events are serviced
         // while waiting, because some MFTs will not request input until pending output is pulled.
         while (_asyncInputCredits <= 0)
@@ -1316,10 +1315,10 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
             if (_asyncInputCredits > 0)
                 break;
 
-            if (Environment.TickCount64 >= credentialWaitDeadline)
+            if (Environment.TickCount64 >= inputCreditWaitDeadline)
             {
                 fatalError = true;
-                failReason = $"timed out waiting {credentialTimeoutMs}ms for METransformNeedInput (frameIndex={_frameIndex})";
+                failReason = $"timed out waiting {inputCreditTimeoutMs}ms for METransformNeedInput (frameIndex={_frameIndex})";
                 return null;
             }
             // Sleep(1) keeps this wait from turning into a hot spin loop.

@@ -27,7 +27,7 @@ public static partial class Program
     /// </summary>
     private static async Task TryHandleAuthResponseV3Async(ViewerPeer peer, JsonObject outerObj, HostOptions opts, string addressKey, string mac)
     {
-        JsonObject obj = default(JsonObject);
+        JsonObject? innerObj = null;
         // Without the host identity and the challenge signature the transcript hash cannot be
         // rebuilt, so no viewer could ever pass. The peer is closed without recording a failure,
         // because the viewer is not at fault.
@@ -47,11 +47,10 @@ public static partial class Program
             // This gate runs before any X25519 or AEAD work, so a flood of requests from one
             // address cannot force the host to do that work. A non-null result is the number of
             // seconds left to wait.
-            int? num = SharedAuthThrottle.CheckAndRecordPreDecryptAttempt(addressKey, peer.IsRelay);
-            if (num.HasValue)
+            int? retryAfterSeconds = SharedAuthThrottle.CheckAndRecordPreDecryptAttempt(addressKey, peer.IsRelay);
+            if (retryAfterSeconds.HasValue)
             {
-                int inner = num.GetValueOrDefault();
-                HostLog.Warn($"[AuthV3] Pre-decrypt gate blocked peer={peer.PeerId} key={addressKey} ({inner}s left)");
+                HostLog.Warn($"[AuthV3] Pre-decrypt gate blocked peer={peer.PeerId} key={addressKey} ({retryAfterSeconds.Value}s left)");
                 // ForceClose delegates may throw on a connection that is already torn down.
                 // Exceptions are swallowed so that closing can never bubble out of the auth
                 // handler.
@@ -126,19 +125,19 @@ public static partial class Program
                         // is checked against for every method.
                         byte[] aad = AuthV3Crypto.ComputeTranscriptHash(3u, peer.Nonce, peer.Crypto.PublicKey, peer.ChallengeRequiresAccessCode, peer.ChallengeHostDeviceName, peer.ChallengeHostDeviceId, _hostIdentity.PublicKey65, peer.ChallengeIdentitySignature, clientPub);
                         kAuth = AuthV3Crypto.DeriveKAuth(shared, peer.Nonce);
-                        // Decryption and parse errors are folded into obj == null. A wrong key, a
+                        // Decryption and parse errors are folded into innerObj == null. A wrong key, a
                         // tampered ciphertext, a non-object JSON and a JSON syntax error then all
                         // get the same reject.
                         try
                         {
                             innerBytes = AuthV3Crypto.OpenEncryptedAuth(kAuth, encryptedAuth, aad);
-                            obj = JsonNode.Parse(innerBytes)?.AsObject();
+                            innerObj = JsonNode.Parse(innerBytes)?.AsObject();
                         }
                         catch
                         {
-                            obj = null;
+                            innerObj = null;
                         }
-                        if (obj == null)
+                        if (innerObj == null)
                         {
                             SharedAuthThrottle.RecordFailure(addressKey, AuthThrottleBucket.ProtocolError, peer.IsRelay);
                             HostLog.Warn($"[AuthV3] Failed to decrypt/parse encryptedAuth from peer={peer.PeerId} key={addressKey}");
@@ -149,30 +148,30 @@ public static partial class Program
                         }
                         else
                         {
-                            string method = obj["method"]?.GetValue<string>() ?? string.Empty;
+                            string method = innerObj["method"]?.GetValue<string>() ?? string.Empty;
                             // A missing requestedAccess defaults to fullControl. Every accept path
                             // copies it straight into AccessMode.
-                            string requestedAccess = obj["requestedAccess"]?.GetValue<string>() ?? "fullControl";
-                            string deviceName = obj["deviceName"]?.GetValue<string>();
+                            string requestedAccess = innerObj["requestedAccess"]?.GetValue<string>() ?? "fullControl";
+                            string deviceName = innerObj["deviceName"]?.GetValue<string>();
                             // Blank names and platforms are ignored, so earlier values on the peer
                             // are kept rather than replaced with whitespace.
                             if (!string.IsNullOrWhiteSpace(deviceName))
                             {
                                 peer.DeviceName = deviceName.Trim();
                             }
-                            string platform = obj["platform"]?.GetValue<string>();
+                            string platform = innerObj["platform"]?.GetValue<string>();
                             if (!string.IsNullOrWhiteSpace(platform))
                             {
                                 peer.ClientPlatform = platform.Trim();
                             }
-                            if (obj["capabilities"]?["supportsWallpaper"]?.GetValue<bool>() == true)
+                            if (innerObj["capabilities"]?["supportsWallpaper"]?.GetValue<bool>() == true)
                             {
                                 peer.SupportsWallpaper = true;
                             }
                             byte[] proof = null;
                             try
                             {
-                                string proofB64 = obj["proof"]?.GetValue<string>();
+                                string proofB64 = innerObj["proof"]?.GetValue<string>();
                                 if (!string.IsNullOrEmpty(proofB64))
                                 {
                                     proof = Convert.FromBase64String(proofB64);
@@ -271,13 +270,12 @@ public static partial class Program
                                             // throttled the proof is never checked, so guesses
                                             // made during the lockout cost nothing and reveal
                                             // nothing.
-                                            int? bRetry = SharedAuthThrottle.RetryAfterSeconds(addressKey, AuthThrottleBucket.AccessCode);
-                                            if (bRetry.HasValue)
+                                            int? accessCodeRetryAfter = SharedAuthThrottle.RetryAfterSeconds(addressKey, AuthThrottleBucket.AccessCode);
+                                            if (accessCodeRetryAfter.HasValue)
                                             {
-                                                int inner = bRetry.GetValueOrDefault();
-                                                string reason = AuthThrottle.FormatThrottleReason(inner);
-                                                HostLog.Warn($"[AuthV3] Bucket A throttled peer={peer.PeerId} key={addressKey} ({inner}s left)");
-                                                await SendV3RejectAsync(peer, kAuth, aad, "throttled", reason, mac, inner);
+                                                string reason = AuthThrottle.FormatThrottleReason(accessCodeRetryAfter.Value);
+                                                HostLog.Warn($"[AuthV3] Bucket A throttled peer={peer.PeerId} key={addressKey} ({accessCodeRetryAfter.Value}s left)");
+                                                await SendV3RejectAsync(peer, kAuth, aad, "throttled", reason, mac, accessCodeRetryAfter.Value);
                                             }
                                             else
                                             {
@@ -286,10 +284,9 @@ public static partial class Program
                                             // accessCode attempt. A blank host code can never be
                                             // matched by an empty-secret proof.
                                             byte[] expected = (string.IsNullOrWhiteSpace(opts.AccessCode) ? Array.Empty<byte>() : Encoding.UTF8.GetBytes(opts.AccessCode));
-                                            // The alias is zeroed in finally. When the code is
-                                            // blank it points at the shared Array.Empty instance,
-                                            // which has no bytes to clear.
-                                            byte[] inner = expected;
+                                            // expected is zeroed in finally. When the code is
+                                            // blank it is the shared Array.Empty instance, which
+                                            // has no bytes to clear.
                                             try
                                             {
                                                 if (expected.Length == 0 || !AuthV3Crypto.VerifyProofConstantTime(expected, aad, proof))
@@ -300,7 +297,7 @@ public static partial class Program
                                                 }
                                                 else
                                                 {
-                                                    string replacesId = obj["replacesTrustedDeviceID"]?.GetValue<string>();
+                                                    string replacesId = innerObj["replacesTrustedDeviceID"]?.GetValue<string>();
                                                     uint sessionId = AllocateSessionId();
                                                     peer.AccessMode = requestedAccess;
                                                         var sendResult = await peer.SendV3AuthResultAndEstablishAsync(new JsonObject
@@ -310,7 +307,7 @@ public static partial class Program
                                                         ["sessionID"] = sessionId,
                                                         ["hostCapabilities"] = BuildHostCapabilities(mac),
                                                         ["hostInfo"] = WindowsHostInfoCollector.GetCached().ToJsonObject()
-                                                    }, shared, inner, aad, sessionId, _trustedDeviceStore, peer.ChallengeRequiresAccessCode && _trustedDeviceStore != null, replacesId, delegate(TrustedDeviceGrant g)
+                                                    }, shared, expected, aad, sessionId, _trustedDeviceStore, peer.ChallengeRequiresAccessCode && _trustedDeviceStore != null, replacesId, delegate(TrustedDeviceGrant g)
                                                     {
                                                         peer.AuthenticatedTrustedDeviceId = g.TrustedDeviceID;
                                                         OnTrustedDeviceGrantCommitted(peer, g);
@@ -345,7 +342,7 @@ public static partial class Program
                                             }
                                             finally
                                             {
-                                                CryptographicOperations.ZeroMemory(inner);
+                                                CryptographicOperations.ZeroMemory(expected);
                                             }
                                             }
                                         }
@@ -357,16 +354,15 @@ public static partial class Program
                                 // separately from access codes, so failed codes do not lock out
                                 // paired devices and failed device proofs do not lock out code
                                 // entry.
-                                int? aRetry = SharedAuthThrottle.RetryAfterSeconds(addressKey, AuthThrottleBucket.TrustedDevice);
-                                if (aRetry.HasValue)
+                                int? trustedDeviceRetryAfter = SharedAuthThrottle.RetryAfterSeconds(addressKey, AuthThrottleBucket.TrustedDevice);
+                                if (trustedDeviceRetryAfter.HasValue)
                                 {
-                                    int inner = aRetry.GetValueOrDefault();
-                                    string reason = AuthThrottle.FormatThrottleReason(inner);
-                                    HostLog.Warn($"[AuthV3] Bucket B throttled peer={peer.PeerId} key={addressKey} ({inner}s left)");
-                                    await SendV3RejectAsync(peer, kAuth, aad, "throttled", reason, mac, inner);
+                                    string reason = AuthThrottle.FormatThrottleReason(trustedDeviceRetryAfter.Value);
+                                    HostLog.Warn($"[AuthV3] Bucket B throttled peer={peer.PeerId} key={addressKey} ({trustedDeviceRetryAfter.Value}s left)");
+                                    await SendV3RejectAsync(peer, kAuth, aad, "throttled", reason, mac, trustedDeviceRetryAfter.Value);
                                     return;
                                 }
-                                string trustedDeviceID = obj["trustedDeviceID"]?.GetValue<string>();
+                                string trustedDeviceID = innerObj["trustedDeviceID"]?.GetValue<string>();
                                 // A missing store, an unknown or revoked id, a bad proof, or no
                                 // stored secret all give the same "revoked" reject, so the reply
                                 // does not show which check failed.

@@ -47,10 +47,10 @@ public static partial class Program
         }
 
         long lastDesktopCheckMs = Environment.TickCount64;
-        int lastCheckDisplayOriginX = int.MinValue;
-        int lastCheckDisplayOriginY = int.MinValue;
-        string lastCheckCursorHash = string.Empty;
-        bool lastCheckCursorHidden = true;
+        int lastCursorX = int.MinValue;
+        int lastCursorY = int.MinValue;
+        string lastCursorHash = string.Empty;
+        bool lastCursorHidden = true;
         WaitHandle[] captureWaitHandles = [CaptureWakeEvent, ct.WaitHandle];
 
         try
@@ -117,11 +117,11 @@ public static partial class Program
                     SharedEncoder.RequestKeyframe(force: true);
                 }
 
-                var synced = ActiveViewers.Values.Where(v => v.Authenticated && v.Streaming).ToList();
+                var streamingViewers = ActiveViewers.Values.Where(v => v.Authenticated && v.Streaming).ToList();
                 // With no authenticated, streaming viewer, nothing is captured. Stall state and
                 // the notice flag are reset so a later viewer starts clean. The wait ends early on
                 // CaptureWakeEvent or cancellation.
-                if (synced.Count == 0)
+                if (streamingViewers.Count == 0)
                 {
                     if (CaptureHealth.IsStalled)
                     {
@@ -152,7 +152,7 @@ public static partial class Program
                 var checkStartedTicks = Stopwatch.GetTimestamp();
                 // A viewer that has not received the config or its first frame forces an encode,
                 // even from a static screen.
-                bool viewerNeedsInitialVideoBootstrap = synced.Any(v => !v.SentVideoConfig || !v.LoggedFirstVideoFrame);
+                bool viewerNeedsInitialVideoBootstrap = streamingViewers.Any(v => !v.SentVideoConfig || !v.LoggedFirstVideoFrame);
                 bool forceNextEncode = viewerNeedsInitialVideoBootstrap || SharedEncoder.HasPendingKeyframe;
 
                 byte[]? nv12 = null;
@@ -400,11 +400,11 @@ public static partial class Program
                 if (captureTimestampMicros == 0) captureTimestampMicros = ValroVioConstants.NowMicros();
 
                 // ── Cursor compositing + encode ─────────────────────────
-                var hostStampsCompoundCursor = _compositeCursorInVideo;
+                var compositeCursor = _compositeCursorInVideo;
                 CapturedCursorAsset? compositeCursorBitmap = null;
                 var compositeScreenX = 0;
                 var compositeScreenY = 0;
-                if (hostStampsCompoundCursor
+                if (compositeCursor
                     && nv12 != null
                     && CursorMonitor.TryGetLiveCursorForCompositing(
                         out var liveCursor,
@@ -416,10 +416,10 @@ public static partial class Program
                     // counts as a change even when its shape is unchanged.
                     var liveCursorHash = liveCursorHidden ? "hidden" : liveCursor?.Hash ?? string.Empty;
                     var positionOrShapeChanged =
-                        liveCursorX != lastCheckDisplayOriginX
-                        || liveCursorY != lastCheckDisplayOriginY
-                        || liveCursorHidden != lastCheckCursorHidden
-                        || !string.Equals(liveCursorHash, lastCheckCursorHash, StringComparison.Ordinal);
+                        liveCursorX != lastCursorX
+                        || liveCursorY != lastCursorY
+                        || liveCursorHidden != lastCursorHidden
+                        || !string.Equals(liveCursorHash, lastCursorHash, StringComparison.Ordinal);
                     // On a static screen, cursor movement or a shape change alone re-encodes the
                     // last captured frame, so the composited cursor keeps moving.
                     if (positionOrShapeChanged && !hasFrameToEncode && _activeSharedWindowHwnd == IntPtr.Zero)
@@ -437,10 +437,10 @@ public static partial class Program
 
                     // The last cursor position and shape are stored even when the cursor is
                     // hidden. Only real changes then trigger the next re-encode.
-                    lastCheckDisplayOriginX = liveCursorX;
-                    lastCheckDisplayOriginY = liveCursorY;
-                    lastCheckCursorHash = liveCursorHash;
-                    lastCheckCursorHidden = liveCursorHidden;
+                    lastCursorX = liveCursorX;
+                    lastCursorY = liveCursorY;
+                    lastCursorHash = liveCursorHash;
+                    lastCursorHidden = liveCursorHidden;
                 }
 
                 if (hasFrameToEncode && nv12 != null)
@@ -461,7 +461,7 @@ public static partial class Program
 
                     // Compositing is skipped while a window is shared, because the position maths
                     // below is relative to the display origin, not the window.
-                    if (hostStampsCompoundCursor
+                    if (compositeCursor
                         && compositeCursorBitmap is not null
                         && _activeSharedWindowHwnd == IntPtr.Zero)
                     {
@@ -519,7 +519,7 @@ public static partial class Program
                             _lastEncoderGeneration = SharedEncoder.Generation;
                             // After a rebuild every viewer must be sent the video configuration
                             // again before it can decode the new stream.
-                            foreach (var v in synced) v.SentVideoConfig = false;
+                            foreach (var v in streamingViewers) v.SentVideoConfig = false;
                             HostLog.Info(
                                 $"[Stream] SharedEncoder.Configure({encWidth}x{encHeight}, "
                                 + $"{_targetFps}fps, {_targetBitrate}bps, {_preferredCodec}, relayCap={_relayRateConstrained}) => "
@@ -543,7 +543,7 @@ public static partial class Program
                         if (SharedEncoder.Generation != _lastEncoderGeneration)
                         {
                             _lastEncoderGeneration = SharedEncoder.Generation;
-                            foreach (var v in synced) v.SentVideoConfig = false;
+                            foreach (var v in streamingViewers) v.SentVideoConfig = false;
                         }
 
                         if (encFrame != null)

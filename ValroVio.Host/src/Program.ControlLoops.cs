@@ -24,10 +24,10 @@ public static partial class Program
         CheckStuckMouseButtons
     }
 
-    #region 管控并发引擎 (Loop 2: Async HLL-TLS Control)
+    #region 管控并发引擎 (control loop: TCP accept and LAN UDP media listener)
     private static async Task ControlLoopAsync(List<WinDisplayInfo> displays, HostOptions opts, string mac, CancellationToken ct)
     {
-        // 1. Boot v3 LAN direct media listener (UDP port = ControlPort + 1)
+        // Boot v3 LAN direct media listener (UDP port = ControlPort + 1)
         UdpClient? lanUdpServer = null;
         try
         {

@@ -581,17 +581,17 @@ public static partial class Program
                 // The cursor is moved to the event's position before the button is pressed, so the
                 // click lands there.
                 Win32Native.MoveMouseNormalized(ev["x"]?.GetValue<double>() ?? 0.5, ev["y"]?.GetValue<double>() ?? 0.5, display);
-                var down = ev["button"]?.GetValue<int>() ?? 0;
+                var downButton = ev["button"]?.GetValue<int>() ?? 0;
                 // The tracker decides which button transitions actually reach SendInput, and may
                 // return more than one.
-                foreach (var (btn, isDown) in MouseButtons.OnMouseDown(down, Environment.TickCount64))
+                foreach (var (btn, isDown) in MouseButtons.OnMouseDown(downButton, Environment.TickCount64))
                     Win32Native.MouseButton(btn, isDown);
                 break;
             case "mouseUp":
                 CheckForegroundIntegrityBeforeInput();
                 Win32Native.MoveMouseNormalized(ev["x"]?.GetValue<double>() ?? 0.5, ev["y"]?.GetValue<double>() ?? 0.5, display);
-                var up = ev["button"]?.GetValue<int>() ?? 0;
-                foreach (var (btn, isDown) in MouseButtons.OnMouseUp(up))
+                var upButton = ev["button"]?.GetValue<int>() ?? 0;
+                foreach (var (btn, isDown) in MouseButtons.OnMouseUp(upButton))
                     Win32Native.MouseButton(btn, isDown);
                 break;
             case "scroll":
