@@ -33,7 +33,7 @@ public static partial class Program
         {
             // Port 9500 maps to 9501, which is the same as ControlPort + 1, so every port gets
             // control port plus one.
-            var lanUdpPort = opts.ControlPort == 9500 ? 9501 : opts.ControlPort + 1;
+            var lanUdpPort = opts.ControlPort == ValroVioConstants.DefaultControlPort ? ValroVioConstants.DefaultMediaPort : opts.ControlPort + 1;
             lanUdpServer = new UdpClient(lanUdpPort);
             HostLog.Info($"[LAN] Authenticated UDP media listener bound on udp://0.0.0.0:{lanUdpPort} (LAN_HELLO v3)");
             // The UDP listener runs detached; its failures are swallowed inside, so the TCP accept
@@ -43,7 +43,7 @@ public static partial class Program
         catch (Exception ex)
         {
             // A bind failure is not fatal: sessions fall back to the encrypted TCP media tunnel.
-            HostLog.Warn($"[LAN] Unable to bind UDP media port {(opts.ControlPort == 9500 ? 9501 : opts.ControlPort + 1)} ({ex.Message}); LAN v3 sessions will use encrypted TCP mediaTunnel");
+            HostLog.Warn($"[LAN] Unable to bind UDP media port {(opts.ControlPort == ValroVioConstants.DefaultControlPort ? ValroVioConstants.DefaultMediaPort : opts.ControlPort + 1)} ({ex.Message}); LAN v3 sessions will use encrypted TCP mediaTunnel");
         }
 
         var listener = new TcpListener(IPAddress.Any, opts.ControlPort);

@@ -151,7 +151,7 @@ public static partial class Program
         public bool ServiceMode;
         public bool WorkerMode;
         public bool UseServiceConfig;
-        public int ControlPort = 9500;
+        public int ControlPort = ValroVioConstants.DefaultControlPort;
         public string AccessCode = RandomNumberGenerator.GetInt32(100000, 999999).ToString();
         public IReadOnlyList<string> RelaySpkiPins = Array.Empty<string>();
         public string DeviceName = Environment.MachineName;
@@ -414,7 +414,7 @@ public static partial class Program
         var worstLoss = active.Max(v => v.LastPacketLossRate);
         // The single shared encoder follows the worst viewer: loss of 1% or more from any one
         // viewer moves everyone to a 6-second GOP.
-        var desired = worstLoss < 0.01 ? CleanGopSeconds : 6;
+        var desired = worstLoss < 0.01 ? CleanGopSeconds : LossyGopSeconds;
         SharedEncoder.UpdateKeyframeIntervalSeconds(desired);
     }
 
@@ -628,7 +628,7 @@ public static partial class Program
                 break;
             case "gamepad":
                 GamepadBridge.UpdateState(
-                    (uint)(ev["gamepadButtons"]?.GetValue<uint>() ?? 0),
+                    ev["gamepadButtons"]?.GetValue<uint>() ?? 0,
                     ev["leftStickX"]?.GetValue<double>() ?? 0,
                     ev["leftStickY"]?.GetValue<double>() ?? 0,
                     ev["rightStickX"]?.GetValue<double>() ?? 0,

@@ -27,7 +27,7 @@ public static partial class Program
         var sendLock = new SemaphoreSlim(1, 1);
         var remoteIp = (client.Client.RemoteEndPoint as IPEndPoint)?.Address;
         var lanRemoteIp = remoteIp != null ? P2PReturnRoutabilityTracker.NormalizeIp(remoteIp) : null;
-        var peerMediaPort = 9501;
+        var peerMediaPort = ValroVioConstants.DefaultMediaPort;
         var useTcpTunnel = false;
         using var legacyUdpSender = new UdpClient();
 
@@ -74,7 +74,7 @@ public static partial class Program
                     var length = (int)BinaryPrimitives.ReadUInt32BigEndian(lengthBuffer);
                     // A negative length from the uint cast or a frame over 16 MiB ends the session
                     // without setting a reason, so the finally block reports it as "disconnected".
-                    if (length <= 0 || length > 16 * 1024 * 1024)
+                    if (length <= 0 || length > ValroVioConstants.MaxFrameBytes)
                         break;
 
                     var frame = new byte[length];

@@ -28,14 +28,14 @@ public static partial class Program
         peer.ChallengeHostDeviceId = normalizedDeviceId;
         peer.ChallengeRequiresAccessCode = true;
         // 媒体端口：控制端口 +1。
-        var winMediaLoopbackPortForHello = opts.ControlPort == 9500 ? 9501 : opts.ControlPort + 1;
+        var mediaPort = opts.ControlPort == ValroVioConstants.DefaultControlPort ? ValroVioConstants.DefaultMediaPort : opts.ControlPort + 1;
         var helloJson = new JsonObject
         {
             ["role"] = "controlled",
             ["deviceName"] = opts.DeviceName,
             ["platform"] = "Windows",
             ["appVersion"] = "7.1.0",
-            ["mediaPort"] = winMediaLoopbackPortForHello,
+            ["mediaPort"] = mediaPort,
             ["capabilities"] = BuildHostCapabilities(mac)
         };
         await peer.SendControlAsync("hello", helloJson);
@@ -109,7 +109,7 @@ public static partial class Program
         // 手柄输入同样刷新最后输入时间戳。
         Volatile.Write(ref _lastInputEventMicros, (long)ValroVioConstants.NowMicros());
         GamepadBridge.UpdateState(
-            (uint)(gp["buttons"]?.GetValue<uint>() ?? 0),
+            gp["buttons"]?.GetValue<uint>() ?? 0,
             gp["leftThumbX"]?.GetValue<double>() ?? 0,
             gp["leftThumbY"]?.GetValue<double>() ?? 0,
             gp["rightThumbX"]?.GetValue<double>() ?? 0,
@@ -454,7 +454,7 @@ public static partial class Program
                     {
                         ["sequence"] = sequence,
                         ["sentAtMicros"] = sentAt,
-                        ["echoedAtMicros"] = (ulong)ValroVioConstants.NowMicros()
+                        ["echoedAtMicros"] = ValroVioConstants.NowMicros()
                     };
                     var encryptedPong = peer.Crypto.EncryptFastDatagram(
                         ValroVioConstants.BuildControlJson("pong", pong));
@@ -488,7 +488,7 @@ public static partial class Program
                 // Viewer 在 SC 上发来的丢包重传请求，复用缓存重发。
                 if (payload is not JsonObject nJson) break;
                 if (!peer.Crypto.IsEstablished) break;
-                var frameID = (uint)(nJson?["frameID"]?.GetValue<uint>() ?? 0);
+                var frameID = nJson?["frameID"]?.GetValue<uint>() ?? 0;
                 if (!NackCache.TryGetValue(frameID, out var cachedPkts)) break;
                 var missing = nJson?["missingChunks"] as JsonArray;
                 if (missing == null) break;
@@ -518,8 +518,8 @@ public static partial class Program
                 break;
             case "qos":
             {
-                if (payload is not JsonObject qosObj2) break;
-                HandleQoSReport(peer, qosObj2);
+                if (payload is not JsonObject qosPayload) break;
+                HandleQoSReport(peer, qosPayload);
                 break;
             }
             case "systemCommand":

@@ -39,7 +39,7 @@ public static partial class Program
             // flagged before sending so a failed send is not retried.
             if (encoded.Codec == "av1" || (encoded.Sps != null && encoded.Pps != null))
             {
-                foreach (var v in viewers.Where(id => !id.SentVideoConfig))
+                foreach (var v in viewers.Where(viewer => !viewer.SentVideoConfig))
                 {
                     v.SentVideoConfig = true;
                     var parameterSets = new JsonArray();
@@ -86,17 +86,17 @@ public static partial class Program
             // A viewer with an open WebRTC media path uses it exclusively. Every other viewer with
             // established crypto takes the relay paths. Viewers without established crypto get no
             // media.
-            var transportEligibleViewers = viewers
+            var webRtcViewers = viewers
                 .Where(v => v.Crypto.IsEstablished && v.WebRtcPeer != null && v.WebRtcPeer.IsMediaOpen)
                 .ToList();
             var relayViewers = viewers
                 .Where(v => v.Crypto.IsEstablished && !(v.WebRtcPeer != null && v.WebRtcPeer.IsMediaOpen))
                 .ToList();
 
-            foreach (var v in transportEligibleViewers)
+            foreach (var v in webRtcViewers)
             {
-                var peer = v.WebRtcPeer!;
-                var bufferedBytes = peer.BufferedMediaBytes;
+                var rtc = v.WebRtcPeer!;
+                var bufferedBytes = rtc.BufferedMediaBytes;
                 if (!encoded.IsKeyframe)
                 {
                     // Once a viewer is behind (already waiting for a keyframe, or more than 512
@@ -127,7 +127,7 @@ public static partial class Program
                 var sentAll = true;
                 foreach (var p in webrtcPackets)
                 {
-                    if (!peer.TrySendMedia(p))
+                    if (!rtc.TrySendMedia(p))
                     {
                         sentAll = false;
                         break;
@@ -220,11 +220,11 @@ public static partial class Program
             if (udpViewers.Count > 0)
             {
                 var bottleneck = udpViewers.Max(v => v.LastPacketLossRate);
-                var tinyPathSeen = udpViewers.Any(v => v.DirectUdpTier > 0 && v.DirectUdpTier < 4);
-                var enableFec = Volatile.Read(ref _bweEnableFec) && tinyPathSeen;
+                var wanTierPathSeen = udpViewers.Any(v => v.DirectUdpTier > 0 && v.DirectUdpTier < 4);
+                var enableFec = Volatile.Read(ref _bweEnableFec) && wanTierPathSeen;
                 // Approximate packet count at 1340 payload bytes per packet, at least 1. For
                 // example, a 20,000-byte frame gives 15.
-                var approxPktCount = Math.Max(1, (encoded.AvccPayload.Length + 1340 - 1) / 1340);
+                var approxPktCount = Math.Max(1, (encoded.AvccPayload.Length + ValroVioConstants.MaxDatagramPayload - 1) / ValroVioConstants.MaxDatagramPayload);
                 int fecShards = 0;
                 // At 5% loss or more, a 15-packet keyframe gets ceil(2.25)=3 shards (clamped 2..8)
                 // and a delta gets ceil(1.2)=2 (clamped 1..4). Between 0.8% and 5%, or when FEC is
@@ -438,7 +438,7 @@ public static partial class Program
             {
                 // A viewer silent for more than 15 s is force-closed. Closing is left to
                 // ForceClose, so this loop only signals it.
-                if (now - peer.LastSeenMs <= 15_000) continue;
+                if (now - peer.LastSeenMs <= ViewerIdleTimeoutMs) continue;
                 var deltaSec = (now - peer.LastSeenMs) / 1000;
                 HostLog.Warn($"[Heartbeat] Viewer {peer.PeerId} silent for {deltaSec}s; disconnecting");
                 try { peer.ForceClose?.Invoke("heartbeatTimeout"); } catch { }

@@ -236,7 +236,7 @@ public static partial class Program
                 {
                     // A missing or non-numeric port falls back to 9500. Unknown arguments are
                     // skipped.
-                    case "--port": opts.ControlPort = int.TryParse(Next(), out var port) ? port : 9500; break;
+                    case "--port": opts.ControlPort = int.TryParse(Next(), out var port) ? port : ValroVioConstants.DefaultControlPort; break;
                     case "--access-code": opts.AccessCode = Next(); break;
                     case "--relay":
                         opts.RelayUrl = Next();

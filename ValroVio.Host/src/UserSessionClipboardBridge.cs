@@ -302,11 +302,9 @@ public static class UserSessionClipboardBridge
                     // The sequence number is read in the user's session. It is passed back so the
                     // caller can detect clipboard changes there.
                     doc["seq"] = s.SequenceNumber;
-                    var hbin = s.BinaryData;
-                    if (hbin is { Length: > 0 })
+                    if (s.BinaryData is { Length: > 0 })
                         doc["binaryData"] = Convert.ToBase64String(s.BinaryData);
-                    var hfp = s.FilePaths;
-                    if (hfp is { Count: > 0 })
+                    if (s.FilePaths is { Count: > 0 })
                     {
                         var fp = new JsonArray();
                         foreach (var p in s.FilePaths!)
@@ -394,7 +392,6 @@ public static class UserSessionClipboardBridge
     /// </summary>
     private static ClipboardSnapshot? ReadClipboardDirect()
     {
-        var textByteCount = 0;
         EnsureRegisteredFormats();
         var seq = GetClipboardSequenceNumber();
         if (!TryOpenClipboardWithRetry(IntPtr.Zero)) return null;
@@ -416,12 +413,10 @@ public static class UserSessionClipboardBridge
             if (_cfPng != 0 && IsClipboardFormatAvailable(_cfPng))
             {
                 var png = ReadClipboardFormatBytes(_cfPng);
-                // textByteCount comes from PNG validation. It is then the starting count that
-                // IsTextWithinLimit adds to for the RTF plain text below.
-                if (png is { Length: > 0 } && MinimalPngEncoder.TryValidatePng(png, out _, out textByteCount, out _))
+                if (png is { Length: > 0 } && MinimalPngEncoder.TryValidatePng(png, out _, out _, out _))
                 {
                     // Images are re-encoded so the PNG stays within 1 MiB (1048576 bytes).
-                    var capped = ClipboardImageCodec.FitToPngCap(png, pngInput: true, 1048576);
+                    var capped = ClipboardImageCodec.FitToPngCap(png, pngInput: true, ClipboardPayloadModel.MaxImageBytes);
                     if (capped is { Length: > 0 })
                         return new ClipboardSnapshot(ClipboardPayloadKind.PngImage, string.Empty, capped, null, seq);
                 }
@@ -434,7 +429,7 @@ public static class UserSessionClipboardBridge
                 // header.
                 if (dib is { Length: >= 40 })
                 {
-                    var capped = ClipboardImageCodec.FitToPngCap(dib, pngInput: false, 1048576);
+                    var capped = ClipboardImageCodec.FitToPngCap(dib, pngInput: false, ClipboardPayloadModel.MaxImageBytes);
                     if (capped is { Length: > 0 })
                         return new ClipboardSnapshot(ClipboardPayloadKind.PngImage, string.Empty, capped, null, seq);
                 }
@@ -445,7 +440,7 @@ public static class UserSessionClipboardBridge
                 var dib = ReadClipboardFormatBytes(CF_DIB);
                 if (dib is { Length: >= 40 })
                 {
-                    var capped = ClipboardImageCodec.FitToPngCap(dib, pngInput: false, 1048576);
+                    var capped = ClipboardImageCodec.FitToPngCap(dib, pngInput: false, ClipboardPayloadModel.MaxImageBytes);
                     if (capped is { Length: > 0 })
                         return new ClipboardSnapshot(ClipboardPayloadKind.PngImage, string.Empty, capped, null, seq);
                 }
@@ -461,7 +456,7 @@ public static class UserSessionClipboardBridge
                     while (len > 0 && rtf[len - 1] == 0) len--;
                     // RTF over 512 KiB (524288 bytes) is skipped, and reading falls through to
                     // plain text.
-                    if (len > 0 && len <= 524288)
+                    if (len > 0 && len <= ClipboardPayloadModel.MaxRtfBytes)
                     {
                         var trimmed = len == rtf.Length ? rtf : rtf[..len];
                         var plain = IsClipboardFormatAvailable(CF_UNICODETEXT)
@@ -469,8 +464,8 @@ public static class UserSessionClipboardBridge
                             : string.Empty;
                         // The plain text sent along with RTF is limited to 256 KiB (262144 bytes)
                         // of UTF-8.
-                        if (!ClipboardPayloadGuard.IsTextWithinLimit(plain, out textByteCount, 262144))
-                            plain = TruncateUtf8(plain, 262144);
+                        if (!ClipboardPayloadGuard.IsTextWithinLimit(plain, out _, ClipboardPayloadModel.MaxTextBytes))
+                            plain = TruncateUtf8(plain, ClipboardPayloadModel.MaxTextBytes);
                         return new ClipboardSnapshot(ClipboardPayloadKind.Rtf, plain, trimmed, null, seq);
                     }
                 }

@@ -208,31 +208,31 @@ public sealed class Win32ScreenCapturer : IDisposable {
                 int i0 = x << 2;
                 int i1 = i0 + 4;
                 // Top row: pixels x and x+1 (R, G, B)
-                int aT = topBgra[i0 + 2];
-                int bT = topBgra[i0 + 1];
-                int cT = topBgra[i0];
-                int dT = topBgra[i1 + 2];
-                int eT = topBgra[i1 + 1];
-                int fT = topBgra[i1];
+                int r0T = topBgra[i0 + 2];
+                int g0T = topBgra[i0 + 1];
+                int b0T = topBgra[i0];
+                int r1T = topBgra[i1 + 2];
+                int g1T = topBgra[i1 + 1];
+                int b1T = topBgra[i1];
                 // Bottom row: pixels x and x+1 (R, G, B)
-                int aB = botBgra[i0 + 2];
-                int bB = botBgra[i0 + 1];
-                int cB = botBgra[i0];
-                int dB = botBgra[i1 + 2];
-                int eB = botBgra[i1 + 1];
-                int fB = botBgra[i1];
+                int r0B = botBgra[i0 + 2];
+                int g0B = botBgra[i0 + 1];
+                int b0B = botBgra[i0];
+                int r1B = botBgra[i1 + 2];
+                int g1B = botBgra[i1 + 1];
+                int b1B = botBgra[i1];
                 // Luma calculations
-                topY[x]     = (byte)(((47 * aT + 157 * bT + 16 * cT + 128) >> 8) + 16);
-                topY[x + 1] = (byte)(((47 * dT + 157 * eT + 16 * fT + 128) >> 8) + 16);
-                botY[x]     = (byte)(((47 * aB + 157 * bB + 16 * cB + 128) >> 8) + 16);
-                botY[x + 1] = (byte)(((47 * dB + 157 * eB + 16 * fB + 128) >> 8) + 16);
+                topY[x]     = (byte)(((47 * r0T + 157 * g0T + 16 * b0T + 128) >> 8) + 16);
+                topY[x + 1] = (byte)(((47 * r1T + 157 * g1T + 16 * b1T + 128) >> 8) + 16);
+                botY[x]     = (byte)(((47 * r0B + 157 * g0B + 16 * b0B + 128) >> 8) + 16);
+                botY[x + 1] = (byte)(((47 * r1B + 157 * g1B + 16 * b1B + 128) >> 8) + 16);
                 // Chroma calculations
-                int avgA = (aT + dT + aB + dB + 2) >> 2;
-                int avgB = (bT + eT + bB + eB + 2) >> 2;
-                int avgC = (cT + fT + cB + fB + 2) >> 2;
+                int avgR = (r0T + r1T + r0B + r1B + 2) >> 2;
+                int avgG = (g0T + g1T + g0B + g1B + 2) >> 2;
+                int avgB = (b0T + b1T + b0B + b1B + 2) >> 2;
                 // Cb (U) and Cr (V)
-                uvRow[x]     = (byte)(((-26 * avgA - 86 * avgB + 112 * avgC + 128) >> 8) + 128);
-                uvRow[x + 1] = (byte)(((112 * avgA - 102 * avgB - 10 * avgC + 128) >> 8) + 128);
+                uvRow[x]     = (byte)(((-26 * avgR - 86 * avgG + 112 * avgB + 128) >> 8) + 128);
+                uvRow[x + 1] = (byte)(((112 * avgR - 102 * avgG - 10 * avgB + 128) >> 8) + 128);
             }
         }
     }
