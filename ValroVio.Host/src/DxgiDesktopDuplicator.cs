@@ -12,8 +12,6 @@ private const uint D3D11_USAGE_DEFAULT = 0;
 private const uint D3D11_USAGE_STAGING = 3;
 private const uint D3D11_CPU_ACCESS_READ = 0x20000;
 private const uint D3D11_MAP_READ = 1;
-private const int DXGI_ERROR_WAIT_TIMEOUT = unchecked((int)0x887A0027);
-private const int DXGI_ERROR_ACCESS_LOST = unchecked((int)0x887A0026);
 const uint D3D11_BIND_RENDER_TARGET = 0x20;
 const uint DXGI_FORMAT_NV12 = 103;
 private const int ConvertMaxBands = 8;
@@ -502,7 +500,7 @@ try
 var resource = IntPtr.Zero;
 var acquire = Marshal.GetDelegateForFunctionPointer<AcquireNextFrameDel>(GetVTableEntry(_duplication, 8));
 var hr = acquire(_duplication, (uint)timeoutMs, out var info, out resource);
-if (hr == DXGI_ERROR_WAIT_TIMEOUT)
+if (hr == CaptureRecoveryConstants.DXGI_ERROR_WAIT_TIMEOUT)
 {
 // A timeout means the desktop did not present within timeoutMs. The previous NV12 buffer is
 // returned as is, the same array instance, and LastFrameWasNew stays false. Before any frame has
@@ -512,7 +510,7 @@ return _hasCapturedInitialFrame && _nv12Buffer.Length > 0 ? _nv12Buffer : null;
 // Any non-zero HRESULT or a null resource is treated like ACCESS_LOST: everything is released and
 // the next TryInitialize call rebuilds the duplication. Timeout was handled above, so it never
 // reaches this branch.
-if (hr == DXGI_ERROR_ACCESS_LOST || hr != 0 || resource == IntPtr.Zero)
+if (hr == CaptureRecoveryConstants.DXGI_ERROR_ACCESS_LOST || hr != 0 || resource == IntPtr.Zero)
 {
 // ACCESS_LOST is the normal path when the lock-screen desktop
 // or a UAC secure desktop replaces the interactive desktop, and

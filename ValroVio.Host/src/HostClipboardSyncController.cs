@@ -296,10 +296,9 @@ internal static class HostClipboardSyncController
             case ClipboardPayloadKind.Text:
             {
                 if (string.IsNullOrEmpty(snapshot.Text)) return;
-                const int maxTextBytes = 256 * 1024;
-                if (!ClipboardPayloadGuard.IsTextWithinLimit(snapshot.Text, out var byteLen, maxTextBytes))
+                if (!ClipboardPayloadGuard.IsTextWithinLimit(snapshot.Text, out var byteLen, ClipboardPayloadModel.MaxTextBytes))
                 {
-                    HostLog.Warn($"[Clipboard] Skipping outbound host text ({byteLen} bytes > {maxTextBytes} cap)");
+                    HostLog.Warn($"[Clipboard] Skipping outbound host text ({byteLen} bytes > {ClipboardPayloadModel.MaxTextBytes} cap)");
                     return;
                 }
                 var textHash = CryptoSession.Sha256Hex(Encoding.UTF8.GetBytes(snapshot.Text));
@@ -317,10 +316,9 @@ internal static class HostClipboardSyncController
             case ClipboardPayloadKind.Rtf:
             {
                 if (snapshot.BinaryData is null or []) return;
-                const int maxRtfBytes = 512 * 1024;
-                if (snapshot.BinaryData.Length > maxRtfBytes)
+                if (snapshot.BinaryData.Length > ClipboardPayloadModel.MaxRtfBytes)
                 {
-                    HostLog.Info($"[Clipboard] Skipping outbound host RTF ({snapshot.BinaryData.Length} bytes > {maxRtfBytes} cap)");
+                    HostLog.Info($"[Clipboard] Skipping outbound host RTF ({snapshot.BinaryData.Length} bytes > {ClipboardPayloadModel.MaxRtfBytes} cap)");
                     return;
                 }
                 var rtfHash = CryptoSession.Sha256Hex(snapshot.BinaryData);
@@ -338,10 +336,9 @@ internal static class HostClipboardSyncController
             case ClipboardPayloadKind.PngImage:
             {
                 if (snapshot.BinaryData is null or []) return;
-                const int maxImageBytes = 1024 * 1024;
-                if (snapshot.BinaryData.Length > maxImageBytes)
+                if (snapshot.BinaryData.Length > ClipboardPayloadModel.MaxImageBytes)
                 {
-                    HostLog.Info($"[Clipboard] Skipping outbound host image ({snapshot.BinaryData.Length} bytes > {maxImageBytes} cap)");
+                    HostLog.Info($"[Clipboard] Skipping outbound host image ({snapshot.BinaryData.Length} bytes > {ClipboardPayloadModel.MaxImageBytes} cap)");
                     return;
                 }
                 var pngHash = CryptoSession.Sha256Hex(snapshot.BinaryData);
@@ -596,7 +593,7 @@ internal static class HostClipboardSyncController
                 await viewer.SendControlAsync("fileCancel", new JsonObject
                 {
                     ["transferID"] = tid,
-                    ["reason"] = "clipboard sync cancelled",
+                    ["reason"] = ClipboardPayloadModel.ClipboardCancelReason,
                 }).ConfigureAwait(false);
             }
             catch { }

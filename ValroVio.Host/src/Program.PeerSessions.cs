@@ -473,8 +473,7 @@ public static partial class Program
     private static void OnTrustedDeviceGrantCommitted(ViewerPeer peer, TrustedDeviceGrant committedGrant)
     {
         RecordPairingNotification(peer.DeviceName, peer.ClientPlatform);
-        // 64 is the same trusted-device limit reported to the status pipe as MaxTrustedDevices.
-        HostLog.Info($"[AuthV3] Paired trusted device for peer={peer.PeerId} device=\"{peer.DeviceName}\" platform={peer.ClientPlatform} replaced={committedGrant.ReplacedExisting} total={_trustedDeviceStore?.Count ?? 0}/{64}");
+        HostLog.Info($"[AuthV3] Paired trusted device for peer={peer.PeerId} device=\"{peer.DeviceName}\" platform={peer.ClientPlatform} replaced={committedGrant.ReplacedExisting} total={_trustedDeviceStore?.Count ?? 0}/{HostTrustedDeviceStore.MaxTrustedDevices}");
     }
 
     // ===========================================================================
@@ -592,7 +591,7 @@ public static partial class Program
                         Ok = true,
                         IdentityFingerprint = _hostIdentity?.FingerprintFormatted,
                         TrustedDevices = _trustedDeviceStore?.ListMetadata() ?? new List<TrustedDeviceInfo>(),
-                        MaxTrustedDevices = 64,
+                        MaxTrustedDevices = HostTrustedDeviceStore.MaxTrustedDevices,
                         Status = BuildRuntimeStatus(true),
                     };
                 }

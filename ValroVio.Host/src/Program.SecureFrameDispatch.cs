@@ -246,7 +246,7 @@ public static partial class Program
 
                 // 按本 viewer 自己的传输层挑初始质量，而非用"最后一个 viewer 的
                 // 档位"覆盖共享初态 —— 否则 viewer B 上线会把 viewer A 的 WAN
-                // 会话打回局域网质量 (v1.0.41: LAN 分辨率 / 5 Mbps / 直连 UDP
+                // 会话打回局域网质量 (LAN 分辨率 / 5 Mbps / 直连 UDP
                 // 编码器 UsesWanVideoProfile=false，而 A 此时仍在 WAN 直连 UDP
                 // 上线；WanQoSController.IsWanP2PActive 按 UsesWanVideoProfile
                 // 判定 → A 的 HandleQoSReport 被整段跳过，双向拥塞反馈静默失效，
@@ -281,9 +281,7 @@ public static partial class Program
                     }
                 }
 
-                var targetSize = ComputeTargetEncodeSize(display.Width, display.Height, _maxEncodeWidth, _maxEncodeHeight, Volatile.Read(ref _activeResolutionScale));
-                var targetWidth = targetSize.Item1;
-                var targetHeight = targetSize.Item2;
+                var (targetWidth, targetHeight) = ComputeTargetEncodeSize(display.Width, display.Height, _maxEncodeWidth, _maxEncodeHeight, Volatile.Read(ref _activeResolutionScale));
 
                 // DXGI 当前不可用但尚未被判定为永久不支持时，立即触发重建，
                 // 让新串流优先尝试 DXGI DesktopDuplication 采集。
@@ -443,9 +441,9 @@ public static partial class Program
             {
                 if (payload is not JsonObject nackPayload || !peer.Crypto.IsEstablished) break;
                 var frameIdNode = nackPayload["frameID"];
-                var frameId = frameIdNode is null ? 0 : (int)frameIdNode.GetValue<uint>();
+                var frameId = frameIdNode is null ? 0u : frameIdNode.GetValue<uint>();
 
-                if (NackCache.TryGetValue((uint)frameId, out var packets) &&
+                if (NackCache.TryGetValue(frameId, out var packets) &&
                     nackPayload["missingChunks"] is JsonArray chunksArr)
                 {
                     foreach (var node in chunksArr)

@@ -293,7 +293,7 @@ public static partial class Program
         if (targets.Count == 0) return;
 
         // One frame id and timestamp is shared by every viewer for the same PCM block.
-        uint audioId = (uint)Interlocked.Increment(ref _audioFrameCounter);
+        uint audioId = Interlocked.Increment(ref _audioFrameCounter);
         ulong ts = ValroVioConstants.NowMicros();
 
         foreach (var v in targets)
@@ -350,7 +350,7 @@ public static partial class Program
             // Datagrams are decrypted only when at least 20 bytes long and bit 0x20 of byte 3 is
             // set; anything else is treated as already clear. A decrypt failure drops the datagram
             // silently.
-            clear = datagram.Length >= 20 && (datagram[3] & 32) != 0
+            clear = datagram.Length >= 20 && (datagram[3] & ValroVioConstants.FlagEncrypted) != 0
                 ? peer.Crypto.DecryptMedia(datagram)
                 : datagram;
         }

@@ -36,7 +36,7 @@ public sealed class HostLocalIpcResponse
     /// Defaults to 64 when a reply leaves the field out.
     /// </summary>
     [System.Text.Json.Serialization.JsonPropertyName("maxTrustedDevices")]
-    public int MaxTrustedDevices { get; set; } = 64;
+    public int MaxTrustedDevices { get; set; } = HostTrustedDeviceStore.MaxTrustedDevices;
 
     [System.Text.Json.Serialization.JsonPropertyName("error")]
     public string? Error { get; set; }
