@@ -268,7 +268,7 @@ internal sealed class HostBrokerService : ServiceBase
         readCts.CancelAfter(2000);
         using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true);
         var line = await reader.ReadLineAsync(readCts.Token);
-        if (string.IsNullOrWhiteSpace(line) || line.Length > HostLocalStatusChannel.MaxMessageBytes) return;
+        if (string.IsNullOrWhiteSpace(line) || line.Length > HostLocalStatusChannel.MaxMessageChars) return;
 
         var request = HostLocalStatusChannel.DeserializeRequest(line);
         HostLocalIpcResponse response;

@@ -18,12 +18,12 @@ public sealed record RelayCapabilities(
         if (obj == null) return null;
         // GetValue throws if the field exists with another JSON type, for example "agentNotify":
         // "true".
-        var an = obj["agentNotify"]?.GetValue<bool>();
-        var ver = obj["agentNotifyVersion"]?.GetValue<int>();
+        var agentNotify = obj["agentNotify"]?.GetValue<bool>();
+        var agentNotifyVersion = obj["agentNotifyVersion"]?.GetValue<int>();
         // Returns null when neither field is present, so an object with no capabilities cannot be
         // told apart from no object.
-        if (an == null && ver == null) return null;
-        return new RelayCapabilities(an, ver);
+        if (agentNotify == null && agentNotifyVersion == null) return null;
+        return new RelayCapabilities(agentNotify, agentNotifyVersion);
     }
 }
 

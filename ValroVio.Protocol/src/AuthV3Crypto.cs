@@ -5,7 +5,7 @@ using System.Text;
 namespace ValroVio.Protocol;
 
 /// <summary>
-/// F1-V3 cryptographic helpers: transcript binding, HKDF derivation,
+/// Auth v3 cryptographic helpers: transcript binding, HKDF derivation,
 /// AES-256-GCM sealing and constant-time proof verification primitives.
 /// </summary>
 public static class AuthV3Crypto
@@ -99,7 +99,7 @@ public static class AuthV3Crypto
     }
 
     /// <summary>
-    /// Constructs the canonical F1-V3 key-confirmation transcript byte sequence.
+    /// Constructs the canonical auth v3 key-confirmation transcript byte sequence.
     /// Ordering:
     /// <list type="number">
     ///   <item>Domain separator (<c>valrovio-auth-v3-transcript</c>, ASCII).</item>
@@ -209,7 +209,7 @@ public static class AuthV3Crypto
     }
 
     /// <summary>
-    /// Derives the F1-V3 authentication key:
+    /// Derives the auth v3 authentication key:
     /// <c>K_auth = HKDF-SHA256(shared_secret_32B, salt: nonce_32B, info: "valrovio-v3-auth", 32B)</c>.
     /// </summary>
     public static byte[] DeriveKAuth(ReadOnlySpan<byte> sharedSecret32, ReadOnlySpan<byte> nonce32)
@@ -236,7 +236,7 @@ public static class AuthV3Crypto
     }
 
     /// <summary>
-    /// Computes the 32-byte F1-V3 handshake proof: <c>HMAC-SHA256(secret, transcriptHash32)</c>.
+    /// Computes the 32-byte auth v3 handshake proof: <c>HMAC-SHA256(secret, transcriptHash32)</c>.
     /// </summary>
     public static byte[] ComputeProof(ReadOnlySpan<byte> secret, ReadOnlySpan<byte> transcriptHash32)
     {
@@ -324,7 +324,7 @@ public static class AuthV3Crypto
     }
 
     /// <summary>
-    /// Derives the F1-V3 per-direction session keys.
+    /// Derives the auth v3 per-direction session keys.
     /// <para>Derivation chain:</para>
     /// <list type="number">
     ///   <item><c>session_hmac = HMAC-SHA256(key=secret, data=valrovio-v3-session || transcriptHash32)</c>.</item>

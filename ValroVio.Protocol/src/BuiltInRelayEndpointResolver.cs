@@ -21,7 +21,7 @@ namespace ValroVio.Protocol
 
             // Both sides are parsed with the same default port 9502, so an address without a port
             // matches a node written with :9502 and the reverse also holds.
-            var rawSpec = RelayEndpointSpec.Parse(rawUrl, 9502);
+            var rawSpec = RelayEndpointSpec.Parse(rawUrl, ValroVioConstants.DefaultRelayPort);
             if (string.IsNullOrEmpty(rawSpec.NormalizedHost))
             {
                 return false;
@@ -36,7 +36,7 @@ namespace ValroVio.Protocol
                     continue;
                 }
 
-                var nodeSpec = RelayEndpointSpec.Parse(node.Endpoint, 9502);
+                var nodeSpec = RelayEndpointSpec.Parse(node.Endpoint, ValroVioConstants.DefaultRelayPort);
                 if (!rawSpec.MatchesHostPort(nodeSpec))
                 {
                     continue;
@@ -49,7 +49,7 @@ namespace ValroVio.Protocol
             // The single Endpoint field is checked only after no node in Nodes has matched.
             if (!string.IsNullOrWhiteSpace(config.Endpoint))
             {
-                var legacySpec = RelayEndpointSpec.Parse(config.Endpoint, 9502);
+                var legacySpec = RelayEndpointSpec.Parse(config.Endpoint, ValroVioConstants.DefaultRelayPort);
                 if (rawSpec.MatchesHostPort(legacySpec))
                 {
                     // When the config has no PrimaryNode, a node is built from the single
@@ -106,8 +106,8 @@ namespace ValroVio.Protocol
                 return matchedNode.Endpoint.Trim();
             }
 
-            var userSpec = RelayEndpointSpec.Parse(input, 9502);
-            var matchedSpec = RelayEndpointSpec.Parse(matchedNode.Endpoint, 9502);
+            var userSpec = RelayEndpointSpec.Parse(input, ValroVioConstants.DefaultRelayPort);
+            var matchedSpec = RelayEndpointSpec.Parse(matchedNode.Endpoint, ValroVioConstants.DefaultRelayPort);
 
             // 已经是 TLS 模式：原样保留（含 wss/tls）
             if (userSpec.Mode is RelayTransportMode.Tls or RelayTransportMode.Wss)
@@ -255,7 +255,7 @@ namespace ValroVio.Protocol
                 var normalizedUrl = UpgradeBuiltInEndpointUrl(url, matchedNode);
                 // Compared ignoring case, so a change that is only in letter case is not reported
                 // as a scheme upgrade.
-                var weakened = !string.Equals(normalizedUrl, url, StringComparison.OrdinalIgnoreCase);
+                var wasUpgraded = !string.Equals(normalizedUrl, url, StringComparison.OrdinalIgnoreCase);
                 // The official node's secret takes precedence; the saved secret is used only when
                 // the node has none.
                 var secret = !string.IsNullOrWhiteSpace(matchedNode.Secret)
@@ -268,7 +268,7 @@ namespace ValroVio.Protocol
                     IsBuiltIn: true,
                     RelayTlsOptions.BuiltInPinned(matchedNode.SpkiPins),
                     matchedNode,
-                    WasUpgradedFromPlaintext: weakened);
+                    WasUpgradedFromPlaintext: wasUpgraded);
             }
 
             // Addresses that aren't official nodes keep the configured URL and use self-hosted TLS

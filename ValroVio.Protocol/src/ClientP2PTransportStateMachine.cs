@@ -387,7 +387,7 @@ public sealed class ClientP2PTransportStateMachine : IDisposable
         // state of the old path and each endpoint must complete a new punch/ack before it counts
         // as validated again.
         if (_authBound && _kP2pAuth is { Length: 32 } &&
-            _contextId is { Length: 16 })
+            _contextId is { Length: P2PAuthV3.ContextIdLength })
         {
             _tracker?.Dispose();
             _tracker = new P2PReturnRoutabilityTracker(P2PSenderRole.Controller, _contextId, _kP2pAuth);

@@ -132,14 +132,14 @@ public sealed class ClientTrustStore
     /// <summary>
     /// LAN address key 区分端口（127.0.0.1 / 127.0.0.1:9511 / 127.0.0.1:9512 是不同 key）。
     /// </summary>
-    public static string NormalizeLanAddressKey(string host, int port = 9500)
+    public static string NormalizeLanAddressKey(string host, int port = ValroVioConstants.DefaultControlPort)
     {
         // For example, host " Host " with port 9511 becomes "host:9511", while the same host with
         // port 9500 becomes just "host". An empty host returns an empty key.
         string h = (host ?? string.Empty).Trim().ToLowerInvariant();
         if (string.IsNullOrEmpty(h)) return string.Empty;
         // 默认端口 9500 只用主机名；其它端口拼进 key。
-        return port == 9500 ? h : $"{h}:{port}";
+        return port == ValroVioConstants.DefaultControlPort ? h : $"{h}:{port}";
     }
 
     public (TrustStoreLookupStatus Status, PinnedHostInfo? Pin, string? Error) LookupPin(string pinKey)
@@ -287,7 +287,7 @@ public sealed class ClientTrustStore
         {
             byte[] raw = Convert.FromBase64String(stored.HostIdentityKeyBase64);
             // Only uncompressed P-256 points are accepted: 65 bytes with a leading 4.
-            if (raw.Length != 65 || raw[0] != 4) return false;
+            if (raw.Length != HostIdentityP256.PublicKeyLength || raw[0] != 4) return false;
             string expectFp = HostIdentityP256.FormatFingerprint(raw);
             // The stored fingerprint must be recomputable from the stored key, so an edited
             // fingerprint or key fails integrity.
@@ -375,9 +375,9 @@ public sealed class ClientTrustStore
                 // bytes.
                 if (nonce.Length != 32 ||
                     hostEphemeralPublicKey.Length != 32 ||
-                    hostIdentityKey.Length != 65 ||
+                    hostIdentityKey.Length != HostIdentityP256.PublicKeyLength ||
                     hostIdentityKey[0] != 4 ||
-                    identitySignature.Length != 64)
+                    identitySignature.Length != HostIdentityP256.SignatureLength)
                 {
                     return new ClientChallengeVerificationResult
                     {
@@ -539,7 +539,7 @@ public sealed class ClientTrustStore
         // The arguments are validated before taking the lock, so bad input throws without touching
         // storage.
         if (string.IsNullOrWhiteSpace(pinKey)) throw new ArgumentException("pinKey is required", nameof(pinKey));
-        if (hostIdentityKey65.Length != 65 || hostIdentityKey65[0] != 4)
+        if (hostIdentityKey65.Length != HostIdentityP256.PublicKeyLength || hostIdentityKey65[0] != 4)
             throw new ArgumentException("Invalid 65-byte P-256 identity key", nameof(hostIdentityKey65));
 
         DateTimeOffset ts = now ?? DateTimeOffset.UtcNow;
@@ -569,9 +569,9 @@ public sealed class ClientTrustStore
             string ln = (lanAddressKey ?? string.Empty).Trim().ToLowerInvariant();
             // The device code is normalized again, so the map always holds normalized values that
             // match what VerifyAuthChallenge compares against.
-            string? nd = NonEmpty(AuthV3Crypto.NormalizeDeviceId(normalizedHostDeviceId));
-            if (!string.IsNullOrEmpty(ln) && !string.IsNullOrEmpty(nd))
-                doc.LanAddressMap[ln] = nd;
+            string? normalizedDeviceId = NonEmpty(AuthV3Crypto.NormalizeDeviceId(normalizedHostDeviceId));
+            if (!string.IsNullOrEmpty(ln) && !string.IsNullOrEmpty(normalizedDeviceId))
+                doc.LanAddressMap[ln] = normalizedDeviceId;
 
             // A credential is stored only when both the device ID is valid and the secret is
             // exactly 32 bytes. Otherwise only the pin and the map are saved.
@@ -605,8 +605,8 @@ public sealed class ClientTrustStore
 
             // Every credential under this pin key is removed, whatever its fingerprint, so no
             // credential survives a re-pin.
-            foreach (string kk in doc.TrustedCredentials.Where(kv => string.Equals(kv.Value.PinKey, pinKey, StringComparison.Ordinal)).Select(kv => kv.Key).ToList())
-                doc.TrustedCredentials.Remove(kk);
+            foreach (string credentialKey in doc.TrustedCredentials.Where(kv => string.Equals(kv.Value.PinKey, pinKey, StringComparison.Ordinal)).Select(kv => kv.Key).ToList())
+                doc.TrustedCredentials.Remove(credentialKey);
 
             SaveDocumentUnsafe(doc);
         }
@@ -623,12 +623,12 @@ public sealed class ClientTrustStore
             if (!TryLoadDocumentFailClosed(out StoredTrustDocument? doc, out string? loadErr) || doc is null)
                 return;
 
-            List<string> ks = doc.TrustedCredentials.Where(kv => string.Equals(kv.Value.PinKey, pinKey, StringComparison.Ordinal)).Select(kv => kv.Key).ToList();
+            List<string> credentialKeys = doc.TrustedCredentials.Where(kv => string.Equals(kv.Value.PinKey, pinKey, StringComparison.Ordinal)).Select(kv => kv.Key).ToList();
             // Nothing to remove means the file is not rewritten.
-            if (ks.Count == 0) return;
+            if (credentialKeys.Count == 0) return;
 
-            foreach (string kk in ks)
-                doc.TrustedCredentials.Remove(kk);
+            foreach (string credentialKey in credentialKeys)
+                doc.TrustedCredentials.Remove(credentialKey);
 
             SaveDocumentUnsafe(doc);
         }

@@ -59,7 +59,7 @@ public sealed class ClientWallpaperCache
 
     public bool Save(byte[] jpegData, string sha256, string? deviceId, string? host)
     {
-        if (jpegData is null || jpegData.Length == 0 || jpegData.Length > 1024 * 1024) return false;
+        if (jpegData is null || jpegData.Length == 0 || jpegData.Length > HostWallpaperPayload.MaxWallpaperJpegBytes) return false;
         var key = BuildCacheKey(deviceId, host);
         if (key is null) return false;
         lock (_sync)
@@ -115,7 +115,7 @@ public sealed class ClientWallpaperCache
                 var data = File.ReadAllBytes(jpgPath);
                 // Uses the same 1 MiB limit as Save; an empty or oversized file is treated as
                 // missing.
-                if (data.Length == 0 || data.Length > 1024 * 1024) return null;
+                if (data.Length == 0 || data.Length > HostWallpaperPayload.MaxWallpaperJpegBytes) return null;
                 _memory[key] = data;
                 return data;
             }

@@ -21,7 +21,7 @@ public sealed class ClipboardFileBatchCoordinator
         /// Values are (expected lowercase hex hash, declared size, verified, path it was saved to);
         /// an entry flips to Completed only after its hash check passes.
         /// </summary>
-        public required Dictionary<string, (string Sha256Hex, long Size, bool Completed, string? SavedPath)> RemainingFiles; // keyed by normalized relative path (see EntryMatchKey) — path identity, not fileName alone
+        public required Dictionary<string, (string Sha256Hex, long Size, bool Completed, string? SavedPath)> ExpectedFiles; // keyed by normalized relative path (see EntryMatchKey) — path identity, not fileName alone
         /// <summary>
         /// Keyed by transfer id; each value is the latest byte count for that transfer, so
         /// re-reporting one transfer replaces its count rather than adding to it.
@@ -102,7 +102,7 @@ public sealed class ClipboardFileBatchCoordinator
         stagingDir = ClipboardPayloadModel.MakeStagingBatchDirectory(stagingRoot, batchId, now);
         var topLevelNames = new List<string>();
         var seenTopLevel = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var remaining = new Dictionary<string, (string Sha256Hex, long Size, bool Completed, string? SavedPath)>(StringComparer.Ordinal);
+        var expectedFiles = new Dictionary<string, (string Sha256Hex, long Size, bool Completed, string? SavedPath)>(StringComparer.Ordinal);
         foreach (var entry in payload.Files)
         {
             var normalizedRel = entry.RelativePath?.Replace('\\', '/').Trim('/');
@@ -116,18 +116,18 @@ public sealed class ClipboardFileBatchCoordinator
             }
             var key = EntryMatchKey(normalizedRel, entry.Name);
             // Path identity, not basename identity.
-            remaining[key] = (entry.Sha256Hex.Trim().ToLowerInvariant(), (long)entry.Size, false, null);
+            expectedFiles[key] = (entry.Sha256Hex.Trim().ToLowerInvariant(), (long)entry.Size, false, null);
         }
         // Entries are built outside the lock; only publishing the batch and the active pointer
         // needs it.
         lock (_sync)
         {
-            _incoming[batchId] = new IncomingBatch { BatchID = batchId, ManifestHash = manifestHash, StagingDir = stagingDir, TotalBytes = (long)totalBytes, TopLevelNames = topLevelNames, RemainingFiles = remaining };
+            _incoming[batchId] = new IncomingBatch { BatchID = batchId, ManifestHash = manifestHash, StagingDir = stagingDir, TotalBytes = (long)totalBytes, TopLevelNames = topLevelNames, ExpectedFiles = expectedFiles };
             _activeBatchId = batchId;
         }
         // The event is raised outside the lock so handlers can call back into the coordinator
         // without deadlocking.
-        StatusChanged?.Invoke(new ClipboardBatchStatus(batchId, false, remaining.Count, 0, (long)totalBytes, true, false, false));
+        StatusChanged?.Invoke(new ClipboardBatchStatus(batchId, false, expectedFiles.Count, 0, (long)totalBytes, true, false, false));
         return true;
     }
 
@@ -201,7 +201,7 @@ public sealed class ClipboardFileBatchCoordinator
             {
                 total += value;
             }
-            status = new ClipboardBatchStatus(batchId, false, batch.RemainingFiles.Count, Math.Min(batch.TotalBytes, total), batch.TotalBytes, true, false, false);
+            status = new ClipboardBatchStatus(batchId, false, batch.ExpectedFiles.Count, Math.Min(batch.TotalBytes, total), batch.TotalBytes, true, false, false);
         }
         if (status is not null)
         {
@@ -226,10 +226,10 @@ public sealed class ClipboardFileBatchCoordinator
             var key = EntryMatchKey(relativePath, fileName);
             // Match by normalized path first; if that misses, a file can still be claimed by its
             // hash alone.
-            if (!batch.RemainingFiles.TryGetValue(key, out var entry))
+            if (!batch.ExpectedFiles.TryGetValue(key, out var entry))
             {
                 // Fallback: the first not-yet-completed entry whose declared SHA-256 matches the received file.
-                var fallback = batch.RemainingFiles.FirstOrDefault(kv => !kv.Value.Completed && !string.IsNullOrEmpty(kv.Value.Sha256Hex) && string.Equals(kv.Value.Sha256Hex, actualSha256Hex, StringComparison.OrdinalIgnoreCase));
+                var fallback = batch.ExpectedFiles.FirstOrDefault(kv => !kv.Value.Completed && !string.IsNullOrEmpty(kv.Value.Sha256Hex) && string.Equals(kv.Value.Sha256Hex, actualSha256Hex, StringComparison.OrdinalIgnoreCase));
                 if (fallback.Key is null)
                 {
                     return false;
@@ -243,18 +243,18 @@ public sealed class ClipboardFileBatchCoordinator
             {
                 return false;
             }
-            batch.RemainingFiles[key] = (entry.Sha256Hex, entry.Size, true, savedPath);
+            batch.ExpectedFiles[key] = (entry.Sha256Hex, entry.Size, true, savedPath);
             // The finished transfer is pinned to the declared size, so progress reaches the full
             // total even if the last byte report came in short.
             batch.PerTransferProgress[transferId] = entry.Size;
-            if (!batch.RemainingFiles.Values.All(v => v.Completed))
+            if (!batch.ExpectedFiles.Values.All(v => v.Completed))
             {
                 var total = 0L;
                 foreach (var value in batch.PerTransferProgress.Values)
                 {
                     total += value;
                 }
-                status = new ClipboardBatchStatus(batchId, false, batch.RemainingFiles.Count, Math.Min(batch.TotalBytes, total), batch.TotalBytes, true, false, false);
+                status = new ClipboardBatchStatus(batchId, false, batch.ExpectedFiles.Count, Math.Min(batch.TotalBytes, total), batch.TotalBytes, true, false, false);
             }
             else
             {
@@ -280,7 +280,7 @@ public sealed class ClipboardFileBatchCoordinator
                 if (paths.Count == 0)
                 {
                     // Fallback: the exact saved paths
-                    foreach (var v in batch.RemainingFiles.Values)
+                    foreach (var v in batch.ExpectedFiles.Values)
                     {
                         if (!string.IsNullOrEmpty(v.SavedPath))
                         {
@@ -290,7 +290,7 @@ public sealed class ClipboardFileBatchCoordinator
                 }
                 readyPaths = paths;
                 readyManifestHash = batch.ManifestHash;
-                status = new ClipboardBatchStatus(batchId, false, batch.RemainingFiles.Count, batch.TotalBytes, batch.TotalBytes, false, true, false);
+                status = new ClipboardBatchStatus(batchId, false, batch.ExpectedFiles.Count, batch.TotalBytes, batch.TotalBytes, false, true, false);
             }
         }
         if (status is not null)
@@ -341,7 +341,7 @@ public sealed class ClipboardFileBatchCoordinator
                 stagingDir = incoming.StagingDir;
                 // When the id is both an upload and a download, the upload status is the one
                 // reported.
-                status ??= new ClipboardBatchStatus(batchId, false, incoming.RemainingFiles.Count, 0, incoming.TotalBytes, false, false, true);
+                status ??= new ClipboardBatchStatus(batchId, false, incoming.ExpectedFiles.Count, 0, incoming.TotalBytes, false, false, true);
             }
         }
         if (status is not null)

@@ -223,8 +223,7 @@ namespace ValroVio.Protocol
                                 .OrderBy(s => s, StringComparer.Ordinal);
             var combined = string.Join("\n", sorted);
             // The "files:" prefix separates this digest from a hash taken over raw content bytes.
-            var hash = CryptoSession.Sha256Hex(Encoding.UTF8.GetBytes("files:" + combined));
-            return hash;
+            return CryptoSession.Sha256Hex(Encoding.UTF8.GetBytes("files:" + combined));
         }
 
         /// <summary>根据下载目录返回自动剪贴板 staging 根文件夹路径。</summary>

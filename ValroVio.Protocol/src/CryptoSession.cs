@@ -153,17 +153,17 @@ public sealed class CryptoSession : IDisposable
                 // reverse, so each side's send key is the peer's receive key.
                 if (_role == "controlled")
                 {
-                    _sendControl = new AesGcm(h2c, 16);
-                    _recvControl = new AesGcm(c2h, 16);
-                    _sendMedia = new AesGcm(h2cMedia, 16);
-                    _recvMedia = new AesGcm(c2hMedia, 16);
+                    _sendControl = new AesGcm(h2c, AuthV3Crypto.GcmTagLength);
+                    _recvControl = new AesGcm(c2h, AuthV3Crypto.GcmTagLength);
+                    _sendMedia = new AesGcm(h2cMedia, AuthV3Crypto.GcmTagLength);
+                    _recvMedia = new AesGcm(c2hMedia, AuthV3Crypto.GcmTagLength);
                 }
                 else
                 {
-                    _sendControl = new AesGcm(c2h, 16);
-                    _recvControl = new AesGcm(h2c, 16);
-                    _sendMedia = new AesGcm(c2hMedia, 16);
-                    _recvMedia = new AesGcm(h2cMedia, 16);
+                    _sendControl = new AesGcm(c2h, AuthV3Crypto.GcmTagLength);
+                    _recvControl = new AesGcm(h2c, AuthV3Crypto.GcmTagLength);
+                    _sendMedia = new AesGcm(c2hMedia, AuthV3Crypto.GcmTagLength);
+                    _recvMedia = new AesGcm(h2cMedia, AuthV3Crypto.GcmTagLength);
                 }
 
                 SessionID = sessionID;
@@ -229,17 +229,17 @@ public sealed class CryptoSession : IDisposable
             DisposeCiphers();
             if (_role == "controlled")
             {
-                _sendControl = new AesGcm(keys.KH2cControl, 16);
-                _recvControl = new AesGcm(keys.KC2hControl, 16);
-                _sendMedia = new AesGcm(keys.KH2cMedia, 16);
-                _recvMedia = new AesGcm(keys.KC2hMedia, 16);
+                _sendControl = new AesGcm(keys.KH2cControl, AuthV3Crypto.GcmTagLength);
+                _recvControl = new AesGcm(keys.KC2hControl, AuthV3Crypto.GcmTagLength);
+                _sendMedia = new AesGcm(keys.KH2cMedia, AuthV3Crypto.GcmTagLength);
+                _recvMedia = new AesGcm(keys.KC2hMedia, AuthV3Crypto.GcmTagLength);
             }
             else
             {
-                _sendControl = new AesGcm(keys.KC2hControl, 16);
-                _recvControl = new AesGcm(keys.KH2cControl, 16);
-                _sendMedia = new AesGcm(keys.KC2hMedia, 16);
-                _recvMedia = new AesGcm(keys.KH2cMedia, 16);
+                _sendControl = new AesGcm(keys.KC2hControl, AuthV3Crypto.GcmTagLength);
+                _recvControl = new AesGcm(keys.KH2cControl, AuthV3Crypto.GcmTagLength);
+                _sendMedia = new AesGcm(keys.KC2hMedia, AuthV3Crypto.GcmTagLength);
+                _recvMedia = new AesGcm(keys.KH2cMedia, AuthV3Crypto.GcmTagLength);
             }
 
             // A private copy of the key, wiped by DisposeCiphers on re-establish or Dispose.
@@ -286,7 +286,7 @@ public sealed class CryptoSession : IDisposable
     public byte[] BuildP2PAuthPacket(P2PAuthPacketType packetType, ReadOnlySpan<byte> challenge8, ReadOnlySpan<byte> contextId16)
     {
         P2PSenderRole senderRole;
-        byte[] key;
+        byte[] key, packet;
         lock (_sendLock)
         {
             key = _p2pAuthKey ?? throw new InvalidOperationException("P2P auth key not established");
@@ -295,9 +295,9 @@ public sealed class CryptoSession : IDisposable
             // The sender role is derived from our own role, so the peer can reject a packet
             // reflected back from itself.
             senderRole = _role == "controlled" ? P2PSenderRole.Host : P2PSenderRole.Controller;
-            key = P2PAuthV3.BuildPacket(_p2pAuthKey, packetType, senderRole, challenge8, contextId16);
+            packet = P2PAuthV3.BuildPacket(_p2pAuthKey, packetType, senderRole, challenge8, contextId16);
         }
-        return key;
+        return packet;
     }
 
     public bool TryVerifyPeerP2PAuthPacket(
@@ -426,7 +426,7 @@ public sealed class CryptoSession : IDisposable
         var hdr = datagram.Slice(0, 28).ToArray();
         // The flag is set before the header is used as AAD. The receiver therefore authenticates
         // the header exactly as sent, flag included.
-        hdr[3] |= 0x20; // IsEncrypted flag
+        hdr[3] |= ValroVioConstants.FlagEncrypted;
 
         if (overridePacketSequence.HasValue)
             BinaryPrimitives.WriteUInt32BigEndian(hdr.AsSpan(20, 4), overridePacketSequence.Value);
@@ -467,7 +467,7 @@ public sealed class CryptoSession : IDisposable
 
         // Version byte 1 means a 20-byte header; any other version is treated as 28 bytes.
         int headerLen = datagram[2] == 1 ? 20 : 28;
-        if ((datagram[3] & 0x20) == 0)
+        if ((datagram[3] & ValroVioConstants.FlagEncrypted) == 0)
         {
             // V3 sessions refuse plaintext media outright, so the IsEncrypted flag cannot be
             // stripped to bypass authentication.
@@ -494,7 +494,7 @@ public sealed class CryptoSession : IDisposable
         headerSlice.CopyTo(plainHeader);
         // The flag is cleared only in the returned copy. The AAD below still uses the received
         // header with the flag set.
-        plainHeader[3] = (byte)(plainHeader[3] & ~0x20); // clear IsEncrypted so callers see normal v1/v2 framing
+        plainHeader[3] = (byte)(plainHeader[3] & ~ValroVioConstants.FlagEncrypted); // clear IsEncrypted so callers see normal v1/v2 framing
 
         lock (_recvLock)
         {

@@ -66,9 +66,8 @@ public static class Ed25519
         //   [s]B = R + [k]A
         var sB = ScalarMult(s, BasePoint);
         var kA = ScalarMult(k, pk);
-        var rPoint = r;
-        var kAPostAdd = Add(in rPoint, in kA);
-        return PointsEqual(in sB, in kAPostAdd);
+        var rPlusKA = Add(in r, in kA);
+        return PointsEqual(in sB, in rPlusKA);
     }
 
     /// <summary>SHA-512(seed) first 32 bytes → clamp → public key = [clamped]B in RFC 8032 encoding.</summary>

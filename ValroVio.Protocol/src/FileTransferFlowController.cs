@@ -88,11 +88,11 @@ public sealed class FileTransferFlowController
 
             if (IsRelayPath)
             {
-                var rttCap = Math.Max(SmoothedRttSeconds ?? 0.2, 0.15);
+                var flooredRttSeconds = Math.Max(SmoothedRttSeconds ?? 0.2, 0.15);
                 // On relay paths the window is capped near 1.5x the bandwidth-delay product of the
                 // rate cap, with RTT floored at 0.15 s. At 2 MiB/s and 0.2 s that is about 600
                 // KiB.
-                var bdp = (long)Math.Max(InitialWindowBytes, RelayMaxBytesPerSecond * rttCap * 1.5);
+                var bdp = (long)Math.Max(InitialWindowBytes, RelayMaxBytesPerSecond * flooredRttSeconds * 1.5);
                 limit = Math.Min(limit, bdp);
             }
 
@@ -245,9 +245,9 @@ public sealed class FileTransferFlowController
         var minRtt = MinRttSeconds ?? rtt;
         // The window is penalised when RTT exceeds 600 ms, or when it exceeds 2.5x the minimum RTT
         // and 250 ms. A minimum RTT of 20 ms or less skips the ratio test.
-        var relayPenalty = rtt > 0.6 || (minRtt > 0.020 && rtt > minRtt * 2.5 && rtt > 0.25);
+        var rttPenalty = rtt > 0.6 || (minRtt > 0.020 && rtt > minRtt * 2.5 && rtt > 0.25);
 
-        if (relayPenalty)
+        if (rttPenalty)
         {
             // On a penalty the window shrinks to three quarters: 1 MiB becomes 768 KiB, never
             // below 128 KiB.

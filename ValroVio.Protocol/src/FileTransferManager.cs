@@ -523,9 +523,9 @@ public sealed class FileTransferManager : IDisposable {
             // since the last ACK when any new data exists. Peers without flow control never get
             // fileProgress messages.
             var shouldAckNow = inc.PeerSupportsFlowControl && (
-                bytesSinceAck >= 524288
+                bytesSinceAck >= FileTransferFlowController.AckByteInterval
                 || (bytesSinceAck > 0
-                    && now - inc.LastAckTickMs >= 200));
+                    && now - inc.LastAckTickMs >= FileTransferFlowController.AckTimeIntervalMs));
 
             if (shouldAckNow) {
                 // The threshold ACK supersedes any pending delayed ACK, so the timer is cancelled
@@ -577,7 +577,7 @@ public sealed class FileTransferManager : IDisposable {
         var tid = inc.TransferID;
         _ = Task.Run(async () => {
             try {
-                await Task.Delay(200, cts.Token)
+                await Task.Delay(FileTransferFlowController.AckTimeIntervalMs, cts.Token)
                     .ConfigureAwait(false);
                 // 延迟到期后仍未被同步阈值 ACK 取消 → 需要发送
                 _ioChannel.Writer.TryWrite(async () => {
@@ -808,7 +808,7 @@ public sealed class FileTransferManager : IDisposable {
         return new JsonObject {
             ["transferID"] = transferId,
             ["ackOffset"] = ackOffset,
-            ["receiveWindow"] = 4194304L
+            ["receiveWindow"] = FileTransferFlowController.MaxWindowBytes
         };
     }
 
@@ -1014,14 +1014,14 @@ public sealed class FileTransferManager : IDisposable {
         var name = (raw ?? string.Empty).Replace('\\', '/');
         // Backslashes are turned into slashes first, so that GetFileName strips Windows-style
         // directories on every platform. For example "a\\b:c.txt" becomes "b_c.txt".
-        var s = Path.GetFileName(name)
+        var sanitized = Path.GetFileName(name)
             .Replace('/', '_')
             .Replace('\\', '_')
             .Replace(':', '_');
         // Empty, "." and ".." names become "remote-item", so a name can never point at a
         // directory.
-        if (string.IsNullOrWhiteSpace(s) || s == "." || s == "..") return "remote-item";
-        return s;
+        if (string.IsNullOrWhiteSpace(sanitized) || sanitized == "." || sanitized == "..") return "remote-item";
+        return sanitized;
     }
 
     /// <summary>

@@ -255,11 +255,11 @@ public sealed class FirstFrameDiagnosticTracker
                 // gets a fresh timeout window for first-frame detection.
                 _streamStartMs = nowMs;
 
-                var nice = normalized.ToUpperInvariant();
+                var codecDisplayName = normalized.ToUpperInvariant();
                 var diag = new FirstFrameDiagnosis(
                     FirstFrameDiagnosisKind.CodecFallbackInProgress,
-                    $"系统缺少 {nice} 解码器，正在自动切换为 H.264…",
-                    $"Media Foundation {nice} 解码器初始化失败（{failure.Step}, 0x{(uint)failure.HResult:X8}），已自动关闭 HDR 并请求远端切换为 H.264 视频流。",
+                    $"系统缺少 {codecDisplayName} 解码器，正在自动切换为 H.264…",
+                    $"Media Foundation {codecDisplayName} 解码器初始化失败（{failure.Step}, 0x{(uint)failure.HResult:X8}），已自动关闭 HDR 并请求远端切换为 H.264 视频流。",
                     new[] { "通常 1–3 秒内会自动恢复画面；如仍无画面，请检查下方诊断提示。" },
                     false,
                     false,
@@ -489,7 +489,7 @@ public sealed class FirstFrameDiagnosticTracker
         if (_rxVideoPackets > 0 && _decodedVideoFrames == 0)
         {
             // The H.264 label is only a fallback when no codec name was recorded.
-            var codecNice = string.IsNullOrEmpty(_lastVideoConfigCodec)
+            var codecDisplayName = string.IsNullOrEmpty(_lastVideoConfigCodec)
                 ? "H.264"
                 : _lastVideoConfigCodec.ToUpperInvariant();
             var requiresHighEfficiencyDecoder =
@@ -509,7 +509,7 @@ public sealed class FirstFrameDiagnosticTracker
             }
             return new FirstFrameDiagnosis(
                 FirstFrameDiagnosisKind.PacketsReceivedNoFramesDecoded,
-                "已收到视频流但 " + codecNice + " 解码未出帧",
+                "已收到视频流但 " + codecDisplayName + " 解码未出帧",
                 $"已接收 {_rxVideoPackets} 个视频包，解码成功 0 帧（解码失败 {_decodeFailures} 次，已自动重试关键帧 {_autoKeyframeRetriesSent}/{MaxAutoKeyframeRetries} 次）。",
                 actions,
                 requiresHighEfficiencyDecoder || _hdr10Requested,

@@ -52,7 +52,7 @@ public static class HostLocalStatusChannel
     /// Replies longer than this are dropped. ReadLine counts UTF-16 chars, not bytes, so this is a
     /// char limit on the read line.
     /// </summary>
-    public const int MaxMessageBytes = 64 * 1024;
+    public const int MaxMessageChars = 64 * 1024;
     /// <summary>
     /// Case-insensitive names let replies decode even if the host writes different casing.
     /// </summary>
@@ -111,7 +111,7 @@ public static class HostLocalStatusChannel
             using var reader = new StreamReader(pipe, Encoding.UTF8, false, 4096, leaveOpen: true);
             var line = reader.ReadLine();
             // An empty or oversized line counts as no reply rather than a parse error.
-            if (string.IsNullOrWhiteSpace(line) || line.Length > MaxMessageBytes) return null;
+            if (string.IsNullOrWhiteSpace(line) || line.Length > MaxMessageChars) return null;
             return DeserializeResponse(line);
         }
         catch { return null; }
@@ -177,7 +177,7 @@ public static class HostLocalStatusChannel
             pipe.Flush();
             using var reader = new StreamReader(pipe, Encoding.UTF8, false, 1024, leaveOpen: true);
             var line = reader.ReadLine();
-            if (string.IsNullOrWhiteSpace(line) || line.Length > MaxMessageBytes)
+            if (string.IsNullOrWhiteSpace(line) || line.Length > MaxMessageChars)
             {
                 error = "empty broker response";
                 return false;

@@ -1,7 +1,7 @@
 namespace ValroVio.Protocol;
 
 /// <summary>
-/// 主机 platform 解析与展示；不含 Avalonia 依赖。
+/// 主机 platform 解析与展示；不含 WPF 依赖。
 /// </summary>
 public static class HostPlatformResolver
 {

@@ -183,9 +183,9 @@ public sealed class KeyboardInputDispatcher
         var kind = ev["kind"]?.GetValue<string>();
         // A missing keyCode is read as 0 and a missing flags field as 0. hasFlags records whether
         // flags were really present, because absent flags must not trigger modifier syncing.
-        var keyCode = (uint)(ev["keyCode"]?.GetValue<uint>() ?? 0);
+        var keyCode = ev["keyCode"]?.GetValue<uint>() ?? 0;
         var hasFlags = ev["flags"] != null;
-        var flags = hasFlags ? (ulong)(ev["flags"]?.GetValue<ulong>() ?? 0) : 0UL;
+        var flags = hasFlags ? ev["flags"]?.GetValue<ulong>() ?? 0 : 0UL;
         var text = ev["text"]?.GetValue<string>();
         var literal = ev["literal"]?.GetValue<bool>() ?? false;
 

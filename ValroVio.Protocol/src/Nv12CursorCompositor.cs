@@ -5,14 +5,14 @@ namespace ValroVio.Protocol;
 // Blends a BGRA cursor image onto an NV12 frame in place. Pure byte math.
 public static class Nv12CursorCompositor
 {
-    // Limited-range BT.709 RGB -> YUV.
-    private static void Rgb709ToYuv(int r, int g, int b, out int y, out int u, out int v)
+    // Limited-range BT.709 RGB -> YUV, taking the channels in BGRA byte order.
+    private static void Bgr709ToYuv(int b, int g, int r, out int y, out int u, out int v)
     {
         // Fixed-point coefficients scaled by 256. The +128 rounds, and the offsets place the
         // result in limited range.
-        y = ((47 * b + 157 * g + 16 * r + 128) >> 8) + 16;
-        u = ((-26 * b - 87 * g + 112 * r + 128) >> 8) + 128;
-        v = ((112 * b - 102 * g - 10 * r + 128) >> 8) + 128;
+        y = ((47 * r + 157 * g + 16 * b + 128) >> 8) + 16;
+        u = ((-26 * r - 87 * g + 112 * b + 128) >> 8) + 128;
+        v = ((112 * r - 102 * g - 10 * b + 128) >> 8) + 128;
     }
 
     // nv12: encoder-owned buffer (Y plane followed by interleaved CbCr).
@@ -79,10 +79,10 @@ public static class Nv12CursorCompositor
                 if (alpha == 0)
                     continue;
 
-                int cr = cursorBgra[pixelOffset + 0];
-                int cg = cursorBgra[pixelOffset + 1];
-                int cb = cursorBgra[pixelOffset + 2];
-                Rgb709ToYuv(cr, cg, cb, out int cursorY, out int cursorU, out int cursorV);
+                int cursorBlue = cursorBgra[pixelOffset + 0];
+                int cursorGreen = cursorBgra[pixelOffset + 1];
+                int cursorRed = cursorBgra[pixelOffset + 2];
+                Bgr709ToYuv(cursorBlue, cursorGreen, cursorRed, out int cursorY, out int cursorU, out int cursorV);
 
                 int lumaIdx = lumaRow + px;
                 if (alpha == 255)

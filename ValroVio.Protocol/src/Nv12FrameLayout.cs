@@ -121,9 +121,9 @@ public sealed record Nv12FrameLayout(
         }
 
         // MF_MT_YUV_MATRIX=2 is BT.601; anything else is treated as BT.709.
-        var isBt601    = yuvMatrix   == 2u;
+        var isBt601    = yuvMatrix   == MfConstants.MFVideoTransferMatrix_BT601;
         // MF_MT_VIDEO_NOMINAL_RANGE=1 is full range (0-255); 2 is limited (16-235). Missing -> limited.
-        var isFullRange = nominalRange == 1u;
+        var isFullRange = nominalRange == MfConstants.MFNominalRange_0_255;
 
         return new Nv12FrameLayout(
             safeCodedW, safeCodedH, stride,

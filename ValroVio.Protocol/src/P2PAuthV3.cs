@@ -13,7 +13,7 @@ public readonly record struct P2PAuthPacket(
     byte[] Mac);
 
 /// <summary>
-/// P2P media socket authentication. Provides an F1-V3 48-byte control
+/// P2P media socket authentication. Provides the auth v3 48-byte control
 /// datagram (<c>SSPV</c> magic) used to prove possession of
 /// <c>K_p2p_auth</c> on the media path.
 /// </summary>
@@ -60,7 +60,7 @@ public static class P2PAuthV3
     }
 
     /// <summary>
-    /// Returns <c>true</c> when the buffer looks like an F1-V3 48-byte SSPV
+    /// Returns <c>true</c> when the buffer looks like an auth v3 48-byte SSPV
     /// control datagram (<c>SSPV</c> magic, version 3, length 48).
     /// </summary>
     public static bool IsSspvPacket(ReadOnlySpan<byte> datagram)

@@ -46,7 +46,7 @@ public sealed class P2PReturnRoutabilityTracker : IDisposable
         ReadOnlySpan<byte> contextId16,
         ReadOnlySpan<byte> kP2pAuth32)
     {
-        if (contextId16.Length != 16)
+        if (contextId16.Length != P2PAuthV3.ContextIdLength)
         {
             throw new ArgumentException("ContextID must be 16 bytes", nameof(contextId16));
         }
@@ -119,7 +119,7 @@ public sealed class P2PReturnRoutabilityTracker : IDisposable
         {
             ObjectDisposedException.ThrowIf(_disposed, this);
             // A fresh 8-byte challenge per keepalive; the ack must echo it exactly to be accepted.
-            var challenge = RandomNumberGenerator.GetBytes(8);
+            var challenge = RandomNumberGenerator.GetBytes(P2PAuthV3.ChallengeLength);
             _lastKeepaliveChallenge = challenge;
             return P2PAuthV3.BuildPacket(_kP2pAuth, P2PAuthPacketType.Keepalive, _localRole, challenge, _contextId);
         }
@@ -274,7 +274,7 @@ public sealed class P2PReturnRoutabilityTracker : IDisposable
     {
         if (!_pendingChallenges.TryGetValue(endpointKey, out var challenge))
         {
-            challenge = RandomNumberGenerator.GetBytes(8);
+            challenge = RandomNumberGenerator.GetBytes(P2PAuthV3.ChallengeLength);
             _pendingChallenges[endpointKey] = challenge;
             _pendingOrder.Enqueue(endpointKey);
 

@@ -55,7 +55,7 @@ public sealed class RelayConnection : IDisposable
     {
         ArgumentNullException.ThrowIfNull(tlsOptions);
         // 9502 is the port used when the endpoint string gives none.
-        var spec = RelayEndpointSpec.Parse(rawEndpoint, 9502);
+        var spec = RelayEndpointSpec.Parse(rawEndpoint, ValroVioConstants.DefaultRelayPort);
         // Fail closed on scheme/TLS mismatch before opening any socket.
         RelayTlsValidator.EnsureTransportAllowed(spec, tlsOptions);
         Endpoint = spec;
@@ -315,7 +315,7 @@ public sealed class RelayConnection : IDisposable
                     var len = (int)BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(off, 4));
                     // A length of zero or above 16 MiB ends the loop, and this leaves the loop's
                     // state unchanged. The same bytes are then retried on the next receive.
-                    if (len <= 0 || len > 16 * 1024 * 1024) break;
+                    if (len <= 0 || len > ValroVioConstants.MaxFrameBytes) break;
                     if (data.Length - off < 4 + len) break;
                     var obj = JsonNode.Parse(Encoding.UTF8.GetString(data, off + 4, len))?.AsObject();
                     off += 4 + len;
@@ -336,7 +336,7 @@ public sealed class RelayConnection : IDisposable
                 var len = (int)BinaryPrimitives.ReadUInt32BigEndian(hdr);
                 // A zero or oversized length ends the loop, because the stream position can no
                 // longer be trusted as a frame boundary.
-                if (len <= 0 || len > 16 * 1024 * 1024) break;
+                if (len <= 0 || len > ValroVioConstants.MaxFrameBytes) break;
                 var payload = new byte[len];
                 if (!await ReadExactAsync(s, payload, ct).ConfigureAwait(false)) break;
                 var obj = JsonNode.Parse(payload)?.AsObject();

@@ -55,7 +55,7 @@ public sealed record RelayEndpointSpec(string Host, int Port, RelayTransportMode
     /// Parse user/discovery input. Supports tcp:// tls:// ws:// wss:// and bare host:port (legacy → RawTcp).
     /// IPv6 bare hosts must use [::1]:port form when embedding a port.
     /// </summary>
-    public static RelayEndpointSpec Parse(string? raw, int defaultPort = 9502)
+    public static RelayEndpointSpec Parse(string? raw, int defaultPort = ValroVioConstants.DefaultRelayPort)
     {
         string s = (raw ?? string.Empty).Trim();
 

@@ -113,7 +113,7 @@ public static class RelayManifestV1
         error = null;
         // An uncompressed P-256 point is 65 bytes: a 0x04 prefix then the 32-byte X and Y
         // coordinates.
-        if (manifestPublicKey65.Length != 65 || manifestPublicKey65[0] != 0x04)
+        if (manifestPublicKey65.Length != HostIdentityP256.PublicKeyLength || manifestPublicKey65[0] != 0x04)
         {
             error = "invalid manifest public key";
             return false;

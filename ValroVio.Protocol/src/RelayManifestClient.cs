@@ -80,7 +80,7 @@ public sealed class RelayManifestClient : IDisposable
         _compiledBaseline = compiledBaseline.CloneNormalized();
         // The key must be exactly 65 bytes and start with 0x04. Anything else is stored as an
         // empty array, and every refresh then returns SkippedNoPublicKey instead of fetching.
-        _manifestPublicKey65 = manifestPublicKey65 is { Length: 65 } pk && pk[0] == 0x04
+        _manifestPublicKey65 = manifestPublicKey65 is { Length: HostIdentityP256.PublicKeyLength } pk && pk[0] == 0x04
             ? (byte[])pk.Clone()
             : [];
         _cachePath = cachePath;
@@ -282,7 +282,7 @@ public sealed class RelayManifestClient : IDisposable
     {
         // This repeats the constructor's check, because the key array may be empty when no valid
         // key was supplied.
-        if (_manifestPublicKey65 is not { Length: 65 } || _manifestPublicKey65[0] != 0x04)
+        if (_manifestPublicKey65 is not { Length: HostIdentityP256.PublicKeyLength } || _manifestPublicKey65[0] != 0x04)
         {
             return new RelayManifestRefreshResult(
                 RelayManifestRefreshStatus.SkippedNoPublicKey,
@@ -329,7 +329,7 @@ public sealed class RelayManifestClient : IDisposable
     {
         // This check is repeated because this method is public and can be called directly with
         // bytes.
-        if (_manifestPublicKey65 is not { Length: 65 } || _manifestPublicKey65[0] != 0x04)
+        if (_manifestPublicKey65 is not { Length: HostIdentityP256.PublicKeyLength } || _manifestPublicKey65[0] != 0x04)
         {
             return new RelayManifestRefreshResult(
                 RelayManifestRefreshStatus.SkippedNoPublicKey,
@@ -366,13 +366,13 @@ public sealed class RelayManifestClient : IDisposable
             // newer manifest during verification. Without this check, an older document could
             // replace it. For example, with a floor of 7 and a concurrent update to 9, an incoming
             // v8 is rejected here.
-            var floor2 = Math.Max(_compiledBaseline.ManifestVersion, _persistedVersion);
-            if (doc.Version <= floor2)
+            var currentFloor = Math.Max(_compiledBaseline.ManifestVersion, _persistedVersion);
+            if (doc.Version <= currentFloor)
             {
                 return new RelayManifestRefreshResult(
                     RelayManifestRefreshStatus.KeptCurrentOrFallback,
                     _activeManifest?.Version ?? _compiledBaseline.ManifestVersion,
-                    $"manifest version {doc.Version} <= {floor2}");
+                    $"manifest version {doc.Version} <= {currentFloor}");
             }
 
             _activeManifest = doc;
@@ -407,7 +407,7 @@ public sealed class RelayManifestClient : IDisposable
                 if (disk.PersistedVersion > _persistedVersion)
                     _persistedVersion = disk.PersistedVersion;
 
-                if (_manifestPublicKey65 is not { Length: 65 } || _manifestPublicKey65[0] != 0x04)
+                if (_manifestPublicKey65 is not { Length: HostIdentityP256.PublicKeyLength } || _manifestPublicKey65[0] != 0x04)
                     return;
 
                 if (string.IsNullOrWhiteSpace(disk.ManifestJson))

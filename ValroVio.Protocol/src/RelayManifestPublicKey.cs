@@ -18,9 +18,9 @@ public static class RelayManifestPublicKey
             return [];
 
         var buf = new byte[(b64.Length * 3 + 3) / 4];
-        if (!Convert.TryFromBase64String(b64, buf, out var written) || written != 65 || buf[0] != 0x04)
+        if (!Convert.TryFromBase64String(b64, buf, out var written) || written != HostIdentityP256.PublicKeyLength || buf[0] != 0x04)
             return [];
 
-        return buf[..65];
+        return buf[..HostIdentityP256.PublicKeyLength];
     }
 }

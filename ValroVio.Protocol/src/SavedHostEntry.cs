@@ -12,8 +12,8 @@ public sealed class SavedHostEntry
     public string Mode { get; set; } = "direct";
     public string DeviceID { get; set; } = string.Empty;
     public string Host { get; set; } = string.Empty;
-    public int ControlPort { get; set; } = 9500;
-    public int MediaPort { get; set; } = 9501;
+    public int ControlPort { get; set; } = ValroVioConstants.DefaultControlPort;
+    public int MediaPort { get; set; } = ValroVioConstants.DefaultMediaPort;
     public string? RelayUrl { get; set; }
     public string? RelaySecret { get; set; }
 

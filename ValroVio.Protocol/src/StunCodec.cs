@@ -45,17 +45,17 @@ public static class StunCodec
         if (attrSize > ushort.MaxValue)
             throw new ArgumentException("STUN USERNAME exceeds maximum attribute size", nameof(usernameSessionToken));
 
-        var msg2 = new byte[20 + attrSize];
-        BinaryPrimitives.WriteUInt16BigEndian(msg2.AsSpan(0, 2), BindingRequestType);
+        var requestWithUsername = new byte[20 + attrSize];
+        BinaryPrimitives.WriteUInt16BigEndian(requestWithUsername.AsSpan(0, 2), BindingRequestType);
         // The header length counts the attributes after the 20-byte header, including padding. The
         // attribute's own length field holds only the unpadded value length.
-        BinaryPrimitives.WriteUInt16BigEndian(msg2.AsSpan(2, 2), (ushort)attrSize);
-        BinaryPrimitives.WriteUInt32BigEndian(msg2.AsSpan(4, 4), MagicCookie);
-        Buffer.BlockCopy(transactionId, 0, msg2, 8, 12);
-        BinaryPrimitives.WriteUInt16BigEndian(msg2.AsSpan(20, 2), AttrUsername);
-        BinaryPrimitives.WriteUInt16BigEndian(msg2.AsSpan(22, 2), (ushort)usernameValueLen);
-        Buffer.BlockCopy(tokenBytes, 0, msg2, 24, usernameValueLen);
-        return msg2;
+        BinaryPrimitives.WriteUInt16BigEndian(requestWithUsername.AsSpan(2, 2), (ushort)attrSize);
+        BinaryPrimitives.WriteUInt32BigEndian(requestWithUsername.AsSpan(4, 4), MagicCookie);
+        Buffer.BlockCopy(transactionId, 0, requestWithUsername, 8, 12);
+        BinaryPrimitives.WriteUInt16BigEndian(requestWithUsername.AsSpan(20, 2), AttrUsername);
+        BinaryPrimitives.WriteUInt16BigEndian(requestWithUsername.AsSpan(22, 2), (ushort)usernameValueLen);
+        Buffer.BlockCopy(tokenBytes, 0, requestWithUsername, 24, usernameValueLen);
+        return requestWithUsername;
     }
 
     /// <summary>Strip a 4-byte channel header (big-endian length) if present.</summary>
@@ -166,9 +166,9 @@ public static class StunCodec
             if ((isXorMapped || isMapped) && valLen >= 8)
             {
                 var addrType = datagram[offset + 1];
-                var portXor = BinaryPrimitives.ReadUInt16BigEndian(datagram.Slice(offset + 2, 2));
+                var decodedPort = BinaryPrimitives.ReadUInt16BigEndian(datagram.Slice(offset + 2, 2));
                 if (isXorMapped)
-                    portXor ^= (ushort)(MagicCookie >> 16);
+                    decodedPort ^= (ushort)(MagicCookie >> 16);
 
                 IPAddress? parsed = null;
                 if (addrType == 0x01 && valLen >= 8)
@@ -194,7 +194,7 @@ public static class StunCodec
                 }
 
                 // Port 0 is rejected.
-                if (parsed is not null && portXor > 0 && portXor <= 65535)
+                if (parsed is not null && decodedPort > 0 && decodedPort <= 65535)
                 {
                     var h = P2PAddressClassifier.FormatCleanAddress(parsed);
                     // XOR-MAPPED-ADDRESS wins immediately; the first valid MAPPED-ADDRESS is kept
@@ -202,12 +202,12 @@ public static class StunCodec
                     if (isXorMapped)
                     {
                         host = h;
-                        port = portXor;
+                        port = decodedPort;
                         return true;
                     }
 
                     mappedHost ??= h;
-                    mappedPort = mappedPort == 0 ? portXor : mappedPort;
+                    mappedPort = mappedPort == 0 ? decodedPort : mappedPort;
                 }
             }
 

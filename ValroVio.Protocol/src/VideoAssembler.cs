@@ -29,8 +29,7 @@ public sealed class VideoAssembler
 
     public AssembledFrame? Ingest(byte[] datagram)
     {
-        var headerOpt = VideoPacketHeader.Decode(datagram);
-        if (headerOpt is not { } header) return null;
+        if (VideoPacketHeader.Decode(datagram) is not { } header) return null;
 
         byte[] payload = datagram.AsSpan(header.HeaderLen).ToArray();
         if (header.IsMicAudio)

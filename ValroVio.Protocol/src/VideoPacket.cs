@@ -140,8 +140,8 @@ public static class ReedSolomonGF256
             }
             byte inv = Inv(matrix[col][col]);
             for (int j = col; j < dataCount; j++) matrix[col][j] = Mul(matrix[col][j], inv);
-            byte[] rr = rhs[col];
-            for (int i = 0; i < shardSize; i++) if (rr[i] != 0) rr[i] = Mul(rr[i], inv);
+            byte[] pivotRhs = rhs[col];
+            for (int i = 0; i < shardSize; i++) if (pivotRhs[i] != 0) pivotRhs[i] = Mul(pivotRhs[i], inv);
 
             for (int row = 0; row < dataCount; row++)
             {
@@ -164,11 +164,11 @@ public readonly record struct VideoPacketHeader(
     byte Version, int HeaderLen, byte Flags, uint FrameID, ushort ChunkIndex,
     ushort ChunkCount, ulong TimestampMicros, uint PacketSequence, uint SessionID)
 {
-    public bool IsKeyframe => (Flags & 0x01) != 0;
-    public bool IsAudio => (Flags & 0x08) != 0;
-    public bool IsFecParity => (Flags & 0x10) != 0;
-    public bool IsRsFecParity => (Flags & 0x40) != 0;
-    public bool IsMicAudio => (Flags & 0x80) != 0;
+    public bool IsKeyframe => (Flags & ValroVioConstants.FlagKeyframe) != 0;
+    public bool IsAudio => (Flags & ValroVioConstants.FlagAudio) != 0;
+    public bool IsFecParity => (Flags & ValroVioConstants.FlagFecParity) != 0;
+    public bool IsRsFecParity => (Flags & ValroVioConstants.FlagRsFecParity) != 0;
+    public bool IsMicAudio => (Flags & ValroVioConstants.FlagMicAudio) != 0;
 
     public static byte[] EncodeV2(byte flags, uint frameID, ushort chunkIndex, ushort chunkCount,
         ulong tsMicros, uint seq, uint sessionID, ReadOnlySpan<byte> payload)
@@ -226,7 +226,7 @@ public sealed class VideoPacketizer
     /// </summary>
     private uint _seq;
 
-    public VideoPacketizer(int maxPayload = 1340)
+    public VideoPacketizer(int maxPayload = ValroVioConstants.MaxDatagramPayload)
     {
         // The payload size is never allowed below 256 bytes whatever the caller passes.
         _maxPayload = Math.Max(256, maxPayload);
@@ -246,8 +246,8 @@ public sealed class VideoPacketizer
             var chunk = payload.AsSpan(offset, count);
             chunkData?.Add(chunk.ToArray());
             byte flags = 0;
-            if (keyframe) flags |= 0x01;
-            if (i == chunkCount - 1) flags |= 0x02;
+            if (keyframe) flags |= ValroVioConstants.FlagKeyframe;
+            if (i == chunkCount - 1) flags |= ValroVioConstants.FlagEndOfFrame;
             packets.Add(VideoPacketHeader.EncodeV2(
                 flags, frameID, (ushort)i, (ushort)chunkCount, tsMicros, ++_seq, sessionID, chunk));
         }
@@ -273,8 +273,8 @@ public sealed class VideoPacketizer
             {
                 // Parity packets never get the last-chunk bit 0x02; only the final data chunk
                 // carries it.
-                byte flags = 0x40;
-                if (keyframe) flags |= 0x01;
+                byte flags = ValroVioConstants.FlagRsFecParity;
+                if (keyframe) flags |= ValroVioConstants.FlagKeyframe;
                 packets.Add(VideoPacketHeader.EncodeV2(
                     flags, frameID, (ushort)(chunkCount + p), (ushort)chunkCount,
                     tsMicros, ++_seq, sessionID, parity[p]));
@@ -288,7 +288,7 @@ public sealed class VideoPacketizer
     {
         // Audio always fits in one packet marked as the last chunk, with mic audio flagged 0x80 in
         // place of 0x08.
-        byte flags = (byte)((isMic ? 0x80 : 0x08) | 0x02);
+        byte flags = (byte)((isMic ? ValroVioConstants.FlagMicAudio : ValroVioConstants.FlagAudio) | ValroVioConstants.FlagEndOfFrame);
         return VideoPacketHeader.EncodeV2(flags, frameID, 0, 1, tsMicros, ++_seq, sessionID, payload);
     }
 }

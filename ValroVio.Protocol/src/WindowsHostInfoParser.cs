@@ -321,15 +321,15 @@ public static class WindowsHostInfoParser
         int cursor = 8; // header 之后开始顺序扫描
         // Scanning is bounded by both the declared size and the real buffer length, and a negative
         // declared size is treated as zero.
-        int maxStruct = Math.Min(rawRsmb.Length, cursor + Math.Max(0, declaredSize));
+        int scanEnd = Math.Min(rawRsmb.Length, cursor + Math.Max(0, declaredSize));
         bool endOfTable = false;
 
-        while (cursor + 4 <= maxStruct)
+        while (cursor + 4 <= scanEnd)
         {
             byte type = rawRsmb[cursor];
             byte len = rawRsmb[cursor + 1];
             // SMBIOS 规范：表头长度必须 ≥ 4。
-            if (len < 4 || cursor + len > maxStruct)
+            if (len < 4 || cursor + len > scanEnd)
             {
                 break;
             }
@@ -337,7 +337,7 @@ public static class WindowsHostInfoParser
             int strStart = cursor + len;
             // The string table may start exactly at the bound; the slice is then empty and the
             // strings come back as an empty list.
-            var strs = ReadSmbiosStrings(rawRsmb.Slice(strStart, maxStruct - strStart), out var strConsumed);
+            var strs = ReadSmbiosStrings(rawRsmb.Slice(strStart, scanEnd - strStart), out var strConsumed);
 
             switch (type)
             {

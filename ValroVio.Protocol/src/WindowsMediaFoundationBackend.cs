@@ -31,16 +31,15 @@ public static class MfDecodePumpEngine
         Action<string>? log = null)
     {
         // MF_E_NO_MORE_TYPES (-1072875847 / 0xC00D36B9): enumeration ended before an NV12 candidate was found.
-        const int MF_E_NO_MORE_TYPES = unchecked((int)0xC00D36B9);
 
         MfOutputTypeCandidate? nv12Candidate = null;
-        var availableResult = MF_E_NO_MORE_TYPES;
+        var availableResult = MfConstants.MF_E_NO_MORE_TYPES;
         // At most 64 output types are examined; the loop stops at the first NV12 candidate, at
         // MF_E_NO_MORE_TYPES, or at any other failure.
         for (uint index = 0; index < 64; index++)
         {
             var hr = backend.GetOutputAvailableType(index, out var candidate);
-            if (hr == MF_E_NO_MORE_TYPES)
+            if (hr == MfConstants.MF_E_NO_MORE_TYPES)
             {
                 availableResult = hr;
                 break;
@@ -158,7 +157,6 @@ public static class MfDecodePumpEngine
         Action<string>? log = null)
     {
         // MF_E_NOTACCEPTING (-1072875851): drain output first, then retry once.
-        const int MF_E_NOTACCEPTING = unchecked((int)0xC00D36B5);
 
         var streamChanged = false;
         byte[]? latestBgra = null;
@@ -166,7 +164,7 @@ public static class MfDecodePumpEngine
         // The same access unit and timestamp are resubmitted after draining, so a frame is not
         // dropped when the MFT is full.
         var inputResult = backend.ProcessInput(annexB, sampleTimeHns);
-        if (inputResult == MF_E_NOTACCEPTING)
+        if (inputResult == MfConstants.MF_E_NOTACCEPTING)
         {
             if (log is not null)
             {
@@ -225,8 +223,6 @@ public static class MfDecodePumpEngine
         out bool needMoreInput,
         Action<string>? log)
     {
-        const int MF_E_TRANSFORM_STREAM_CHANGE = unchecked((int)0xC00D6D61);
-        const int MF_E_TRANSFORM_NEED_MORE_INPUT = unchecked((int)0xC00D6D72);
 
         step = "ProcessOutput";
         needMoreInput = false;
@@ -242,10 +238,10 @@ public static class MfDecodePumpEngine
             // larger of the two is used.
             var outputSampleByteCount = providesSamples
                 ? 0u
-                : (uint)Math.Max((long)streamInfo.CbSize, (long)layout.MinimumContiguousBytes());
+                : (uint)Math.Max((long)streamInfo.CbSize, layout.MinimumContiguousBytes());
 
             var result = backend.ProcessOutput(providesSamples, outputSampleByteCount, out var output);
-            if (result == MF_E_TRANSFORM_STREAM_CHANGE)
+            if (result == MfConstants.MF_E_TRANSFORM_STREAM_CHANGE)
             {
                 streamChanged = true;
                 if (log is not null)
@@ -269,7 +265,7 @@ public static class MfDecodePumpEngine
                 continue;
             }
 
-            if (result == MF_E_TRANSFORM_NEED_MORE_INPUT)
+            if (result == MfConstants.MF_E_TRANSFORM_NEED_MORE_INPUT)
             {
                 needMoreInput = true;
                 step = "NeedMoreInput";
@@ -285,7 +281,7 @@ public static class MfDecodePumpEngine
             if (output is null)
             {
                 step = "ProcessOutput(NullFrame)";
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return MfConstants.E_INVALIDARG;
             }
 
             // A pitch of zero or less from the output is not usable, so the layout's default
@@ -302,7 +298,7 @@ public static class MfDecodePumpEngine
                 }
 
                 step = "ConvertNv12ToBgra";
-                return unchecked((int)0x80070057); // E_INVALIDARG
+                return MfConstants.E_INVALIDARG;
             }
 
             // Only one frame is taken per drain: the loop returns after the first successful
@@ -313,6 +309,6 @@ public static class MfDecodePumpEngine
         }
 
         step = "StreamChangeLoopExceeded";
-        return MF_E_TRANSFORM_STREAM_CHANGE;
+        return MfConstants.MF_E_TRANSFORM_STREAM_CHANGE;
     }
 }

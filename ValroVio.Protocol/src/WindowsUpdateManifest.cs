@@ -44,7 +44,7 @@ public sealed record WindowsUpdateManifest(
         // Notes are base64-encoded so line breaks or any text inside them cannot add lines to the
         // payload.
         var notesB64 = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(notes ?? string.Empty));
-        var sb = $"{CanonicalHeader}\n" +
+        var canonicalText = $"{CanonicalHeader}\n" +
                  $"version={version}\n" +
                  $"build={build}\n" +
                  $"url={url}\n" +
@@ -52,7 +52,7 @@ public sealed record WindowsUpdateManifest(
                  $"sha256={sha256Lower}\n" +
                  $"minimumSystemVersion={minimumSystemVersion}\n" +
                  $"notes={notesB64}\n";
-        return System.Text.Encoding.UTF8.GetBytes(sb);
+        return System.Text.Encoding.UTF8.GetBytes(canonicalText);
     }
 
     public byte[] BuildCanonicalSigningPayload() =>

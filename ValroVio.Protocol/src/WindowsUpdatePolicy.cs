@@ -29,10 +29,10 @@ public static class WindowsUpdatePolicy
     /// </summary>
     public static bool IsNewerBuild(string? candidate, string? current)
     {
-        var a = BuildNumber(candidate);
-        var b = BuildNumber(current);
-        if (a is null || b is null) return false;
-        return a.Value > b.Value;
+        var candidateNumber = BuildNumber(candidate);
+        var currentNumber = BuildNumber(current);
+        if (candidateNumber is null || currentNumber is null) return false;
+        return candidateNumber.Value > currentNumber.Value;
     }
 
     /// <summary>Parse Major[.Minor[.Build[.Revision]]] into four components, 0 for missing.</summary>
