@@ -859,7 +859,7 @@ public sealed partial class MediaFoundationH264Encoder : IDisposable
             if (!enableHdr10)
             {
                 inType.SetUINT32(ref matrixKey, 1);       // Rec.709
-                inType.SetUINT32(ref rangeKey, 2);        // Full range
+                inType.SetUINT32(ref rangeKey, 2);        // Limited range (16-235)
                 inType.SetUINT32(ref primariesKey, 2);    // Rec.709
                 inType.SetUINT32(ref transferKey, 5);     // Rec.709
             }
