@@ -157,7 +157,7 @@ internal sealed class RelayP2PClientManager : IDisposable
         _relayHost = relayHost;
         // Ports outside 1..65535 fall back to the relay's default UDP port 9503.
         _relayUdpPort = relayUdpPort > 0 && relayUdpPort <= 65535 ? relayUdpPort : 9503;
-        _stateMachine = new ClientP2PTransportStateMachine(sessionToken, relayMode, ClientP2PTransportStateMachine.DefaultSilenceTimeoutMs, ClientP2PTransportStateMachine.DefaultOverlayMaxRttMs);
+        _stateMachine = new ClientP2PTransportStateMachine(sessionToken, relayMode);
         _sendPeerCandidateAsync = sendPeerCandidateAsync;
         _onTransportPathChanged = onTransportPathChanged;
         _onFastControlDatagram = onFastControlDatagram;

@@ -95,21 +95,12 @@ public sealed class RemoteSessionClient : IDisposable
     private readonly object _assemblerLock = new();
     private readonly ClientMediaRecoveryQueue _mediaRecovery = new(
         baseMaxBitrate: 28_000_000,
-        baseTargetFrameRate: 60,
-        maxQueuedFrames: ClientMediaRecoveryQueue.DefaultMaxQueuedFrames,
-        keyframeRequestMinIntervalMs: ClientMediaRecoveryQueue.DefaultKeyframeRequestMinIntervalMs,
-        overloadWindowMs: ClientMediaRecoveryQueue.DefaultOverloadWindowMs,
-        overloadEpisodeThreshold: ClientMediaRecoveryQueue.DefaultOverloadEpisodeThreshold,
-        overloadStepCooldownMs: ClientMediaRecoveryQueue.DefaultOverloadStepCooldownMs,
-        recoveryStableMs: ClientMediaRecoveryQueue.DefaultRecoveryStableMs);
+        baseTargetFrameRate: 60);
     private int _activeRelayUdpPort = 9503;
     private RelayTransportMode _activeRelayMode = RelayTransportMode.Ws;
     private readonly ClientTrustStore _trustStore = new(null, null);
     private readonly ClientRollingLog _log = ClientRollingLog.Default;
-    private readonly FirstFrameDiagnosticTracker _firstFrameTracker = new(
-        FirstFrameDiagnosticTracker.DefaultFirstFrameTimeoutMs,
-        FirstFrameDiagnosticTracker.KeyframeRetryIntervalMs,
-        FirstFrameDiagnosticTracker.PeriodicStatsIntervalMs);
+    private readonly FirstFrameDiagnosticTracker _firstFrameTracker = new();
     private readonly WindowsEditionInfo _windowsEdition = WindowsSystemInfoProbe.ReadCurrentEdition();
 
     private RelayConnection? _relay;
@@ -2031,7 +2022,7 @@ public sealed class RemoteSessionClient : IDisposable
         // negative nor run past the end.
         var offset = Math.Clamp(startOffset, 0L, state.FileSize);
         var nowSec = Environment.TickCount64 / 1000.0;
-        var fc = new FileTransferFlowController(offset, _useRelay, peerSupportsFlowControl, nowSec, FileTransferFlowController.DefaultRelayMaxBytesPerSecond, FileTransferFlowController.LegacyRelayMaxBytesPerSecond);
+        var fc = new FileTransferFlowController(offset, _useRelay, peerSupportsFlowControl, nowSec);
         state.FlowController = fc;
 
         // Linked to the session token, so Disconnect also cancels the upload; the state keeps this
