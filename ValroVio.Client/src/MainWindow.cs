@@ -377,8 +377,9 @@ public sealed partial class MainWindow : Window
                     foreach (PairingNotificationEvent p in newPairings)
                     {
                         _lastSeenPairingSeq = Math.Max(_lastSeenPairingSeq, p.Sequence);
-                        _lastBalloonWasPairing = true;
                         _trayService?.ShowBalloon("ValroVio", $"新设备已配对：{p.DeviceName}（{p.Platform}）");
+                        // Set after showing, since every balloon shown clears it.
+                        _lastBalloonWasPairing = true;
                     }
                     // The trusted-device list is only rebuilt while the settings page is shown,
                     // because that is where the list is displayed.

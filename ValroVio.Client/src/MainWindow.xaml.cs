@@ -288,6 +288,7 @@ public sealed partial class MainWindow : Window
             () => _ = UpdateServiceAsync(),
             () => RequestExplicitExit(),
             () => OnTrayBalloonClicked());
+        _trayService.BalloonShown += () => _lastBalloonWasPairing = false;
     }
 
     private bool _lastBalloonWasPairing;

@@ -487,6 +487,7 @@ internal sealed class RelayP2PClientManager : IDisposable
             _birthdayEscalationScheduled = false;
             _birthdaySprayTriggered = false;
             _birthdayRoundActive = false;
+            _birthdayRetryUsed = false;
             _birthdaySocketsCreated = 0;
             _birthdaySocketsReclaimed = 0;
 
@@ -725,8 +726,8 @@ internal sealed class RelayP2PClientManager : IDisposable
         lock (_sync)
         {
             // The single Birthday retry needs auth bound, no round in progress, and a public IPv4
-            // peer already seen; _birthdayRetryUsed is not reset by StartGeneration, so it is one
-            // retry per manager instance.
+            // peer already seen; StartGeneration resets _birthdayRetryUsed, so it is one retry per
+            // generation.
             if (!_disposed && _stateMachine.Generation == gen && !_stateMachine.IsDirectUdpActive && _stateMachine.IsAuthBound && !_birthdayRetryUsed && !_birthdayRoundActive && _socket4 != null && _lastPublicIPv4Candidate != null && !string.IsNullOrEmpty(_lastPublicIPv4Host))
             {
                 _birthdayRetryUsed = true;

@@ -383,8 +383,8 @@ public sealed class RemoteSessionClient : IDisposable
     }
 
     /// <summary>
-    /// Safe to call repeatedly. Uploads in flight are moved to _resumableUploads with auto-resume
-    /// set, so the next successful auth re-offers them.
+    /// Safe to call repeatedly. Uploads in flight, clipboard-batch ones aside, are moved to
+    /// _resumableUploads with auto-resume set, so the next successful auth re-offers them.
     /// </summary>
     public void Disconnect()
     {
@@ -425,12 +425,14 @@ public sealed class RemoteSessionClient : IDisposable
         _fileManager.PauseAllForReconnect();
 
         // Move in-flight uploads to the resumable queue so they can continue
-        // from the host's resume offset after reconnecting.
+        // from the host's resume offset after reconnecting. Clipboard-batch uploads stay out:
+        // their batch was cancelled above.
         foreach (var item in _activeUploads.ToArray())
         {
             if (_activeUploads.TryRemove(item.Key, out var state))
             {
                 try { state.Cts?.Cancel(); } catch { }
+                if (!string.IsNullOrEmpty(state.ClipboardTransferID)) continue;
                 state.AutoResumeOnReconnect = true;
                 _resumableUploads[item.Key] = state;
                 if (_transfers.TryGetValue(item.Key, out var rec) && !rec.IsCompleted)
@@ -2589,9 +2591,11 @@ public sealed class RemoteSessionClient : IDisposable
             int[] delaysMs = { 0, 80, 250, 600 };
             for (int i = 0; i < delaysMs.Length && !ct.IsCancellationRequested; i++)
             {
-                if (delaysMs[i] > 0)
+                // The entries are offsets from the first send, so each wait is the difference.
+                var waitMs = delaysMs[i] - (i > 0 ? delaysMs[i - 1] : 0);
+                if (waitMs > 0)
                 {
-                    try { await Task.Delay(delaysMs[i], ct); }
+                    try { await Task.Delay(waitMs, ct); }
                     catch (OperationCanceledException) { break; }
                 }
                 // The LAN hello is retried at 0, 80, 250 and 600 ms and stops as soon as a peer

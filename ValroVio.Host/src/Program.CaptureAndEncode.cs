@@ -163,6 +163,8 @@ public static partial class Program
                 var captureHeight = display.Height & ~1;
                 bool refineStillFrame = false;
                 bool hasFrameToEncode = false;
+                // The DXGI GPU path returns frames already scaled to the target size.
+                bool frameAtTargetSize = false;
 
                 // ── Target-window capture: per-window surface when Win32-owned ──
                 if (_activeSharedWindowHwnd != IntPtr.Zero)
@@ -255,6 +257,7 @@ public static partial class Program
                         // Update dimensions + timestamp from DXGI (authoritative).
                         captureWidth = SharedDxgi.Width;
                         captureHeight = SharedDxgi.Height;
+                        frameAtTargetSize = captureWidth == encW && captureHeight == encH;
 
                         if (SharedDxgi.LastFrameWasNew)
                         {
@@ -446,7 +449,7 @@ public static partial class Program
                 if (hasFrameToEncode && nv12 != null)
                 {
                     var scale = Volatile.Read(ref _activeResolutionScale);
-                    var (encWidth, encHeight) = ComputeTargetEncodeSize(
+                    var (encWidth, encHeight) = frameAtTargetSize ? (captureWidth, captureHeight) : ComputeTargetEncodeSize(
                         captureWidth,
                         captureHeight,
                         _maxEncodeWidth,

@@ -27,6 +27,9 @@ public static partial class Program
         timeBeginPeriod(1);
 
         _useServiceConfig = args.Contains("--service") || args.Contains("--service-config");
+        // The service's worker runs on the service's token, where an elevated foreground window
+        // does not block input.
+        _integrityMonitor = new(_useServiceConfig, 8192u, 500L);
         if (_useServiceConfig)
         {
             HostLog.UseServiceLogPath();

@@ -566,6 +566,7 @@ public static partial class Program
                 try { peer.Dispose(); } catch { }
             }
         }
+        RecomputeStreamingParametersForActiveViewers();
         RestoreHostStateIfNoViewers(authenticatedPeer, "relayDisconnected");
         PublishRuntimeStatus(true);
     }

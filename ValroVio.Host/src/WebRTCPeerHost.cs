@@ -48,9 +48,7 @@ public sealed class WebRTCPeerHost : IDisposable
         {
             foreach (var s in extraIceServers)
             {
-                // Duplicates are checked on the untrimmed value but stored trimmed, so " x" and
-                // "x" can both be kept.
-                if (!string.IsNullOrWhiteSpace(s) && !servers.Contains(s, StringComparer.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(s) && !servers.Contains(s.Trim(), StringComparer.OrdinalIgnoreCase))
                     servers.Add(s.Trim());
             }
         }

@@ -169,12 +169,17 @@ public sealed class ClientTrustStore
             if (!TryLoadDocumentFailClosed(out StoredTrustDocument? doc, out string? loadErr))
                 return false;
 
-            // This resolves the key but does not try the legacy "lan:" fallback used during
-            // verification.
             string? pinKey = ResolveKnownPinKey(doc!, isRelay, dialedDeviceId, lanAddressKey);
             if (string.IsNullOrEmpty(pinKey)) return false;
 
-            if (!doc!.PinnedHosts.TryGetValue(pinKey!, out StoredPin? pin)) return false;
+            if (!doc!.PinnedHosts.TryGetValue(pinKey!, out StoredPin? pin))
+            {
+                // As in verification, a LAN host pinned as "lan:<address>" before the address was
+                // mapped to a device code is found under that older key.
+                string ln = (lanAddressKey ?? string.Empty).Trim().ToLowerInvariant();
+                pinKey = "lan:" + ln;
+                if (isRelay || string.IsNullOrEmpty(ln) || !doc.PinnedHosts.TryGetValue(pinKey, out pin)) return false;
+            }
             string credKey = MakeCredentialKey(pin.FingerprintFormatted, pinKey!);
             return doc.TrustedCredentials.ContainsKey(credKey);
         }

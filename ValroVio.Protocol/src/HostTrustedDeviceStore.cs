@@ -210,9 +210,20 @@ public sealed class HostTrustedDeviceStore
             else
                 _devices.Add(stored);
 
-            // Persisted before the grant is returned; if saving throws, the in-memory list already
-            // holds the change but no grant is produced.
-            SaveUnsafe();
+            // Persisted before the grant is returned; if saving throws, the in-memory change is
+            // undone and the error goes on to the caller.
+            try
+            {
+                SaveUnsafe();
+            }
+            catch
+            {
+                if (replacing)
+                    _devices[replaceIndex] = snapshot!;
+                else
+                    _devices.RemoveAt(_devices.Count - 1);
+                throw;
+            }
 
             var info = ToInfo(stored);
             grant = new TrustedDeviceGrant(trustedId, secret, info, replacing, snapshot);

@@ -229,9 +229,9 @@ public sealed class KeyboardInputDispatcher
                         _autoSyncedMod[slot] = false;
                         if (pressed)
                         {
-                            _activeModKeyCode[slot] = keyCode;
                             if (!_injectedMod[slot])
                             {
+                                _activeModKeyCode[slot] = keyCode;
                                 _injectedMod[slot] = true;
                                 actions.Add(new KeyboardDispatchAction(
                                     KeyboardDispatchActionKind.SendKeyDown,

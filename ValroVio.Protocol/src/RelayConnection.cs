@@ -313,9 +313,9 @@ public sealed class RelayConnection : IDisposable
                 while (data.Length - off >= 4)
                 {
                     var len = (int)BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(off, 4));
-                    // A length of zero or above 16 MiB ends the loop, and this leaves the loop's
-                    // state unchanged. The same bytes are then retried on the next receive.
-                    if (len <= 0 || len > ValroVioConstants.MaxFrameBytes) break;
+                    // A zero or oversized length ends the receive loop, as on the TCP path: the
+                    // stream can no longer be trusted as a frame boundary.
+                    if (len <= 0 || len > ValroVioConstants.MaxFrameBytes) return;
                     if (data.Length - off < 4 + len) break;
                     var obj = JsonNode.Parse(Encoding.UTF8.GetString(data, off + 4, len))?.AsObject();
                     off += 4 + len;

@@ -120,6 +120,30 @@ public class RemoteSessionClientChallengeTests
         }
     }
 
+    [Fact]
+    public void Disconnect_keeps_uploads_to_resume_but_not_those_of_a_clipboard_batch()
+    {
+        using var dir = new TempDir();
+        using var client = new RemoteSessionClient();
+        var field = (string name) => typeof(RemoteSessionClient).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!;
+        field("_log").SetValue(client, new ClientRollingLog(dir.File("client.log")));
+        // One plain upload and one of a clipboard batch in flight, as OfferUploadStateAsync leaves them.
+        var stateType = typeof(RemoteSessionClient).GetNestedType("OutgoingUploadState", BindingFlags.NonPublic)!;
+        var active = (System.Collections.IDictionary)field("_activeUploads").GetValue(client)!;
+        foreach (var (tid, batch) in new[] { ("plain", (string?)null), ("clip", "batch-1") })
+        {
+            var state = Activator.CreateInstance(stateType)!;
+            foreach (var (name, value) in new[] { ("TransferID", tid), ("FilePath", tid), ("FileName", tid), ("Sha256Hex", ""), ("ClipboardTransferID", batch) })
+                stateType.GetField(name)!.SetValue(state, value);
+            active[tid] = state;
+        }
+
+        client.Disconnect();
+        var resumable = (System.Collections.IDictionary)field("_resumableUploads").GetValue(client)!;
+        Assert.Equal(new object[] { "plain" }, resumable.Keys.Cast<object>());
+        Assert.Empty(active);
+    }
+
     /// <summary>One length-prefixed plaintext control frame, or null when the client closed the connection.</summary>
     private static async Task<JsonObject?> ReadFrameAsync(NetworkStream stream, CancellationToken ct)
     {

@@ -41,6 +41,18 @@ public class InputTests
     }
 
     [Fact]
+    public void Modifier_held_on_both_sides_is_released_on_the_side_that_was_injected()
+    {
+        var d = new K();
+        Assert.Equal(new[] { (SendKeyDown, K.KeyCodeLeftShift) }, Run(d, "flagsChanged", K.KeyCodeLeftShift, K.FlagShift));
+        // Right Shift down and up while left Shift stays held: Shift is already down on the host.
+        Assert.Empty(Run(d, "flagsChanged", K.KeyCodeRightShift, K.FlagShift));
+        Assert.Empty(Run(d, "flagsChanged", K.KeyCodeRightShift, K.FlagShift));
+        Assert.Equal(new[] { (SendKeyUp, K.KeyCodeLeftShift) }, Run(d, "flagsChanged", K.KeyCodeLeftShift, 0));
+        Assert.Empty(d.ReleaseAllHeldKeys());
+    }
+
+    [Fact]
     public void Modifier_dropped_from_the_flags_is_released_before_the_next_key()
     {
         var d = new K();

@@ -305,18 +305,8 @@ public class RelayTests
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
         var serve = Task.Run(async () =>
         {
-            using var c = await listener.AcceptTcpClientAsync(cts.Token);
-            var s = c.GetStream();
+            using var ws = await AcceptWebSocketAsync(listener, cts.Token);
             var buf = new byte[4096];
-            var req = "";
-            while (!req.Contains("\r\n\r\n"))
-                req += Encoding.ASCII.GetString(buf, 0, await s.ReadAsync(buf, cts.Token));
-            var key = req.Split("\r\n").First(l => l.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))[18..].Trim();
-            var acceptKey = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
-            await s.WriteAsync(Encoding.ASCII.GetBytes(
-                $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {acceptKey}\r\n\r\n"), cts.Token);
-            using var ws = System.Net.WebSockets.WebSocket.CreateFromStream(s, new System.Net.WebSockets.WebSocketCreationOptions { IsServer = true });
-
             var r = await ws.ReceiveAsync(buf, cts.Token);
             var first = JsonNode.Parse(buf.AsSpan(4, r.Count - 4).ToArray())!["type"]!.GetValue<string>();
             var a = ValroVioConstants.FramePayload("{\"type\":\"peerConnected\"}"u8);
@@ -337,6 +327,39 @@ public class RelayTests
             .WaitAsync(cts.Token);
         Assert.Equal("registerDevice", await serve);
         Assert.Equal(new[] { "peerConnected", "mediaData" }, received);
+    }
+
+    /// <summary>Accepts one loopback connection and answers its WebSocket upgrade as a server.</summary>
+    private static async Task<System.Net.WebSockets.WebSocket> AcceptWebSocketAsync(TcpListener listener, CancellationToken ct)
+    {
+        var s = (await listener.AcceptTcpClientAsync(ct)).GetStream();
+        var buf = new byte[4096];
+        var req = "";
+        while (!req.Contains("\r\n\r\n"))
+            req += Encoding.ASCII.GetString(buf, 0, await s.ReadAsync(buf, ct));
+        var key = req.Split("\r\n").First(l => l.StartsWith("Sec-WebSocket-Key:", StringComparison.OrdinalIgnoreCase))[18..].Trim();
+        var acceptKey = Convert.ToBase64String(SHA1.HashData(Encoding.ASCII.GetBytes(key + "258EAFA5-E914-47DA-95CA-C5AB0DC85B11")));
+        await s.WriteAsync(Encoding.ASCII.GetBytes(
+            $"HTTP/1.1 101 Switching Protocols\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Accept: {acceptKey}\r\n\r\n"), ct);
+        return System.Net.WebSockets.WebSocket.CreateFromStream(s, new System.Net.WebSockets.WebSocketCreationOptions { IsServer = true });
+    }
+
+    [Fact]
+    public async Task Websocket_receive_loop_stops_on_a_zero_length_prefix()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        var accept = AcceptWebSocketAsync(listener, cts.Token);
+        using var relay = new RelayConnection();
+        await relay.ConnectAsync($"ws://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/ws", cts.Token);
+        using var ws = await accept;
+        var got = 0;
+        var loop = relay.ReceiveLoopAsync(_ => { got++; return Task.CompletedTask; }, cts.Token);
+        var frame = ValroVioConstants.FramePayload("{\"type\":\"x\"}"u8);
+        await ws.SendAsync(new byte[4].Concat(frame).ToArray(), System.Net.WebSockets.WebSocketMessageType.Binary, true, cts.Token);
+        await loop.WaitAsync(cts.Token); // returns with the socket still open
+        Assert.Equal(0, got);
     }
 
     [Fact]

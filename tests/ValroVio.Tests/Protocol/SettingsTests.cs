@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text;
 using ValroVio.Protocol;
 
@@ -90,6 +91,27 @@ public class SettingsTests
         Assert.Empty(ClientSettings.LoadFromPath(dir.File("none.json"), new TestSecretProtector()).RecentHosts);
         File.WriteAllText(dir.File("bad.json"), "{ not json");
         Assert.Equal(60, ClientSettings.LoadFromPath(dir.File("bad.json"), new TestSecretProtector()).TargetFps);
+    }
+
+    [Fact]
+    public void Host_settings_that_cannot_be_read_are_kept_and_only_corrupt_ones_are_replaced()
+    {
+        using var dir = new TempDir();
+        var path = dir.File("host-settings.json");
+        var load = typeof(HostSettings).GetMethod("LoadOrCreateAtPath", BindingFlags.NonPublic | BindingFlags.Static)!;
+        HostSettings Load() => (HostSettings)load.Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object?[] { path, false, null, null }, null)!;
+        var saved = "{\"DeviceID\":\"123456789\",\"DeviceName\":\"Desk\",\"AccessCode\":\"482913\",\"OwnerToken\":\"owner\"}";
+        File.WriteAllText(path, saved);
+
+        // Held open by another process at start: the error goes on and the file stays.
+        using (new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            Assert.ThrowsAny<IOException>(() => Load());
+        Assert.Equal(saved, File.ReadAllText(path));
+        Assert.Equal("owner", Load().OwnerToken);
+
+        File.WriteAllText(path, "{ not json");
+        var fresh = Load();
+        Assert.Equal(("", 6), (fresh.DeviceID, fresh.AccessCode.Length));
     }
 
     // ---- local host IPC (one JSON line each way) ----

@@ -121,6 +121,25 @@ public class StoreTests
     }
 
     [Fact]
+    public void Trusted_device_pairing_whose_save_fails_leaves_the_store_as_it_was()
+    {
+        using var dir = new TempDir();
+        var path = dir.File("td");
+        var store = new HostTrustedDeviceStore(path, false, false, new TestSecretProtector());
+        Assert.True(store.TryIssueGrant("Laptop", "Windows", null, out var first, out _, out _));
+
+        // A directory where the save writes its temp file makes every save fail.
+        Directory.CreateDirectory(path + ".tmp");
+        Assert.Throws<UnauthorizedAccessException>(() => store.TryIssueGrant("Laptop", "Windows", first!.TrustedDeviceID, out _, out _, out _));
+        Assert.Throws<UnauthorizedAccessException>(() => store.TryIssueGrant("Phone", "iOS", null, out _, out _, out _));
+        Directory.Delete(path + ".tmp");
+
+        Assert.Equal(1, store.Count);
+        var th = RandomNumberGenerator.GetBytes(32);
+        Assert.True(store.TryVerifyAndTouch(first!.TrustedDeviceID, th, Proof(first, th), out _, out _));
+    }
+
+    [Fact]
     public void Trusted_device_store_migrates_to_the_service_copy_once()
     {
         using var dir = new TempDir();
@@ -228,6 +247,26 @@ public class StoreTests
         Assert.Equal(TrustStoreLookupStatus.StorageOrIntegrityError, store.LookupPin("123-456-789").Status);
         Assert.ThrowsAny<CryptographicException>(() =>
             store.CommitSuccessfulV3Session("123-456-789", null, null, c.Key, null, default));
+    }
+
+    [Fact]
+    public void Lan_host_paired_before_it_had_a_device_code_still_counts_as_saved_once_mapped()
+    {
+        using var dir = new TempDir();
+        var store = new ClientTrustStore(dir.File("trusted-clients.dpapi"), new TestSecretProtector());
+        using var host = AuthTests.NewIdentity();
+        var c = Sign(host);
+        var deviceId = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
+        store.CommitSuccessfulV3Session("lan:host.lan", null, null, c.Key, deviceId, RandomNumberGenerator.GetBytes(32));
+
+        // Now the host sends its device code: verification finds the "lan:" pin and the commit maps the address.
+        using (var r = store.VerifyAuthChallenge(false, null, "host.lan", 3, c.Nonce, c.Eph, "123-456-789", c.Key, c.Sig))
+        {
+            Assert.Equal(ClientChallengeDecisionKind.ProceedV3Pinned, r.Decision);
+            Assert.NotNull(r.SavedCredential);
+            store.CommitSuccessfulV3Session(r.PinKey!, "host.lan", r.NormalizedHostDeviceId, c.Key, null, default);
+        }
+        Assert.True(store.HasSavedTrustedCredentialForTarget(false, null, "host.lan"));
     }
 
     [Theory]
