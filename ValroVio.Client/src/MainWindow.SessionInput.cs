@@ -581,6 +581,9 @@ public sealed partial class MainWindow : Window
                 tiltY = pts[^1].GetPropertyValue(System.Windows.Input.StylusPointProperties.YTiltOrientation) / 100.0;
         }
 
+        // Handled is set before the await, while the event is still routing, so WPF promotes no
+        // mouse events from this pen or touch input.
+        e.Handled = true;
         await _session.SendControlAsync("input", new JsonObject
         {
             ["kind"] = kind,
@@ -591,8 +594,6 @@ public sealed partial class MainWindow : Window
             ["tiltY"] = Math.Clamp(tiltY, -90, 90),
             ["isEraser"] = e.Inverted,
         });
-        // Handled is set only after the send completes, because of the await above.
-        e.Handled = true;
     }
 
     private async void Stage_StylusDown(object sender, StylusDownEventArgs e)

@@ -97,7 +97,7 @@ public static partial class Program
                 var addrKey = peer.RemoteAddress!.ToString()!;
 
                 // v3: 优先尝试 v3 加密认证，否则回退 v2 明文
-                var isV3Response = jsonObj["proof"]?.GetValue<string>() != null ||
+                var isV3Response = jsonObj["proof"] != null ||
                                    jsonObj["viewerIdentityKey"]?.GetValue<string>() != null;
 
                 if (isV3Response)
@@ -302,7 +302,7 @@ public static partial class Program
                 // 查看器发来的视频帧重传请求。
                 var nackJson = rawPayload as JsonObject;
                 if (nackJson == null) break;
-                if (!peer.Crypto.IsEstablished) break;
+                if (!peer.Crypto.IsEstablished || !peer.Authenticated) break;
                 var frameIDToRetry = (uint)(nackJson?["frameID"]?.GetValue<uint>() ?? 0);
                 if (!NackCache.TryGetValue(frameIDToRetry, out var cachedPkts)) break;
                 var missingChunks = nackJson?["missingChunks"] as JsonArray;
@@ -506,6 +506,13 @@ public static partial class Program
             }
 
             var activationTask = peer.SendResultAndCommit(authResultPayload, encryptBeforeActivation: false);
+            if (linkDenied)
+            {
+                // As on the v2 path, a failed link check ends the session once the reject is out.
+                await activationTask;
+                peer.Close("authResultRejected");
+                return;
+            }
             HostLog.Info($"[Auth] v3 authenticated peer={peer.PeerId} remote={peer.RemoteDescription} granted={finalGranted} sessionID={sessionId}");
 
             _ = LinkProofSender.SendSealedAsync(

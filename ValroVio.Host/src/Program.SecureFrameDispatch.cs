@@ -439,7 +439,7 @@ public static partial class Program
             }
             case "nack":
             {
-                if (payload is not JsonObject nackPayload || !peer.Crypto.IsEstablished) break;
+                if (payload is not JsonObject nackPayload || !peer.Crypto.IsEstablished || !peer.Authenticated) break;
                 var frameIdNode = nackPayload["frameID"];
                 var frameId = frameIdNode is null ? 0u : frameIdNode.GetValue<uint>();
 

@@ -213,14 +213,6 @@ public sealed class AgentNotifyDecisionStateMachine
                 return new AgentNotifyDecisionEvaluation(AgentNotifyDecisionStatus.Expired, true, null, Array.Empty<string>());
             }
 
-            // The signed expiry must equal the registered one exactly. A mismatch is terminal: the
-            // request is consumed as InvalidMac and no later reply can win.
-            if (msgExpiry != req.Expiry)
-            {
-                MarkConsumedLocked(reqKey, nowUnixSec);
-                return new AgentNotifyDecisionEvaluation(AgentNotifyDecisionStatus.InvalidMac, true, null, Array.Empty<string>());
-            }
-
             // A route that is not listed or not active, or whose key is missing or not 32 bytes,
             // is turned away without consuming, so a reply from another phone can still settle the
             // request.
@@ -229,6 +221,15 @@ public sealed class AgentNotifyDecisionStateMachine
                 kDecision == null || kDecision.Length != 32)
             {
                 return new AgentNotifyDecisionEvaluation(AgentNotifyDecisionStatus.RouteRevoked, false, null, Array.Empty<string>());
+            }
+
+            // The signed expiry must equal the registered one exactly. Checked after the route, a
+            // mismatch is terminal: the request is consumed as InvalidMac and no later reply can
+            // win.
+            if (msgExpiry != req.Expiry)
+            {
+                MarkConsumedLocked(reqKey, nowUnixSec);
+                return new AgentNotifyDecisionEvaluation(AgentNotifyDecisionStatus.InvalidMac, true, null, Array.Empty<string>());
             }
 
             // Route and request ids must each parse as hex to 16 bytes before the MAC is checked.

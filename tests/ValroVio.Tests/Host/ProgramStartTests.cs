@@ -124,6 +124,34 @@ public class ProgramStartTests
         foreach (var item in before) queue.GetType().GetMethod("Enqueue")!.Invoke(queue, [item]);
     }
 
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task Nack_resends_cached_packets_only_to_an_authenticated_peer(bool authenticated)
+    {
+        using var peer = (IDisposable)Activator.CreateInstance(typeof(Program).GetNestedType("ViewerPeer", BindingFlags.NonPublic)!, true)!;
+        using var viewer = new CryptoSession();
+        var crypto = new CryptoSession("controlled");
+        // A peer whose pairing send failed keeps its established keys until it is closed.
+        crypto.Establish(viewer.PublicKey, new byte[32], 1);
+        var sent = new List<byte[]>();
+        Func<byte[], Task> send = d => { sent.Add(d); return Task.CompletedTask; };
+        (string, object)[] values = [("PeerId", "p1"), ("Nonce", new byte[32]), ("Crypto", crypto), ("SendMediaDatagramAsync", send), ("Authenticated", authenticated)];
+        foreach (var (name, value) in values) peer.GetType().GetField(name)!.SetValue(peer, value);
+        var cache = (System.Collections.Concurrent.ConcurrentDictionary<uint, List<byte[]>>)StaticField("NackCache").GetValue(null)!;
+        cache[0xFFFF_0000] = new VideoPacketizer(1340).PacketizeFrame(0xFFFF_0000, new byte[100], 0, true, 0);
+        try
+        {
+            var nack = ValroVioConstants.BuildControlJson("nack", new System.Text.Json.Nodes.JsonObject { ["frameID"] = 0xFFFF_0000, ["missingChunks"] = new System.Text.Json.Nodes.JsonArray(0) });
+            await (Task)Call("HandleViewerSecureFrameAsync", peer, nack, new List<WinDisplayInfo>(), null, null, ParseArgs("--relay", ""), "")!;
+        }
+        finally
+        {
+            cache.TryRemove(0xFFFF_0000, out _);
+        }
+        Assert.Equal(authenticated ? 1 : 0, sent.Count);
+    }
+
     private static async Task<HostLocalIpcResponse> StatusPipeAsync(HostLocalIpcRequest request, object? opts = null)
     {
         var name = "vv-status-" + Guid.NewGuid().ToString("N");

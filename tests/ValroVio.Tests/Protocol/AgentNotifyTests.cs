@@ -56,6 +56,7 @@ public class AgentNotifyTests
         { "expired", AgentNotifyDecisionStatus.Expired, true },
         { "route not in request", AgentNotifyDecisionStatus.RouteRevoked, false },
         { "route key revoked", AgentNotifyDecisionStatus.RouteRevoked, false },
+        { "expiry changed on a revoked route", AgentNotifyDecisionStatus.RouteRevoked, false },
     };
 
     [Theory]
@@ -74,6 +75,7 @@ public class AgentNotifyTests
             "expired" => f.Eval(RouteA, allow, f.Mac(RouteA, allow), now: Expiry + 1),
             "route not in request" => f.Machine.Evaluate(new string('c', 32), Req, allow, Expiry, f.Mac(RouteA, allow), Now,
                 new Dictionary<string, byte[]> { [new string('c', 32)] = f.Keys[RouteA] }),
+            "expiry changed on a revoked route" => f.Machine.Evaluate(RouteA, Req, allow, Expiry + 600, new byte[32], Now, new Dictionary<string, byte[]> { [RouteB] = f.Keys[RouteB] }),
             _ => f.Machine.Evaluate(RouteA, Req, allow, Expiry, f.Mac(RouteA, allow), Now, new Dictionary<string, byte[]> { [RouteB] = f.Keys[RouteB] }),
         };
         Assert.Equal(status, r.Status);
