@@ -103,15 +103,21 @@ public class ProgramStartTests
         }
     }
 
+    /// <summary>A host-side viewer peer with the given fields set; the type is private to Program.</summary>
+    private static IDisposable NewViewerPeer(params (string Name, object Value)[] values)
+    {
+        var peer = (IDisposable)Activator.CreateInstance(typeof(Program).GetNestedType("ViewerPeer", BindingFlags.NonPublic)!, true)!;
+        foreach (var (name, value) in values) peer.GetType().GetField(name)!.SetValue(peer, value);
+        return peer;
+    }
+
     [Theory]
     [InlineData("fullControl", true, true)]
     [InlineData("viewOnly", true, false)]
     [InlineData("fullControl", false, false)]
     public void LastViewerLeaving_QueuesLockOnlyForFullControlViewerThatAskedForIt(string accessMode, bool lockOnDisconnect, bool locks)
     {
-        using var peer = (IDisposable)Activator.CreateInstance(typeof(Program).GetNestedType("ViewerPeer", BindingFlags.NonPublic)!, true)!;
-        (string, object)[] values = [("Authenticated", true), ("AccessMode", accessMode), ("LockOnDisconnect", lockOnDisconnect), ("LeavingKind", ViewerLeavingKind.Explicit)];
-        foreach (var (name, value) in values) peer.GetType().GetField(name)!.SetValue(peer, value);
+        using var peer = NewViewerPeer(("Authenticated", true), ("AccessMode", accessMode), ("LockOnDisconnect", lockOnDisconnect), ("LeavingKind", ViewerLeavingKind.Explicit));
         var queue = (IEnumerable)StaticField("InputWorkQueue").GetValue(null)!;
         var before = queue.Cast<object>().ToArray();
 
@@ -129,15 +135,13 @@ public class ProgramStartTests
     [InlineData(false)]
     public async Task Nack_resends_cached_packets_only_to_an_authenticated_peer(bool authenticated)
     {
-        using var peer = (IDisposable)Activator.CreateInstance(typeof(Program).GetNestedType("ViewerPeer", BindingFlags.NonPublic)!, true)!;
         using var viewer = new CryptoSession();
         var crypto = new CryptoSession("controlled");
         // A peer whose pairing send failed keeps its established keys until it is closed.
         crypto.Establish(viewer.PublicKey, new byte[32], 1);
         var sent = new List<byte[]>();
         Func<byte[], Task> send = d => { sent.Add(d); return Task.CompletedTask; };
-        (string, object)[] values = [("PeerId", "p1"), ("Nonce", new byte[32]), ("Crypto", crypto), ("SendMediaDatagramAsync", send), ("Authenticated", authenticated)];
-        foreach (var (name, value) in values) peer.GetType().GetField(name)!.SetValue(peer, value);
+        using var peer = NewViewerPeer(("PeerId", "p1"), ("Nonce", new byte[32]), ("Crypto", crypto), ("SendMediaDatagramAsync", send), ("Authenticated", authenticated));
         var cache = (System.Collections.Concurrent.ConcurrentDictionary<uint, List<byte[]>>)StaticField("NackCache").GetValue(null)!;
         cache[0xFFFF_0000] = new VideoPacketizer(1340).PacketizeFrame(0xFFFF_0000, new byte[100], 0, true, 0);
         try
